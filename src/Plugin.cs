@@ -28,6 +28,8 @@ namespace Ironbound
         public const string PluginGuid = "com.zentafen.ironbound";
         public const string PluginName = "Ironbound";
         public const string PluginVersion = "0.5.7";
+        /// <summary>The skill that mount bonds train and read.</summary>
+        internal const Skills.SkillType MountSkill = ModSkills.Riding;
 
         private Harmony harmony;
         private JotunnIntegration jotunn;
@@ -224,7 +226,7 @@ namespace Ironbound
             if (jotunn != null) jotunn.GuiRecreated = () => window?.SetOpen(false);
             window.AddAction("HUD.Notifications", "Test notifications", "Sends a sample unlock and two small messages through Valheim, so they show in the style that is on. In a world only.", NotificationFeed.Test);
             // Sends with ZDOID.None, so the release is not tied to a nearby mount instance.
-            window.AddAction("QualityOfLife.Mounts", "Release mount bond", "Release your bond without approaching the mount. Its saddle and position are preserved.", () => mounts?.Send(StatusOperation.Release, ZDOID.None));
+            window.AddAction("QualityOfLife.Mounts", "Release mount bond", "Release your bond without approaching the mount. Its saddle and position are preserved.", () => mounts?.Send(MountCommand.Release, ZDOID.None));
             window.AddStatus("QualityOfLife.Mounts", () => mounts.Available ? mounts.CompanionSummary : "Waiting for a Ironbound mount server, or enter a local world.");
             VanillaHudPatch.HideVanilla = () => hud.Active;
             VanillaHudPatch.HideStatus = () => hud.Active && ui.HudStatus.Value;

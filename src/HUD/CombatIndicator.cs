@@ -79,7 +79,7 @@ namespace Ironbound.HUD
                 else Status = null;
             }
             var hud = Hud.instance;
-            bool visible = settings.Hud.Value == HudVisibilityMode.Auto && Status != null &&
+            bool visible = settings.Hud.Value == HudStyle.Vanilla && Status != null &&
                 hud != null && hud.m_rootObject.activeInHierarchy && !Hud.IsUserHidden() &&
                 !InventoryGui.IsVisible() && !UiState.ModalOpen;
             if (!visible)

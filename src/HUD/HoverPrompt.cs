@@ -45,7 +45,7 @@ namespace Ironbound.HUD {
       // would otherwise lay out against the wrong parent.
       if (!root || root.parent != hud.m_rootObject.transform) Build(hud.m_rootObject.transform);
       var value = source.text ?? "";
-      var show = value.Length > 0 && source.gameObject.activeInHierarchy && !InventoryGui.IsVisible() && !QualityOfLife.WeaponDial.Open;
+      var show = value.Length > 0 && source.gameObject.activeInHierarchy && !InventoryGui.IsVisible() && !Features.QualityOfLife.WeaponDial.Open;
       if (root.gameObject.activeSelf != show) root.gameObject.SetActive(show);
       Shown = show ? root : null;
       if (!show) return;

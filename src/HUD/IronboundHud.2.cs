@@ -188,7 +188,7 @@ namespace Ironbound.HUD
             unlockTopic = Ugui.At(Ugui.Text(unlockMotion, "Unlock topic", "", theme.Strong, 11f,
                 Palette.Gold, TextAlignmentOptions.Left, 1.4f), 66f, 13f, 218f, 19f);
             unlockName = Ugui.At(Ugui.Text(unlockMotion, "Unlocked recipe", "", theme.Heading, 20f,
-                Palette.Bone, TextAlignmentOptions.Left, overflow: true), 66f, 34f, 218f, 46f);
+                Palette.Bone, TextAlignmentOptions.Left, wrap: true), 66f, 34f, 218f, 46f);
             unlockName.enableAutoSizing = true;
             unlockName.fontSizeMin = 13f;
             unlockName.fontSizeMax = 20f;

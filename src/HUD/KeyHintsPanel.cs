@@ -77,7 +77,7 @@ internal sealed class KeyHintsPanel : System.IDisposable
     {
         placement.Apply(root);
 
-        var corner = placement.Position.Value;
+        var corner = (TextAnchor)placement.Position.Value;
         if (placedAlignment == corner) return;
 
         placedAlignment = corner;

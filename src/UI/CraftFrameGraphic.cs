@@ -1,5 +1,4 @@
 using System;
-using Ironbound.Forge;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

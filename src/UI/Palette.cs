@@ -21,6 +21,9 @@ namespace Ironbound.UI
                 alpha);
         }
 
+        /// <summary>The same packed value written as an unsigned literal.</summary>
+        internal static Color Hex(uint rgb, float alpha = 1f) => Hex((int)rgb, alpha);
+
         /// <summary>
         /// Returns a copy of the colour with only alpha replaced; the colour passed in is a struct
         /// and is left unchanged.
@@ -46,6 +49,8 @@ namespace Ironbound.UI
         internal static readonly Color CardHover = Hex(0x2B2D27, 1f);                 // tile hover
         internal static readonly Color Moss = Hex(0x363A31, 1f);
         internal static readonly Color Rule = Hex(0x625334, 1f);                      // hairline rules
+        /// <summary>The packed grey-green hairline that panel edges and dividers are drawn with.</summary>
+        internal const int Line = 0x303631;
 
         internal static readonly Color Gold = Hex(0xC5A65C, 1f);                      // a muted burnished gold
         internal static readonly Color GoldBright = Hex(0xE3CB85, 1f);

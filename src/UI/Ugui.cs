@@ -11,7 +11,7 @@ namespace Ironbound.UI
     {
         private const int UiLayer = 5;
 
-        internal static RectTransform Node(Transform parent, string name)
+        internal static RectTransform Node(this Transform parent, string name)
         {
             // Layer 5 is Unity's built-in UI layer, so cameras and raycasters that filter by layer
             // treat these nodes like other UI.
@@ -47,7 +47,7 @@ namespace Ironbound.UI
             return component;
         }
 
-        internal static Image Image(Transform parent, string name, Sprite sprite, Color color, bool raycast = false)
+        internal static Image Image(this Transform parent, string name, Sprite sprite, Color color, bool raycast = false)
         {
             var image = Node(parent, name).gameObject.AddComponent<Image>();
             // Sprites with nine-slice borders are sliced so their corners keep their size; sprites
@@ -58,16 +58,19 @@ namespace Ironbound.UI
             return image;
         }
 
+        /// <summary>Untinted: the sprite's own colours show.</summary>
+        internal static Image Image(this Transform parent, string name, Sprite sprite) => Image(parent, name, sprite, Color.white);
+
         internal static ScrollRect WheelSpeed(ScrollRect scroll)
         {
             if (!scroll.GetComponent<WheelStep>()) scroll.gameObject.AddComponent<WheelStep>();
             return scroll;
         }
 
-        internal static Image ItemIcon(Image image) { image.preserveAspect = false; image.type = UnityEngine.UI.Image.Type.Simple; return image; }
+        internal static Image ItemIcon(this Image image) { image.preserveAspect = false; image.type = UnityEngine.UI.Image.Type.Simple; return image; }
 
         internal static TextMeshProUGUI Text(
-            Transform parent, string name, string text, TMP_FontAsset font, float size, Color color,
+            this Transform parent, string name, string text, TMP_FontAsset font, float size, Color color,
             TextAlignmentOptions alignment = TextAlignmentOptions.Left, float spacing = 0f, bool wrap = false)
         {
             var gameObject = Node(parent, name).gameObject;
@@ -87,7 +90,11 @@ namespace Ironbound.UI
             return label;
         }
 
-        internal static Button Button(Transform parent, string name, Sprite normal, Sprite hover, Action onClick)
+        /// <summary>In the body colour, left-aligned.</summary>
+        internal static TextMeshProUGUI Text(this Transform parent, string name, string text, TMP_FontAsset font, float size) =>
+            Text(parent, name, text, font, size, Palette.Bone);
+
+        internal static Button Button(this Transform parent, string name, Sprite normal, Sprite hover, Action onClick)
         {
             var image = Image(parent, name, normal, Color.white, true);
             var button = image.gameObject.AddComponent<Button>();

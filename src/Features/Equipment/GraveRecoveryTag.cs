@@ -1,3 +1,4 @@
+using System;
 namespace Ironbound.Features.Equipment;
 
 internal static class GraveRecoveryTag

@@ -1,4 +1,8 @@
+using System;
+using System.Linq;
+using BepInEx.Configuration;
 using HarmonyLib;
+using UnityEngine;
 namespace Ironbound.Features.Equipment;
 
 internal static class ProvisionKeys

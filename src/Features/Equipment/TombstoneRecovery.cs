@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Ironbound.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -238,7 +237,7 @@ internal static class TombstoneRecovery
             if (stale)
             {
                 if (Enabled() && CharacterSlots.Enabled() && !player.IsDead())
-                    CharacterSlots.Settle(player);
+                    CharacterSlots.Settle(player, InventoryGui.instance ? SlotActions.DragItem(InventoryGui.instance) : null);
                 // The marker is removed whether or not re-equip worked, so a later grave cannot
                 // match it again.
                 item.m_customData.Remove(Marker);

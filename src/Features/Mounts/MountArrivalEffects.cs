@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Ironbound.Gameplay.Mounts;
 using UnityEngine;
 
 namespace Ironbound.Features.Mounts;

@@ -458,7 +458,7 @@ namespace Ironbound.Features.Mounts
                     MountSafety.Temperament(tx.Animal, out bool hungry, out bool frightened);
                     bool grace; grace = temperamentGrace.TryGetValue(tx.Animal.m_uid, out double until) && now < until;
                     var response = MountTemperament.Respond(hungry, frightened, tx.Ride, temperamentRandom.NextDouble(), grace);
-                    if (response != MountResponse.Availability)
+                    if (response != MountResponse.Willing)
                     {
                         // Any refusal or delay gives this animal a 30 second grace. While it
                         // lasts, Respond is passed grace=true on the next try.
@@ -821,7 +821,7 @@ namespace Ironbound.Features.Mounts
             {
                 net.GetServerPeer()?.m_rpc?.Invoke(CombatRpc, zdo.m_uid);
                 // Ask the server to cancel the local player's pending summon.
-                if (ReferenceEquals(character, Player.m_localPlayer)) net.GetServerPeer()?.m_rpc?.Invoke(RequestRpc, Package(4, ZDOID.None));
+                if (ReferenceEquals(character, Player.m_localPlayer)) net.GetServerPeer()?.m_rpc?.Invoke(RequestRpc, Package(MountCommand.CombatCancel, ZDOID.None));
             }
         }
         private void Unregister(ZRpc rpc)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using Ironbound.Core;
 using UnityEngine;
 
 namespace Ironbound.Features.NearbyStorage;

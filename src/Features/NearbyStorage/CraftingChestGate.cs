@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Ironbound.Core;
 using UnityEngine;
 
 namespace Ironbound.Features.NearbyStorage;

@@ -215,7 +215,7 @@ namespace Ironbound.Features.QualityOfLife
             var query = input.text.Trim();
             if (query.Length > 0)
             {
-                foreach (var chest in StorageRuntime.Registry.Nearby(Player.m_localPlayer, includeCurrent: true))
+                foreach (var chest in StorageRuntime.Registry.Nearby(Player.m_localPlayer, fresh: true))
                 {
                     if (!Accessible(chest, Player.m_localPlayer))
                     {

@@ -172,7 +172,7 @@ internal sealed class VanillaCraftExtras : IDisposable {
                 // counted.
                 if (!counts.ContainsKey(name)) {
                     var bag = player.GetInventory().CountItems(name);
-                var extra = scope?.Count(name) ?? 0;
+                var extra = scope?.Count(name, -1, true) ?? 0;
                     // The bag count minus the scope count is stored as the bag share, so the
                     // scope's count is taken to be included in the inventory count; total = bag +
                     // nearby gives the inventory figure back.

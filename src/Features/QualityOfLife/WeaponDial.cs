@@ -557,9 +557,9 @@ internal sealed class WeaponDial : IDisposable
                 s.DurabilityTrack.gameObject.SetActive(visible);
                 if (visible)
                 {
-                    var remaining = s.Item.GetDurabilityPercentage();
-                    s.Durability.rectTransform.sizeDelta = new Vector2(34f * remaining, 2);
-                    s.Durability.color = DurabilityColor(remaining);
+                    var slotRemaining = s.Item.GetDurabilityPercentage();
+                    s.Durability.rectTransform.sizeDelta = new Vector2(34f * slotRemaining, 2);
+                    s.Durability.color = DurabilityColor(slotRemaining);
                 }
             }
         }

@@ -125,7 +125,7 @@ internal sealed class BuildMenuData(BuildUi owner, Ironbound.Configuration.Inter
                     // subtracted to split it; with 12 counted and 5 in chests, Stock is (7, 5) and
                     // Total 12.
                     int bag = player.GetInventory().CountItems(name);
-                    int chests = nearby?.Count(name) ?? 0;
+                    int chests = nearby?.Count(name, -1, true) ?? 0;
                     stock = new Stock(bag - chests, chests);
                     // Each material is counted once per refresh and shared by all pieces that use
                     // it.

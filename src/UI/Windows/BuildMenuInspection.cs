@@ -1,6 +1,5 @@
 using System;
 using Ironbound.Configuration;
-using Ironbound.Theme;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using HarmonyLib;
 using Ironbound.Configuration;
-using Ironbound.Theme;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -58,7 +57,7 @@ namespace Ironbound.UI.Windows
             ["harvester"] = "Harvest Set"
         };
 
-        internal CharacterDashboard(Theme.Theme theme, Transform parent, float x, float y, float width, bool vanilla = false)
+        internal CharacterDashboard(Theme theme, Transform parent, float x, float y, float width, bool vanilla = false)
         {
             this.vanilla = vanilla;
             var gui = InventoryGui.instance;
@@ -159,7 +158,7 @@ namespace Ironbound.UI.Windows
                 if (!seen.Add(key)) continue;
                 int worn = SetCount(player, shared.m_setName);
                 if (worn == 0) continue;
-                var instance = player.GetSEMan().GetStatusEffect(effect);
+                var instance = player.GetSEMan().GetStatusEffect(effect.NameHash());
                 // A set counts as full only when enough pieces are worn and the player really has
                 // the effect, so it needs both conditions.
                 bool full = worn >= shared.m_setSize && instance;

@@ -4,7 +4,6 @@ using HarmonyLib;
 using Ironbound.Configuration;
 using Ironbound.Features.Equipment;
 using Ironbound.Features.QualityOfLife;
-using Ironbound.Theme;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -19,7 +18,7 @@ namespace Ironbound.UI.Windows
     {
         private const float Pad = 12, Gap = 6, Footer = 28, MinWidth = 470, HeaderHeight = 90;
         private readonly InterfaceSettings settings;
-        private readonly Theme.Theme theme;
+        private readonly Theme theme;
         private readonly Func<bool> wanted;
         private readonly Func<float> slotSize;
         private Image vanillaBackground;
@@ -39,7 +38,7 @@ namespace Ironbound.UI.Windows
         private SlotView hovered;
         private static readonly AccessTools.FieldRef<InventoryGrid, Vector2i> GamepadSelection = AccessTools.FieldRefAccess<InventoryGrid, Vector2i>("m_selected");
 
-        internal ChestPanel(InterfaceSettings settings, Theme.Theme theme, Func<bool> wanted, Func<float> slotSize)
+        internal ChestPanel(InterfaceSettings settings, Theme theme, Func<bool> wanted, Func<float> slotSize)
         {
             this.settings = settings;
             this.theme = theme;

@@ -114,7 +114,7 @@ internal sealed class Compendium : BookWindow
     title = Ugui.Text(window, "Title", "", theme.Heading, 28f, Palette.Bone);
     Ugui.At(title, TextX, 134f, TextWidth, 44f);
     Scroller(new Rect(TextX, 200f, 490f, 610f), out bodyContent);
-    body = Ugui.Text(bodyContent, "Body", "", theme.Body, 15f, Palette.Bone, align: TextAlignmentOptions.TopLeft, wrap: true);
+    body = Ugui.Text(bodyContent, "Body", "", theme.Body, 15f, Palette.Bone, alignment: TextAlignmentOptions.TopLeft, wrap: true);
     body.rectTransform.anchorMin = new Vector2(0f, 1f);   // a full-width row at the content's top, height set to fit
     body.rectTransform.anchorMax = new Vector2(1f, 1f);
     body.rectTransform.pivot = new Vector2(0f, 1f);

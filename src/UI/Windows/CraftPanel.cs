@@ -388,7 +388,7 @@ internal sealed class CraftPanel : IDisposable
         {
             // The loop variable is copied so each chip's handler keeps its own slot.
             CraftArmorSlot selected = slot;
-            string name = slot == CraftArmorSlot.Any ? "All armor" : slot.ToString();
+            string name = slot == CraftArmorSlot.All ? "All armor" : slot.ToString();
             var backing = Ugui.At(Ugui.Image(root, name + " filter", theme.PackPill, Color.clear), Pad, ChipsY + 36f, 56f, 22f);
             var text = Ugui.Stretch(Ugui.Text(backing.transform, "Label", name, theme.Body, 11f, Palette.Muted, TextAlignmentOptions.Center), 6f, 0f, 6f, 0f);
             Ugui.Stretch(Ugui.HitArea(backing.transform, "Hit", () =>
@@ -700,7 +700,7 @@ internal sealed class CraftPanel : IDisposable
         {
             // Armor slot chips show only while Armor is a selected category. The Any chip always
             // shows among them; the other slots show only if present.
-            bool visible = armorSelected && (value == CraftArmorSlot.Any || CraftFilter.PresentSlots.Contains(value));
+            bool visible = armorSelected && (value == CraftArmorSlot.All || CraftFilter.PresentSlots.Contains(value));
             backing.gameObject.SetActive(visible);
             if (!visible)
                 continue;

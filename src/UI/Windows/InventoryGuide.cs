@@ -28,7 +28,7 @@ namespace Ironbound.UI.Windows
         {
             if (item.m_itemType == ItemDrop.ItemData.ItemType.Trophy) return PackCategory.Trophies;
             if (item.m_itemType == ItemDrop.ItemData.ItemType.Consumable ||
-                CraftFilter.Of(item) is CraftCategory.Food or CraftCategory.Consumables or CraftCategory.Potions or CraftCategory.Meads)
+                CraftFilter.Of(item) is CraftCategory.Health or CraftCategory.Stamina or CraftCategory.Eitr or CraftCategory.Meads)
                 return PackCategory.Food;
             var category = CraftFilter.Of(item.m_itemType);
             return category is CraftCategory.Armor or CraftCategory.Weapons or CraftCategory.Tools or CraftCategory.Shields

@@ -176,7 +176,7 @@ namespace Ironbound.UI.Windows
             backgrounds.Add(Ugui.Stretch(Ugui.Image(root, "Frame", theme.PackSurface, Palette.HudGlass)));
             Ugui.Stretch(Ugui.Image(root, "Frame Edge", theme.PackEdge, Palette.Hex(0x3D4541)));
 
-            summary = new InventoryGuide.Summary(theme, root, width, "INVENTORY");
+            summary = new InventoryGuide.Summary(theme, root, width, "INVENTORY", true);
             InventoryGuide.Tabs(theme, root, Pad, contentBottom, categoryChips, value => { category = value; });
 
             Ugui.At<TextMeshProUGUI>(Ugui.Text(root, "Input Hints",
@@ -193,7 +193,7 @@ namespace Ironbound.UI.Windows
                 {
                     var area = new Rect(Pad + x * (slot + Gap), (HeaderHeight + 12f) + y * (slot + Gap), slot, slot);
                     var view = new SlotView(theme, root, area, new Vector2i(x, y),
-                        y == 0 ? (x + 1).ToString() : null, null, null, true, shade: true);
+                        y == 0 ? (x + 1).ToString() : null, null, null, true, guide: true);
                     view.Input.Down = button => Click(grid, view, button);
                     // On leave, hovered is cleared only if it still points at this view, so a late
                     // leave event from the previous slot cannot wipe out the newly entered one.
@@ -353,7 +353,7 @@ namespace Ironbound.UI.Windows
             bool worn = false)
         {
             var view = new SlotView(theme, root, area, position, null,
-                label, glyph, worn, shade: true);
+                label, glyph, worn, guide: true);
             view.Input.Down = button => Click(grid, view, button);
             view.Input.Hover = on => hovered = on ? view : ReferenceEquals(hovered, view) ? null : hovered;
             extras[Key(position)] = view;
@@ -394,7 +394,7 @@ namespace Ironbound.UI.Windows
         {
             // None sweeps everything.
             var selected = category;
-            var text = QuickStackCommand.Run(gui, item => selected == PackCategory.None ||
+            var text = QuickStackCommand.Run(gui, item => selected == PackCategory.All ||
                 InventoryCategories.Of(item.m_shared) == selected);
             if (text == null) return;
             result.text = text;
@@ -485,7 +485,7 @@ namespace Ironbound.UI.Windows
                 // A slot is dimmed only when it holds an item outside the active category and
                 // nothing else calls attention to it: no held item, no selection and no hover.
                 view.SetEmphasis(held != null || selected || ReferenceEquals(view, hovered) ||
-                                 view.Item == null || category == PackCategory.None ||
+                                 view.Item == null || category == PackCategory.All ||
                                  InventoryCategories.Of(view.Item.m_shared) == category);
             }
 

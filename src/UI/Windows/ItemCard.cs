@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 using Ironbound.Features.QualityOfLife;
-using Ironbound.Managers;
 using TMPro;
 
 namespace Ironbound.UI.Windows;

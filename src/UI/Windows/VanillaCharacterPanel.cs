@@ -259,7 +259,7 @@ internal sealed class VanillaCategoryGrid: IDisposable {
             if (!groups.ContainsKey(group)) groups.Add(group, (group.alpha, added));
             // Dimming is off while dragging, for empty cells and for the selected cell, so drop
             // targets and selection stay readable.
-            bool relevant = dragging || category == PackCategory.Everything || item == null || InventoryCategories.Of(item.m_shared) == category || element.m_selected.activeSelf;
+            bool relevant = dragging || category == PackCategory.All || item == null || InventoryCategories.Of(item.m_shared) == category || element.m_selected.activeSelf;
             // Off-category cells drop to 28 percent of their base alpha.
             group.alpha = groups[group].Alpha * (relevant ? 1f : .28f);
         }
