@@ -140,8 +140,8 @@ namespace Ironbound
             containers = new ContainerRegistry(StorageRuntime.Settings);
             StorageRuntime.Registry = containers;
             mounts = new MountService(new MountSettings(Config), Logger);
-            // Entries in this list are the ones the server sync covers. Storage, reclaim and mount
-            // entries appear twice, once in the first array and again in the appended one.
+            // The first list is what the server sync covers. The second is the part of it a modded
+            // server always holds, whether or not it locks the rest: storage, reclaim and mounts.
             serverConfig = new ServerConfig(Config, Logger, PluginVersion,
                 new ConfigEntryBase[] { StorageRuntime.Settings.Enabled,
                     StorageRuntime.Settings.Range, ui.Features.CharacterSlots, ui.Features.ExtraUtilitySlots,
@@ -149,10 +149,10 @@ namespace Ironbound
                     gameplay.PowerDuration, gameplay.PowerCooldown, gameplay.HarvestMultiplier,
                     gameplay.SkillLossModifier, gameplay.SkillXpModifier, gameplay.RunCost,
                     gameplay.AttackCost, gameplay.JumpCost, gameplay.EitrCost }
-                .Concat(stationModifiers.Synced).Concat(turrets.Synced).Concat(mounts.Settings.Synced)
-                .Concat(new ConfigEntryBase[] { StorageRuntime.Settings.Enabled,
+                .Concat(stationModifiers.Synced).Concat(turrets.Synced).Concat(mounts.Settings.Synced),
+                new ConfigEntryBase[] { StorageRuntime.Settings.Enabled,
                     StorageRuntime.Settings.Range, ui.Features.AutoEquipOnReclaim }
-                    .Concat(mounts.Settings.Synced)));
+                    .Concat(mounts.Settings.Synced));
             // Headless runs, such as a dedicated server with a Null graphics device, skip every
             // screen and window, so all UI fields stay null there; every use of them below goes
             // through "?." for that reason.
@@ -350,6 +350,70 @@ namespace Ironbound
             Player player = Player.m_localPlayer;
             if (!player || StorageRuntime.Registry == null) return "—";
             return StorageRuntime.Registry.Nearby(player, false).Count.ToString();
+        }
+
+        /// <summary>
+        /// Runs once, when the engine destroys the plug-in or when Awake fails. Harmony is undone
+        /// early so no patch reaches a panel that is already gone; panels go before the theme and
+        /// translations they draw with.
+        /// </summary>
+        private void OnDestroy()
+        {
+            if (disposed) return;
+            disposed = true;
+            Cleanup("jotunn", DisposeJotunn);
+            Cleanup("harmony", Unpatch);
+            Cleanup("mount client", DisposeMountClient);
+            Cleanup("mounts", DisposeMounts);
+            Cleanup("chest search", DisposeChestSearch);
+            Cleanup("weapon dial", DisposeWeaponDial);
+            Cleanup("action bar", DisposeActionBar);
+            Cleanup("build task", DisposeBuildTask);
+            Cleanup("build menu", DisposeBuildMenu);
+            Cleanup("hover prompt", DisposeHoverPrompt);
+            Cleanup("crosshair ammo", DisposeCrosshairAmmo);
+            Cleanup("mount hud", DisposeMountHud);
+            Cleanup("combat indicator", DisposeCombatIndicator);
+            Cleanup("chest hover preview", DisposeChestHoverPreview);
+            Cleanup("station modifiers", DisposeStationModifiers);
+            Cleanup("server config", DisposeServerConfig);
+            Cleanup("containers", DisposeContainers);
+            Cleanup("window", DisposeWindow);
+            Cleanup("vanilla quick stack", DisposeVanillaQuickStack);
+            Cleanup("vanilla chest sort", DisposeVanillaChestSort);
+            Cleanup("vanilla character", DisposeVanillaCharacter);
+            Cleanup("minimap info", DisposeMinimapInfo);
+            Cleanup("minimap skin", DisposeMinimapSkin);
+            Cleanup("large map layer", DisposeLargeMapLayer);
+            Cleanup("tamed animals", DisposeTamedAnimals);
+            Cleanup("popup commands", DisposePopupCommands);
+            Cleanup("notifications", DisposeNotifications);
+            Cleanup("compendium", DisposeCompendium);
+            Cleanup("skills book", DisposeSkillsBook);
+            Cleanup("trophies book", DisposeTrophiesBook);
+            Cleanup("achievements book", DisposeAchievementsBook);
+            Cleanup("craft panel", DisposeCraftPanel);
+            Cleanup("vanilla craft filter", DisposeVanillaCraftFilter);
+            Cleanup("vanilla provisions", DisposeVanillaProvisions);
+            Cleanup("compass", DisposeCompass);
+            Cleanup("info panel", DisposeInfoPanel);
+            Cleanup("chest panel", DisposeChestPanel);
+            Cleanup("inventory scale", DisposeInventoryScale);
+            Cleanup("inventory panel", DisposeInventoryPanel);
+            Cleanup("hud", DisposeHud);
+            Cleanup("theme", DisposeTheme);
+            Cleanup("localization", DisposeLocalization);
+            // Static state kept between frames is cleared last, so a reload starts clean; the
+            // slot effects are worked out again now that the patches are gone.
+            Cleanup("static state", () =>
+            {
+                UiState.Reset();
+                Features.QualityOfLife.CraftAmount.Unload();
+                Features.QualityOfLife.CraftFilter.Reset();
+                Features.QualityOfLife.ItemTrash.Reset();
+                TombstoneRecovery.Reset();
+                CharacterSlots.ClearEffects();
+            });
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace Ironbound.Features.Equipment
 {
     internal static class BetterArcheryCompat
     {
-        internal const string Guid = "modder.mods.betterarchery";
+        internal const string Guid = "ishid4.mods.betterarchery";
         internal const int ArrowSlots = 3;
 
         /// <summary>
