@@ -1,0 +1,739 @@
+// Stand-in for the game's networking and world records: ZPackage, ZRpc, ZNet, ZNetPeer, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZNetScene.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text;
+using UnityEngine;
+
+/// <summary>A byte buffer that values are written to and read back from in order.</summary>
+public class ZPackage
+{
+    private MemoryStream m_stream = new MemoryStream();
+    private BinaryWriter m_writer;
+    private BinaryReader m_reader;
+
+    public ZPackage()
+    {
+        m_writer = new BinaryWriter(m_stream, Encoding.UTF8);
+        m_reader = new BinaryReader(m_stream, Encoding.UTF8);
+    }
+
+    public ZPackage(byte[] data) : this()
+    {
+        m_writer.Write(data);
+        m_stream.Position = 0;
+    }
+
+    public void Write(int data) => m_writer.Write(data);
+    public void Write(uint data) => m_writer.Write(data);
+    public void Write(long data) => m_writer.Write(data);
+    public void Write(float data) => m_writer.Write(data);
+    public void Write(double data) => m_writer.Write(data);
+    public void Write(bool data) => m_writer.Write(data);
+    public void Write(string data) => m_writer.Write(data ?? "");
+
+    public void Write(byte[] data)
+    {
+        m_writer.Write(data.Length);
+        m_writer.Write(data);
+    }
+
+    public void Write(ZPackage data) => Write(data.GetArray());
+
+    public void Write(ZDOID id)
+    {
+        m_writer.Write(id.UserID);
+        m_writer.Write(id.ID);
+    }
+
+    public void Write(Vector3 v)
+    {
+        m_writer.Write(v.x);
+        m_writer.Write(v.y);
+        m_writer.Write(v.z);
+    }
+
+    public void Write(Quaternion q)
+    {
+        m_writer.Write(q.x);
+        m_writer.Write(q.y);
+        m_writer.Write(q.z);
+        m_writer.Write(q.w);
+    }
+
+    public int ReadInt() => m_reader.ReadInt32();
+    public uint ReadUInt() => m_reader.ReadUInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public double ReadDouble() => m_reader.ReadDouble();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public string ReadString() => m_reader.ReadString();
+    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
+    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
+    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+
+    public int GetPos() => (int)m_stream.Position;
+    public void SetPos(int pos) => m_stream.Position = pos;
+    public int Size() => (int)m_stream.Length;
+    public byte[] GetArray() => m_stream.ToArray();
+
+    /// <summary>Writes one RPC argument by its runtime type.</summary>
+    internal void WriteObject(object value)
+    {
+        switch (value)
+        {
+            case int i: Write(i); break;
+            case uint u: Write(u); break;
+            case long l: Write(l); break;
+            case float f: Write(f); break;
+            case double d: Write(d); break;
+            case bool b: Write(b); break;
+            case string s: Write(s); break;
+            case byte[] bytes: Write(bytes); break;
+            case ZPackage p: Write(p); break;
+            case ZDOID id: Write(id); break;
+            case Vector3 v: Write(v); break;
+            case Quaternion q: Write(q); break;
+            default: throw new ArgumentException("Unsupported RPC argument type " + value?.GetType());
+        }
+    }
+
+    /// <summary>Reads one RPC argument of a known type.</summary>
+    internal object ReadObject(Type type)
+    {
+        if (type == typeof(int)) return ReadInt();
+        if (type == typeof(uint)) return ReadUInt();
+        if (type == typeof(long)) return ReadLong();
+        if (type == typeof(float)) return ReadSingle();
+        if (type == typeof(double)) return ReadDouble();
+        if (type == typeof(bool)) return ReadBool();
+        if (type == typeof(string)) return ReadString();
+        if (type == typeof(byte[])) return ReadByteArray();
+        if (type == typeof(ZPackage)) return ReadPackage();
+        if (type == typeof(ZDOID)) return ReadZDOID();
+        if (type == typeof(Vector3)) return ReadVector3();
+        if (type == typeof(Quaternion)) return ReadQuaternion();
+        throw new ArgumentException("Unsupported RPC argument type " + type);
+    }
+}
+
+/// <summary>A connection's byte pipe; ZRpc sends its packages through it.</summary>
+public interface ISocket
+{
+    void Send(ZPackage pkg);
+}
+
+/// <summary>Named remote calls over one connection: Invoke packs the name and arguments, HandlePackage calls the registered handler.</summary>
+public class ZRpc : IDisposable
+{
+    private readonly ISocket m_socket;
+    private readonly Dictionary<int, (Type[] Args, Action<ZRpc, ZPackage> Call)> m_functions = new Dictionary<int, (Type[], Action<ZRpc, ZPackage>)>();
+
+    public ZRpc(ISocket socket)
+    {
+        m_socket = socket;
+    }
+
+    public ISocket GetSocket() => m_socket;
+
+    public void Register(string name, Action<ZRpc> f)
+        => m_functions[name.GetStableHashCode()] = (new Type[0], (rpc, pkg) => f(rpc));
+
+    public void Register<T>(string name, Action<ZRpc, T> f)
+        => m_functions[name.GetStableHashCode()] = (new[] { typeof(T) }, (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T))));
+
+    public void Register<T, U>(string name, Action<ZRpc, T, U> f)
+        => m_functions[name.GetStableHashCode()] = (new[] { typeof(T), typeof(U) }, (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T)), (U)pkg.ReadObject(typeof(U))));
+
+    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
+
+    public void Invoke(string method, params object[] parameters)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(method.GetStableHashCode());
+        foreach (object parameter in parameters) pkg.WriteObject(parameter);
+        m_socket?.Send(pkg);
+    }
+
+    /// <summary>Runs the handler a received package names; unknown names are ignored.</summary>
+    public void HandlePackage(ZPackage pkg)
+    {
+        pkg.SetPos(0);
+        int hash = pkg.ReadInt();
+        if (m_functions.TryGetValue(hash, out var function)) function.Call(this, pkg);
+    }
+
+    public void Dispose()
+    {
+        m_functions.Clear();
+    }
+}
+
+/// <summary>A connected peer: its RPC channel and who it is.</summary>
+public class ZNetPeer : IDisposable
+{
+    public ZRpc m_rpc;
+    public ISocket m_socket;
+    public long m_uid;
+    public bool m_server;
+    public string m_playerName = "";
+    public long m_playerID;
+    public ZDOID m_characterID = ZDOID.None;
+    public Vector3 m_refPos;
+    public bool m_publicRefPos;
+
+    public ZNetPeer(ISocket socket, bool server)
+    {
+        m_socket = socket;
+        m_rpc = new ZRpc(socket);
+        m_server = server;
+    }
+
+    public bool IsReady() => m_uid != 0;
+
+    public void Dispose()
+    {
+        m_rpc.Dispose();
+    }
+}
+
+/// <summary>
+/// The session: server or client, its peers and the world clock. A local world is a server with
+/// no peers; the host adds connections through OnNewConnection.
+/// </summary>
+public class ZNet : MonoBehaviour
+{
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public string m_host;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+        public long m_userId;
+    }
+
+    public static ZNet instance;
+    private static long m_uid;
+
+    public bool m_isServer = true;
+    public World m_world;
+    private double m_netTime = 2040.0;
+    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
+    private ZDOMan m_zdoMan;
+
+    private void Awake()
+    {
+        instance = this;
+        m_uid = Math.Abs(Guid.NewGuid().GetHashCode()) + 1L;
+        m_zdoMan = new ZDOMan(m_uid);
+    }
+
+    private void OnDestroy()
+    {
+        foreach (ZNetPeer peer in m_peers) peer.Dispose();
+        m_peers.Clear();
+        m_zdoMan?.ShutDown();
+        if (instance == this) instance = null;
+    }
+
+    /// <summary>Advances the world clock and refreshes the player list.</summary>
+    private void Update()
+    {
+        m_netTime += Time.deltaTime;
+        UpdatePlayerList();
+    }
+
+    public static long GetUID() => m_uid;
+
+    public bool IsServer() => m_isServer;
+
+    public bool IsDedicated() => m_isServer && Player.m_localPlayer == null;
+
+    public World GetWorld() => m_world;
+
+    public long GetWorldUID() => m_world != null ? m_world.m_uid : 0;
+
+    public double GetTimeSeconds() => m_netTime;
+
+    public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
+
+    public void SetNetTime(double time) => m_netTime = time;
+
+    public List<ZNetPeer> GetPeers() => m_peers;
+
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(peer => peer.m_uid == uid);
+
+    public ZNetPeer GetServerPeer()
+    {
+        if (m_isServer) return null;
+        return m_peers.Find(peer => peer.m_server);
+    }
+
+    public List<PlayerInfo> GetPlayerList() => m_players;
+
+    private void UpdatePlayerList()
+    {
+        m_players.Clear();
+        Player local = Player.m_localPlayer;
+        if (local)
+        {
+            m_players.Add(new PlayerInfo { m_name = local.GetPlayerName(), m_characterID = local.GetZDOID(), m_publicPosition = true, m_position = local.transform.position, m_userId = GetUID() });
+        }
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (peer.IsReady() && !peer.m_server)
+                m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID, m_publicPosition = peer.m_publicRefPos, m_position = peer.m_refPos, m_userId = peer.m_uid });
+        }
+    }
+
+    /// <summary>A new connection: registers the handshake and, on a client, sends this side's peer info.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnNewConnection(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        if (!m_isServer) SendPeerInfo(peer.m_rpc);
+    }
+
+    private void SendPeerInfo(ZRpc rpc)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(GetUID());
+        pkg.Write(Player.m_localPlayer ? Player.m_localPlayer.GetPlayerName() : "");
+        pkg.Write(Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0L);
+        pkg.Write(Player.m_localPlayer ? Player.m_localPlayer.GetZDOID() : ZDOID.None);
+        pkg.Write(m_isServer ? GetWorldUID() : 0L);
+        pkg.Write(m_isServer ? m_netTime : 0.0);
+        rpc.Invoke("PeerInfo", pkg);
+    }
+
+    /// <summary>The handshake: learns who the peer is; the server answers with its own info and clock.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+    {
+        ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
+        if (peer == null) return;
+        peer.m_uid = pkg.ReadLong();
+        peer.m_playerName = pkg.ReadString();
+        peer.m_playerID = pkg.ReadLong();
+        peer.m_characterID = pkg.ReadZDOID();
+        long worldUid = pkg.ReadLong();
+        double time = pkg.ReadDouble();
+        if (m_isServer) SendPeerInfo(rpc);
+        else
+        {
+            if (m_world != null && worldUid != 0) m_world.m_uid = worldUid;
+            m_netTime = time;
+        }
+    }
+
+    /// <summary>Drops a peer: its channel is closed and it leaves the peer list.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disconnect(ZNetPeer peer)
+    {
+        if (!m_peers.Remove(peer)) return;
+        peer.Dispose();
+    }
+
+    /// <summary>Writes the world's records to its file under the save folder.</summary>
+    private void SaveWorld(bool sync)
+    {
+        if (m_world == null || ZDOMan.instance == null) return;
+        var pkg = new ZPackage();
+        pkg.Write(m_netTime);
+        ZDOMan.instance.Save(pkg);
+        string folder = Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "worlds");
+        Directory.CreateDirectory(folder);
+        File.WriteAllBytes(Path.Combine(folder, m_world.m_name + ".db"), pkg.GetArray());
+    }
+}
+
+public class World
+{
+    public string m_name = "World";
+    public long m_uid;
+    public string m_seedName = "";
+}
+
+/// <summary>The id of a world record: the creating peer and a running number.</summary>
+public struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = new ZDOID(0L, 0U);
+
+    public long UserID { get; }
+    public uint ID { get; }
+
+    public ZDOID(long userID, uint id)
+    {
+        UserID = userID;
+        ID = id;
+    }
+
+    public bool IsNone() => UserID == 0L && ID == 0U;
+
+    public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
+    public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
+    public bool Equals(ZDOID other) => this == other;
+    public override bool Equals(object obj) => obj is ZDOID other && this == other;
+    public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
+    public override string ToString() => UserID + ":" + ID;
+}
+
+/// <summary>A world record: an object's prefab, place, owner and named values.</summary>
+public class ZDO
+{
+    public ZDOID m_uid;
+    private int m_prefab;
+    private Vector3 m_position;
+    private Quaternion m_rotation = Quaternion.identity;
+    private long m_owner;
+    private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
+    private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
+    private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
+    private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
+    private readonly Dictionary<int, Vector3> m_vectors = new Dictionary<int, Vector3>();
+    private readonly Dictionary<int, Quaternion> m_quaternions = new Dictionary<int, Quaternion>();
+    private readonly Dictionary<int, byte[]> m_arrays = new Dictionary<int, byte[]>();
+
+    public ZDO(ZDOID id, Vector3 position)
+    {
+        m_uid = id;
+        m_position = position;
+    }
+
+    public int GetPrefab() => m_prefab;
+    public void SetPrefab(int prefab) => m_prefab = prefab;
+    public Vector3 GetPosition() => m_position;
+    public void SetPosition(Vector3 position) => m_position = position;
+    public Quaternion GetRotation() => m_rotation;
+    public void SetRotation(Quaternion rotation) => m_rotation = rotation;
+    public long GetOwner() => m_owner;
+    public void SetOwner(long owner) => m_owner = owner;
+    public bool IsOwner() => m_owner == ZNet.GetUID();
+    public bool HasOwner() => m_owner != 0L;
+
+    public void Set(int hash, float value) => m_floats[hash] = value;
+    public void Set(int hash, int value) => m_ints[hash] = value;
+    public void Set(int hash, long value) => m_longs[hash] = value;
+    public void Set(int hash, string value) => m_strings[hash] = value;
+    public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
+    public void Set(int hash, Vector3 value) => m_vectors[hash] = value;
+    public void Set(int hash, Quaternion value) => m_quaternions[hash] = value;
+    public void Set(int hash, byte[] value) => m_arrays[hash] = value;
+    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
+
+    public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float value) ? value : defaultValue;
+    public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int value) ? value : defaultValue;
+    public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long value) ? value : defaultValue;
+    public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string value) ? value : defaultValue;
+    public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int value) ? value != 0 : defaultValue;
+    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vectors.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
+    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quaternions.TryGetValue(hash, out Quaternion value) ? value : defaultValue;
+    public byte[] GetByteArray(int hash) => m_arrays.TryGetValue(hash, out byte[] value) ? value : null;
+    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
+    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
+    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_uid);
+        pkg.Write(m_prefab);
+        pkg.Write(m_position);
+        pkg.Write(m_rotation);
+        pkg.Write(m_owner);
+        pkg.Write(m_floats.Count);
+        foreach (var pair in m_floats) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        pkg.Write(m_ints.Count);
+        foreach (var pair in m_ints) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        pkg.Write(m_longs.Count);
+        foreach (var pair in m_longs) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        pkg.Write(m_strings.Count);
+        foreach (var pair in m_strings) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        pkg.Write(m_vectors.Count);
+        foreach (var pair in m_vectors) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        pkg.Write(m_quaternions.Count);
+        foreach (var pair in m_quaternions) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        pkg.Write(m_arrays.Count);
+        foreach (var pair in m_arrays) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+    }
+
+    public static ZDO Load(ZPackage pkg)
+    {
+        var zdo = new ZDO(pkg.ReadZDOID(), Vector3.zero);
+        zdo.m_prefab = pkg.ReadInt();
+        zdo.m_position = pkg.ReadVector3();
+        zdo.m_rotation = pkg.ReadQuaternion();
+        zdo.m_owner = pkg.ReadLong();
+        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_floats[pkg.ReadInt()] = pkg.ReadSingle();
+        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_ints[pkg.ReadInt()] = pkg.ReadInt();
+        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_longs[pkg.ReadInt()] = pkg.ReadLong();
+        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_strings[pkg.ReadInt()] = pkg.ReadString();
+        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_vectors[pkg.ReadInt()] = pkg.ReadVector3();
+        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_quaternions[pkg.ReadInt()] = pkg.ReadQuaternion();
+        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_arrays[pkg.ReadInt()] = pkg.ReadByteArray();
+        return zdo;
+    }
+}
+
+/// <summary>Hashes of the named values world records carry.</summary>
+public static class ZDOVars
+{
+    public static readonly int s_owner = "owner".GetStableHashCode();
+    public static readonly int s_ownerName = "ownerName".GetStableHashCode();
+    public static readonly int s_inUse = "InUse".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_playerName = "playerName".GetStableHashCode();
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
+    public static readonly int s_dead = "dead".GetStableHashCode();
+    public static readonly int s_haveSaddleHash = "HaveSaddle".GetStableHashCode();
+    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_permitted = "permitted".GetStableHashCode();
+    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
+    public static readonly int s_user = "user".GetStableHashCode();
+    public static readonly int s_bodyVelocity = "BodyVelocity".GetStableHashCode();
+    public static readonly int s_patrol = "patrol".GetStableHashCode();
+    public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
+    public static readonly int s_plantTime = "plantTime".GetStableHashCode();
+    public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
+    public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_lastTime = "lastTime".GetStableHashCode();
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
+}
+
+/// <summary>Holds every world record by id and hands out new ids.</summary>
+public class ZDOMan
+{
+    public static ZDOMan instance;
+
+    private readonly long m_sessionID;
+    private uint m_nextUid = 1;
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+
+    public ZDOMan(long sessionID)
+    {
+        m_sessionID = sessionID;
+        instance = this;
+    }
+
+    public void ShutDown()
+    {
+        m_objectsByID.Clear();
+        if (instance == this) instance = null;
+    }
+
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    {
+        var id = new ZDOID(m_sessionID, m_nextUid++);
+        var zdo = new ZDO(id, position);
+        zdo.SetPrefab(prefabHash);
+        zdo.SetOwner(m_sessionID);
+        m_objectsByID[id] = zdo;
+        return zdo;
+    }
+
+    public ZDO GetZDO(ZDOID id)
+    {
+        if (id == ZDOID.None) return null;
+        return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
+    }
+
+    public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
+
+    /// <summary>Nothing is sent between processes yet: every record already lives here.</summary>
+    public void ForceSendZDO(ZDOID id)
+    {
+    }
+
+    public void ForceSendZDO(long peerID, ZDOID id)
+    {
+    }
+
+    public void RequestZDO(ZDOID id)
+    {
+    }
+
+    /// <summary>Records in the zones around a zone: the inner square as near, the ring around it as far.</summary>
+    public void FindSectorObjects(Vector2i sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
+    {
+        foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            Vector2i zone = ZoneSystem.GetZone(zdo.GetPosition());
+            int span = Math.Max(Math.Abs(zone.x - sector.x), Math.Abs(zone.y - sector.y));
+            if (span <= distance.m_near) sectorObjects.Add(zdo);
+            else if (span <= distance.m_far) distantSectorObjects?.Add(zdo);
+        }
+    }
+
+    public IEnumerable<ZDO> GetPortalList()
+    {
+        int portal = "portal_wood".GetStableHashCode();
+        foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            if (zdo.GetPrefab() == portal) yield return zdo;
+        }
+    }
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_nextUid);
+        pkg.Write(m_objectsByID.Count);
+        foreach (ZDO zdo in m_objectsByID.Values) zdo.Save(pkg);
+    }
+}
+
+public struct SimulationDistance
+{
+    public int m_near;
+    public int m_far;
+    public bool m_includeFar;
+
+    public SimulationDistance(int near, int far, bool includeFar)
+    {
+        m_near = near;
+        m_far = far;
+        m_includeFar = includeFar;
+    }
+}
+
+/// <summary>Ties a world object to its record: creates the record when the object spawns and routes RPCs to it.</summary>
+public class ZNetView : MonoBehaviour
+{
+    /// <summary>While set, new views get no record (used while prefabs are built).</summary>
+    public static bool m_forceDisableInit;
+
+    public bool m_persistent = true;
+    private ZDO m_zdo;
+    private readonly Dictionary<int, (Type[] Args, Action<long, object[]> Call)> m_functions = new Dictionary<int, (Type[], Action<long, object[]>)>();
+
+    private void Awake()
+    {
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo.SetRotation(transform.rotation);
+        if (ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
+    }
+
+    private void OnDestroy()
+    {
+        if (m_zdo == null) return;
+        if (ZNetScene.instance) ZNetScene.instance.RemoveInstance(m_zdo);
+        m_zdo = null;
+    }
+
+    public bool IsValid() => m_zdo != null;
+
+    public ZDO GetZDO() => m_zdo;
+
+    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
+
+    public void ClaimOwnership()
+    {
+        if (m_zdo != null) m_zdo.SetOwner(ZNet.GetUID());
+    }
+
+    public void Register(string name, Action<long> f)
+        => m_functions[name.GetStableHashCode()] = (new Type[0], (sender, args) => f(sender));
+
+    public void Register<T>(string name, Action<long, T> f)
+        => m_functions[name.GetStableHashCode()] = (new[] { typeof(T) }, (sender, args) => f(sender, (T)args[0]));
+
+    public void Register<T, U>(string name, Action<long, T, U> f)
+        => m_functions[name.GetStableHashCode()] = (new[] { typeof(T), typeof(U) }, (sender, args) => f(sender, (T)args[0], (U)args[1]));
+
+    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
+
+    /// <summary>Calls the object's handler as its owner would receive it; the sender is this peer.</summary>
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        if (m_zdo == null) return;
+        HandleRoutedRPC(ZNet.GetUID(), method.GetStableHashCode(), parameters);
+    }
+
+    /// <summary>Runs a registered handler with the caller's id and arguments.</summary>
+    public void HandleRoutedRPC(long sender, int methodHash, object[] parameters)
+    {
+        if (m_functions.TryGetValue(methodHash, out var function)) function.Call(sender, parameters);
+    }
+}
+
+/// <summary>The prefab table and the live objects of the world, by record.</summary>
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+    private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    /// <summary>Indexes the prefab list by name hash (prefabs added after Awake are picked up here).</summary>
+    private void Index()
+    {
+        if (m_namedPrefabs.Count == m_prefabs.Count + m_nonNetViewPrefabs.Count) return;
+        m_namedPrefabs.Clear();
+        foreach (GameObject prefab in m_prefabs) if (prefab) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+        foreach (GameObject prefab in m_nonNetViewPrefabs) if (prefab) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    public GameObject GetPrefab(int hash)
+    {
+        Index();
+        return m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
+    }
+
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+
+    public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+
+    public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
+
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        ZDO zdo = ZDOMan.instance?.GetZDO(id);
+        ZNetView view = FindInstance(zdo);
+        return view ? view.gameObject : null;
+    }
+
+    /// <summary>Destroys a world object and its record.</summary>
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view && view.GetZDO() != null)
+        {
+            ZDO zdo = view.GetZDO();
+            RemoveInstance(zdo);
+            ZDOMan.instance?.DestroyZDO(zdo);
+        }
+        UnityEngine.Object.Destroy(go);
+    }
+}
