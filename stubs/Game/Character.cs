@@ -7,6 +7,7 @@ using UnityEngine;
 /// <summary>Damage dealt in one hit and who dealt it.</summary>
 public class HitData
 {
+    [Serializable]
     public struct DamageTypes
     {
         public float m_damage;

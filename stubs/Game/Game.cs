@@ -203,6 +203,7 @@ public class ObjectDB : MonoBehaviour
 }
 
 /// <summary>One achievement: its look, whether it is unlocked, and the stats that unlock it.</summary>
+[Serializable]
 public class Achievement
 {
     public enum Difficulty
@@ -219,12 +220,14 @@ public class Achievement
         TwoStar
     }
 
+    [Serializable]
     public class StatTrigger
     {
         public PlayerStatType m_stat;
         public float m_amountAboveEquals;
     }
 
+    [Serializable]
     public class EnemyStatTrigger
     {
         public EnemyModifier m_modifier;
@@ -232,6 +235,7 @@ public class Achievement
         public float m_amount;
     }
 
+    [Serializable]
     public class NamedTrigger
     {
         public string m_stat = "";
@@ -259,6 +263,7 @@ public class Achievement
 }
 
 /// <summary>A set of achievements.</summary>
+[Serializable]
 public class AchievementList
 {
     public string m_name = "";

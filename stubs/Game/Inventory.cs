@@ -21,6 +21,7 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
+    [Serializable]
     public class ItemData
     {
         public enum ItemType
@@ -51,6 +52,7 @@ public class ItemDrop : MonoBehaviour
             Trinket
         }
 
+        [Serializable]
         public class SharedData
         {
             public string m_name = "";

@@ -5,6 +5,7 @@ using System.IO;
 using UnityEngine;
 
 /// <summary>An integer grid position (inventory cells, zones).</summary>
+[Serializable]
 public struct Vector2i : IEquatable<Vector2i>
 {
     public int x;

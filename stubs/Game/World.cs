@@ -21,6 +21,7 @@ public interface Interactable
 /// <summary>A buildable object: its cost, its creator and its look in the build menu.</summary>
 public class Piece : MonoBehaviour
 {
+    [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
@@ -359,8 +360,10 @@ public class Switch : MonoBehaviour
 }
 
 /// <summary>Effects played together (sounds, particles).</summary>
+[Serializable]
 public class EffectList
 {
+    [Serializable]
     public class EffectData
     {
         public GameObject m_prefab;
