@@ -153,28 +153,22 @@ public class ZInput
         else AddButton(name, key);
     }
 
-    private static ButtonDef Find(string name) => instance != null && instance.m_buttons.TryGetValue(name, out ButtonDef def) ? def : null;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonDown(string name)
+    /// <summary>A button answers for its key under its name and for its pad button under "Joy!"+name.</summary>
+    private static bool Test(string name, Func<ButtonDef, bool> test)
     {
-        ButtonDef def = Find(name);
-        return def != null && def.PressedDown();
+        if (instance == null) return false;
+        return instance.m_buttons.TryGetValue(name, out ButtonDef key) && test(key)
+            || instance.m_buttons.TryGetValue("Joy!" + name, out ButtonDef pad) && test(pad);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonUp(string name)
-    {
-        ButtonDef def = Find(name);
-        return def != null && def.PressedUp();
-    }
+    public static bool GetButtonDown(string name) => Test(name, def => def.PressedDown());
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButton(string name)
-    {
-        ButtonDef def = Find(name);
-        return def != null && def.Pressed();
-    }
+    public static bool GetButtonUp(string name) => Test(name, def => def.PressedUp());
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool GetButton(string name) => Test(name, def => def.Pressed());
 
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 

@@ -164,3 +164,12 @@ public static class WorldGenerator
     /// <summary>The far north of the map belongs to the deep north.</summary>
     public static bool IsDeepnorth(float x, float z) => z > 8000f;
 }
+
+namespace Splatform
+{
+    /// <summary>The platform layer's namespace (the plug-in imports it); the platform a session runs on.</summary>
+    public enum Platform
+    {
+        Steam
+    }
+}
