@@ -102,8 +102,6 @@ public class Attack
         }
         return null;
     }
-
-    internal static ItemDrop.ItemData FindAmmoFor(Humanoid character, ItemDrop.ItemData weapon) => FindAmmo(character, weapon);
 }
 
 /// <summary>Any living thing: health in its world record, damage, death, messages.</summary>
@@ -177,13 +175,9 @@ public class Character : MonoBehaviour, Hoverable
 
     public bool IsTamed() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
 
-    public bool IsPlayer() => this is Player;
-
     public virtual float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_health;
 
     public virtual float GetMaxHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
-
-    public float GetHealthPercentage() => GetHealth() / Mathf.Max(1f, GetMaxHealth());
 
     public virtual void SetHealth(float health)
     {
@@ -759,8 +753,6 @@ public class Player : Humanoid
 
     private void SetCrouch(bool crouch) => m_crouch = crouch;
 
-    public bool IsCrouching() => m_crouch;
-
     // Stamina, eitr and adrenaline
 
     public override float GetStamina() => m_stamina;
@@ -1022,8 +1014,6 @@ public class Player : Humanoid
         m_weaponLoaded = true;
         return true;
     }
-
-    public bool IsWeaponLoaded() => m_weaponLoaded;
 
     private void UpdateStats(float dt)
     {

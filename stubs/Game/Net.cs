@@ -145,9 +145,6 @@ public class ZRpc : IDisposable
     public void Register<T>(string name, Action<ZRpc, T> f)
         => m_functions[name.GetStableHashCode()] = (new[] { typeof(T) }, (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T))));
 
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f)
-        => m_functions[name.GetStableHashCode()] = (new[] { typeof(T), typeof(U) }, (rpc, pkg) => f(rpc, (T)pkg.ReadObject(typeof(T)), (U)pkg.ReadObject(typeof(U))));
-
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
@@ -357,7 +354,6 @@ public class World
 {
     public string m_name = "World";
     public long m_uid;
-    public string m_seedName = "";
 }
 
 /// <summary>The id of a world record: the creating peer and a running number.</summary>
@@ -397,8 +393,6 @@ public class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vectors = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quaternions = new Dictionary<int, Quaternion>();
-    private readonly Dictionary<int, byte[]> m_arrays = new Dictionary<int, byte[]>();
 
     public ZDO(ZDOID id, Vector3 position)
     {
@@ -423,28 +417,16 @@ public class ZDO
     public void Set(int hash, string value) => m_strings[hash] = value;
     public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
     public void Set(int hash, Vector3 value) => m_vectors[hash] = value;
-    public void Set(int hash, Quaternion value) => m_quaternions[hash] = value;
-    public void Set(int hash, byte[] value) => m_arrays[hash] = value;
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float value) ? value : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int value) ? value : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long value) ? value : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string value) ? value : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int value) ? value != 0 : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vectors.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quaternions.TryGetValue(hash, out Quaternion value) ? value : defaultValue;
-    public byte[] GetByteArray(int hash) => m_arrays.TryGetValue(hash, out byte[] value) ? value : null;
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
 
     public void Save(ZPackage pkg)
     {
@@ -463,27 +445,6 @@ public class ZDO
         foreach (var pair in m_strings) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
         pkg.Write(m_vectors.Count);
         foreach (var pair in m_vectors) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
-        pkg.Write(m_quaternions.Count);
-        foreach (var pair in m_quaternions) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
-        pkg.Write(m_arrays.Count);
-        foreach (var pair in m_arrays) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
-    }
-
-    public static ZDO Load(ZPackage pkg)
-    {
-        var zdo = new ZDO(pkg.ReadZDOID(), Vector3.zero);
-        zdo.m_prefab = pkg.ReadInt();
-        zdo.m_position = pkg.ReadVector3();
-        zdo.m_rotation = pkg.ReadQuaternion();
-        zdo.m_owner = pkg.ReadLong();
-        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_floats[pkg.ReadInt()] = pkg.ReadSingle();
-        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_ints[pkg.ReadInt()] = pkg.ReadInt();
-        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_longs[pkg.ReadInt()] = pkg.ReadLong();
-        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_strings[pkg.ReadInt()] = pkg.ReadString();
-        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_vectors[pkg.ReadInt()] = pkg.ReadVector3();
-        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_quaternions[pkg.ReadInt()] = pkg.ReadQuaternion();
-        for (int i = pkg.ReadInt(); i > 0; i--) zdo.m_arrays[pkg.ReadInt()] = pkg.ReadByteArray();
-        return zdo;
     }
 }
 
@@ -655,9 +616,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f)
         => m_functions[name.GetStableHashCode()] = (new[] { typeof(T) }, (sender, args) => f(sender, (T)args[0]));
 
-    public void Register<T, U>(string name, Action<long, T, U> f)
-        => m_functions[name.GetStableHashCode()] = (new[] { typeof(T), typeof(U) }, (sender, args) => f(sender, (T)args[0], (U)args[1]));
-
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Calls the object's handler as its owner would receive it; the sender is this peer.</summary>
@@ -694,7 +652,12 @@ public class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    /// <summary>Indexes the prefab list by name hash (prefabs added after Awake are picked up here).</summary>
+    private void Update()
+    {
+        Index();
+    }
+
+    /// <summary>Indexes the prefab lists by name hash; prefabs added after Awake are picked up on the next frame or lookup.</summary>
     private void Index()
     {
         if (m_namedPrefabs.Count == m_prefabs.Count + m_nonNetViewPrefabs.Count) return;
