@@ -285,16 +285,6 @@ public class Humanoid : Character
     {
         base.Awake();
         m_inventory = new Inventory("Inventory", null, m_inventoryWidth, m_inventoryHeight);
-        m_inventory.m_onChanged = OnInventoryChanged;
-    }
-
-    /// <summary>Items that leave the inventory are no longer worn.</summary>
-    protected virtual void OnInventoryChanged()
-    {
-        foreach (ItemDrop.ItemData item in GetEquippedItems())
-        {
-            if (!m_inventory.ContainsItem(item)) UnequipItem(item, false);
-        }
     }
 
     public Inventory GetInventory() => m_inventory;

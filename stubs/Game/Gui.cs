@@ -522,8 +522,11 @@ public class InventoryGui : MonoBehaviour
                 SetupDragItem(null, null, 1);
                 return;
             }
-            if (grid.DropItem(m_dragInventory, m_dragItem, m_dragAmount, pos))
+            ItemDrop.ItemData dragged = m_dragItem;
+            Inventory source = m_dragInventory;
+            if (grid.DropItem(source, dragged, m_dragAmount, pos))
             {
+                if (source == player.GetInventory() && grid.GetInventory() != source && player.IsItemEquiped(dragged)) player.UnequipItem(dragged);
                 SetupDragItem(null, null, 1);
                 UpdateCraftingPanel(false);
             }
