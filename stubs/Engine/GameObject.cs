@@ -134,15 +134,16 @@ namespace UnityEngine
             results.AddRange(GetComponents<T>());
         }
 
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>() => transform.FindInChildren<T>(false);
 
-        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.FindInChildren<T>(includeInactive);
 
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>() => transform.FindAllInChildren<T>(false);
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.FindAllInChildren<T>(includeInactive);
 
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+        /// <summary>The first component of T on this object or a parent, among active objects.</summary>
+        public T GetComponentInParent<T>() => transform.FindInParent<T>();
 
         internal override void DestroyNow()
         {
@@ -187,11 +188,15 @@ namespace UnityEngine
 
         public void GetComponents<T>(List<T> results) => go.GetComponents(results);
 
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>() => transform.FindInChildren<T>(false);
 
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.FindInChildren<T>(includeInactive);
 
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+        public T[] GetComponentsInChildren<T>() => transform.FindAllInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.FindAllInChildren<T>(includeInactive);
+
+        public T GetComponentInParent<T>() => transform.FindInParent<T>();
 
         internal override void DestroyNow()
         {

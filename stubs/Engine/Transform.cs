@@ -228,20 +228,20 @@ namespace UnityEngine
 
         public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
 
-        public T GetComponentInChildren<T>(bool includeInactive)
+        internal T FindInChildren<T>(bool includeInactive)
         {
             if (go == null || !includeInactive && !go.activeInHierarchy) return default;
             var own = go.GetComponent<T>();
             if (own != null) return own;
             foreach (var child in children)
             {
-                var found = child.GetComponentInChildren<T>(includeInactive);
+                var found = child.FindInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return default;
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        internal T[] FindAllInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
             Collect(found, includeInactive);
@@ -255,7 +255,7 @@ namespace UnityEngine
             foreach (var child in children) child.Collect(found, includeInactive);
         }
 
-        public new T GetComponentInParent<T>()
+        internal T FindInParent<T>()
         {
             for (var t = this; t != null; t = t.parentTransform)
             {
