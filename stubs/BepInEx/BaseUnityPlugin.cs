@@ -22,7 +22,7 @@ namespace BepInEx
             // gets its own record.
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info) || info.Instance != null)
             {
-                info = new PluginInfo(metadata, GetType().Assembly.Location);
+                info = new PluginInfo(metadata);
             }
             info.Instance = this;
             Info = info;

@@ -8,14 +8,12 @@ namespace BepInEx
     {
         private static readonly string DefaultRoot = Path.Combine(Environment.CurrentDirectory, "BepInEx");
 
-        /// <summary>The BepInEx folder; config, cache and plugins sit below it.</summary>
+        /// <summary>The BepInEx folder; config and cache sit below it.</summary>
         public static string BepInExRootPath { get; private set; } = DefaultRoot;
 
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
 
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>The host points every path at its own folder before loading plug-ins.</summary>
         public static void SetRoot(string root)

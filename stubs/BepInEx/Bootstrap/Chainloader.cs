@@ -1,6 +1,7 @@
 // Working replacement of BepInEx's Chainloader: finds plug-ins in the given assemblies, checks their dependencies and adds them to one persistent GameObject.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
@@ -16,7 +17,7 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         /// <summary>The object that carries every plug-in component; it survives scene changes.</summary>
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject managerObject;
 
         /// <summary>Loads assemblies from their file paths, in the given order.</summary>
         public static void Load(params string[] paths)
@@ -31,7 +32,9 @@ namespace BepInEx.Bootstrap
         /// </summary>
         public static void Load(params Assembly[] assemblies)
         {
-            var found = new List<(Type Type, BepInPlugin Metadata, string Location)>();
+            // Plug-ins may watch their config folder before they first save into it.
+            Directory.CreateDirectory(Paths.ConfigPath);
+            var found = new List<(Type Type, BepInPlugin Metadata)>();
             foreach (var assembly in assemblies)
             {
                 foreach (var type in assembly.GetTypes())
@@ -39,11 +42,11 @@ namespace BepInEx.Bootstrap
                     var metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata != null && !type.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(type))
                     {
-                        found.Add((type, metadata, assembly.Location));
+                        found.Add((type, metadata));
                     }
                 }
             }
-            var byGuid = new Dictionary<string, (Type Type, BepInPlugin Metadata, string Location)>();
+            var byGuid = new Dictionary<string, (Type Type, BepInPlugin Metadata)>();
             foreach (var plugin in found)
             {
                 if (plugin.Metadata.GUID == null || plugin.Metadata.Version == null)
@@ -74,17 +77,17 @@ namespace BepInEx.Bootstrap
                 {
                     continue;
                 }
-                var info = new PluginInfo(plugin.Metadata, plugin.Location);
+                var info = new PluginInfo(plugin.Metadata);
                 PluginInfos[guid] = info;
                 Log.LogInfo($"Loading [{info}]");
                 try
                 {
-                    if (ManagerObject == null)
+                    if (managerObject == null)
                     {
-                        ManagerObject = new GameObject("BepInEx_Manager");
-                        UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+                        managerObject = new GameObject("BepInEx_Manager");
+                        UnityEngine.Object.DontDestroyOnLoad(managerObject);
                     }
-                    ManagerObject.AddComponent(plugin.Type);
+                    managerObject.AddComponent(plugin.Type);
                 }
                 catch (Exception exception)
                 {
@@ -101,18 +104,18 @@ namespace BepInEx.Bootstrap
         /// </summary>
         public static void Reset()
         {
-            if (ManagerObject != null)
+            if (managerObject != null)
             {
-                UnityEngine.Object.DestroyImmediate(ManagerObject);
+                UnityEngine.Object.DestroyImmediate(managerObject);
             }
-            ManagerObject = null;
+            managerObject = null;
             PluginInfos.Clear();
             Paths.Reset();
             ManualLogSource.ClearListeners();
         }
 
         /// <summary>Puts a plug-in after the found plug-ins it depends on.</summary>
-        private static void Visit(string guid, Dictionary<string, (Type Type, BepInPlugin Metadata, string Location)> byGuid,
+        private static void Visit(string guid, Dictionary<string, (Type Type, BepInPlugin Metadata)> byGuid,
             HashSet<string> visited, List<string> order)
         {
             if (!visited.Add(guid))

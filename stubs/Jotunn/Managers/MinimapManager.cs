@@ -10,7 +10,7 @@ namespace Jotunn.Managers
     public class MinimapManager
     {
         /// <summary>Width and height of an overlay texture, in pixels.</summary>
-        public const int OverlaySize = 1024;
+        private const int OverlaySize = 1024;
 
         private static MinimapManager instance;
         private readonly Dictionary<string, MapOverlay> overlays = new Dictionary<string, MapOverlay>();
@@ -91,7 +91,7 @@ namespace Jotunn.Managers
             Reset();
             map = Minimap.instance;
             OverlayPanel = new GameObject("JotunnMapOverlays");
-            OverlayPanel.transform.SetParent(map.m_largeRoot.transform, false);
+            OverlayPanel.transform.SetParent(map.m_largeRoot ? map.m_largeRoot.transform : map.transform, false);
         }
 
         /// <summary>Shows each overlay's texture as its Enabled state asks.</summary>
