@@ -185,7 +185,6 @@ namespace UnityEngine
             if (system != null && ExecuteEvents.GetEventHandler<ISelectHandler>(target) != system.currentSelectedGameObject) system.SetSelectedGameObject(null, data);
             pressed = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data))
                 ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
-            data.pointerPress = pressed;
             return pressed;
         }
 
@@ -194,7 +193,7 @@ namespace UnityEngine
             var press = pressed;
             pressed = null;
             if (!press) return null;
-            var data = new PointerEventData(system) { position = Input.mousePosition, button = button, pointerPress = press, clickCount = 1 };
+            var data = new PointerEventData(system) { position = Input.mousePosition, button = button };
             ExecuteEvents.Execute<IPointerUpHandler>(press, h => h.OnPointerUp(data));
             if (!click) return press;
             var clickHandler = target ? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target) : null;
@@ -208,7 +207,6 @@ namespace UnityEngine
         {
             var next = new List<GameObject>();
             for (var t = target ? target.transform : null; t != null; t = t.parent) next.Add(t.gameObject);
-            data.pointerEnter = target;
             foreach (var old in hovered.ToArray())
             {
                 if (old && !next.Contains(old)) ExecuteEvents.Execute<IPointerExitHandler>(old, h => h.OnPointerExit(data));

@@ -57,8 +57,6 @@ namespace UnityEngine.EventSystems
         public bool used { get; private set; }
 
         public void Use() => used = true;
-
-        public GameObject selectedObject => currentInputModule ? currentInputModule.currentSelectedGameObject : null;
     }
 
     public class PointerEventData : BaseEventData
@@ -75,9 +73,6 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public int clickCount { get; set; }
     }
 
     /// <summary>Base of the UI components.</summary>

@@ -18,8 +18,6 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => listeners.Clear();
 
-        public int GetListenerCount() => listeners.Count;
-
         private protected void Add(Delegate call)
         {
             if (call != null) listeners.Add(call);

@@ -65,8 +65,6 @@ namespace UnityEngine
             if (was != now) Lifecycle.ActivationChanged(this, now);
         }
 
-        public bool CompareTag(string tag) => this.tag == tag;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         /// <summary>
@@ -176,8 +174,6 @@ namespace UnityEngine
             if (go != null) go.name = value; else base.SetName(value);
         }
 
-        public bool CompareTag(string tag) => go.CompareTag(tag);
-
         public T GetComponent<T>() => go.GetComponent<T>();
 
         public Component GetComponent(Type type) => go.GetComponent(type);
@@ -249,8 +245,6 @@ namespace UnityEngine
     {
         internal bool awoken;
         internal bool started;
-
-        public bool useGUILayout { get; set; } = true;
     }
 
     /// <summary>Finds and calls the messages a class declares, by name; the lookups are cached per type.</summary>

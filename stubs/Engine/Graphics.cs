@@ -106,14 +106,6 @@ namespace UnityEngine
             return block;
         }
 
-        public Color32[] GetPixels32()
-        {
-            var source = Readable();
-            var result = new Color32[source.Length];
-            for (int i = 0; i < source.Length; i++) result[i] = source[i];
-            return result;
-        }
-
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != pixels.Length) throw new ArgumentException("SetPixels needs width * height colours.");
@@ -151,14 +143,13 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => created;
-        private bool created;
 
         public static RenderTexture active { get; set; }
 
-        public bool Create() => created = true;
+        /// <summary>Nothing is allocated; there is no GPU.</summary>
+        public bool Create() => true;
 
-        public void Release() => created = false;
+        public void Release() { }
     }
 
     public class UnityException : Exception
@@ -245,10 +236,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-
         public bool HasProperty(string name) => properties.ContainsKey(name);
 
         public bool HasProperty(int id) => HasProperty(Shader.PropertyName(id));
@@ -268,10 +255,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => properties[name] = value;
 
         public void SetFloat(int id, float value) => SetFloat(Shader.PropertyName(id), value);
-
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
-
-        public void SetTexture(string name, Texture value) => properties[name] = value;
 
         public void CopyPropertiesFromMaterial(Material source)
         {
@@ -293,15 +276,11 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => values[nameID] = value;
 
         public void Clear() => values.Clear();
-
-        public bool isEmpty => values.Count == 0;
     }
 
     public struct Matrix4x4
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
     }
 
     public struct Bounds
@@ -336,7 +315,6 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
         public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = value != null ? (Material[])value.Clone() : new Material[0]; }
 
@@ -401,7 +379,7 @@ namespace UnityEngine
         {
             get
             {
-                foreach (var camera in Object.FindObjectsOfType<Camera>()) if (camera.isActiveAndEnabled && camera.CompareTag("MainCamera")) return camera;
+                foreach (var camera in Object.FindObjectsOfType<Camera>()) if (camera.isActiveAndEnabled && camera.tag == "MainCamera") return camera;
                 return null;
             }
         }
@@ -462,11 +440,6 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-
-        public void Play() => isPlaying = true;
-
-        public void Stop() => isPlaying = false;
     }
 
     /// <summary>Immediate-mode GUI: what GUI.Box draws is recorded for the frame (see EngineHost.GuiBoxes).</summary>

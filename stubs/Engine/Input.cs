@@ -211,8 +211,6 @@ namespace UnityEngine
         /// <summary>The axis value this frame: "Mouse X", "Mouse Y", "Mouse ScrollWheel", or a stick axis the host set.</summary>
         public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out var v) ? v : 0f;
 
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-
         /// <summary>Makes what the host fed the current frame's input.</summary>
         internal static void Latch()
         {
@@ -248,13 +246,10 @@ namespace UnityEngine
 
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime => Step * timeScale;
+        public static float deltaTime => Step;
         public static float unscaledDeltaTime => Step;
         public static float fixedDeltaTime { get; set; } = Step;
-        public static float fixedTime => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
 
         internal static void Advance()
         {
@@ -267,7 +262,6 @@ namespace UnityEngine
         {
             time = unscaledTime = 0f;
             frameCount = 0;
-            timeScale = 1f;
             fixedDeltaTime = Step;
         }
     }
@@ -308,8 +302,6 @@ namespace UnityEngine
     {
         /// <summary>Linux unless the host says otherwise, so Windows-only calls stay off.</summary>
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
-        public static bool isBatchMode => SystemInfo.graphicsDeviceType == Rendering.GraphicsDeviceType.Null;
-        public static string version { get; set; } = "1.0.0";
     }
 
     /// <summary>Preferences kept in memory for the session.</summary>
@@ -319,23 +311,7 @@ namespace UnityEngine
 
         public static string GetString(string key, string defaultValue) => values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
 
-        public static string GetString(string key) => GetString(key, "");
-
         public static void SetString(string key, string value) => values[key] = value;
-
-        public static int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-
-        public static void SetInt(string key, int value) => values[key] = value;
-
-        public static float GetFloat(string key, float defaultValue = 0f) => values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-
-        public static void SetFloat(string key, float value) => values[key] = value;
-
-        public static bool HasKey(string key) => values.ContainsKey(key);
-
-        public static void DeleteKey(string key) => values.Remove(key);
-
-        public static void Save() { }
     }
 
     public static class SystemInfo

@@ -25,14 +25,6 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, start, Math.Min(data.Length, this.data.Length - start));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            if (data == null || start < 0 || start >= this.data.Length) return false;
-            Array.Copy(this.data, start, data, 0, Math.Min(data.Length, this.data.Length - start));
-            return true;
-        }
     }
 
     public enum AudioRolloffMode
@@ -49,12 +41,10 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public bool loop { get; set; }
         public bool isPlaying { get; private set; }
 
         public void Play()
@@ -62,11 +52,6 @@ namespace UnityEngine
             if (!isActiveAndEnabled || !clip) return;
             isPlaying = true;
             played.Add(clip.name);
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-            if (isActiveAndEnabled && clip) played.Add(clip.name);
         }
 
         public void Stop() => isPlaying = false;
@@ -82,7 +67,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public sealed class CapsuleCollider : Collider
@@ -97,8 +81,6 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
     }
@@ -108,7 +90,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider => null;
     }
 
     public struct LayerMask

@@ -6,12 +6,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World,
-        Self,
-    }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform parentTransform;
@@ -219,15 +213,6 @@ namespace UnityEngine
 
         public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector + position) - InverseTransformPoint(position);
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
-            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
-
         internal T FindInChildren<T>(bool includeInactive)
         {
             if (go == null || !includeInactive && !go.activeInHierarchy) return default;
@@ -298,12 +283,6 @@ namespace UnityEngine
         public Vector2 pivot { get => pivotValue; set => pivotValue = value; }
         public Vector2 anchoredPosition { get => anchoredPositionValue; set => anchoredPositionValue = value; }
         public Vector2 sizeDelta { get => sizeDeltaValue; set => sizeDeltaValue = value; }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchoredPositionValue.x, anchoredPositionValue.y, z);
-            set { anchoredPositionValue = value; z = value.z; }
-        }
 
         /// <summary>The lower-left corner relative to the lower-left anchor.</summary>
         public Vector2 offsetMin

@@ -11,7 +11,6 @@ namespace TMPro
     public struct TMP_FontWeightPair
     {
         public TMP_FontAsset regularTypeface;
-        public TMP_FontAsset italicTypeface;
     }
 
     public class TMP_SpriteAsset : ScriptableObject
@@ -21,7 +20,6 @@ namespace TMPro
     public class TMP_FontAsset : ScriptableObject
     {
         private HashSet<int> covered = new HashSet<int>();
-        private readonly HashSet<char> added = new HashSet<char>();
 
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
         public Material material { get; set; }
@@ -49,20 +47,17 @@ namespace TMPro
             return asset;
         }
 
-        /// <summary>Adds the characters the font file has; the others come back in missingCharacters.</summary>
+        /// <summary>Takes the characters the font file has; the others come back in missingCharacters.</summary>
         public bool TryAddCharacters(string characters, out string missingCharacters)
         {
             var missing = new System.Text.StringBuilder();
             foreach (var c in characters ?? "")
             {
-                if (covered.Contains(c)) added.Add(c);
-                else missing.Append(c);
+                if (!covered.Contains(c)) missing.Append(c);
             }
             missingCharacters = missing.ToString();
             return missing.Length == 0;
         }
-
-        public bool HasCharacter(char character) => added.Contains(character);
     }
 
     /// <summary>Reads which code points a TrueType/OpenType file maps to glyphs (cmap formats 4 and 12, the basic plane).</summary>

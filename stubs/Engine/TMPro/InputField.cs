@@ -71,7 +71,6 @@ namespace TMPro
         public bool customCaretColor { get; set; }
         public Color caretColor { get; set; } = new Color(0.196f, 0.196f, 0.196f, 1f);
         public Color selectionColor { get; set; } = new Color(0.659f, 0.808f, 1f, 0.753f);
-        public bool readOnly { get; set; }
 
         /// <summary>Whether the last edit ended with Escape.</summary>
         public bool wasCanceled { get; private set; }
@@ -179,7 +178,7 @@ namespace TMPro
                 }
                 if (c == '\b')
                 {
-                    if (!field.readOnly && field.textValue.Length > 0) field.SetText(field.textValue.Substring(0, field.textValue.Length - 1), true);
+                    if (field.textValue.Length > 0) field.SetText(field.textValue.Substring(0, field.textValue.Length - 1), true);
                     continue;
                 }
                 field.Append(c);
@@ -188,7 +187,7 @@ namespace TMPro
 
         private void Append(char c)
         {
-            if (readOnly || characterLimit > 0 && textValue.Length >= characterLimit || !Valid(c)) return;
+            if (characterLimit > 0 && textValue.Length >= characterLimit || !Valid(c)) return;
             SetText(textValue + c, true);
         }
 

@@ -69,13 +69,12 @@ namespace UnityEngine
         internal static void Reset() => willRenderCanvases = null;
     }
 
-    /// <summary>Fades and blocks a UI subtree; groups multiply down the hierarchy until one ignores its parents.</summary>
+    /// <summary>Fades and blocks a UI subtree; the groups above an object all apply.</summary>
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
 
         /// <summary>Whether the groups at and above the object let it take pointer events (or, with interaction, be used).</summary>
         internal static bool Allows(GameObject go, bool interaction)
@@ -86,7 +85,6 @@ namespace UnityEngine
                 {
                     if (!group.isActiveAndEnabled) continue;
                     if (!group.blocksRaycasts && !interaction || interaction && !group.interactable) return false;
-                    if (group.ignoreParentGroups) return true;
                 }
             }
             return true;
@@ -175,6 +173,5 @@ namespace UnityEngine.UI
     /// <summary>Marks a canvas as one whose graphics take pointer events (see EngineHost.Pointer).</summary>
     public class GraphicRaycaster : EventSystems.UIBehaviour
     {
-        public bool ignoreReversedGraphics { get; set; } = true;
     }
 }

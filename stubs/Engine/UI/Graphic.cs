@@ -19,8 +19,6 @@ namespace UnityEngine.UI
 
         public int currentVertCount => positions.Count;
 
-        public int currentIndexCount => indices.Count;
-
         public void Clear()
         {
             positions.Clear();
@@ -59,7 +57,7 @@ namespace UnityEngine.UI
 
         private static Material defaultMaterial;
 
-        public static Material defaultGraphicMaterial => defaultMaterial ? defaultMaterial : defaultMaterial = new Material(Shader.Find("UI/Default"));
+        private static Material DefaultMaterial => defaultMaterial ? defaultMaterial : defaultMaterial = new Material(Shader.Find("UI/Default"));
 
         public Color color
         {
@@ -80,21 +78,13 @@ namespace UnityEngine.UI
 
         public virtual Material material
         {
-            get => materialValue != null ? materialValue : defaultGraphicMaterial;
-            set
-            {
-                materialValue = value;
-                SetMaterialDirty();
-            }
+            get => materialValue != null ? materialValue : DefaultMaterial;
+            set => materialValue = value;
         }
 
         public virtual Material materialForRendering => material;
 
-        public virtual Texture mainTexture => null;
-
         public virtual void SetVerticesDirty() => dirty = true;
-
-        public virtual void SetMaterialDirty() { }
 
         public virtual void SetAllDirty() => SetVerticesDirty();
 
@@ -168,7 +158,6 @@ namespace UnityEngine.UI
     /// <summary>A graphic that masks can clip.</summary>
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     /// <summary>Shows a sprite: simple, nine-sliced, tiled, or filled up to fillAmount.</summary>
@@ -189,12 +178,6 @@ namespace UnityEngine.UI
             Radial90,
             Radial180,
             Radial360,
-        }
-
-        public enum OriginHorizontal
-        {
-            Left,
-            Right,
         }
 
         public enum Origin360
@@ -236,11 +219,8 @@ namespace UnityEngine.UI
         public float fillAmount { get => fill; set { fill = Mathf.Clamp01(value); SetVerticesDirty(); } }
         public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
-        public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
 
         /// <summary>Screen units per sprite pixel: the sprite's pixels per unit over the canvas's reference.</summary>
         private float PixelsPerUnit
@@ -272,12 +252,8 @@ namespace UnityEngine.UI
     /// <summary>Shows a texture.</summary>
     public class RawImage : MaskableGraphic
     {
-        private Texture textureValue;
-
-        public Texture texture { get => textureValue; set { textureValue = value; SetMaterialDirty(); } }
+        public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-
-        public override Texture mainTexture => textureValue;
     }
 
     /// <summary>Clips its children to its graphic; points outside its rectangle take no pointer events.</summary>

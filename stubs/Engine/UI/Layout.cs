@@ -247,29 +247,15 @@ namespace UnityEngine.UI
         {
             if (layoutRoot != null) LayoutEngine.Apply(layoutRoot);
         }
-
-        /// <summary>The next canvas update lays out every canvas anyway.</summary>
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 
     public static class LayoutUtility
     {
-        public static float GetMinWidth(RectTransform rect) => Size(rect, 0, rect.layoutMin);
-
-        public static float GetPreferredWidth(RectTransform rect) => Size(rect, 0, rect.layoutPreferred);
-
-        public static float GetFlexibleWidth(RectTransform rect) => Size(rect, 0, rect.layoutFlexible);
-
-        public static float GetMinHeight(RectTransform rect) => Size(rect, 1, rect.layoutMin);
-
-        public static float GetPreferredHeight(RectTransform rect) => Size(rect, 1, rect.layoutPreferred);
-
-        public static float GetFlexibleHeight(RectTransform rect) => Size(rect, 1, rect.layoutFlexible);
-
-        private static float Size(RectTransform rect, int axis, float[] values)
+        /// <summary>The width layout would give the rectangle, from its layout components (and its group's children).</summary>
+        public static float GetPreferredWidth(RectTransform rect)
         {
-            LayoutEngine.Calculate(rect, axis);
-            return values[axis];
+            LayoutEngine.Calculate(rect, 0);
+            return rect.layoutPreferred[0];
         }
     }
 

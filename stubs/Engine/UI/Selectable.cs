@@ -51,7 +51,6 @@ namespace UnityEngine.UI
         }
 
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -331,7 +330,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get => handle; set { handle = value; Place(); } }
         public Direction direction { get => directionValue; set { directionValue = value; Place(); } }
         public float size { get => sizeValue; set { sizeValue = Mathf.Clamp01(value); Place(); } }
-        public int numberOfSteps { get; set; }
 
         /// <summary>The handle's position from 0 to 1; a change raises onValueChanged.</summary>
         public float value
@@ -340,7 +338,6 @@ namespace UnityEngine.UI
             set
             {
                 float next = Mathf.Clamp01(value);
-                if (numberOfSteps > 1) next = Mathf.Round(next * (numberOfSteps - 1)) / (numberOfSteps - 1);
                 if (current == next) return;
                 current = next;
                 Place();
@@ -386,7 +383,7 @@ namespace UnityEngine.UI
         }
 
         internal static readonly List<ScrollRect> all = new List<ScrollRect>();
-        private Scrollbar horizontalBar, verticalBar;
+        private Scrollbar verticalBar;
         private Vector2 lastPosition = new Vector2(float.NaN, float.NaN);
 
         public RectTransform content { get; set; }
@@ -395,24 +392,21 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public bool inertia { get; set; } = true;
-        public float elasticity { get; set; } = 0.1f;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
-        public Scrollbar horizontalScrollbar { get => horizontalBar; set => horizontalBar = Hook(horizontalBar, value, 0); }
-        public Scrollbar verticalScrollbar { get => verticalBar; set => verticalBar = Hook(verticalBar, value, 1); }
-
-        private Scrollbar Hook(Scrollbar old, Scrollbar bar, int axis)
+        /// <summary>Moving the scrollbar scrolls the content; the canvas update moves the scrollbar with the content.</summary>
+        public Scrollbar verticalScrollbar
         {
-            if (old != null) old.onValueChanged.RemoveListener(axis == 0 ? (UnityAction<float>)SetHorizontal : SetVertical);
-            if (bar != null) bar.onValueChanged.AddListener(axis == 0 ? (UnityAction<float>)SetHorizontal : SetVertical);
-            return bar;
+            get => verticalBar;
+            set
+            {
+                verticalBar?.onValueChanged.RemoveListener(SetVertical);
+                verticalBar = value;
+                verticalBar?.onValueChanged.AddListener(SetVertical);
+            }
         }
-
-        private void SetHorizontal(float v) => SetNormalized(v, 0);
 
         private void SetVertical(float v) => SetNormalized(v, 1);
 
@@ -528,7 +522,6 @@ namespace UnityEngine.UI
             Bounds(out var cMin, out var cMax, out var vMin, out var vMax);
             var contentSize = cMax - cMin;
             var viewSize = vMax - vMin;
-            Bar(horizontalBar, horizontalScrollbarVisibility, viewSize.x, contentSize.x, 0);
             Bar(verticalBar, verticalScrollbarVisibility, viewSize.y, contentSize.y, 1);
             var position = normalizedPosition;
             if (position != lastPosition)
