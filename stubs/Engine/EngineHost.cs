@@ -45,6 +45,7 @@ namespace UnityEngine
             Lifecycle.Broadcast("OnGUI");
             boxes = GUI.drawing.ToList();
             Registry.DestroyPending();
+            Lifecycle.Compact();
         }
 
         /// <summary>
@@ -82,8 +83,9 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Types text in the next frame: it becomes Input.inputString and goes into the focused
-        /// TMP_InputField ('\b' deletes, '\n' submits a single-line field).
+        /// Types text in the next frame: it becomes Input.inputString, each character's key is
+        /// down for that frame, and it goes into the focused TMP_InputField ('\b' deletes, '\n'
+        /// submits a single-line field).
         /// </summary>
         public static void Type(string text) => Input.nextTyped += text;
 

@@ -94,6 +94,7 @@ namespace UnityEngine
             var rect = new RectTransform { go = this };
             rect.TakePlaceOf(old);
             components[0] = rect;
+            rect.localPosition = old.localPosition;
             old.go = null;
             old.destroyed = true;
             Registry.Remove(old);
@@ -143,12 +144,15 @@ namespace UnityEngine
         /// <summary>The first component of T on this object or a parent, among active objects.</summary>
         public T GetComponentInParent<T>() => transform.FindInParent<T>();
 
-        internal override void DestroyNow()
+        internal override void DestroyNow() => DestroyTree(false);
+
+        /// <summary>OnDisable once for the whole tree (unless the parent already sent it), then OnDestroy, children first.</summary>
+        private void DestroyTree(bool disabled)
         {
             if (destroyed) return;
             var t = transform;
-            if (activeInHierarchy) Lifecycle.ActivationChanged(this, false);
-            for (int i = t.childCount - 1; i >= 0; i--) t.GetChild(i).gameObject.DestroyNow();
+            if (!disabled && activeInHierarchy) Lifecycle.ActivationChanged(this, false, true);
+            for (int i = t.childCount - 1; i >= 0; i--) t.GetChild(i).gameObject.DestroyTree(true);
             for (int i = components.Count - 1; i >= 1; i--) Lifecycle.Removed(components[i], false);
             t.DetachFromParent();
             base.DestroyNow();
@@ -340,16 +344,17 @@ namespace UnityEngine
         }
 
         /// <summary>Runs the activation messages over the object and its children whose own flag is on.</summary>
-        internal static void ActivationChanged(GameObject go, bool active)
+        /// <remarks>A message that flips the object back stops the pass; a destroy (force) always runs it through.</remarks>
+        internal static void ActivationChanged(GameObject go, bool active, bool force = false)
         {
             foreach (var c in go.components.ToArray())
             {
-                if (go.activeInHierarchy != active) return;
+                if (!force && go.activeInHierarchy != active) return;
                 if (active) Activate(c); else Deactivate(c);
             }
             foreach (var child in go.transform.children.ToArray())
             {
-                if (child.go != null && child.go.activeSelfFlag && !child.go.destroyed) ActivationChanged(child.go, active);
+                if (child.go != null && child.go.activeSelfFlag && !child.go.destroyed) ActivationChanged(child.go, active, force);
             }
         }
 
@@ -358,11 +363,7 @@ namespace UnityEngine
         {
             if (c.destroyed) return;
             if (alone && c.go.activeInHierarchy) Deactivate(c);
-            if (c is MonoBehaviour mb)
-            {
-                if (mb.awoken) Messages.Send(mb, "OnDestroy");
-                behaviours.Remove(mb);
-            }
+            if (c is MonoBehaviour mb && mb.awoken) Messages.Send(mb, "OnDestroy");
             c.OnEngineDestroy();
             c.go.components.Remove(c);
             c.BaseDestroy();
@@ -373,7 +374,7 @@ namespace UnityEngine
         {
             foreach (var mb in behaviours.ToArray())
             {
-                if (!mb.started && mb.isActiveAndEnabled)
+                if (!mb.started && !mb.destroyed && mb.isActiveAndEnabled)
                 {
                     mb.started = true;
                     Messages.Send(mb, "Start");
@@ -389,6 +390,9 @@ namespace UnityEngine
                 if (mb.started && mb.isActiveAndEnabled) Messages.Send(mb, message);
             }
         }
+
+        /// <summary>Drops destroyed behaviours from the list, once a frame.</summary>
+        internal static void Compact() => behaviours.RemoveAll(b => b.destroyed);
 
         internal static void Clear() => behaviours.Clear();
     }

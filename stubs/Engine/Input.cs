@@ -218,6 +218,8 @@ namespace UnityEngine
             previous.UnionWith(held);
             held.Clear();
             held.UnionWith(next);
+            foreach (var c in nextTyped) held.Add(KeyOf(c));
+            held.Remove(KeyCode.None);
             typed = nextTyped;
             nextTyped = "";
             scroll = nextScroll;
@@ -227,6 +229,14 @@ namespace UnityEngine
             axes["Mouse ScrollWheel"] = scroll.y / 10f;
             nextAxes.Remove("Mouse X");
             nextAxes.Remove("Mouse Y");
+        }
+
+        /// <summary>The key that types the character, pressed for the frame it is typed in.</summary>
+        private static KeyCode KeyOf(char c)
+        {
+            if (c == '\n' || c == '\r') return KeyCode.Return;
+            int code = char.ToLowerInvariant(c);
+            return code < 128 && Enum.IsDefined(typeof(KeyCode), code) ? (KeyCode)code : KeyCode.None;
         }
 
         internal static void Reset()
