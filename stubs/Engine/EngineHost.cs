@@ -45,6 +45,7 @@ namespace UnityEngine
             Lifecycle.Broadcast("OnGUI");
             boxes = GUI.drawing.ToList();
             Registry.DestroyPending();
+            Lifecycle.Compact();
         }
 
         /// <summary>
@@ -82,8 +83,9 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Types text in the next frame: it becomes Input.inputString and goes into the focused
-        /// TMP_InputField ('\b' deletes, '\n' submits a single-line field).
+        /// Types text in the next frame: it becomes Input.inputString, each character's key is
+        /// down for that frame, and it goes into the focused TMP_InputField ('\b' deletes, '\n'
+        /// submits a single-line field).
         /// </summary>
         public static void Type(string text) => Input.nextTyped += text;
 
@@ -185,7 +187,6 @@ namespace UnityEngine
             if (system != null && ExecuteEvents.GetEventHandler<ISelectHandler>(target) != system.currentSelectedGameObject) system.SetSelectedGameObject(null, data);
             pressed = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data))
                 ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
-            data.pointerPress = pressed;
             return pressed;
         }
 
@@ -194,7 +195,7 @@ namespace UnityEngine
             var press = pressed;
             pressed = null;
             if (!press) return null;
-            var data = new PointerEventData(system) { position = Input.mousePosition, button = button, pointerPress = press, clickCount = 1 };
+            var data = new PointerEventData(system) { position = Input.mousePosition, button = button };
             ExecuteEvents.Execute<IPointerUpHandler>(press, h => h.OnPointerUp(data));
             if (!click) return press;
             var clickHandler = target ? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target) : null;
@@ -208,7 +209,6 @@ namespace UnityEngine
         {
             var next = new List<GameObject>();
             for (var t = target ? target.transform : null; t != null; t = t.parent) next.Add(t.gameObject);
-            data.pointerEnter = target;
             foreach (var old in hovered.ToArray())
             {
                 if (old && !next.Contains(old)) ExecuteEvents.Execute<IPointerExitHandler>(old, h => h.OnPointerExit(data));

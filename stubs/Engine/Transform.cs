@@ -6,12 +6,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World,
-        Self,
-    }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform parentTransform;
@@ -219,29 +213,20 @@ namespace UnityEngine
 
         public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector + position) - InverseTransformPoint(position);
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self) =>
-            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
-
-        public T GetComponentInChildren<T>(bool includeInactive)
+        internal T FindInChildren<T>(bool includeInactive)
         {
             if (go == null || !includeInactive && !go.activeInHierarchy) return default;
             var own = go.GetComponent<T>();
             if (own != null) return own;
             foreach (var child in children)
             {
-                var found = child.GetComponentInChildren<T>(includeInactive);
+                var found = child.FindInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return default;
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        internal T[] FindAllInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
             Collect(found, includeInactive);
@@ -255,7 +240,7 @@ namespace UnityEngine
             foreach (var child in children) child.Collect(found, includeInactive);
         }
 
-        public new T GetComponentInParent<T>()
+        internal T FindInParent<T>()
         {
             for (var t = this; t != null; t = t.parentTransform)
             {
@@ -298,12 +283,6 @@ namespace UnityEngine
         public Vector2 pivot { get => pivotValue; set => pivotValue = value; }
         public Vector2 anchoredPosition { get => anchoredPositionValue; set => anchoredPositionValue = value; }
         public Vector2 sizeDelta { get => sizeDeltaValue; set => sizeDeltaValue = value; }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchoredPositionValue.x, anchoredPositionValue.y, z);
-            set { anchoredPositionValue = value; z = value.z; }
-        }
 
         /// <summary>The lower-left corner relative to the lower-left anchor.</summary>
         public Vector2 offsetMin
