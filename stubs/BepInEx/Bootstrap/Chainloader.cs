@@ -12,6 +12,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         internal static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
+        private static readonly ManualLogSource UnityLog = new ManualLogSource("Unity Log");
 
         /// <summary>Every loaded plug-in by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
@@ -34,6 +35,10 @@ namespace BepInEx.Bootstrap
         {
             // Plug-ins may watch their config folder before they first save into it.
             Directory.CreateDirectory(Paths.ConfigPath);
+            // The engine's log joins this one, so an exception the engine catches in a plug-in's
+            // Awake is logged here as an error.
+            Debug.logMessageReceived -= OnUnityLog;
+            Debug.logMessageReceived += OnUnityLog;
             var found = new List<(Type Type, BepInPlugin Metadata)>();
             foreach (var assembly in assemblies)
             {
@@ -91,7 +96,8 @@ namespace BepInEx.Bootstrap
                 }
                 catch (Exception exception)
                 {
-                    // The plug-in stays recorded; a failed Awake leaves it inert, as in the game.
+                    // The plug-in stays recorded but inert. An exception in Awake is caught by the engine
+                    // and reaches this log through the engine log hook instead.
                     Log.LogError($"Error loading [{info}]: {(exception as TargetInvocationException)?.InnerException ?? exception}");
                 }
             }
@@ -100,7 +106,8 @@ namespace BepInEx.Bootstrap
 
         /// <summary>
         /// Ends the session: destroys the plug-in object (running OnDestroy), forgets every
-        /// plug-in, the root folder and the log listeners, so a new session can load in this process.
+        /// plug-in, the root folder, the log listeners and the engine log hook, so a new session can
+        /// load in this process.
         /// </summary>
         public static void Reset()
         {
@@ -109,9 +116,26 @@ namespace BepInEx.Bootstrap
                 UnityEngine.Object.DestroyImmediate(managerObject);
             }
             managerObject = null;
+            Debug.logMessageReceived -= OnUnityLog;
             PluginInfos.Clear();
             Paths.Reset();
             ManualLogSource.ClearListeners();
+        }
+
+        private static void OnUnityLog(string text, string stackTrace, LogType type)
+        {
+            switch (type)
+            {
+                case LogType.Log:
+                    UnityLog.LogInfo(text);
+                    break;
+                case LogType.Warning:
+                    UnityLog.LogWarning(text);
+                    break;
+                default:
+                    UnityLog.LogError(text);
+                    break;
+            }
         }
 
         /// <summary>Puts a plug-in after the found plug-ins it depends on.</summary>
