@@ -1,5 +1,6 @@
 // Working replacement of Jotunn's LocalizationManager: copies each mod's translations into the game's table for the current language, again after a language change.
 using System.Collections.Generic;
+using System.Linq;
 using Jotunn.Entities;
 using UnityEngine;
 
@@ -32,11 +33,12 @@ namespace Jotunn.Managers
             return true;
         }
 
+        /// <summary>A new game table, another language, or a table that lost the words, gets them again.</summary>
         internal void Update()
         {
             var game = Localization.instance;
             var language = game?.GetSelectedLanguage();
-            if (game == appliedTo && language == appliedLanguage)
+            if (game == appliedTo && language == appliedLanguage && !Localizations.Values.Any(localization => Lost(localization, game)))
             {
                 return;
             }
@@ -56,6 +58,13 @@ namespace Jotunn.Managers
             Localizations.Clear();
             appliedTo = null;
             appliedLanguage = null;
+        }
+
+        /// <summary>True when the game's table no longer holds the first English word, as after SetLanguage.</summary>
+        private static bool Lost(CustomLocalization localization, Localization game)
+        {
+            var first = localization.GetTranslations("English").Keys.FirstOrDefault();
+            return game != null && first != null && !game.TryTranslate(first, out _);
         }
 
         /// <summary>English first, so a token the language lacks still reads in English.</summary>
