@@ -425,7 +425,7 @@ namespace Ironbound
             UiLifetime.Cleanup(release, exception => Logger.LogError($"Ironbound cleanup failed ({name}): {exception}"));
         }
         private void DisposeJotunn() { jotunn?.Dispose(); }
-        private void Unpatch() { harmony?.UnpatchSelf(); }
+        private void Unpatch() { harmony?.UnpatchAll(harmony.Id); }
         private void DisposeMountClient() { mountClient?.Dispose(); }
         private void DisposeMounts() { mounts?.Dispose(); }
         private void DisposeChestSearch() { chestSearch?.Dispose(); }
