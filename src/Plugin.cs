@@ -161,7 +161,7 @@ namespace Ironbound
                 BuildInterface();
             }
 
-            // A fresh GUID suffix gives each load its own Harmony id, so UnpatchSelf removes only
+            // A fresh GUID suffix gives each load its own Harmony id, so unpatching by that id removes only
             // this instance's patches.
             harmony = new Harmony($"{PluginGuid}.{Guid.NewGuid():N}");
             harmony.PatchAll(typeof(Plugin).Assembly);
