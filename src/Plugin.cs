@@ -161,7 +161,7 @@ namespace Ironbound
                 BuildInterface();
             }
 
-            // A fresh GUID suffix gives each load its own Harmony id, so UnpatchSelf removes only
+            // A fresh GUID suffix gives each load its own Harmony id, so unpatching by that id removes only
             // this instance's patches.
             harmony = new Harmony($"{PluginGuid}.{Guid.NewGuid():N}");
             harmony.PatchAll(typeof(Plugin).Assembly);
@@ -425,7 +425,7 @@ namespace Ironbound
             UiLifetime.Cleanup(release, exception => Logger.LogError($"Ironbound cleanup failed ({name}): {exception}"));
         }
         private void DisposeJotunn() { jotunn?.Dispose(); }
-        private void Unpatch() { harmony?.UnpatchSelf(); }
+        private void Unpatch() { harmony?.UnpatchAll(harmony.Id); }
         private void DisposeMountClient() { mountClient?.Dispose(); }
         private void DisposeMounts() { mounts?.Dispose(); }
         private void DisposeChestSearch() { chestSearch?.Dispose(); }
