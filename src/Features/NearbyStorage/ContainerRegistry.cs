@@ -155,7 +155,7 @@ internal sealed class ContainerRegistry : IDisposable
     /// Inside any active ward, access needs the ward's creator or a permitted player; outside every
     /// ward access is allowed.
     /// </summary>
-    private static bool HasWardAccess(Vector3 position, long playerId)
+    internal static bool HasWardAccess(Vector3 position, long playerId)
     {
         var blocked = false;
         foreach (var area in (List<PrivateArea>)AllWards.GetValue(null))
