@@ -73,6 +73,7 @@ namespace UnityEngine
             hovered.Clear();
             pressed = null;
             Random.Reset();
+            Headless = false;
         }
 
         /// <summary>Holds or releases a key (or mouse button, KeyCode.Mouse0..) from the next frame on.</summary>
@@ -116,6 +117,14 @@ namespace UnityEngine
             set => Input.mousePosition = value;
         }
 
+        /// <summary>A headless server has no graphics device (SystemInfo.graphicsDeviceType is Null); Reset makes a client again.</summary>
+        public static bool Headless
+        {
+            get => SystemInfo.graphicsDeviceType == Rendering.GraphicsDeviceType.Null;
+            set => SystemInfo.graphicsDeviceType = value ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Direct3D11;
+        }
+
+        /// <summary>The screen size in pixels (1920 × 1080 until set, and again after Reset).</summary>
         public static void SetScreen(int width, int height)
         {
             Screen.width = width;

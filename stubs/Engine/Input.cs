@@ -303,15 +303,14 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXPlayer = 1,
         WindowsPlayer = 2,
         LinuxPlayer = 13,
     }
 
     public static class Application
     {
-        /// <summary>Linux unless the host says otherwise, so Windows-only calls stay off.</summary>
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+        /// <summary>Linux, so Windows-only calls stay off.</summary>
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
     }
 
     /// <summary>Preferences kept in memory for the session.</summary>
@@ -326,8 +325,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        /// <summary>Set by the host; Null means a headless server.</summary>
-        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Direct3D11;
+        /// <summary>Set by the host (EngineHost.Headless); Null means a headless server.</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; internal set; } = Rendering.GraphicsDeviceType.Direct3D11;
     }
 
     public enum LogType
