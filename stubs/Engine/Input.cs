@@ -353,11 +353,12 @@ namespace UnityEngine
 
         private static void Write(object message, LogType type)
         {
-            var text = message?.ToString() ?? "Null";
-            var trace = message is Exception e ? e.StackTrace ?? "" : "";
+            var e = message as Exception;
+            var text = e != null ? $"{e.GetType().Name}: {e.Message}" : message?.ToString() ?? "Null";
+            var trace = e?.StackTrace ?? "";
             var listeners = logMessageReceived;
             if (listeners != null) listeners(text, trace, type);
-            else Console.Error.WriteLine($"[{type}] {text}");
+            else Console.Error.WriteLine($"[{type}] {text}" + (trace.Length > 0 ? "\n" + trace : ""));
         }
     }
 }

@@ -203,7 +203,7 @@ namespace UnityEngine
                 if (!includeInactive)
                 {
                     var go = o as GameObject ?? (o as Component)?.gameObject;
-                    if (go != null && (!go.activeInHierarchy || o is Component c && c.gameObject == null)) continue;
+                    if (go != null && !go.activeInHierarchy) continue;
                 }
                 found.Add(o);
             }
