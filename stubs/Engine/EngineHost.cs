@@ -29,6 +29,8 @@ namespace UnityEngine
         {
             Time.Advance();
             Input.Latch();
+            // Objects that went away no longer count as under the pointer; they get no exit event.
+            hovered.RemoveAll(g => !g || !g.activeInHierarchy);
             if (Input.mouseScrollDelta != Vector2.zero && hovered.Count > 0 && hovered[0])
             {
                 var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition, scrollDelta = Input.mouseScrollDelta };
@@ -145,22 +147,22 @@ namespace UnityEngine
         /// the pointer onto it (exit and enter go to the objects left and entered, up the parents),
         /// "exit" moves it off everything, "down" and "up" press and release, "click" moves onto it
         /// and presses and releases there, "select" and "deselect" move the selection. Pointer
-        /// events reach the first object at or above target with a handler. A target that is
-        /// inactive, not under a canvas with a GraphicRaycaster, under a CanvasGroup that blocks no
-        /// raycasts, or refused by an ICanvasRaycastFilter at its centre gets nothing. Returns the
-        /// object that handled the action, or null.
+        /// events reach the first object at or above target with a handler. Nothing is sent without
+        /// an EventSystem, or to a target that is inactive, not under a canvas with a
+        /// GraphicRaycaster, under a CanvasGroup that blocks no raycasts, or refused by an
+        /// ICanvasRaycastFilter at its centre. Returns the object that handled the action, or null.
         /// </summary>
         public static GameObject Pointer(GameObject target, string action, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
             var system = EventSystem.current;
+            if (system == null) return null;
             switch (action)
             {
                 case "select":
-                    if (system == null || !target || !target.activeInHierarchy) return null;
+                    if (!target || !target.activeInHierarchy) return null;
                     system.SetSelectedGameObject(target);
                     return target;
                 case "deselect":
-                    if (system == null) return null;
                     var was = system.currentSelectedGameObject;
                     system.SetSelectedGameObject(null);
                     return was;
@@ -193,7 +195,7 @@ namespace UnityEngine
         private static GameObject Press(GameObject target, PointerEventData data, EventSystem system)
         {
             // Pressing where nothing takes the selection clears it, as the input module does.
-            if (system != null && ExecuteEvents.GetEventHandler<ISelectHandler>(target) != system.currentSelectedGameObject) system.SetSelectedGameObject(null, data);
+            if (ExecuteEvents.GetEventHandler<ISelectHandler>(target) != system.currentSelectedGameObject) system.SetSelectedGameObject(null, data);
             pressed = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data))
                 ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             return pressed;
