@@ -109,9 +109,6 @@ namespace UnityEngine
             Input.nextAxes["JoyAxis 5"] = value.y;
         }
 
-        /// <summary>Any named axis, held until changed.</summary>
-        public static void Axis(string name, float value) => Input.nextAxes[name] = value;
-
         /// <summary>The mouse position in screen pixels from the lower-left corner.</summary>
         public static Vector2 MousePosition
         {
