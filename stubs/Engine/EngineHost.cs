@@ -29,6 +29,8 @@ namespace UnityEngine
         {
             Time.Advance();
             Input.Latch();
+            // Objects that went away no longer count as under the pointer; they get no exit event.
+            hovered.RemoveAll(g => !g || !g.activeInHierarchy);
             if (Input.mouseScrollDelta != Vector2.zero && hovered.Count > 0 && hovered[0])
             {
                 var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition, scrollDelta = Input.mouseScrollDelta };
@@ -73,6 +75,7 @@ namespace UnityEngine
             hovered.Clear();
             pressed = null;
             Random.Reset();
+            Headless = false;
         }
 
         /// <summary>Holds or releases a key (or mouse button, KeyCode.Mouse0..) from the next frame on.</summary>
@@ -106,9 +109,6 @@ namespace UnityEngine
             Input.nextAxes["JoyAxis 5"] = value.y;
         }
 
-        /// <summary>Any named axis, held until changed.</summary>
-        public static void Axis(string name, float value) => Input.nextAxes[name] = value;
-
         /// <summary>The mouse position in screen pixels from the lower-left corner.</summary>
         public static Vector2 MousePosition
         {
@@ -116,6 +116,14 @@ namespace UnityEngine
             set => Input.mousePosition = value;
         }
 
+        /// <summary>A headless server has no graphics device (SystemInfo.graphicsDeviceType is Null); Reset makes a client again.</summary>
+        public static bool Headless
+        {
+            get => SystemInfo.graphicsDeviceType == Rendering.GraphicsDeviceType.Null;
+            set => SystemInfo.graphicsDeviceType = value ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Direct3D11;
+        }
+
+        /// <summary>The screen size in pixels (1920 × 1080 until set, and again after Reset).</summary>
         public static void SetScreen(int width, int height)
         {
             Screen.width = width;
@@ -136,22 +144,22 @@ namespace UnityEngine
         /// the pointer onto it (exit and enter go to the objects left and entered, up the parents),
         /// "exit" moves it off everything, "down" and "up" press and release, "click" moves onto it
         /// and presses and releases there, "select" and "deselect" move the selection. Pointer
-        /// events reach the first object at or above target with a handler. A target that is
-        /// inactive, not under a canvas with a GraphicRaycaster, under a CanvasGroup that blocks no
-        /// raycasts, or refused by an ICanvasRaycastFilter at its centre gets nothing. Returns the
-        /// object that handled the action, or null.
+        /// events reach the first object at or above target with a handler. Nothing is sent without
+        /// an EventSystem, or to a target that is inactive, not under a canvas with a
+        /// GraphicRaycaster, under a CanvasGroup that blocks no raycasts, or refused by an
+        /// ICanvasRaycastFilter at its centre. Returns the object that handled the action, or null.
         /// </summary>
         public static GameObject Pointer(GameObject target, string action, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
             var system = EventSystem.current;
+            if (system == null) return null;
             switch (action)
             {
                 case "select":
-                    if (system == null || !target || !target.activeInHierarchy) return null;
+                    if (!target || !target.activeInHierarchy) return null;
                     system.SetSelectedGameObject(target);
                     return target;
                 case "deselect":
-                    if (system == null) return null;
                     var was = system.currentSelectedGameObject;
                     system.SetSelectedGameObject(null);
                     return was;
@@ -184,7 +192,7 @@ namespace UnityEngine
         private static GameObject Press(GameObject target, PointerEventData data, EventSystem system)
         {
             // Pressing where nothing takes the selection clears it, as the input module does.
-            if (system != null && ExecuteEvents.GetEventHandler<ISelectHandler>(target) != system.currentSelectedGameObject) system.SetSelectedGameObject(null, data);
+            if (ExecuteEvents.GetEventHandler<ISelectHandler>(target) != system.currentSelectedGameObject) system.SetSelectedGameObject(null, data);
             pressed = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(target, h => h.OnPointerDown(data))
                 ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
             return pressed;
