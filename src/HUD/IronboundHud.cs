@@ -176,6 +176,9 @@ namespace Ironbound.HUD
         public void Dispose()
         {
             DestroyRoot();
+            // The Hud.LateUpdate postfix that would put the game's parts back goes with the
+            // plug-in, so they are restored here.
+            VanillaHudPatch.Restore();
             StaminaFeedbackPatch.Exhausted = null;
             icons.Dispose();
             if (previewCanvas) UnityEngine.Object.Destroy(previewCanvas);
