@@ -1,0 +1,183 @@
+// Host session: builds the small game world, loads the plug-ins through the loader, runs frames and typed commands, and tears it all down again.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    /// <summary>How a session starts; Parse reads the program's options.</summary>
+    public sealed class SessionOptions
+    {
+        /// <summary>The loader's root (config, cache) and the save folder.</summary>
+        public string Dir = Path.Combine(Environment.CurrentDirectory, "host-data");
+
+        /// <summary>No graphics device: a dedicated server, with no interface and no local player.</summary>
+        public bool Headless;
+
+        /// <summary>Whether the Jotunn replacement is loaded (off to see the plug-in refuse to start).</summary>
+        public bool Jotunn = true;
+
+        /// <summary>Further plug-in assemblies, loaded with the others (the loader orders them by dependency).</summary>
+        public List<Assembly> Plugins = new List<Assembly>();
+
+        /// <summary>Reads --dir DIR, --headless, --no-jotunn and --plugin PATH; the first other word is the script.</summary>
+        public static SessionOptions Parse(string[] args, out string script)
+        {
+            var options = new SessionOptions();
+            script = null;
+            for (int i = 0; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--dir": options.Dir = Path.GetFullPath(args[++i]); break;
+                    case "--headless": options.Headless = true; break;
+                    case "--no-jotunn": options.Jotunn = false; break;
+                    case "--plugin": options.Plugins.Add(Assembly.LoadFrom(Path.GetFullPath(args[++i]))); break;
+                    default: script = args[i]; break;
+                }
+            }
+            return options;
+        }
+    }
+
+    /// <summary>
+    /// One running game with the plug-ins loaded. The engine and the game keep their state in
+    /// statics, so one session lives at a time in a process; Dispose leaves it clean for the next.
+    /// </summary>
+    public sealed partial class Session : IDisposable
+    {
+        private static Session live;
+        private readonly List<string> log = new List<string>();
+        private readonly Dictionary<string, GameObject> named = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
+        private PlayerProfile profile;
+        private bool quit;
+        private bool disposed;
+
+        public Session(SessionOptions options = null)
+        {
+            if (live != null) throw new InvalidOperationException("A session is already running in this process.");
+            live = this;
+            Options = options ?? new SessionOptions();
+            Directory.CreateDirectory(Options.Dir);
+            EngineHost.Headless = Options.Headless;
+            Paths.SetRoot(Options.Dir);
+            Utils.SaveDataRoot = Options.Dir;
+            ManualLogSource.LineWritten += Capture;
+            SceneManager.LoadScene("main");
+            BuildWorld();
+            LoadPlugins();
+            EngineHost.Frame();
+        }
+
+        public SessionOptions Options { get; }
+
+        /// <summary>Every log line so far, as the loader wrote it ("[Level: Source] text").</summary>
+        public IReadOnlyList<string> Log
+        {
+            get
+            {
+                lock (log) return log.ToArray();
+            }
+        }
+
+        /// <summary>The local player, or null on a headless server.</summary>
+        public Player Player => Player.m_localPlayer;
+
+        /// <summary>Runs frames of 1/50 s each.</summary>
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) EngineHost.Frame();
+        }
+
+        /// <summary>
+        /// Builds what the game has before its world shows: the session objects, the input and
+        /// word tables, the content, then the interface and the local player.
+        /// </summary>
+        private void BuildWorld()
+        {
+            var main = new GameObject("_GameMain");
+            main.AddComponent<Game>();
+            ZNet net = main.AddComponent<ZNet>();
+            ZNetScene scene = main.AddComponent<ZNetScene>();
+            ObjectDB db = main.AddComponent<ObjectDB>();
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<EnvMan>();
+            main.AddComponent<Achievements>();
+            net.m_world = new World { m_name = "HostWorld", m_uid = 1L };
+            ZInput.Initialize();
+            Localization.Initialize();
+            Content.Build(db, scene);
+            if (Options.Headless) return;
+            Interface.Build();
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            camera.AddComponent<GameCamera>();
+            // The game loads the character's profile and gives the new player its saved data.
+            profile = new PlayerProfile("Host");
+            profile.Load();
+            Game.instance.SetPlayerProfile(profile);
+            Vector3 spawn = new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f);
+            Player player = UnityEngine.Object.Instantiate(Content.Prefabs["Player"], spawn, Quaternion.identity).GetComponent<Player>();
+            player.SetLocalPlayer();
+            profile.LoadPlayerData(player);
+        }
+
+        /// <summary>Loads Jotunn's replacement, then Ironbound, as BepInEx does from its plugins folder.</summary>
+        private void LoadPlugins()
+        {
+            var assemblies = new List<Assembly>();
+            string here = AppContext.BaseDirectory;
+            if (Options.Jotunn) assemblies.Add(Assembly.LoadFrom(Path.Combine(here, "Jotunn.dll")));
+            assemblies.AddRange(Options.Plugins);
+            assemblies.Add(Assembly.LoadFrom(Path.Combine(here, "Ironbound.dll")));
+            Chainloader.Load(assemblies.ToArray());
+        }
+
+        /// <summary>
+        /// Leaves the world as the game does: the character is saved, then the plug-ins are
+        /// destroyed (their OnDestroy runs). The world stays until Dispose, so it can be looked at.
+        /// </summary>
+        public void Quit()
+        {
+            if (quit) return;
+            quit = true;
+            if (Player && profile != null)
+            {
+                profile.SavePlayerData(Player);
+                profile.Save();
+            }
+            Chainloader.Reset();
+            ManualLogSource.LineWritten += Capture;
+        }
+
+        /// <summary>Quits, then destroys the world and resets the engine, input and words for the next session.</summary>
+        public void Dispose()
+        {
+            if (disposed) return;
+            disposed = true;
+            try
+            {
+                Quit();
+                EngineHost.Reset();
+                ZInput.Shutdown();
+                Localization.Shutdown();
+            }
+            finally
+            {
+                ManualLogSource.LineWritten -= Capture;
+                live = null;
+            }
+        }
+
+        private void Capture(string line)
+        {
+            lock (log) log.Add(line);
+        }
+    }
+}
