@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -130,7 +129,7 @@ namespace Host
         }
 
         /// <summary>A named world object: one the host spawned, else a live networked object of that prefab.</summary>
-        private GameObject World(string name)
+        public GameObject Find(string name)
         {
             if (named.TryGetValue(name, out GameObject go) && go) return go;
             foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
@@ -142,7 +141,7 @@ namespace Host
 
         private Container Container(string name)
         {
-            GameObject go = World(name);
+            GameObject go = Find(name);
             return go ? go.GetComponentInChildren<Container>() : null;
         }
 
@@ -150,7 +149,7 @@ namespace Host
         private string Look(string name)
         {
             if (RequirePlayer() is string missing) return missing;
-            GameObject target = World(name);
+            GameObject target = Find(name);
             if (!target) return "nothing named " + name;
             Player.m_lookTarget = target;
             EngineHost.Frame();
@@ -308,11 +307,13 @@ namespace Host
             text.Append(" stamina ").Append(Fixed(player.GetStamina())).Append('/').Append(Fixed(player.GetMaxStamina()));
             text.Append(" eitr ").Append(Fixed(player.GetEitr())).Append('/').Append(Fixed(player.GetMaxEitr())).Append('\n');
             text.Append("position ").Append(Format(player.transform.position)).Append('\n');
-            text.Append("skills ").Append(string.Join(", ", player.GetSkills().GetSkillList()
+            text.Append("skills ").Append(List(player.GetSkills().GetSkillList()
                 .Where(s => s.m_level > 0f).Select(s => s.m_info.m_skill + " " + Fixed(s.m_level)))).Append('\n');
-            text.Append("effects ").Append(string.Join(", ", player.GetSEMan().GetStatusEffects().Select(e => e.name + (e.m_ttl > 0f ? " " + StatusEffect.GetTimeString(e.GetRemaningTime()) : ""))));
+            text.Append("effects ").Append(List(player.GetSEMan().GetStatusEffects().Select(e => e.name + (e.m_ttl > 0f ? " " + StatusEffect.GetTimeString(e.GetRemaningTime()) : ""))));
             return text.ToString();
         }
+
+        private static string List(IEnumerable<string> parts) => parts.Any() ? string.Join(", ", parts) : "none";
 
         private static string ItemName(ItemDrop.ItemData item) => item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name;
 

@@ -19,7 +19,16 @@ namespace Host
                     string command = line.Trim();
                     if (command.Length == 0 || command.StartsWith("#")) continue;
                     if (echo) System.Console.WriteLine("> " + command);
-                    string output = session.Run(command);
+                    string output;
+                    try
+                    {
+                        output = session.Run(command);
+                    }
+                    catch (System.Exception error)
+                    {
+                        // A mistyped command (a bad key name, a missing number) is reported and the session goes on.
+                        output = "error: " + error.Message;
+                    }
                     if (output.Length > 0) System.Console.WriteLine(output);
                     if (command == "quit") break;
                 }

@@ -64,15 +64,24 @@ namespace Host
             if (live != null) throw new InvalidOperationException("A session is already running in this process.");
             live = this;
             Options = options ?? new SessionOptions();
-            Directory.CreateDirectory(Options.Dir);
-            EngineHost.Headless = Options.Headless;
-            Paths.SetRoot(Options.Dir);
-            Utils.SaveDataRoot = Options.Dir;
-            ManualLogSource.LineWritten += Capture;
-            SceneManager.LoadScene("main");
-            BuildWorld();
-            LoadPlugins();
-            EngineHost.Frame();
+            try
+            {
+                Directory.CreateDirectory(Options.Dir);
+                EngineHost.Headless = Options.Headless;
+                Paths.SetRoot(Options.Dir);
+                Utils.SaveDataRoot = Options.Dir;
+                ManualLogSource.LineWritten += Capture;
+                SceneManager.LoadScene("main");
+                BuildWorld();
+                LoadPlugins();
+                EngineHost.Frame();
+            }
+            catch
+            {
+                // A half-built world is torn down, so the next session can still start.
+                Dispose();
+                throw;
+            }
         }
 
         public SessionOptions Options { get; }

@@ -34,6 +34,7 @@ namespace Host
             else
             {
                 foreach (Canvas canvas in Canvases()) Print(canvas.transform, 0, 1f, text);
+                if (text.Length == 0) return "no interface";
             }
             return text.ToString().TrimEnd('\n');
         }

@@ -14,10 +14,14 @@ namespace Ironbound.Tests
 {
     internal static class Hosted
     {
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "ironbound-tests-" + Environment.ProcessId);
+
+        static Hosted() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (Directory.Exists(Root)) Directory.Delete(Root, true); };
+
         /// <summary>A session in a new folder; cfg, when given, is written as the plug-in's settings file first.</summary>
         public static Session Start(string cfg = null, Action<SessionOptions> setup = null)
         {
-            var options = new SessionOptions { Dir = Path.Combine(Path.GetTempPath(), "ironbound-tests", Guid.NewGuid().ToString("N")) };
+            var options = new SessionOptions { Dir = Path.Combine(Root, Guid.NewGuid().ToString("N")) };
             if (cfg != null) Write(options.Dir, "com.zentafen.ironbound.cfg", cfg);
             setup?.Invoke(options);
             return new Session(options);
