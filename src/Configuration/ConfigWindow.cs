@@ -88,6 +88,7 @@ namespace Ironbound.Configuration {
       // Escape handling below must not run, or binding the window key would close the window.
       if (capturing != null) {
         CaptureKey();
+        UpdateFooter();
         return;
       }
       if ((toggleGamepad?.Down ?? false) ||

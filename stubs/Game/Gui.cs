@@ -1684,12 +1684,15 @@ public static class ZCursor
     public static void Hide() => Cursor.visible = false;
 }
 
-/// <summary>The camera following the player; it frees the cursor while a window is open.</summary>
+/// <summary>The camera following the player; the wheel zooms it, and it frees the cursor while a window is open.</summary>
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
 
     public float m_distance = 4f;
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 6f;
+    public float m_zoomSens = 1f;
 
     private void Awake()
     {
@@ -1706,6 +1709,11 @@ public class GameCamera : MonoBehaviour
         UpdateMouseCapture();
         Player player = Player.m_localPlayer;
         if (!player) return;
+        // The wheel moves the camera in and out while none of the game's own screens is in front.
+        if (!InventoryGui.IsVisible() && !Menu.IsVisible() && !Console.IsVisible() && !Minimap.IsOpen())
+        {
+            m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel() * m_zoomSens, m_minDistance, m_maxDistance);
+        }
         transform.position = player.transform.position + Vector3.up * 2f - player.transform.rotation * Vector3.forward * m_distance;
         transform.rotation = player.transform.rotation;
     }

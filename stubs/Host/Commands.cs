@@ -41,6 +41,7 @@ namespace Host
                 case "hover": return Pointer(rest, "enter", PointerEventData.InputButton.Left);
                 case "ui": return UiTree.Print(rest);
                 case "spawn": return Spawn(args);
+                case "build": return Build(rest);
                 case "move": return Move(args);
                 case "look": return Look(rest);
                 case "give": return Give(args);
@@ -53,6 +54,7 @@ namespace Host
                 case "inv": return rest.Length == 0 ? RequirePlayer() ?? Inventory(Player.GetInventory()) : Inventory(Container(rest)?.GetInventory(), rest);
                 case "player": return RequirePlayer() ?? Describe(Player);
                 case "console": return ConsoleLine(rest);
+                case "language": return Language(rest);
                 case "quit": Quit(); return "";
                 default: return "unknown command: " + name;
             }
@@ -118,6 +120,18 @@ namespace Host
             named[key] = spawned;
             EngineHost.Frame();
             return "spawned " + args[0] + " as " + key + " at " + Format(position);
+        }
+
+        /// <summary>The player builds a piece in front of itself, as placing it with the hammer does: it needs and takes the piece's resources.</summary>
+        private string Build(string name)
+        {
+            if (RequirePlayer() is string missing) return missing;
+            GameObject prefab = ZNetScene.instance.GetPrefab(name);
+            Piece piece = prefab ? prefab.GetComponent<Piece>() : null;
+            if (!piece) return "no piece " + name;
+            bool built = Player.TryPlacePiece(piece);
+            EngineHost.Frame();
+            return built ? "" : "cannot build " + name;
         }
 
         private string Move(string[] args)
@@ -283,6 +297,15 @@ namespace Host
                 if (kept <= before.Count && after.Take(kept).SequenceEqual(before.Skip(before.Count - kept))) return added;
             }
             return after.Count;
+        }
+
+        /// <summary>Picks the game's language, as its settings menu does.</summary>
+        private static string Language(string language)
+        {
+            if (Localization.instance == null) return "no localization";
+            Localization.instance.SetLanguage(language);
+            EngineHost.Frame();
+            return "";
         }
 
         // Reports

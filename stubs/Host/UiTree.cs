@@ -20,7 +20,8 @@ namespace Host
     {
         /// <summary>
         /// One line per visible object, indented by depth: name, [w x h], "text", sprite=name,
-        /// a=alpha (when below 1). Under NAME's topmost match, or every root canvas.
+        /// a=alpha (when below 1). Under NAME's topmost match (its first line ends with "at X,Y",
+        /// its centre on the screen), or every root canvas and the GUI boxes.
         /// </summary>
         public static string Print(string name)
         {
@@ -30,10 +31,20 @@ namespace Host
                 GameObject start = Find(name);
                 if (!start) return "no visible UI object " + name;
                 Print(start.transform, 0, Alpha(start.transform.parent), text);
+                // The named object's place: its centre in screen pixels from the lower-left corner.
+                Vector2 centre = Centre(start);
+                int end = text.ToString().IndexOf('\n');
+                text.Insert(end < 0 ? text.Length : end, string.Format(CultureInfo.InvariantCulture, " at {0:0.#},{1:0.#}", centre.x, centre.y));
             }
             else
             {
                 foreach (Canvas canvas in Canvases()) Print(canvas.transform, 0, 1f, text);
+                // Immediate-mode boxes are drawn over every canvas.
+                foreach ((Rect rect, string box) in EngineHost.GuiBoxes)
+                {
+                    text.Append(string.Format(CultureInfo.InvariantCulture, "GUI.Box [{0:0.#}x{1:0.#}] at {2:0.#},{3:0.#} \"", rect.width, rect.height, rect.x, rect.y))
+                        .Append(box.Replace("\n", "\\n")).Append("\"\n");
+                }
                 if (text.Length == 0) return "no interface";
             }
             return text.ToString().TrimEnd('\n');

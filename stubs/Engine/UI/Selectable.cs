@@ -270,9 +270,9 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get => handle; set { handle = value; Place(); } }
         public Direction direction { get => directionValue; set { directionValue = value; Place(); } }
 
-        /// <summary>Changing the range re-clamps the value, and notifies when that changes it.</summary>
-        public float minValue { get => min; set { min = value; Set(current, true); } }
-        public float maxValue { get => max; set { max = value; Set(current, true); } }
+        /// <summary>Changing the range re-clamps the value, and notifies when that changes it; the fill and handle follow the new range.</summary>
+        public float minValue { get => min; set { min = value; Set(current, true); Place(); } }
+        public float maxValue { get => max; set { max = value; Set(current, true); Place(); } }
         public bool wholeNumbers { get => whole; set { whole = value; Set(current, true); } }
 
         public float value { get => current; set => Set(value, true); }
@@ -284,6 +284,21 @@ namespace UnityEngine.UI
         }
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
+
+        /// <summary>A press on the track moves the value to the pointer along the handle's area; a press on the handle keeps it.</summary>
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            base.OnPointerDown(eventData);
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable() || handle == null) return;
+            if (RectTransformUtility.RectangleContainsScreenPoint(handle, eventData.position)) return;
+            var area = handle.parent as RectTransform;
+            if (area == null || !RectTransformUtility.ScreenPointToLocalPointInRectangle(area, eventData.position, null, out var local)) return;
+            bool vertical = directionValue == Direction.BottomToTop || directionValue == Direction.TopToBottom;
+            Rect r = area.rect;
+            float n = vertical ? (local.y - r.y) / r.height : (local.x - r.x) / r.width;
+            if (directionValue == Direction.RightToLeft || directionValue == Direction.TopToBottom) n = 1f - n;
+            normalizedValue = Mathf.Clamp01(n);
+        }
 
         private void Set(float input, bool notify)
         {
