@@ -85,6 +85,7 @@ namespace Ironbound.Tests
             Assert.StartsWith("no visible UI object", s.Run("ui Ironbound Config Window"));
             Assert.DoesNotContain("MenuRoot", s.Run("ui Menu"));
             s.Run("key JoystickButton9");
+            Assert.Contains("Page Title [720x38] \"Gameplay  ·  Equipment\"", s.Run("ui Window"));
             s.Run("click Close");
             Assert.StartsWith("no visible UI object", s.Run("ui Ironbound Config Window"));
             s.Run("key Escape");
@@ -122,6 +123,9 @@ namespace Ironbound.Tests
             s.Run("click Row ConfigWindowKey/Control/Key");
             Assert.Contains("\"PRESS A KEY…\"", s.Run("ui Row ConfigWindowKey"));
             Assert.Contains("\"Press the new key combination. Escape cancels.\"", s.Run("ui Help"));
+            s.Run("key Escape");
+            Assert.Contains("Label [300x34] \"F10\"", s.Run("ui Row ConfigWindowKey"));
+            s.Run("click Row ConfigWindowKey/Control/Key");
             s.Run("key Mouse1");
             s.Run("key RightControl+F9");
             s.Run("hover Navigation");
