@@ -1,7 +1,11 @@
-// Stand-in for the game's networking and world records: ZPackage, ZRpc, ZNet, ZNetPeer, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZNetScene.
+// Stand-in for the game's networking and world records: ZPackage, ZRpc, ZNet, ZNetPeer, ZSocket, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZNetScene.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
@@ -120,10 +124,104 @@ public class ZPackage
     }
 }
 
-/// <summary>A connection's byte pipe; ZRpc sends its packages through it.</summary>
+/// <summary>A connection's byte pipe; ZRpc sends its packages through it and ZNet takes the received ones from it.</summary>
 public interface ISocket
 {
     void Send(ZPackage pkg);
+
+    /// <summary>The next received package, or null when none is waiting.</summary>
+    ZPackage Recv();
+
+    bool IsConnected();
+
+    void Close();
+}
+
+/// <summary>
+/// A TCP connection: packages go out length-prefixed, in order. A reader thread only queues what
+/// arrives; ZNet takes it from the queue on the game thread.
+/// </summary>
+public class ZSocket : ISocket
+{
+    private readonly TcpClient m_client;
+    private readonly NetworkStream m_stream;
+    private readonly ConcurrentQueue<ZPackage> m_received = new ConcurrentQueue<ZPackage>();
+    private volatile bool m_connected = true;
+
+    public ZSocket(TcpClient client)
+    {
+        m_client = client;
+        m_client.NoDelay = true;
+        m_stream = client.GetStream();
+        new Thread(Receive) { IsBackground = true, Name = "ZSocket" }.Start();
+    }
+
+    /// <summary>Connects to a server on this machine.</summary>
+    public static ZSocket Connect(int port)
+    {
+        var client = new TcpClient();
+        client.Connect(IPAddress.Loopback, port);
+        return new ZSocket(client);
+    }
+
+    public void Send(ZPackage pkg)
+    {
+        if (!m_connected) return;
+        byte[] data = pkg.GetArray();
+        byte[] frame = new byte[data.Length + 4];
+        BitConverter.TryWriteBytes(frame, data.Length);
+        data.CopyTo(frame, 4);
+        try
+        {
+            m_stream.Write(frame, 0, frame.Length);
+        }
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+        {
+            m_connected = false;
+        }
+    }
+
+    public ZPackage Recv() => m_received.TryDequeue(out ZPackage pkg) ? pkg : null;
+
+    /// <summary>False once the other side has gone; what it sent before that is still queued.</summary>
+    public bool IsConnected() => m_connected;
+
+    public void Close()
+    {
+        m_connected = false;
+        m_client.Close();
+    }
+
+    private void Receive()
+    {
+        byte[] header = new byte[4];
+        try
+        {
+            while (Fill(header))
+            {
+                int length = BitConverter.ToInt32(header, 0);
+                if (length < 0) break;
+                byte[] data = new byte[length];
+                if (!Fill(data)) break;
+                m_received.Enqueue(new ZPackage(data));
+            }
+        }
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+        {
+        }
+        m_connected = false;
+    }
+
+    /// <summary>Reads exactly the buffer's length; false when the stream ends first.</summary>
+    private bool Fill(byte[] buffer)
+    {
+        for (int read = 0, n; read < buffer.Length; read += n)
+        {
+            n = m_stream.Read(buffer, read, buffer.Length - read);
+            if (n == 0) return false;
+        }
+        return true;
+    }
 }
 
 /// <summary>Named remote calls over one connection: Invoke packs the name and arguments, HandlePackage calls the registered handler.</summary>
@@ -194,12 +292,13 @@ public class ZNetPeer : IDisposable
     public void Dispose()
     {
         m_rpc.Dispose();
+        m_socket?.Close();
     }
 }
 
 /// <summary>
 /// The session: server or client, its peers and the world clock. A local world is a server with
-/// no peers; the host adds connections through OnNewConnection.
+/// no peers; OpenServer lets players on this machine join it, Connect joins another's as a client.
 /// </summary>
 public class ZNet : MonoBehaviour
 {
@@ -222,6 +321,7 @@ public class ZNet : MonoBehaviour
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
     private ZDOMan m_zdoMan;
+    private TcpListener m_listener;
 
     private void Awake()
     {
@@ -232,17 +332,41 @@ public class ZNet : MonoBehaviour
 
     private void OnDestroy()
     {
+        m_listener?.Stop();
         foreach (ZNetPeer peer in m_peers) peer.Dispose();
         m_peers.Clear();
         m_zdoMan?.ShutDown();
         if (instance == this) instance = null;
     }
 
-    /// <summary>Advances the world clock and refreshes the player list.</summary>
+    /// <summary>Advances the world clock, takes new connections and received packages, drops peers that went, and refreshes the player list.</summary>
     private void Update()
     {
         m_netTime += Time.deltaTime;
+        while (m_listener != null && m_listener.Pending()) OnNewConnection(new ZNetPeer(new ZSocket(m_listener.AcceptTcpClient()), false));
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
+            // Whether it was still open is read first, so what arrived before it closed is handled before it is dropped.
+            bool open = peer.m_socket.IsConnected();
+            ZPackage pkg;
+            while (m_peers.Contains(peer) && (pkg = peer.m_socket.Recv()) != null) peer.m_rpc.HandlePackage(pkg);
+            if (!open) Disconnect(peer);
+        }
         UpdatePlayerList();
+    }
+
+    /// <summary>Opens this world as a server that players on this machine join at the port.</summary>
+    public void OpenServer(int port)
+    {
+        m_listener = new TcpListener(IPAddress.Loopback, port);
+        m_listener.Start();
+    }
+
+    /// <summary>Joins the server at this machine's port as a client: the server's peer is added and the handshake starts.</summary>
+    public void Connect(int port)
+    {
+        m_isServer = false;
+        OnNewConnection(new ZNetPeer(ZSocket.Connect(port), true));
     }
 
     public static long GetUID() => m_uid;

@@ -53,6 +53,7 @@ namespace Host
                 case "inv": return rest.Length == 0 ? RequirePlayer() ?? Inventory(Player.GetInventory()) : Inventory(Container(rest)?.GetInventory(), rest);
                 case "player": return RequirePlayer() ?? Describe(Player);
                 case "console": return ConsoleLine(rest);
+                case "disconnect": return Leave();
                 case "quit": Quit(); return "";
                 default: return "unknown command: " + name;
             }
@@ -272,6 +273,16 @@ namespace Host
             IEnumerable<string> lines = after.Skip(after.Count - added);
             if (lines.FirstOrDefault() == text) lines = lines.Skip(1);
             return string.Join("\n", lines);
+        }
+
+        /// <summary>The client leaves the server it joined, as the game's logout does: ZNet.Disconnect of the server's peer.</summary>
+        private static string Leave()
+        {
+            ZNetPeer server = ZNet.instance ? ZNet.instance.GetServerPeer() : null;
+            if (server == null) return "not connected to a server";
+            ZNet.instance.Disconnect(server);
+            EngineHost.Frame();
+            return "";
         }
 
         /// <summary>How many lines were appended to a buffer that drops its oldest lines when full.</summary>

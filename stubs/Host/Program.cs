@@ -1,11 +1,13 @@
 // Host program: starts a session and runs typed commands from a script file or standard input, printing what each prints beside the log.
+using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
 
 namespace Host
 {
     public static class Program
     {
-        /// <summary>dotnet run --project stubs/Host -- [--dir DIR] [--headless] [--no-jotunn] [--plugin PATH] [script]</summary>
+        /// <summary>dotnet run --project stubs/Host -- [--dir DIR] [--headless] [--no-jotunn] [--plugin PATH] [--server PORT | --connect PORT] [script]</summary>
         public static int Main(string[] args)
         {
             SessionOptions options = SessionOptions.Parse(args, out string script);
@@ -14,7 +16,7 @@ namespace Host
             using (var session = new Session(options))
             {
                 string line;
-                while ((line = input.ReadLine()) != null)
+                while ((line = options.Networked ? Next(input, session) : input.ReadLine()) != null)
                 {
                     string command = line.Trim();
                     if (command.Length == 0 || command.StartsWith("#")) continue;
@@ -34,6 +36,30 @@ namespace Host
                 }
             }
             return 0;
+        }
+
+        private static BlockingCollection<string> lines;
+
+        /// <summary>The next command of a networked session: the game runs on while none is typed, so the other host is answered.</summary>
+        private static string Next(TextReader input, Session session)
+        {
+            if (lines == null)
+            {
+                lines = new BlockingCollection<string>();
+                new Thread(() =>
+                {
+                    string read;
+                    while ((read = input.ReadLine()) != null) lines.Add(read);
+                    lines.CompleteAdding();
+                }) { IsBackground = true }.Start();
+            }
+            string line;
+            while (!lines.TryTake(out line))
+            {
+                if (lines.IsCompleted) return null;
+                session.Frames(1);
+            }
+            return line;
         }
     }
 }

@@ -1,8 +1,10 @@
 // Host session: builds the small game world, loads the plug-ins through the loader, runs frames and typed commands, and tears it all down again.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -26,7 +28,16 @@ namespace Host
         /// <summary>Further plug-in assemblies, loaded with the others (the loader orders them by dependency).</summary>
         public List<Assembly> Plugins = new List<Assembly>();
 
-        /// <summary>Reads --dir DIR, --headless, --no-jotunn and --plugin PATH; the first other word is the script.</summary>
+        /// <summary>A port on this machine where the world is opened as a server (0: a local world only).</summary>
+        public int Server;
+
+        /// <summary>A port on this machine whose server this session joins as a client (0: none).</summary>
+        public int Connect;
+
+        /// <summary>Whether this session talks to another host; its frames then keep real time.</summary>
+        public bool Networked => Server > 0 || Connect > 0;
+
+        /// <summary>Reads --dir DIR, --headless, --no-jotunn, --plugin PATH, --server PORT and --connect PORT; the first other word is the script.</summary>
         public static SessionOptions Parse(string[] args, out string script)
         {
             var options = new SessionOptions();
@@ -39,6 +50,8 @@ namespace Host
                     case "--headless": options.Headless = true; break;
                     case "--no-jotunn": options.Jotunn = false; break;
                     case "--plugin": options.Plugins.Add(Assembly.LoadFrom(Path.GetFullPath(args[++i]))); break;
+                    case "--server": options.Server = int.Parse(args[++i]); break;
+                    case "--connect": options.Connect = int.Parse(args[++i]); break;
                     default: script = args[i]; break;
                 }
             }
@@ -56,6 +69,8 @@ namespace Host
         private readonly List<string> log = new List<string>();
         private readonly Dictionary<string, GameObject> named = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         private PlayerProfile profile;
+        private readonly Stopwatch clock = Stopwatch.StartNew();
+        private long nextFrame;
         private bool quit;
         private bool disposed;
 
@@ -74,6 +89,7 @@ namespace Host
                 SceneManager.LoadScene("main");
                 BuildWorld();
                 LoadPlugins();
+                Join();
                 EngineHost.Frame();
             }
             catch
@@ -98,10 +114,22 @@ namespace Host
         /// <summary>The local player, or null on a headless server.</summary>
         public Player Player => Player.m_localPlayer;
 
-        /// <summary>Runs frames of 1/50 s each.</summary>
+        /// <summary>Runs frames of 1/50 s each; a networked session runs them in real time, as the other host does.</summary>
         public void Frames(int count)
         {
-            for (int i = 0; i < count; i++) EngineHost.Frame();
+            for (int i = 0; i < count; i++)
+            {
+                if (Options.Networked) Pace();
+                EngineHost.Frame();
+            }
+        }
+
+        /// <summary>Waits for the next frame's turn, 20 ms after the last one; a late frame does not make the next ones hurry.</summary>
+        private void Pace()
+        {
+            long now = clock.ElapsedMilliseconds;
+            if (nextFrame > now) Thread.Sleep((int)(nextFrame - now));
+            nextFrame = Math.Max(nextFrame, now) + 20;
         }
 
         /// <summary>
@@ -146,6 +174,13 @@ namespace Host
             assemblies.AddRange(Options.Plugins);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(here, "Ironbound.dll")));
             Chainloader.Load(assemblies.ToArray());
+        }
+
+        /// <summary>Opens the world to players on this machine, or joins another host's world, as the player does from the menu once the plug-ins are loaded.</summary>
+        private void Join()
+        {
+            if (Options.Server > 0) ZNet.instance.OpenServer(Options.Server);
+            if (Options.Connect > 0) ZNet.instance.Connect(Options.Connect);
         }
 
         /// <summary>
