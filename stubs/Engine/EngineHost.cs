@@ -75,6 +75,7 @@ namespace UnityEngine
             hovered.Clear();
             pressed = null;
             Random.Reset();
+            Physics.ground = 0f;
             Headless = false;
         }
 
@@ -132,6 +133,13 @@ namespace UnityEngine
 
         /// <summary>What GUI.Box drew in the last frame: the rectangle (top-left origin) and the text.</summary>
         public static IReadOnlyList<(Rect rect, string text)> GuiBoxes => boxes;
+
+        /// <summary>The height of the ground plane physics answers with (the world's flat terrain).</summary>
+        public static float Ground
+        {
+            get => Physics.ground;
+            set => Physics.ground = value;
+        }
 
         /// <summary>The names of the clips AudioSources played since the last reset.</summary>
         public static IReadOnlyList<string> Sounds => AudioSource.played;

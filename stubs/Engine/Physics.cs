@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's sound and physics: AudioClip (samples kept), AudioSource (remembers what it played), Rigidbody, colliders, and Physics against one flat ground plane at y = 0.
+// Stand-in for UnityEngine's sound and physics: AudioClip (samples kept), AudioSource (remembers what it played), Rigidbody, colliders, and Physics against one flat ground plane (EngineHost.Ground, default y = 0).
 using System;
 using System.Collections.Generic;
 
@@ -129,9 +129,11 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The world holds one flat ground plane at height 0, which answers every layer mask, and nothing else.</summary>
+    /// <summary>The world holds one flat ground plane at height EngineHost.Ground, which answers every layer mask, and nothing else.</summary>
     public static class Physics
     {
+        internal static float ground;
+
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
@@ -140,7 +142,7 @@ namespace UnityEngine
             hitInfo = default;
             direction = direction.normalized;
             if (layerMask == 0 || Math.Abs(direction.y) < 1e-6f) return false;
-            float distance = -origin.y / direction.y;
+            float distance = (ground - origin.y) / direction.y;
             if (distance < 0f || distance > maxDistance) return false;
             hitInfo = new RaycastHit { point = origin + direction * distance, normal = Vector3.up, distance = distance };
             return true;
@@ -151,6 +153,6 @@ namespace UnityEngine
 
         /// <summary>True when the capsule reaches down to the ground plane.</summary>
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            layerMask != 0 && Math.Min(start.y, end.y) - radius <= 0f && Math.Max(start.y, end.y) + radius >= 0f;
+            layerMask != 0 && Math.Min(start.y, end.y) - radius <= ground && Math.Max(start.y, end.y) + radius >= ground;
     }
 }

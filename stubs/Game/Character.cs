@@ -213,7 +213,12 @@ public class Character : MonoBehaviour, Hoverable
 
     public virtual string GetHoverName() => m_name;
 
-    public virtual string GetHoverText() => GetHoverName();
+    /// <summary>A tame's hover text is its Tameable's.</summary>
+    public virtual string GetHoverText()
+    {
+        Tameable tame = GetComponent<Tameable>();
+        return tame ? tame.GetHoverText() : GetHoverName();
+    }
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -426,6 +431,10 @@ public class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        // Used from the hotbar, an item goes first to what the player aims at (a saddle onto a tame).
+        GameObject hover = !fromInventoryGui && this is Player player ? player.GetHoverObject() : null;
+        Interactable target = hover ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             if (ConsumeItem(inventory, item)) inventory.RemoveOneItem(item);
@@ -1602,6 +1611,7 @@ public class VisEquipment : MonoBehaviour
 public class Tameable : MonoBehaviour, Hoverable, Interactable
 {
     public Sadle m_saddle;
+    public ItemDrop m_saddleItem;
     public float m_fedDuration = 30f;
     private Character m_character;
     private ZNetView m_nview;
@@ -1656,7 +1666,24 @@ public class Tameable : MonoBehaviour, Hoverable, Interactable
         return m_saddle.Interact(player);
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    /// <summary>Putting the saddle item on a tamed creature that has a seat saddles it and takes the item.</summary>
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (!m_saddleItem || !m_saddle || !IsTamed() || item.m_shared.m_name != m_saddleItem.m_itemData.m_shared.m_name) return false;
+        if (HaveSaddle()) return true;
+        user.GetInventory().RemoveOneItem(item);
+        SetSaddle(true);
+        return true;
+    }
+
+    /// <summary>Tames every creature within the radius (the console's "tame").</summary>
+    public static void TameAllInArea(Vector3 point, float radius)
+    {
+        foreach (Tameable tame in UnityEngine.Object.FindObjectsOfType<Tameable>())
+        {
+            if (Vector3.Distance(tame.transform.position, point) <= radius) tame.Tame();
+        }
+    }
 }
 
 /// <summary>A saddle: who rides, and the mount's stamina.</summary>

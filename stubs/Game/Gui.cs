@@ -1580,6 +1580,13 @@ public class Terminal : MonoBehaviour
 
     private static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
+    /// <summary>The game's own commands, registered before any other.</summary>
+    static Terminal()
+    {
+        new ConsoleCommand("tame", "Tames all nearby creatures", args =>
+            Tameable.TameAllInArea(Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero, 20f), true);
+    }
+
     public GameObject m_chatWindow;
     public TMP_InputField m_input;
     public TMP_Text m_output;

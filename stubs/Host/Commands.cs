@@ -279,7 +279,10 @@ namespace Host
             if (!console) return "no console";
             if (!global::Console.IsVisible()) Key("F5");
             var before = new List<string>(console.GetOutput());
-            EngineHost.Pointer(console.m_input.gameObject, "select");
+            // Clicked into, as a field that took a line keeps the selection but not the focus; a
+            // frame between lines lets the last line's Return come up before this one's.
+            EngineHost.Pointer(console.m_input.gameObject, "click");
+            EngineHost.Frame();
             EngineHost.Type(text + "\n");
             EngineHost.Frame();
             List<string> after = console.GetOutput();

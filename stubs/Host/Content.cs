@@ -36,6 +36,7 @@ namespace Host
             Pieces();
             Creatures();
             PlayerPrefab();
+            Mounts();
             Recipes();
         }
 

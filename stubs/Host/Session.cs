@@ -147,6 +147,8 @@ namespace Host
             main.AddComponent<EnvMan>();
             main.AddComponent<Achievements>();
             net.m_world = new World { m_name = "HostWorld", m_uid = 1L };
+            // The terrain is the ground physics stands on.
+            EngineHost.Ground = ZoneSystem.instance.m_groundHeight;
             ZInput.Initialize();
             Localization.Initialize();
             Content.Build(db, scene);
