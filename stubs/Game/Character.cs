@@ -1808,8 +1808,14 @@ public class ZSyncTransform : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
     }
 
+    /// <summary>The owner writes the object's place to its record; on other peers the object follows the record.</summary>
     private void LateUpdate()
     {
+        if (m_nview && m_nview.IsValid() && !m_nview.IsOwner())
+        {
+            transform.SetPositionAndRotation(m_nview.GetZDO().GetPosition(), m_nview.GetZDO().GetRotation());
+            return;
+        }
         SyncNow();
     }
 

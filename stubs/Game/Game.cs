@@ -99,7 +99,8 @@ public class PlayerProfile
     {
         m_filename = filename;
         m_playerName = filename;
-        m_playerID = Math.Abs((long)filename.GetStableHashCode()) + 1L;
+        // A new character gets its own id; a saved one keeps it (Load).
+        m_playerID = Math.Abs((long)Guid.NewGuid().GetHashCode()) + 1L;
     }
 
     public string GetName() => m_playerName;

@@ -1,4 +1,4 @@
-// Stand-in for the game's networking and world records: ZPackage, ZRpc, ZNet, ZNetPeer, ZSocket, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZNetScene.
+// Stand-in for the game's networking and world records: ZPackage, ZRpc, ZNet, ZNetPeer, ZSocket, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZNetScene (their world keeping and record sync are in NetWorld.cs).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -300,7 +300,7 @@ public class ZNetPeer : IDisposable
 /// The session: server or client, its peers and the world clock. A local world is a server with
 /// no peers; OpenServer lets players on this machine join it, Connect joins another's as a client.
 /// </summary>
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public struct PlayerInfo
     {
@@ -352,6 +352,7 @@ public class ZNet : MonoBehaviour
             while (m_peers.Contains(peer) && (pkg = peer.m_socket.Recv()) != null) peer.m_rpc.HandlePackage(pkg);
             if (!open) Disconnect(peer);
         }
+        m_zdoMan.SendZDOs(this, Time.deltaTime);
         UpdatePlayerList();
     }
 
@@ -418,6 +419,7 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Add(peer);
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        peer.m_rpc.Register<ZPackage>("ZDOData", m_zdoMan.RPC_ZDOData);
         if (!m_isServer) SendPeerInfo(peer.m_rpc);
     }
 
@@ -458,6 +460,7 @@ public class ZNet : MonoBehaviour
     public void Disconnect(ZNetPeer peer)
     {
         if (!m_peers.Remove(peer)) return;
+        m_zdoMan.RemovePeer(peer);
         peer.Dispose();
     }
 
@@ -505,7 +508,7 @@ public struct ZDOID : IEquatable<ZDOID>
 }
 
 /// <summary>A world record: an object's prefab, place, owner and named values.</summary>
-public class ZDO
+public partial class ZDO
 {
     public ZDOID m_uid;
     private int m_prefab;
@@ -559,6 +562,7 @@ public class ZDO
         pkg.Write(m_position);
         pkg.Write(m_rotation);
         pkg.Write(m_owner);
+        pkg.Write(Persistent);
         pkg.Write(m_floats.Count);
         foreach (var pair in m_floats) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
         pkg.Write(m_ints.Count);
@@ -604,7 +608,7 @@ public static class ZDOVars
 }
 
 /// <summary>Holds every world record by id and hands out new ids.</summary>
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
 
@@ -679,8 +683,9 @@ public class ZDOMan
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_nextUid);
-        pkg.Write(m_objectsByID.Count);
-        foreach (ZDO zdo in m_objectsByID.Values) zdo.Save(pkg);
+        var kept = new List<ZDO>(m_objectsByID.Values).FindAll(zdo => zdo.Persistent);
+        pkg.Write(kept.Count);
+        foreach (ZDO zdo in kept) zdo.Save(pkg);
     }
 }
 
@@ -704,6 +709,9 @@ public class ZNetView : MonoBehaviour
     /// <summary>While set, new views get no record (used while prefabs are built).</summary>
     public static bool m_forceDisableInit;
 
+    /// <summary>The record the next view to wake takes instead of a new one (set by ZNetScene when it loads an object).</summary>
+    internal static ZDO m_initZDO;
+
     public bool m_persistent = true;
     private ZDO m_zdo;
     private readonly Dictionary<int, (Type[] Args, Action<long, object[]> Call)> m_functions = new Dictionary<int, (Type[], Action<long, object[]>)>();
@@ -711,8 +719,17 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-        m_zdo.SetRotation(transform.rotation);
+        if (m_initZDO != null)
+        {
+            m_zdo = m_initZDO;
+            m_initZDO = null;
+        }
+        else
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+            m_zdo.SetRotation(transform.rotation);
+            m_zdo.Persistent = m_persistent;
+        }
         if (ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -757,7 +774,7 @@ public class ZNetView : MonoBehaviour
 }
 
 /// <summary>The prefab table and the live objects of the world, by record.</summary>
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
 
@@ -779,6 +796,7 @@ public class ZNetScene : MonoBehaviour
     private void Update()
     {
         Index();
+        CreateObjects();
     }
 
     /// <summary>Indexes the prefab lists by name hash; prefabs added after Awake are picked up on the next frame or lookup.</summary>

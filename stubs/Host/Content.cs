@@ -150,6 +150,8 @@ namespace Host
         private static void PlayerPrefab()
         {
             var player = Prefab("Player", typeof(ZNetView), typeof(Skills), typeof(Player), typeof(PlayerController), typeof(VisEquipment), typeof(ZSyncTransform));
+            // A player's record goes with its peer and is not kept in the world save.
+            player.GetComponent<ZNetView>().m_persistent = false;
             Skills skills = player.GetComponent<Skills>();
             foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
             {

@@ -152,6 +152,8 @@ namespace Host
             ZInput.Initialize();
             Localization.Initialize();
             Content.Build(db, scene);
+            // A server opens the world as it was saved; a client gets it from the server.
+            if (Options.Connect == 0) net.LoadWorld();
             if (Options.Headless) return;
             Interface.Build();
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -186,7 +188,7 @@ namespace Host
         }
 
         /// <summary>
-        /// Leaves the world as the game does: the character is saved, then the plug-ins are
+        /// Leaves the world as the game does: the character and the world are saved, then the plug-ins are
         /// destroyed (their OnDestroy runs). The world stays until Dispose, so it can be looked at.
         /// </summary>
         public void Quit()
@@ -198,6 +200,7 @@ namespace Host
                 profile.SavePlayerData(Player);
                 profile.Save();
             }
+            if (ZNet.instance) ZNet.instance.Shutdown();
             Chainloader.Reset();
             ManualLogSource.LineWritten += Capture;
         }

@@ -137,6 +137,69 @@ namespace Ironbound.Tests
             Assert.Contains("\"No mount bound\\nRiding 0", s.Run("ui Current status"));
         }
 
+        /// <summary>An admin's recovery file gives a legacy bond the one unloaded tame of that name; the file is set aside.</summary>
+        [Fact]
+        public void RecoveryFileBindsTheUnloadedTameOfThatName()
+        {
+            string dir;
+            long id;
+            using (var first = Hosted.Start())
+            {
+                dir = first.Options.Dir;
+                id = first.Player.GetPlayerID();
+                first.Run("move 297 31 0");
+                first.Run("spawn Lox Lox 300 31 0");
+                Tame(first);
+                Saddle(first);
+                first.Run("move 0 31 0");
+            }
+            string bonds = Path.Combine(dir, "ragnarok", "mount-bonds", "1.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(bonds));
+            File.WriteAllText(bonds, "RagnarokMountBonds 1 1\n" + id + " 12345 7\n");
+            File.WriteAllText(bonds + ".recover", id + "\tLox\n");
+
+            using var s = Hosted.Start(setup: o => o.Dir = dir);
+            Assert.Null(Lox(s));
+            Assert.False(File.Exists(bonds + ".recover"));
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(bonds), "1.txt.recover.processed-*"));
+            Assert.Matches("^RagnarokMountBonds 2 1\n" + id + " \\d+ \\d+ [0-9a-f]{32}\n$", File.ReadAllText(bonds));
+            Whistle(s);
+            s.Run("wait 0.1");
+            Assert.InRange(Vector3.Distance(Lox(s).transform.position, s.Player.transform.position), 3f, 12f);
+        }
+
+        /// <summary>A client host joined to a server host binds and calls the server's mount; the server moves it.</summary>
+        [Fact]
+        public void ClientBindsAndWhistlesThroughTheServer()
+        {
+            using var server = new NetworkTests.Remote("", headless: false);
+            foreach (string command in new[] { "spawn Lox Lox 3 31 0", "console tame", "key F5", "give SaddleLox", "look Lox", "use SaddleLox" }) server.Send(command);
+            using var s = Hosted.Start(setup: o => o.Connect = server.Port);
+            Until(s, () => s.Log.Contains("[Info: Ironbound] Mount server handshake received.") && Lox(s) && s.Run("look Lox").Contains("Bind mount"));
+            Bind(s);
+            Until(s, () => Said() == "Mount bound. Whistle outdoors to call it." && Riding(s) == 0.5f);
+            Assert.Contains(s.Player.GetPlayerID() + " ", File.ReadAllText(Path.Combine(server.Dir, "ragnarok", "mount-bonds", "1.txt")));
+
+            s.Run("move 40 31 0");
+            // The server judges the arrival spot by where it last heard the player stands.
+            s.Run("wait 1");
+            Whistle(s);
+            Assert.StartsWith("health 25/25 stamina 45/50", s.Run("player"));
+            Assert.Equal("wave", s.Player.GetEmote());
+            Until(s, () => server.Output.Contains("[Info: Ironbound] Mount summon result: Your mount has arrived.")
+                && Vector3.Distance(Lox(s).transform.position, s.Player.transform.position) < 12f);
+        }
+
+        /// <summary>Runs the session's frames (in real time when networked) until the condition holds.</summary>
+        private static void Until(Session s, Func<bool> done)
+        {
+            for (int frame = 0; !done(); frame++)
+            {
+                Assert.True(frame < 1000, "timed out: " + Said());
+                s.Frames(1);
+            }
+        }
+
         /// <summary>The last centre message the player was shown.</summary>
         private static string Said() => MessageHud.instance.GetLog().LastOrDefault();
 
