@@ -72,6 +72,7 @@ public class Attack
     public float m_reloadStaminaDrain;
     public float m_reloadEitrDrain;
     public float m_reloadTime = 2f;
+    public bool m_requiresReload;
     public float m_projectileVel = 10f;
     public float m_projectileAccuracy = 10f;
     public float m_attackRange = 2f;
@@ -608,6 +609,8 @@ public class Player : Humanoid
     private string m_emote = "";
     private float m_bowDraw;
     private bool m_weaponLoaded;
+    private bool m_reloading;
+    private float m_reloadTimer;
     private float m_comfortLevel;
     private GameObject m_hovering;
     private float m_foodRegenTimer;
@@ -919,14 +922,25 @@ public class Player : Humanoid
             ItemDrop.ItemData weapon = GetCurrentWeapon();
             if (weapon != null && weapon != m_unarmedWeapon) UnequipItem(weapon);
         }
-        if (m_attack)
+        ItemDrop.ItemData held = GetCurrentWeapon();
+        if (held != null && held.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)
         {
-            ItemDrop.ItemData weapon = GetCurrentWeapon();
-            if (weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) UpdateAttackBowDraw(weapon, Time.deltaTime);
-            else StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false);
-            m_attack = false;
+            // A bow draws while the attack button is held and shoots when it is let go.
+            if (ZInput.GetButton("Attack")) UpdateAttackBowDraw(held, Time.deltaTime);
+            else if (m_bowDraw > 0f)
+            {
+                StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false);
+                m_bowDraw = 0f;
+            }
         }
-        else if (m_bowDraw > 0f) m_bowDraw = 0f;
+        else if (m_attack)
+        {
+            // A crossbow is loaded by the first press and shot by the next.
+            if (held != null && held.m_shared.m_attack.m_requiresReload && !m_weaponLoaded) QueueReloadAction();
+            else if (StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false) && held != null && held.m_shared.m_attack.m_requiresReload) m_weaponLoaded = false;
+        }
+        m_attack = false;
+        if (held != null) UpdateWeaponLoading(held, Time.deltaTime);
     }
 
     /// <summary>Uses what the player aims at: the Use key on an interactable, holding it repeats.</summary>
@@ -938,6 +952,13 @@ public class Player : Humanoid
 
     private void UpdateMovement(float dt)
     {
+        if (m_doodadController is ShipControlls helm)
+        {
+            // At the helm the movement keys steer the ship, and the player rides at the helm.
+            helm.ApplyControlls(m_moveDir);
+            transform.position = helm.transform.position;
+            return;
+        }
         Vector3 move = m_moveDir;
         bool running = CheckRun(move, dt);
         float speed = running ? m_runSpeed : m_walkSpeed;
@@ -985,23 +1006,30 @@ public class Player : Humanoid
         m_bowDraw += dt;
     }
 
-    /// <summary>Loading a crossbow drains stamina by the second until it is loaded.</summary>
+    /// <summary>Loading a crossbow drains stamina by the second over its reload time; then it is loaded.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWeaponLoading(ItemDrop.ItemData weapon, float dt)
     {
-        if (m_weaponLoaded) return;
+        if (!m_reloading) return;
         UseStamina(weapon.m_shared.m_attack.m_reloadStaminaDrain * dt);
+        m_reloadTimer += dt;
+        if (m_reloadTimer < weapon.m_shared.m_attack.m_reloadTime) return;
+        m_reloading = false;
+        m_weaponLoaded = true;
     }
 
-    /// <summary>Starting a reload needs the reload's stamina and eitr at hand.</summary>
+    /// <summary>Starts a reload: it needs the reload's stamina at hand and pays its eitr up front.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool QueueReloadAction()
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || m_weaponLoaded) return false;
+        if (weapon == null || m_weaponLoaded || m_reloading) return false;
         Attack attack = weapon.m_shared.m_attack;
-        if (!HaveStamina(attack.m_reloadStaminaDrain) || !HaveEitr(attack.m_reloadEitrDrain)) return false;
-        m_weaponLoaded = true;
+        float eitr = attack.m_reloadEitrDrain;
+        if (!HaveStamina(attack.m_reloadStaminaDrain) || !HaveEitr(eitr)) return false;
+        UseEitr(eitr);
+        m_reloading = true;
+        m_reloadTimer = 0f;
         return true;
     }
 

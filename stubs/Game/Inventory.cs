@@ -4,10 +4,37 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-/// <summary>A world item; its ItemData is what inventories hold.</summary>
-public class ItemDrop : MonoBehaviour
+/// <summary>A world item; its ItemData is what inventories hold. Aimed at, the Use key picks it up.</summary>
+public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
+
+    /// <summary>A placed copy knows the item prefab it was made from, by its name.</summary>
+    private void Awake()
+    {
+        GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab) m_itemData.m_dropPrefab = prefab;
+    }
+
+    public string GetHoverName() => m_itemData.m_shared.m_name;
+
+    public string GetHoverText() => GetHoverName() + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup";
+
+    /// <summary>Moves what fits into the picker's inventory; the item leaves the world once all of it is taken.</summary>
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat) return false;
+        int stack = m_itemData.m_stack;
+        bool all = character.GetInventory().AddItem(m_itemData);
+        if (m_itemData.m_stack == stack && !all) return false;
+        character.Message(MessageHud.MessageType.TopLeft, "$msg_added " + m_itemData.m_shared.m_name, all ? stack : stack - m_itemData.m_stack, m_itemData.GetIcon());
+        if (!all) return true;
+        if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemData item) => false;
 
     /// <summary>Spawns a stack of the prefab's item in the world.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

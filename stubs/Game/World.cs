@@ -354,9 +354,52 @@ public class Vagon : MonoBehaviour
 {
 }
 
-/// <summary>A switch on a station (add fuel, add ore); only its type is used.</summary>
-public class Switch : MonoBehaviour
+/// <summary>A switch on a station (add fuel, add ore): the Use key or a given item calls the station's handler.</summary>
+public class Switch : MonoBehaviour, Hoverable, Interactable
 {
+    public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
+
+    public delegate string TooltipCallback();
+
+    public string m_name = "";
+    public string m_hoverText = "";
+    public Callback m_onUse;
+    public TooltipCallback m_onHover;
+
+    public string GetHoverName() => m_name;
+
+    public string GetHoverText() => (m_onHover != null ? m_onHover() : m_name) + "\n[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText;
+
+    public bool Interact(Humanoid character, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, character, null);
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
+}
+
+/// <summary>A stand that holds an item; a guardian stone's stand offers its power to whoever uses it.</summary>
+public class ItemStand : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "";
+    public StatusEffect m_guardianPower;
+
+    public string GetHoverName() => m_name;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText()
+    {
+        if (!m_guardianPower) return m_name;
+        return m_name + "\n" + m_guardianPower.m_name + "\n" + m_guardianPower.GetTooltipString() + "[<color=yellow><b>$KEY_Use</b></color>] $guardianstone_hook_power_activate";
+    }
+
+    /// <summary>The power becomes the player's guardian power.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !m_guardianPower || !(user is Player player)) return false;
+        player.SetGuardianPower(m_guardianPower.name);
+        player.Message(MessageHud.MessageType.Center, "$guardianstone_hook_power_activate " + m_guardianPower.m_name);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>Effects played together (sounds, particles).</summary>
@@ -501,14 +544,55 @@ public class Smelter : MonoBehaviour
     public int m_fuelPerProduct = 1;
     public float m_secPerProduct = 10f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public Switch m_addOreSwitch;
+    public Switch m_addWoodSwitch;
     private ZNetView m_nview;
     private readonly List<string> m_queue = new List<string>();
     private float m_fuel;
+    private float m_bakeTimer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_addOreSwitch)
+        {
+            m_addOreSwitch.m_onUse = OnAddOre;
+            m_addOreSwitch.m_onHover = OnHoverAddOre;
+        }
+        if (m_addWoodSwitch)
+        {
+            m_addWoodSwitch.m_onUse = OnAddFuel;
+            m_addWoodSwitch.m_onHover = OnHoverAddFuel;
+        }
+    }
+
+    private string OnHoverAddOre() => m_name + " ( " + m_queue.Count + "/" + m_maxOre + " )";
+
+    private string OnHoverAddFuel() => m_name + " ( " + (m_fuelItem ? m_fuelItem.m_itemData.m_shared.m_name : "") + " " + Mathf.CeilToInt(m_fuel) + "/" + m_maxFuel + " )";
+
+    private void Update()
+    {
+        UpdateSmelter(Time.deltaTime);
+    }
+
+    /// <summary>The first queued item turns into its product after the time per product, burning its fuel; the product drops out beside the station.</summary>
+    private void UpdateSmelter(float dt)
+    {
+        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (m_queue.Count == 0 || m_fuelItem && m_fuel < m_fuelPerProduct)
+        {
+            m_bakeTimer = 0f;
+            return;
+        }
+        m_bakeTimer += dt;
+        if (m_bakeTimer < m_secPerProduct) return;
+        m_bakeTimer = 0f;
+        string ore = m_queue[0];
+        m_queue.RemoveAt(0);
+        if (m_fuelItem) m_fuel -= m_fuelPerProduct;
+        ItemConversion conversion = m_conversion.Find(c => c.m_from.m_itemData.m_shared.m_name == ore);
+        if (conversion != null) ItemDrop.DropItem(conversion.m_to.m_itemData, 1, transform.position + transform.rotation * Vector3.forward, Quaternion.identity);
     }
 
     public int GetQueueSize() => m_queue.Count;
@@ -549,18 +633,48 @@ public class Smelter : MonoBehaviour
     }
 }
 
-/// <summary>A sap extractor: fills up over time.</summary>
-public class SapCollector : MonoBehaviour
+/// <summary>A sap extractor: fills up over time, up to its capacity, and is emptied all at once.</summary>
+public class SapCollector : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "$piece_sapcollector";
     public int m_maxLevel = 10;
     public float m_secPerUnit = 60f;
+    public ItemDrop m_spawnItem;
     private ZNetView m_nview;
+    private float m_timer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
     }
+
+    public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level) : 0;
+
+    /// <summary>One unit each time per unit, while below the capacity.</summary>
+    private void Update()
+    {
+        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || GetLevel() >= m_maxLevel) return;
+        m_timer += Time.deltaTime;
+        if (m_timer < m_secPerUnit) return;
+        m_timer = 0f;
+        m_nview.GetZDO().Set(ZDOVars.s_level, GetLevel() + 1);
+    }
+
+    public string GetHoverName() => m_name;
+
+    public string GetHoverText() => m_name + " ( " + GetLevel() + "/" + m_maxLevel + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_sapcollector_extract";
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        int level = GetLevel();
+        if (hold || level <= 0 || !m_spawnItem) return false;
+        ItemDrop.DropItem(m_spawnItem.m_itemData, level, transform.position + Vector3.up, Quaternion.identity);
+        m_nview.GetZDO().Set(ZDOVars.s_level, 0);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>A beehive: honey builds up to its capacity and is taken all at once.</summary>
@@ -635,7 +749,7 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
 }
 
 /// <summary>A fermenter: one item in, a batch out after the fermentation time.</summary>
-public class Fermenter : MonoBehaviour, Interactable
+public class Fermenter : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -650,11 +764,37 @@ public class Fermenter : MonoBehaviour, Interactable
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     private ZNetView m_nview;
     private string m_content = "";
+    private float m_time;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+    }
+
+    private bool IsDone() => m_content.Length > 0 && m_time >= m_fermentationDuration;
+
+    private void Update()
+    {
+        if (m_content.Length > 0) m_time += Time.deltaTime;
+    }
+
+    public string GetHoverName() => m_name;
+
+    public string GetHoverText()
+    {
+        if (m_content.Length == 0) return m_name + " ( $piece_container_empty )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_fermenter_add";
+        if (!IsDone()) return m_name + " ( " + m_content + ", $piece_fermenter_fermenting )";
+        return m_name + " ( " + m_content + ", $piece_fermenter_ready )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_fermenter_tap";
+    }
+
+    /// <summary>Taps a finished batch: its items drop out and the fermenter is empty again.</summary>
+    private void Tap()
+    {
+        ItemConversion conversion = m_conversion.Find(c => c.m_from.m_itemData.m_shared.m_name == m_content);
+        if (conversion != null) ItemDrop.DropItem(conversion.m_to.m_itemData, conversion.m_producedItems, transform.position + Vector3.up, Quaternion.identity);
+        m_content = "";
+        m_time = 0f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -671,7 +811,13 @@ public class Fermenter : MonoBehaviour, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || m_content.Length > 0) return false;
+        if (hold) return false;
+        if (IsDone())
+        {
+            Tap();
+            return true;
+        }
+        if (m_content.Length > 0) return false;
         return UseItem(user, FindCookableItem(user.GetInventory()));
     }
 
@@ -684,6 +830,7 @@ public class Fermenter : MonoBehaviour, Interactable
             if (conversion.m_from.m_itemData.m_shared.m_name != item.m_shared.m_name) continue;
             user.GetInventory().RemoveItem(item, 1);
             m_content = item.m_shared.m_name;
+            m_time = 0f;
             return true;
         }
         return false;
@@ -691,7 +838,7 @@ public class Fermenter : MonoBehaviour, Interactable
 }
 
 /// <summary>A cooking station or oven: raw items on slots cook over time, fuel for ovens.</summary>
-public class CookingStation : MonoBehaviour
+public class CookingStation : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
     public class ItemConversion
@@ -701,21 +848,62 @@ public class CookingStation : MonoBehaviour
         public float m_cookTime = 10f;
     }
 
+    /// <summary>One slot: what lies on it and how long it has cooked.</summary>
+    private class Slot
+    {
+        public ItemConversion m_conversion;
+        public float m_time;
+    }
+
     public string m_name = "$piece_cookingstation";
     public bool m_useFuel;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;
     public int m_slots = 2;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public Switch m_addFuelSwitch;
     private ZNetView m_nview;
-    private readonly List<string> m_cooking = new List<string>();
+    private readonly List<Slot> m_cooking = new List<Slot>();
     private int m_fuel;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_addFuelSwitch)
+        {
+            m_addFuelSwitch.m_onUse = OnAddFuelSwitch;
+            m_addFuelSwitch.m_onHover = () => m_name + " ( " + (m_fuelItem ? m_fuelItem.m_itemData.m_shared.m_name : "") + " " + m_fuel + "/" + m_maxFuel + " )";
+        }
     }
+
+    /// <summary>Each slot cooks for its item's cook time; an oven cooks only while it has fuel, and burns one unit per item.</summary>
+    private void Update()
+    {
+        foreach (Slot slot in m_cooking)
+        {
+            if (slot.m_time >= slot.m_conversion.m_cookTime) continue;
+            if (m_useFuel && m_fuel <= 0) return;
+            slot.m_time += Time.deltaTime;
+            if (slot.m_time >= slot.m_conversion.m_cookTime && m_useFuel) m_fuel--;
+        }
+    }
+
+    public string GetHoverName() => m_name;
+
+    public string GetHoverText()
+    {
+        string text = m_name;
+        foreach (Slot slot in m_cooking)
+        {
+            text += "\n" + slot.m_conversion.m_from.m_itemData.m_shared.m_name + ": " + (slot.m_time >= slot.m_conversion.m_cookTime ? "$piece_cooking_done" : "$piece_cooking_cooking");
+        }
+        return text + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_cooking_add";
+    }
+
+    public bool Interact(Humanoid user, bool hold, bool alt) => OnInteract(null, user, hold);
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => OnUseItem(null, user, item);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private ItemDrop.ItemData FindCookableItem(Inventory inventory)
@@ -739,10 +927,18 @@ public class CookingStation : MonoBehaviour
         return true;
     }
 
+    /// <summary>The Use key takes a cooked item off first; otherwise it puts a raw one on.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool OnInteract(Switch sw, Humanoid user, bool hold)
     {
         if (hold) return false;
+        Slot done = m_cooking.Find(slot => slot.m_time >= slot.m_conversion.m_cookTime);
+        if (done != null)
+        {
+            m_cooking.Remove(done);
+            ItemDrop.DropItem(done.m_conversion.m_to.m_itemData, 1, transform.position + Vector3.up, Quaternion.identity);
+            return true;
+        }
         return OnUseItem(sw, user, FindCookableItem(user.GetInventory()));
     }
 
@@ -754,7 +950,7 @@ public class CookingStation : MonoBehaviour
         {
             if (conversion.m_from.m_itemData.m_shared.m_name != item.m_shared.m_name) continue;
             user.GetInventory().RemoveItem(item, 1);
-            m_cooking.Add(item.m_shared.m_name);
+            m_cooking.Add(new Slot { m_conversion = conversion });
             return true;
         }
         return false;
@@ -807,6 +1003,8 @@ public class Ship : MonoBehaviour, IMonoUpdater
     }
 
     public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+    /// <summary>The settings from slowest to fastest, as forward and back step through them.</summary>
+    private static readonly Speed[] s_speedOrder = { Speed.Back, Speed.Stop, Speed.Slow, Speed.Half, Speed.Full };
     private static Ship s_currentShip;
 
     public float m_backwardForce = 50f;
@@ -822,6 +1020,9 @@ public class Ship : MonoBehaviour, IMonoUpdater
     private float m_velocity;
     private float m_heading;
     private float m_windAngle;
+    private float m_lastImpactTime = -1000f;
+    private bool m_forwardHeld;
+    private bool m_backwardHeld;
 
     private void Awake()
     {
@@ -852,14 +1053,18 @@ public class Ship : MonoBehaviour, IMonoUpdater
 
     public void SetSpeed(Speed speed) => m_speed = speed;
 
-    /// <summary>Steering input: x turns the rudder at the rudder speed, z steps the speed setting.</summary>
+    /// <summary>Steering input: x turns the rudder at the rudder speed, each new press forward or back steps the speed setting.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyControlls(Vector3 dir)
     {
         m_rudder = Mathf.Clamp(m_rudder + dir.x * m_rudderSpeed * Time.fixedDeltaTime, -1f, 1f);
         m_rudderValue = m_rudder;
-        if (dir.z > 0.5f && m_speed < Speed.Full) m_speed++;
-        else if (dir.z < -0.5f && m_speed > Speed.Back) m_speed--;
+        bool forward = dir.z > 0.5f;
+        bool backward = dir.z < -0.5f;
+        int step = forward && !m_forwardHeld ? 1 : backward && !m_backwardHeld ? -1 : 0;
+        if (step != 0) m_speed = s_speedOrder[Mathf.Clamp(Array.IndexOf(s_speedOrder, m_speed) + step, 0, s_speedOrder.Length - 1)];
+        m_forwardHeld = forward;
+        m_backwardHeld = backward;
     }
 
     /// <summary>Oars push back or forward by the rowing force, the sail adds its force, the rudder turns the hull.</summary>
@@ -873,7 +1078,11 @@ public class Ship : MonoBehaviour, IMonoUpdater
         m_velocity += force * fixedDeltaTime - m_velocity * 0.1f * fixedDeltaTime;
         float steer = m_rudder * (m_stearForce + m_stearVelForceFactor * Mathf.Abs(m_velocity));
         m_heading += steer * fixedDeltaTime;
-        transform.position += Quaternion.Euler(0f, m_heading, 0f) * Vector3.forward * (m_velocity * fixedDeltaTime);
+        transform.rotation = Quaternion.Euler(0f, m_heading, 0f);
+        transform.position += transform.rotation * Vector3.forward * (m_velocity * fixedDeltaTime);
+        // The hull rides the swell; the faster it runs into the waves, the deeper the bow dips.
+        float swell = Mathf.Sin(Time.time * 1.5f) * 0.5f + 0.5f;
+        UpdateWaterForce(1f + swell * Mathf.Abs(m_velocity) * 0.2f, Time.time);
     }
 
     /// <summary>The push of the sail for its size, by how far the wind is behind the ship.</summary>
@@ -884,12 +1093,55 @@ public class Ship : MonoBehaviour, IMonoUpdater
         return new Vector3(0f, 0f, wind * sailSize * m_sailForceFactor * 100f);
     }
 
-    /// <summary>A wave hitting the hull harder than a threshold wears it by the impact damage.</summary>
+    /// <summary>A wave hitting the hull deeper than a threshold wears it by the impact damage, at most once a second.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWaterForce(float depth, float time)
     {
-        if (depth > 1.5f) m_health -= m_waterImpactDamage * (depth - 1.5f);
+        if (depth <= 1.5f || time - m_lastImpactTime < 1f) return;
+        m_lastImpactTime = time;
+        m_health -= m_waterImpactDamage * (depth - 1.5f);
     }
+}
+
+/// <summary>A ship's helm: the Use key takes or leaves it; while held, the player's movement keys steer the ship.</summary>
+public class ShipControlls : MonoBehaviour, Hoverable, Interactable, IDoodadController
+{
+    public string m_hoverText = "$piece_ship_steer";
+    public Ship m_ship;
+    private Player m_user;
+
+    private void Awake()
+    {
+        if (!m_ship) m_ship = GetComponentInParent<Ship>();
+    }
+
+    public Component GetControlledComponent() => m_ship;
+
+    public string GetHoverName() => m_hoverText;
+
+    public string GetHoverText() => "[<color=yellow><b>$KEY_Use</b></color>] " + (m_user ? "$piece_ship_release" : m_hoverText);
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || !(character is Player player)) return false;
+        if (m_user == player)
+        {
+            m_user = null;
+            player.AttachToDoodad(null);
+            m_ship.SetLocalShip(false);
+            return true;
+        }
+        if (m_user) return false;
+        m_user = player;
+        player.AttachToDoodad(this);
+        m_ship.SetLocalShip(true);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    /// <summary>The player's movement input, handed on to the ship.</summary>
+    public void ApplyControlls(Vector3 moveDir) => m_ship.ApplyControlls(moveDir);
 }
 
 /// <summary>A range circle drawn on the ground.</summary>
@@ -899,19 +1151,22 @@ public class CircleProjector : MonoBehaviour
 }
 
 /// <summary>A ballista: aims at the nearest enemy in range and fires its loaded ammo.</summary>
-public class Turret : MonoBehaviour
+public class Turret : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "$piece_turret";
     public float m_turnRate = 45f;
     public float m_viewDistance = 10f;
     public float m_attackCooldown = 1f;
     public bool m_targetPlayers = true;
     public int m_maxAmmo = 40;
     public CircleProjector m_marker;
+    public List<ItemDrop> m_allowedAmmo = new List<ItemDrop>();
     public ItemDrop m_ammoItem;
     private Character m_target;
     private int m_ammo;
     private float m_lastAttack = -1000f;
     private float m_aimYaw;
+    private float m_wantedYaw;
 
     private void Update()
     {
@@ -919,12 +1174,41 @@ public class Turret : MonoBehaviour
         UpdateMarker(dt);
         UpdateTarget(dt);
         UpdateTurretRotation();
-        if (m_target && !IsCoolingDown()) ShootProjectile();
+        if (m_target && IsAimed() && !IsCoolingDown()) ShootProjectile();
     }
 
     public int GetAmmo() => m_ammo;
 
     public void SetAmmo(int ammo) => m_ammo = ammo;
+
+    /// <summary>It fires only once it points at where the target will be.</summary>
+    private bool IsAimed() => Mathf.Abs(Mathf.DeltaAngle(m_aimYaw, m_wantedYaw)) < 2f;
+
+    public string GetHoverName() => m_name;
+
+    public string GetHoverText() => m_name + " ( " + (m_ammoItem ? m_ammoItem.m_itemData.m_shared.m_name + " " : "") + m_ammo + "/" + m_maxAmmo + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_turret_addammo";
+
+    /// <summary>Loads one bolt of an allowed kind carried; the first bolt loaded sets the kind.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        foreach (ItemDrop ammo in m_allowedAmmo)
+        {
+            if (m_ammo > 0 && m_ammoItem && m_ammoItem != ammo) continue;
+            ItemDrop.ItemData carried = user.GetInventory().GetItem(ammo.m_itemData.m_shared.m_name);
+            if (carried != null) return UseItem(user, carried);
+        }
+        return false;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        ItemDrop ammo = m_allowedAmmo.Find(a => a.m_itemData.m_shared.m_name == item.m_shared.m_name);
+        if (!ammo || m_ammo >= m_maxAmmo || m_ammo > 0 && m_ammoItem != ammo) return false;
+        user.GetInventory().RemoveItem(item, 1);
+        m_ammoItem = ammo;
+        m_ammo++;
+        return true;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMarker(float dt)
@@ -940,9 +1224,9 @@ public class Turret : MonoBehaviour
         Vector3 offset = m_target.transform.position - transform.position;
         float flight = offset.magnitude / Mathf.Max(1f, m_ammoItem.m_itemData.m_shared.m_attack.m_projectileVel);
         Vector3 lead = offset + m_target.GetVelocity() * flight;
-        float wanted = Mathf.Atan2(lead.x, lead.z) * Mathf.Rad2Deg;
+        m_wantedYaw = Mathf.Atan2(lead.x, lead.z) * Mathf.Rad2Deg;
         float step = m_turnRate * Time.deltaTime;
-        m_aimYaw += Mathf.Clamp(Mathf.Repeat(wanted - m_aimYaw + 180f, 360f) - 180f, -step, step);
+        m_aimYaw += Mathf.Clamp(Mathf.DeltaAngle(m_aimYaw, m_wantedYaw), -step, step);
     }
 
     /// <summary>Picks the nearest living enemy within the view distance, players only when it targets players.</summary>
@@ -967,21 +1251,63 @@ public class Turret : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsCoolingDown() => Time.time - m_lastAttack < m_attackCooldown;
 
-    /// <summary>Fires one bolt at the target: a hit when the spread allows, ammo spent unless the limit is 0.</summary>
+    /// <summary>Fires one bolt along the aim, turned by a random spread within the accuracy; ammo is spent unless the limit is 0.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootProjectile()
     {
         if (!m_ammoItem || m_ammo <= 0 || !m_target) return;
         if (m_target is Player && !m_targetPlayers) return;
+        if (Vector3.Distance(m_target.transform.position, transform.position) > m_viewDistance) return;
         if (m_maxAmmo > 0) m_ammo--;
         m_lastAttack = Time.time;
         Attack attack = m_ammoItem.m_itemData.m_shared.m_attack;
-        float speed = attack.m_projectileVel;
         float spread = attack.m_projectileAccuracy;
-        float distance = Vector3.Distance(m_target.transform.position, transform.position);
-        if (distance > m_viewDistance || UnityEngine.Random.Range(0f, 100f) < spread) return;
-        var hit = new HitData { m_damage = m_ammoItem.m_itemData.GetDamage(), m_point = m_target.transform.position, m_pushForce = speed * 0.01f };
-        m_target.Damage(hit);
+        Vector3 direction = Quaternion.Euler(0f, m_aimYaw + UnityEngine.Random.Range(-spread, spread), 0f) * Vector3.forward;
+        var bolt = new GameObject(m_ammoItem.name + "_projectile").AddComponent<Projectile>();
+        bolt.transform.position = transform.position;
+        bolt.Setup(null, direction * attack.m_projectileVel, new HitData { m_damage = m_ammoItem.m_itemData.GetDamage() });
+    }
+}
+
+/// <summary>A flying shot: it moves at its velocity and hits the first character it passes through, until its time is up.</summary>
+public class Projectile : MonoBehaviour
+{
+    public float m_ttl = 4f;
+    public float m_rayRadius = 0.2f;
+    private Vector3 m_vel;
+    private HitData m_hitData;
+    private Character m_owner;
+
+    public void Setup(Character owner, Vector3 velocity, HitData hitData)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_hitData = hitData;
+    }
+
+    private void Update()
+    {
+        float dt = Time.deltaTime;
+        Vector3 from = transform.position;
+        Vector3 step = m_vel * dt;
+        transform.position = from + step;
+        m_ttl -= dt;
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            if (character == m_owner || character.IsDead()) continue;
+            // The flat distance from the character to the stretch flown this frame.
+            Vector3 to = character.transform.position - from;
+            to.y = 0f;
+            Vector3 flat = new Vector3(step.x, 0f, step.z);
+            float along = flat.sqrMagnitude > 0f ? Mathf.Clamp01((to.x * flat.x + to.z * flat.z) / flat.sqrMagnitude) : 0f;
+            if ((to - flat * along).magnitude > m_rayRadius + character.GetRadius()) continue;
+            m_hitData.m_point = character.transform.position;
+            m_hitData.m_dir = m_vel.normalized;
+            character.Damage(m_hitData);
+            Destroy(gameObject);
+            return;
+        }
+        if (m_ttl <= 0f) Destroy(gameObject);
     }
 }
 

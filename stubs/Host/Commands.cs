@@ -128,9 +128,16 @@ namespace Host
             return "";
         }
 
-        /// <summary>A named world object: one the host spawned, else a live networked object of that prefab.</summary>
+        /// <summary>A named world object: one the host spawned, else a live networked object of that prefab; "NAME/PART" is a part of it (a station's switch).</summary>
         public GameObject Find(string name)
         {
+            int slash = name.IndexOf('/');
+            if (slash > 0)
+            {
+                GameObject whole = Find(name.Substring(0, slash));
+                Transform part = whole ? whole.transform.Find(name.Substring(slash + 1)) : null;
+                return part ? part.gameObject : null;
+            }
             if (named.TryGetValue(name, out GameObject go) && go) return go;
             foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
             {

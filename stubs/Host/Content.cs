@@ -37,6 +37,8 @@ namespace Host
             Creatures();
             PlayerPrefab();
             Recipes();
+            Gameplay();
+            Standing();
         }
 
         private static void Words()
@@ -216,6 +218,7 @@ namespace Host
             shared.m_description = "$" + token + "_description";
             shared.m_itemType = type;
             shared.m_icons = new[] { Icon(prefab) };
+            drop.m_itemData.m_dropPrefab = drop.gameObject;
             setup?.Invoke(shared);
             db.m_items.Add(drop.gameObject);
             return drop;
