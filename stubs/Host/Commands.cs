@@ -41,6 +41,7 @@ namespace Host
                 case "hover": return Pointer(rest, "enter", PointerEventData.InputButton.Left);
                 case "ui": return UiTree.Print(rest);
                 case "spawn": return Spawn(args);
+                case "build": return Build(rest);
                 case "move": return Move(args);
                 case "look": return Look(rest);
                 case "give": return Give(args);
@@ -53,6 +54,8 @@ namespace Host
                 case "inv": return rest.Length == 0 ? RequirePlayer() ?? Inventory(Player.GetInventory()) : Inventory(Container(rest)?.GetInventory(), rest);
                 case "player": return RequirePlayer() ?? Describe(Player);
                 case "console": return ConsoleLine(rest);
+                case "language": return Language(rest);
+                case "disconnect": return Leave();
                 case "quit": Quit(); return "";
                 default: return "unknown command: " + name;
             }
@@ -118,6 +121,18 @@ namespace Host
             named[key] = spawned;
             EngineHost.Frame();
             return "spawned " + args[0] + " as " + key + " at " + Format(position);
+        }
+
+        /// <summary>The player builds a piece in front of itself, as placing it with the hammer does: it needs and takes the piece's resources.</summary>
+        private string Build(string name)
+        {
+            if (RequirePlayer() is string missing) return missing;
+            GameObject prefab = ZNetScene.instance.GetPrefab(name);
+            Piece piece = prefab ? prefab.GetComponent<Piece>() : null;
+            if (!piece) return "no piece " + name;
+            bool built = Player.TryPlacePiece(piece);
+            EngineHost.Frame();
+            return built ? "" : "cannot build " + name;
         }
 
         private string Move(string[] args)
@@ -281,6 +296,16 @@ namespace Host
             return string.Join("\n", lines);
         }
 
+        /// <summary>The client leaves the server it joined, as the game's logout does: ZNet.Disconnect of the server's peer.</summary>
+        private static string Leave()
+        {
+            ZNetPeer server = ZNet.instance ? ZNet.instance.GetServerPeer() : null;
+            if (server == null) return "not connected to a server";
+            ZNet.instance.Disconnect(server);
+            EngineHost.Frame();
+            return "";
+        }
+
         /// <summary>How many lines were appended to a buffer that drops its oldest lines when full.</summary>
         private static int Added(List<string> before, List<string> after)
         {
@@ -290,6 +315,15 @@ namespace Host
                 if (kept <= before.Count && after.Take(kept).SequenceEqual(before.Skip(before.Count - kept))) return added;
             }
             return after.Count;
+        }
+
+        /// <summary>Picks the game's language, as its settings menu does.</summary>
+        private static string Language(string language)
+        {
+            if (Localization.instance == null) return "no localization";
+            Localization.instance.SetLanguage(language);
+            EngineHost.Frame();
+            return "";
         }
 
         // Reports
