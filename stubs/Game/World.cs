@@ -1,4 +1,4 @@
-// Stand-in for the game's world objects: pieces, recipes, chests, graves, wards, pickables, plants, production stations, ships, turrets, zones and weather.
+// Stand-in for the game's world objects: pieces, recipes, chests, graves, wards, switches, item stands, pickables, plants, production stations, ships and their helm, turrets and their projectiles, zones and weather.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -1210,10 +1210,17 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    /// <summary>The range circle is sized to the view distance when the turret is built.</summary>
+    private void Awake()
+    {
+        if (m_marker) m_marker.m_radius = m_viewDistance;
+    }
+
+    /// <summary>The range circle shows while the local player aims at the turret.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMarker(float dt)
     {
-        if (m_marker) m_marker.m_radius = m_viewDistance;
+        if (m_marker) m_marker.gameObject.SetActive(Player.m_localPlayer && Player.m_localPlayer.GetHoverObject() == gameObject);
     }
 
     /// <summary>Turns toward where the target will be when a bolt arrives.</summary>

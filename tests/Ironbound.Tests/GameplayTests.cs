@@ -188,6 +188,7 @@ namespace Ironbound.Tests
             session.Run("wait 3");
             Assert.Equal(800f, lox.GetHealth());
             Assert.Contains("Ballista ( Bone bolt 6/20 )", session.Run("look turret"));
+            Assert.Equal(10f, session.Find("turret").GetComponent<Turret>().m_marker.m_radius);
             Assert.Equal(25f, session.Player.GetHealth());
         }
 
