@@ -20,6 +20,7 @@ namespace Ironbound.Tests
             Assert.Contains(after + "\n", session.Run("player"));
         }
 
+        /// <summary>The stone's tooltip, the effect's time left and the HUD's cooldown follow the configured 2 and 5 minutes.</summary>
         [Fact]
         public void ForsakenPowerLastsAndCoolsDownAsConfigured()
         {
