@@ -135,6 +135,8 @@ public class PlayerProfile
         if (m_playerData.Length == 0) return;
         var pkg = new ZPackage(m_playerData);
         player.GetInventory().Load(pkg);
+        // What no longer lies on the grid (a smaller grid, rows an add-on took away) falls to the ground.
+        player.DropInvalidItems();
         string power = pkg.ReadString();
         if (power.Length > 0) player.SetGuardianPower(power);
         player.transform.position = pkg.ReadVector3();

@@ -254,7 +254,18 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
     {
         m_container = GetComponent<Container>();
         m_nview = GetComponent<ZNetView>();
-        if (m_container) m_container.m_autoDestroyEmpty = true;
+        if (m_container)
+        {
+            m_container.m_autoDestroyEmpty = true;
+            m_container.m_onTakeAllSuccess = OnTakeAllSuccess;
+        }
+    }
+
+    /// <summary>Everything was taken back: the owner is told the grave is emptied.</summary>
+    private void OnTakeAllSuccess()
+    {
+        Player player = Player.m_localPlayer;
+        if (player && GetOwner() == player.GetPlayerID()) player.Message(MessageHud.MessageType.TopLeft, "$msg_tombstone_emptied");
     }
 
     public void Setup(string ownerName, long ownerUID)

@@ -33,6 +33,7 @@ namespace Host
             Words();
             Effects();
             Items();
+            Equipment();
             Pieces();
             Creatures();
             PlayerPrefab();

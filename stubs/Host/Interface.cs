@@ -185,7 +185,8 @@ namespace Host
             Image(container, "Bkg", "panel_bkg", 0f, 0f, 590f, 220f);
             gui.m_containerGrid = Grid(container, "ContainerGrid", element, 0f, -10f);
             gui.m_containerName = Text(container, "container_name", "", -150f, 95f, 250f, 24f);
-            gui.m_containerWeight = Text(container, "Weight", "", 250f, 95f, 80f, 24f);
+            // The chest's weight reads inside its own small panel, as the game lays it out.
+            gui.m_containerWeight = Text(Node(container, "Weight", 250f, 95f, 80f, 24f), "Text", "", 0f, 0f, 80f, 24f);
             gui.m_takeAllButton = Button(container, "TakeAll", "Take all", 150f, -95f, 120f, 30f);
             gui.m_stackAllButton = Button(container, "StackAll", "Place stacks", 20f, -95f, 120f, 30f);
 

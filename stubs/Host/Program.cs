@@ -5,7 +5,7 @@ namespace Host
 {
     public static class Program
     {
-        /// <summary>dotnet run --project stubs/Host -- [--dir DIR] [--headless] [--no-jotunn] [--plugin PATH] [script]</summary>
+        /// <summary>dotnet run --project stubs/Host -- [--dir DIR] [--headless] [--no-jotunn] [--archery] [--plugin PATH] [script]</summary>
         public static int Main(string[] args)
         {
             SessionOptions options = SessionOptions.Parse(args, out string script);

@@ -23,10 +23,13 @@ namespace Host
         /// <summary>Whether the Jotunn replacement is loaded (off to see the plug-in refuse to start).</summary>
         public bool Jotunn = true;
 
+        /// <summary>Whether the archery plug-in's stand-in (stubs/BetterArchery) is loaded with the others.</summary>
+        public bool Archery;
+
         /// <summary>Further plug-in assemblies, loaded with the others (the loader orders them by dependency).</summary>
         public List<Assembly> Plugins = new List<Assembly>();
 
-        /// <summary>Reads --dir DIR, --headless, --no-jotunn and --plugin PATH; the first other word is the script.</summary>
+        /// <summary>Reads --dir DIR, --headless, --no-jotunn, --archery and --plugin PATH; the first other word is the script.</summary>
         public static SessionOptions Parse(string[] args, out string script)
         {
             var options = new SessionOptions();
@@ -38,6 +41,7 @@ namespace Host
                     case "--dir": options.Dir = Path.GetFullPath(args[++i]); break;
                     case "--headless": options.Headless = true; break;
                     case "--no-jotunn": options.Jotunn = false; break;
+                    case "--archery": options.Archery = true; break;
                     case "--plugin": options.Plugins.Add(Assembly.LoadFrom(Path.GetFullPath(args[++i]))); break;
                     default: script = args[i]; break;
                 }
@@ -74,6 +78,7 @@ namespace Host
                 SceneManager.LoadScene("main");
                 BuildWorld();
                 LoadPlugins();
+                SpawnPlayer();
                 EngineHost.Frame();
             }
             catch
@@ -106,7 +111,7 @@ namespace Host
 
         /// <summary>
         /// Builds what the game has before its world shows: the session objects, the input and
-        /// word tables, the content, then the interface and the local player.
+        /// word tables, the content and the interface.
         /// </summary>
         private void BuildWorld()
         {
@@ -127,7 +132,15 @@ namespace Host
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             camera.AddComponent<GameCamera>();
-            // The game loads the character's profile and gives the new player its saved data.
+        }
+
+        /// <summary>
+        /// Enters the world as the game does once its plug-ins are loaded: the character's profile is
+        /// read and the new player gets its saved data (so the plug-ins' patches see the load).
+        /// </summary>
+        private void SpawnPlayer()
+        {
+            if (Options.Headless) return;
             profile = new PlayerProfile("Host");
             profile.Load();
             Game.instance.SetPlayerProfile(profile);
@@ -143,6 +156,7 @@ namespace Host
             var assemblies = new List<Assembly>();
             string here = AppContext.BaseDirectory;
             if (Options.Jotunn) assemblies.Add(Assembly.LoadFrom(Path.Combine(here, "Jotunn.dll")));
+            if (Options.Archery) assemblies.Add(Assembly.LoadFrom(Path.Combine(here, "BetterArchery.dll")));
             assemblies.AddRange(Options.Plugins);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(here, "Ironbound.dll")));
             Chainloader.Load(assemblies.ToArray());

@@ -100,9 +100,11 @@ internal static class CharacterSlots
         return InGrid(inventory, pos);
     }
 
-    // Slots only gate the local player's inventory, and only while they are enabled.
+    // Slots only gate the local player's inventory, and only while they are enabled;
+    // BetterArchery's arrow cells take only ammo either way.
     internal static bool Allows(Inventory inventory, Vector2i pos, ItemDrop.ItemData item)
-        => !IsSlot(pos) || !IsPlayer(inventory) || (Enabled() && Accepts(inventory, pos, item));
+        => !IsSlot(pos) ? !BetterArcheryCompat.IsArrowSlot(pos) || !IsPlayer(inventory) || Accepts(inventory, pos, item)
+            : !IsPlayer(inventory) || (Enabled() && Accepts(inventory, pos, item));
 
     // Would this drop (item from `from` onto slot pos of the grid's inventory) be allowed? The
     // engine swaps or stacks whatever sits on the target, so the displaced item must be

@@ -98,9 +98,9 @@ internal static class SlotItemCreation
     internal static bool HasDestination(Inventory inventory, Vector2i position) => CharacterSlots.IsSlot(position) && position.x < inventory.GetWidth() && inventory.GetItemAt(position.x, position.y) == null;
     internal static Vector2i FindDestination(Inventory inventory, bool topFirst, Vector2i position) => HasDestination(inventory, position) ? position : FindEmpty(inventory, topFirst);
     /// <summary>
-    /// Falls back to a plain AddItem when the requested slot is not usable.
+    /// Falls back to a plain AddItem when the requested slot is not usable or refuses the item.
     /// </summary>
-    internal static bool AddCreated(Inventory inventory, ItemDrop.ItemData item, Vector2i position) => HasDestination(inventory, position) ? inventory.AddItem(item, position) : inventory.AddItem(item);
+    internal static bool AddCreated(Inventory inventory, ItemDrop.ItemData item, Vector2i position) => HasDestination(inventory, position) && inventory.AddItem(item, position) || inventory.AddItem(item);
 
     /// <summary>
     /// Redirects the FindEmptySlot and AddItem(ItemData) calls inside AddItem to static helpers. It
