@@ -599,6 +599,8 @@ public class Player : Humanoid
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly HashSet<string> m_trophies = new HashSet<string>();
     private readonly Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
+    private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    private readonly HashSet<Heightmap.Biome> m_knownBiome = new HashSet<Heightmap.Biome>();
     private IDoodadController m_doodadController;
     private Vector2 m_lookYawPitch;
     private bool m_run;
@@ -622,6 +624,44 @@ public class Player : Humanoid
         if (!m_skills) m_skills = gameObject.AddComponent<Skills>();
         s_players.Add(this);
         m_stamina = m_maxStamina = m_baseStamina;
+        m_inventory.m_onChanged += OnInventoryChanged;
+    }
+
+    /// <summary>Whatever is carried may teach recipes.</summary>
+    private void OnInventoryChanged() => UpdateKnownRecipesList();
+
+    /// <summary>A recipe is learned once any of each of its materials is at hand.</summary>
+    private void UpdateKnownRecipesList()
+    {
+        if (!ObjectDB.instance) return;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe && recipe.m_enabled && recipe.m_item && !m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name)
+                && HaveRequirements(recipe, true, 0)) AddKnownRecipe(recipe);
+        }
+    }
+
+    /// <summary>A newly learned recipe is announced with the unlock card.</summary>
+    private void AddKnownRecipe(Recipe recipe)
+    {
+        ItemDrop.ItemData item = recipe.m_item.m_itemData;
+        if (!m_knownRecipes.Add(item.m_shared.m_name)) return;
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.QueueUnlockMsg(item.GetIcon(), "$msg_newrecipe", item.m_shared.m_name);
+    }
+
+    /// <summary>Entering a biome never seen before shows its banner.</summary>
+    private void UpdateBiome()
+    {
+        Heightmap.Biome biome = WorldGenerator.GetBiome(transform.position);
+        if (biome == m_currentBiome) return;
+        m_currentBiome = biome;
+        if (m_knownBiome.Add(biome) && MessageHud.instance) MessageHud.instance.ShowBiomeFoundMsg("$biome_" + biome.ToString().ToLowerInvariant(), true);
+    }
+
+    /// <summary>Rain soaks a player who is not under a roof.</summary>
+    private void UpdateEnvStatusEffects()
+    {
+        if (EnvMan.instance && EnvMan.instance.IsWet() && !InShelter()) m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true);
     }
 
     protected override void OnDestroy()
@@ -895,6 +935,8 @@ public class Player : Humanoid
             UpdateHover();
             if (TakeInput()) UpdateActionInput();
             UpdateMovement(dt);
+            UpdateBiome();
+            UpdateEnvStatusEffects();
         }
         UpdateEquipQueue(dt);
         UpdateStats(dt);
@@ -1447,14 +1489,18 @@ public class StatusEffect : ScriptableObject
     public bool m_hidden;
     public float m_cooldown;
     public float m_ttl;
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
+    public string m_startMessage = "";
     public Character m_character;
     protected float m_time;
 
     public int NameHash() => name.GetStableHashCode();
 
+    /// <summary>The effect starts on a character, who is told so when it has a start message.</summary>
     public virtual void Setup(Character character)
     {
         m_character = character;
+        if (m_startMessage.Length > 0) character.Message(m_startMessageType, m_startMessage);
     }
 
     public virtual void UpdateStatusEffect(float dt)
@@ -1528,6 +1574,7 @@ public class SEMan
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
     public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();
     public static readonly int s_statusEffectShelter = "Shelter".GetStableHashCode();
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
 
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly Character m_character;

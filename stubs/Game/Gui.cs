@@ -1579,6 +1579,7 @@ public class Terminal : MonoBehaviour
     }
 
     private static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    private static bool m_terminalInitialized;
 
     public GameObject m_chatWindow;
     public TMP_InputField m_input;
@@ -1587,6 +1588,17 @@ public class Terminal : MonoBehaviour
     private readonly List<string> m_commandList = new List<string>();
 
     public List<string> GetOutput() => m_chatBuffer;
+
+    /// <summary>Registers the game's own commands, once for every terminal.</summary>
+    protected static void InitTerminal()
+    {
+        if (m_terminalInitialized) return;
+        m_terminalInitialized = true;
+        new ConsoleCommand("env", "[env] override the weather", args =>
+        {
+            if (EnvMan.instance) EnvMan.instance.SetForceEnvironment(args.ArgsAll);
+        }, true);
+    }
 
     public void AddString(string text)
     {
@@ -1625,6 +1637,7 @@ public class Console : Terminal
     private void Awake()
     {
         instance = this;
+        InitTerminal();
         if (m_chatWindow) m_chatWindow.SetActive(false);
     }
 
@@ -1635,18 +1648,21 @@ public class Console : Terminal
 
     public static bool IsVisible() => instance && instance.m_chatWindow && instance.m_chatWindow.activeSelf;
 
+    /// <summary>An opened console takes the typing at once.</summary>
     public void SetVisible(bool visible)
     {
         if (m_chatWindow) m_chatWindow.SetActive(visible);
+        if (visible && m_input) m_input.ActivateInputField();
     }
 
-    /// <summary>F5 toggles the console; Enter runs the typed line.</summary>
+    /// <summary>F5 toggles the console; Enter runs the typed line, and the input stays ready for the next.</summary>
     private void Update()
     {
         if (ZInput.GetKeyDown(KeyCode.F5)) SetVisible(!IsVisible());
         if (!IsVisible() || !m_input || !ZInput.GetKeyDown(KeyCode.Return)) return;
         TryRunCommand(m_input.text);
         m_input.text = "";
+        m_input.ActivateInputField();
     }
 }
 

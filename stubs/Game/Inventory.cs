@@ -26,7 +26,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (repeat) return false;
         int stack = m_itemData.m_stack;
         bool all = character.GetInventory().AddItem(m_itemData);
-        if (m_itemData.m_stack == stack && !all) return false;
+        if (m_itemData.m_stack == stack && !all)
+        {
+            character.Message(MessageHud.MessageType.Center, "$msg_noroom");
+            return false;
+        }
         character.Message(MessageHud.MessageType.TopLeft, "$msg_added " + m_itemData.m_shared.m_name, all ? stack : stack - m_itemData.m_stack, m_itemData.GetIcon());
         if (!all) return true;
         if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject);

@@ -163,6 +163,17 @@ public static class WorldGenerator
 
     /// <summary>The far north of the map belongs to the deep north.</summary>
     public static bool IsDeepnorth(float x, float z) => z > 8000f;
+
+    private static readonly Heightmap.Biome[] s_rings = { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands };
+
+    /// <summary>Between the far south and north, the biomes lie in rings 1000 m wide around the centre, ocean beyond.</summary>
+    public static Heightmap.Biome GetBiome(Vector3 point)
+    {
+        if (IsAshlands(point.x, point.z)) return Heightmap.Biome.AshLands;
+        if (IsDeepnorth(point.x, point.z)) return Heightmap.Biome.DeepNorth;
+        int ring = (int)(new Vector2(point.x, point.z).magnitude / 1000f);
+        return ring < s_rings.Length ? s_rings[ring] : Heightmap.Biome.Ocean;
+    }
 }
 
 namespace Splatform

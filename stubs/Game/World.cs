@@ -1371,6 +1371,7 @@ public class EnvSetup
 {
     public string m_name = "";
     public bool m_default;
+    public bool m_isWet;
     public float m_windMin;
     public float m_windMax = 1f;
 }
@@ -1477,4 +1478,6 @@ public class EnvMan : MonoBehaviour
     }
 
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+
+    public bool IsWet() => m_currentEnv != null && m_currentEnv.m_isWet;
 }

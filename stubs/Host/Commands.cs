@@ -287,6 +287,8 @@ namespace Host
             if (!global::Console.IsVisible()) Key("F5");
             var before = new List<string>(console.GetOutput());
             EngineHost.Pointer(console.m_input.gameObject, "select");
+            // A frame between lines, so Enter is pressed anew rather than held from the last line.
+            EngineHost.Frame();
             EngineHost.Type(text + "\n");
             EngineHost.Frame();
             List<string> after = console.GetOutput();

@@ -39,6 +39,7 @@ namespace Host
             PlayerPrefab();
             Recipes();
             Gameplay();
+            Messages();
             Standing();
         }
 
