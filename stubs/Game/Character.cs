@@ -72,6 +72,7 @@ public class Attack
     public float m_reloadStaminaDrain;
     public float m_reloadEitrDrain;
     public float m_reloadTime = 2f;
+    public bool m_requiresReload;
     public float m_projectileVel = 10f;
     public float m_projectileAccuracy = 10f;
     public float m_attackRange = 2f;
@@ -607,6 +608,8 @@ public class Player : Humanoid
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly HashSet<string> m_trophies = new HashSet<string>();
     private readonly Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
+    private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    private readonly HashSet<Heightmap.Biome> m_knownBiome = new HashSet<Heightmap.Biome>();
     private IDoodadController m_doodadController;
     private Vector2 m_lookYawPitch;
     private bool m_run;
@@ -617,6 +620,8 @@ public class Player : Humanoid
     private string m_emote = "";
     private float m_bowDraw;
     private bool m_weaponLoaded;
+    private bool m_reloading;
+    private float m_reloadTimer;
     private float m_comfortLevel;
     private GameObject m_hovering;
     private float m_foodRegenTimer;
@@ -628,6 +633,44 @@ public class Player : Humanoid
         if (!m_skills) m_skills = gameObject.AddComponent<Skills>();
         s_players.Add(this);
         m_stamina = m_maxStamina = m_baseStamina;
+        m_inventory.m_onChanged += OnInventoryChanged;
+    }
+
+    /// <summary>Whatever is carried may teach recipes.</summary>
+    private void OnInventoryChanged() => UpdateKnownRecipesList();
+
+    /// <summary>A recipe is learned once any of each of its materials is at hand.</summary>
+    private void UpdateKnownRecipesList()
+    {
+        if (!ObjectDB.instance) return;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe && recipe.m_enabled && recipe.m_item && !m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name)
+                && HaveRequirements(recipe, true, 0)) AddKnownRecipe(recipe);
+        }
+    }
+
+    /// <summary>A newly learned recipe is announced with the unlock card.</summary>
+    private void AddKnownRecipe(Recipe recipe)
+    {
+        ItemDrop.ItemData item = recipe.m_item.m_itemData;
+        if (!m_knownRecipes.Add(item.m_shared.m_name)) return;
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.QueueUnlockMsg(item.GetIcon(), "$msg_newrecipe", item.m_shared.m_name);
+    }
+
+    /// <summary>Entering a biome never seen before shows its banner.</summary>
+    private void UpdateBiome()
+    {
+        Heightmap.Biome biome = WorldGenerator.GetBiome(transform.position);
+        if (biome == m_currentBiome) return;
+        m_currentBiome = biome;
+        if (m_knownBiome.Add(biome) && MessageHud.instance) MessageHud.instance.ShowBiomeFoundMsg("$biome_" + biome.ToString().ToLowerInvariant(), true);
+    }
+
+    /// <summary>Rain soaks a player who is not under a roof.</summary>
+    private void UpdateEnvStatusEffects()
+    {
+        if (EnvMan.instance && EnvMan.instance.IsWet() && !InShelter()) m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true);
     }
 
     protected override void OnDestroy()
@@ -901,6 +944,8 @@ public class Player : Humanoid
             UpdateHover();
             if (TakeInput()) UpdateActionInput();
             UpdateMovement(dt);
+            UpdateBiome();
+            UpdateEnvStatusEffects();
         }
         UpdateEquipQueue(dt);
         UpdateStats(dt);
@@ -928,14 +973,25 @@ public class Player : Humanoid
             ItemDrop.ItemData weapon = GetCurrentWeapon();
             if (weapon != null && weapon != m_unarmedWeapon) UnequipItem(weapon);
         }
-        if (m_attack)
+        ItemDrop.ItemData held = GetCurrentWeapon();
+        if (held != null && held.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)
         {
-            ItemDrop.ItemData weapon = GetCurrentWeapon();
-            if (weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) UpdateAttackBowDraw(weapon, Time.deltaTime);
-            else StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false);
-            m_attack = false;
+            // A bow draws while the attack button is held and shoots when it is let go.
+            if (ZInput.GetButton("Attack")) UpdateAttackBowDraw(held, Time.deltaTime);
+            else if (m_bowDraw > 0f)
+            {
+                StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false);
+                m_bowDraw = 0f;
+            }
         }
-        else if (m_bowDraw > 0f) m_bowDraw = 0f;
+        else if (m_attack)
+        {
+            // A crossbow is loaded by the first press and shot by the next.
+            if (held != null && held.m_shared.m_attack.m_requiresReload && !m_weaponLoaded) QueueReloadAction();
+            else if (StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false) && held != null && held.m_shared.m_attack.m_requiresReload) m_weaponLoaded = false;
+        }
+        m_attack = false;
+        if (held != null) UpdateWeaponLoading(held, Time.deltaTime);
     }
 
     /// <summary>Uses what the player aims at: the Use key on an interactable, holding it repeats.</summary>
@@ -947,6 +1003,13 @@ public class Player : Humanoid
 
     private void UpdateMovement(float dt)
     {
+        if (m_doodadController is ShipControlls helm)
+        {
+            // At the helm the movement keys steer the ship, and the player rides at the helm.
+            helm.ApplyControlls(m_moveDir);
+            transform.position = helm.transform.position;
+            return;
+        }
         Vector3 move = m_moveDir;
         bool running = CheckRun(move, dt);
         float speed = running ? m_runSpeed : m_walkSpeed;
@@ -994,23 +1057,30 @@ public class Player : Humanoid
         m_bowDraw += dt;
     }
 
-    /// <summary>Loading a crossbow drains stamina by the second until it is loaded.</summary>
+    /// <summary>Loading a crossbow drains stamina by the second over its reload time; then it is loaded.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWeaponLoading(ItemDrop.ItemData weapon, float dt)
     {
-        if (m_weaponLoaded) return;
+        if (!m_reloading) return;
         UseStamina(weapon.m_shared.m_attack.m_reloadStaminaDrain * dt);
+        m_reloadTimer += dt;
+        if (m_reloadTimer < weapon.m_shared.m_attack.m_reloadTime) return;
+        m_reloading = false;
+        m_weaponLoaded = true;
     }
 
-    /// <summary>Starting a reload needs the reload's stamina and eitr at hand.</summary>
+    /// <summary>Starts a reload: it needs the reload's stamina at hand and pays its eitr up front.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool QueueReloadAction()
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || m_weaponLoaded) return false;
+        if (weapon == null || m_weaponLoaded || m_reloading) return false;
         Attack attack = weapon.m_shared.m_attack;
-        if (!HaveStamina(attack.m_reloadStaminaDrain) || !HaveEitr(attack.m_reloadEitrDrain)) return false;
-        m_weaponLoaded = true;
+        float eitr = attack.m_reloadEitrDrain;
+        if (!HaveStamina(attack.m_reloadStaminaDrain) || !HaveEitr(eitr)) return false;
+        UseEitr(eitr);
+        m_reloading = true;
+        m_reloadTimer = 0f;
         return true;
     }
 
@@ -1428,14 +1498,18 @@ public class StatusEffect : ScriptableObject
     public bool m_hidden;
     public float m_cooldown;
     public float m_ttl;
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
+    public string m_startMessage = "";
     public Character m_character;
     protected float m_time;
 
     public int NameHash() => name.GetStableHashCode();
 
+    /// <summary>The effect starts on a character, who is told so when it has a start message.</summary>
     public virtual void Setup(Character character)
     {
         m_character = character;
+        if (m_startMessage.Length > 0) character.Message(m_startMessageType, m_startMessage);
     }
 
     public virtual void UpdateStatusEffect(float dt)
@@ -1509,6 +1583,7 @@ public class SEMan
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
     public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();
     public static readonly int s_statusEffectShelter = "Shelter".GetStableHashCode();
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
 
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly Character m_character;

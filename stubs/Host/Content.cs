@@ -33,11 +33,15 @@ namespace Host
             Words();
             Effects();
             Items();
+            Equipment();
             Pieces();
             Creatures();
             PlayerPrefab();
             Mounts();
             Recipes();
+            Gameplay();
+            Messages();
+            Standing();
         }
 
         private static void Words()
@@ -219,6 +223,7 @@ namespace Host
             shared.m_description = "$" + token + "_description";
             shared.m_itemType = type;
             shared.m_icons = new[] { Icon(prefab) };
+            drop.m_itemData.m_dropPrefab = drop.gameObject;
             setup?.Invoke(shared);
             db.m_items.Add(drop.gameObject);
             return drop;
