@@ -619,6 +619,13 @@ public class Player : Humanoid
         if (!m_skills) m_skills = gameObject.AddComponent<Skills>();
         s_players.Add(this);
         m_stamina = m_maxStamina = m_baseStamina;
+        m_inventory.m_onChanged += OnInventoryChanged;
+    }
+
+    /// <summary>Whatever the player has carried becomes known, so recipes needing it are listed.</summary>
+    private void OnInventoryChanged()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) AddKnownItem(item);
     }
 
     protected override void OnDestroy()

@@ -93,8 +93,8 @@ public class Recipe : ScriptableObject
     public CraftingStation GetRequiredStation(int quality) => m_craftingStation ? m_craftingStation : m_repairStation;
 }
 
-/// <summary>A workbench, forge or similar: recipes that need it are craftable near it.</summary>
-public class CraftingStation : MonoBehaviour
+/// <summary>A workbench, forge or similar: recipes that need it are craftable near it; using it opens the inventory at it.</summary>
+public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public Sprite m_icon;
@@ -117,6 +117,21 @@ public class CraftingStation : MonoBehaviour
     }
 
     public int GetLevel() => 1;
+
+    public string GetHoverName() => m_name;
+
+    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
+
+    /// <summary>The player crafts here: the inventory window opens with this station's recipes.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !(user is Player player)) return false;
+        player.SetCraftingStation(this);
+        if (InventoryGui.instance) InventoryGui.instance.Show(null);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_rangeBuild;
 

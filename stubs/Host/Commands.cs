@@ -123,16 +123,23 @@ namespace Host
             return "spawned " + args[0] + " as " + key + " at " + Format(position);
         }
 
-        /// <summary>The player builds a piece in front of itself, as placing it with the hammer does: it needs and takes the piece's resources.</summary>
+        /// <summary>The player builds a piece in front of itself, as placing it with the hammer does: it needs and takes the piece's resources; it is named as spawn names.</summary>
         private string Build(string name)
         {
             if (RequirePlayer() is string missing) return missing;
             GameObject prefab = ZNetScene.instance.GetPrefab(name);
             Piece piece = prefab ? prefab.GetComponent<Piece>() : null;
             if (!piece) return "no piece " + name;
+            var before = new HashSet<Piece>(UnityEngine.Object.FindObjectsOfType<Piece>());
             bool built = Player.TryPlacePiece(piece);
+            Piece placed = UnityEngine.Object.FindObjectsOfType<Piece>().FirstOrDefault(p => !before.Contains(p));
             EngineHost.Frame();
-            return built ? "" : "cannot build " + name;
+            if (!built || !placed) return "cannot build " + name;
+            // The built piece is named as a spawned one is, so look and put can reach each of several.
+            string key = name;
+            for (int i = 2; named.TryGetValue(key, out GameObject other) && other; i++) key = name + i;
+            named[key] = placed.gameObject;
+            return "built " + name + " as " + key + " at " + Format(placed.transform.position);
         }
 
         private string Move(string[] args)

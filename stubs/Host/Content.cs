@@ -37,6 +37,7 @@ namespace Host
             Creatures();
             PlayerPrefab();
             Recipes();
+            Storage();
         }
 
         private static void Words()

@@ -90,7 +90,7 @@ namespace Jotunn.Managers
         {
             Reset();
             map = Minimap.instance;
-            OverlayPanel = new GameObject("JotunnMapOverlays");
+            OverlayPanel = new GameObject("JotunnMapOverlays", typeof(RectTransform));
             OverlayPanel.transform.SetParent(map.m_largeRoot ? map.m_largeRoot.transform : map.transform, false);
         }
 
