@@ -1788,9 +1788,13 @@ public class ZSyncTransform : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
     }
 
+    /// <summary>The owner writes the place into the record; on other hosts the object follows it.</summary>
     private void LateUpdate()
     {
         SyncNow();
+        if (!m_nview || !m_nview.IsValid() || m_nview.IsOwner()) return;
+        transform.position = m_nview.GetZDO().GetPosition();
+        transform.rotation = m_nview.GetZDO().GetRotation();
     }
 
     public void SyncNow()

@@ -352,6 +352,7 @@ public class ZNet : MonoBehaviour
             while (m_peers.Contains(peer) && (pkg = peer.m_socket.Recv()) != null) peer.m_rpc.HandlePackage(pkg);
             if (!open) Disconnect(peer);
         }
+        m_zdoMan.Update();
         UpdatePlayerList();
     }
 
@@ -418,7 +419,49 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Add(peer);
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => m_zdoMan.RPC_ZDOData(peer, pkg));
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => RPC_RoutedRPC(pkg));
         if (!m_isServer) SendPeerInfo(peer.m_rpc);
+    }
+
+    /// <summary>
+    /// Sends an object's call to the host that owns it: straight to it when connected, else
+    /// through the server, which passes it on.
+    /// </summary>
+    internal void RouteRPC(long target, ZDOID id, int methodHash, object[] parameters)
+    {
+        var args = new ZPackage();
+        foreach (object parameter in parameters) args.WriteObject(parameter);
+        var pkg = new ZPackage();
+        pkg.Write(GetUID());
+        pkg.Write(target);
+        pkg.Write(id);
+        pkg.Write(methodHash);
+        pkg.Write(args);
+        Forward(target, pkg);
+    }
+
+    private void Forward(long target, ZPackage pkg)
+    {
+        ZNetPeer peer = GetPeer(target) ?? GetServerPeer();
+        if (peer != null && peer.IsReady()) peer.m_rpc.Invoke("RoutedRPC", pkg);
+    }
+
+    /// <summary>A routed call: run by the object here when this host is its target, else passed on by the server.</summary>
+    private void RPC_RoutedRPC(ZPackage pkg)
+    {
+        long sender = pkg.ReadLong();
+        long target = pkg.ReadLong();
+        ZDOID id = pkg.ReadZDOID();
+        int methodHash = pkg.ReadInt();
+        ZPackage args = pkg.ReadPackage();
+        if (target != GetUID())
+        {
+            if (m_isServer) Forward(target, new ZPackage(pkg.GetArray()));
+            return;
+        }
+        ZNetView view = ZNetScene.instance ? ZNetScene.instance.FindInstance(ZDOMan.instance.GetZDO(id)) : null;
+        if (view) view.HandleRoutedRPC(sender, methodHash, args);
     }
 
     private void SendPeerInfo(ZRpc rpc)
@@ -459,6 +502,7 @@ public class ZNet : MonoBehaviour
     {
         if (!m_peers.Remove(peer)) return;
         peer.Dispose();
+        m_zdoMan.RemovePeer(peer.m_uid);
     }
 
     /// <summary>Writes the world's records to its file under the save folder.</summary>
@@ -504,7 +548,10 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-/// <summary>A world record: an object's prefab, place, owner and named values.</summary>
+/// <summary>
+/// A world record: an object's prefab, place, owner and named values. Each change raises its
+/// revision, so the hosts that hold a copy are sent the newer record.
+/// </summary>
 public class ZDO
 {
     public ZDOID m_uid;
@@ -518,6 +565,12 @@ public class ZDO
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vectors = new Dictionary<int, Vector3>();
 
+    /// <summary>Raised by every change made here; a received record carries its sender's.</summary>
+    internal uint m_dataRevision;
+
+    /// <summary>Set when this host hands its ownership to another, so that change is still sent.</summary>
+    internal bool m_handedOver;
+
     public ZDO(ZDOID id, Vector3 position)
     {
         m_uid = id;
@@ -527,22 +580,43 @@ public class ZDO
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
+    public void SetPosition(Vector3 position) => Change(ref m_position, position);
     public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rotation) => m_rotation = rotation;
+    public void SetRotation(Quaternion rotation) => Change(ref m_rotation, rotation);
     public long GetOwner() => m_owner;
-    public void SetOwner(long owner) => m_owner = owner;
+
+    public void SetOwner(long owner)
+    {
+        if (m_owner == owner) return;
+        if (IsOwner()) m_handedOver = true;
+        Change(ref m_owner, owner);
+    }
+
     public bool IsOwner() => m_owner == ZNet.GetUID();
     public bool HasOwner() => m_owner != 0L;
 
-    public void Set(int hash, float value) => m_floats[hash] = value;
-    public void Set(int hash, int value) => m_ints[hash] = value;
-    public void Set(int hash, long value) => m_longs[hash] = value;
-    public void Set(int hash, string value) => m_strings[hash] = value;
-    public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
-    public void Set(int hash, Vector3 value) => m_vectors[hash] = value;
+    public void Set(int hash, float value) => Change(m_floats, hash, value);
+    public void Set(int hash, int value) => Change(m_ints, hash, value);
+    public void Set(int hash, long value) => Change(m_longs, hash, value);
+    public void Set(int hash, string value) => Change(m_strings, hash, value);
+    public void Set(int hash, bool value) => Change(m_ints, hash, value ? 1 : 0);
+    public void Set(int hash, Vector3 value) => Change(m_vectors, hash, value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+
+    private void Change<T>(ref T field, T value)
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value)) return;
+        field = value;
+        m_dataRevision++;
+    }
+
+    private void Change<T>(Dictionary<int, T> values, int hash, T value)
+    {
+        if (values.TryGetValue(hash, out T old) && EqualityComparer<T>.Default.Equals(old, value)) return;
+        values[hash] = value;
+        m_dataRevision++;
+    }
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float value) ? value : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int value) ? value : defaultValue;
@@ -569,6 +643,32 @@ public class ZDO
         foreach (var pair in m_strings) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
         pkg.Write(m_vectors.Count);
         foreach (var pair in m_vectors) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+    }
+
+    /// <summary>Reads what Save wrote after the id, replacing this record's values.</summary>
+    internal void Load(ZPackage pkg, uint revision)
+    {
+        m_prefab = pkg.ReadInt();
+        m_position = pkg.ReadVector3();
+        m_rotation = pkg.ReadQuaternion();
+        m_owner = pkg.ReadLong();
+        Read(pkg, m_floats, pkg.ReadSingle);
+        Read(pkg, m_ints, pkg.ReadInt);
+        Read(pkg, m_longs, pkg.ReadLong);
+        Read(pkg, m_strings, pkg.ReadString);
+        Read(pkg, m_vectors, pkg.ReadVector3);
+        m_dataRevision = revision;
+        m_handedOver = false;
+    }
+
+    private static void Read<T>(ZPackage pkg, Dictionary<int, T> values, Func<T> read)
+    {
+        values.Clear();
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            int key = pkg.ReadInt();
+            values[key] = read();
+        }
     }
 }
 
@@ -611,6 +711,7 @@ public class ZDOMan
     private readonly long m_sessionID;
     private uint m_nextUid = 1;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    private readonly Dictionary<long, Dictionary<ZDOID, uint>> m_sent = new Dictionary<long, Dictionary<ZDOID, uint>>();
 
     public ZDOMan(long sessionID)
     {
@@ -642,13 +743,98 @@ public class ZDOMan
 
     public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
 
-    /// <summary>Nothing is sent between processes yet: every record already lives here.</summary>
+    /// <summary>Sends the record to every connected host now.</summary>
     public void ForceSendZDO(ZDOID id)
     {
+        foreach (ZNetPeer peer in ZNet.instance.GetPeers()) ForceSendZDO(peer.m_uid, id);
     }
 
+    /// <summary>Sends the record to that host now, whatever it was sent before.</summary>
     public void ForceSendZDO(long peerID, ZDOID id)
     {
+        ZNetPeer peer = ZNet.instance ? ZNet.instance.GetPeer(peerID) : null;
+        ZDO zdo = GetZDO(id);
+        if (peer == null || !peer.IsReady() || zdo == null) return;
+        SendZDOs(peer, new List<ZDO> { zdo });
+    }
+
+    /// <summary>
+    /// Sends each connected host the records that changed since it was last sent them: those this
+    /// host owns or just handed over, and on the server those of other hosts (never back to the
+    /// host that owns one).
+    /// </summary>
+    internal void Update()
+    {
+        if (ZNet.instance == null) return;
+        var handed = new List<ZDO>();
+        foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+        {
+            if (!peer.IsReady()) continue;
+            Dictionary<ZDOID, uint> sent = Sent(peer.m_uid);
+            var changed = new List<ZDO>();
+            foreach (ZDO zdo in m_objectsByID.Values)
+            {
+                bool ours = zdo.IsOwner() || zdo.m_handedOver || ZNet.instance.IsServer() && zdo.GetOwner() != peer.m_uid;
+                if (ours && (!sent.TryGetValue(zdo.m_uid, out uint revision) || revision != zdo.m_dataRevision)) changed.Add(zdo);
+            }
+            if (changed.Count > 0) SendZDOs(peer, changed);
+            handed.AddRange(changed.FindAll(zdo => zdo.m_handedOver));
+        }
+        foreach (ZDO zdo in handed) zdo.m_handedOver = false;
+    }
+
+    private Dictionary<ZDOID, uint> Sent(long peer)
+    {
+        if (!m_sent.TryGetValue(peer, out Dictionary<ZDOID, uint> sent)) m_sent[peer] = sent = new Dictionary<ZDOID, uint>();
+        return sent;
+    }
+
+    private void SendZDOs(ZNetPeer peer, List<ZDO> zdos)
+    {
+        Dictionary<ZDOID, uint> sent = Sent(peer.m_uid);
+        var pkg = new ZPackage();
+        pkg.Write(zdos.Count);
+        foreach (ZDO zdo in zdos)
+        {
+            pkg.Write(zdo.m_dataRevision);
+            zdo.Save(pkg);
+            sent[zdo.m_uid] = zdo.m_dataRevision;
+        }
+        peer.m_rpc.Invoke("ZDOData", pkg);
+    }
+
+    /// <summary>
+    /// Takes records another host sent: a new one is added and its object made; a known one is
+    /// replaced unless this host owns it and holds a revision as new.
+    /// </summary>
+    internal void RPC_ZDOData(ZNetPeer peer, ZPackage pkg)
+    {
+        Dictionary<ZDOID, uint> sent = Sent(peer.m_uid);
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            uint revision = pkg.ReadUInt();
+            ZDOID id = pkg.ReadZDOID();
+            ZDO zdo = GetZDO(id);
+            bool fresh = zdo == null;
+            if (fresh) zdo = new ZDO(id, Vector3.zero);
+            else if (zdo.IsOwner() && revision <= zdo.m_dataRevision) zdo = new ZDO(id, Vector3.zero);
+            zdo.Load(pkg, revision);
+            sent[id] = revision;
+            if (!fresh || m_objectsByID.ContainsKey(id)) continue;
+            m_objectsByID[id] = zdo;
+            if (ZNetScene.instance) ZNetScene.instance.CreateObject(zdo);
+        }
+    }
+
+    /// <summary>A host that left: the objects it owned that do not persist (its character) go with it.</summary>
+    internal void RemovePeer(long peer)
+    {
+        m_sent.Remove(peer);
+        foreach (ZDO zdo in new List<ZDO>(m_objectsByID.Values))
+        {
+            ZNetView view = zdo.GetOwner() == peer && ZNetScene.instance ? ZNetScene.instance.FindInstance(zdo) : null;
+            if (view && !view.m_persistent) ZNetScene.instance.Destroy(view.gameObject);
+        }
     }
 
     public void RequestZDO(ZDOID id)
@@ -708,8 +894,18 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private readonly Dictionary<int, (Type[] Args, Action<long, object[]> Call)> m_functions = new Dictionary<int, (Type[], Action<long, object[]>)>();
 
+    /// <summary>The received record an object made by ZNetScene.CreateObject takes, instead of a new one.</summary>
+    internal static ZDO m_initZDO;
+
     private void Awake()
     {
+        if (m_initZDO != null)
+        {
+            m_zdo = m_initZDO;
+            m_initZDO = null;
+            ZNetScene.instance.AddInstance(m_zdo, this);
+            return;
+        }
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.SetRotation(transform.rotation);
@@ -742,11 +938,19 @@ public class ZNetView : MonoBehaviour
 
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
-    /// <summary>Calls the object's handler as its owner would receive it; the sender is this peer.</summary>
+    /// <summary>Calls the object's handler on the host that owns it (here, or sent there); the sender is this peer.</summary>
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (m_zdo == null) return;
-        HandleRoutedRPC(ZNet.GetUID(), method.GetStableHashCode(), parameters);
+        if (m_zdo.IsOwner() || !ZNet.instance) HandleRoutedRPC(ZNet.GetUID(), method.GetStableHashCode(), parameters);
+        else ZNet.instance.RouteRPC(m_zdo.GetOwner(), m_zdo.m_uid, method.GetStableHashCode(), parameters);
+    }
+
+    /// <summary>A call that came from another host: its arguments are read as the handler takes them.</summary>
+    internal void HandleRoutedRPC(long sender, int methodHash, ZPackage args)
+    {
+        if (!m_functions.TryGetValue(methodHash, out var function)) return;
+        function.Call(sender, Array.ConvertAll(function.Args, type => args.ReadObject(type)));
     }
 
     /// <summary>Runs a registered handler with the caller's id and arguments.</summary>
@@ -809,6 +1013,22 @@ public class ZNetScene : MonoBehaviour
         ZDO zdo = ZDOMan.instance?.GetZDO(id);
         ZNetView view = FindInstance(zdo);
         return view ? view.gameObject : null;
+    }
+
+    /// <summary>Makes the object of a record another host sent, from its prefab at its place.</summary>
+    internal void CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (!prefab) return;
+        ZNetView.m_initZDO = zdo;
+        try
+        {
+            UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        }
+        finally
+        {
+            ZNetView.m_initZDO = null;
+        }
     }
 
     /// <summary>Destroys a world object and its record.</summary>

@@ -182,6 +182,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (m_nview && m_nview.IsValid()) Load();
     }
 
+    /// <summary>Items another host changed in the record are read in.</summary>
+    private void Update()
+    {
+        if (m_nview && m_nview.IsValid()) Load();
+    }
+
     public Inventory GetInventory() => m_inventory;
 
     public string GetHoverName() => m_name;

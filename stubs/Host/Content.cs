@@ -157,6 +157,8 @@ namespace Host
                 string token = type.ToString().ToLowerInvariant();
                 skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_icon = Icon("skill_" + token), m_description = "$skill_" + token + "_description" });
             }
+            // A character goes with its player; it is not kept in the world.
+            player.GetComponent<ZNetView>().m_persistent = false;
             Player body = player.GetComponent<Player>();
             body.m_name = "Human";
             body.m_tombstone = Prefabs["Player_tombstone"];

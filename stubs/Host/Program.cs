@@ -7,7 +7,7 @@ namespace Host
 {
     public static class Program
     {
-        /// <summary>dotnet run --project stubs/Host -- [--dir DIR] [--headless] [--no-jotunn] [--plugin PATH] [--server PORT | --connect PORT] [script]</summary>
+        /// <summary>dotnet run --project stubs/Host -- [--dir DIR] [--headless] [--no-jotunn] [--plugin PATH] [--server PORT | --connect PORT] [--character NAME] [script]</summary>
         public static int Main(string[] args)
         {
             SessionOptions options = SessionOptions.Parse(args, out string script);

@@ -34,10 +34,13 @@ namespace Host
         /// <summary>A port on this machine whose server this session joins as a client (0: none).</summary>
         public int Connect;
 
+        /// <summary>The character played, as picked at the start (its profile, so its player id).</summary>
+        public string Character = "Host";
+
         /// <summary>Whether this session talks to another host; its frames then keep real time.</summary>
         public bool Networked => Server > 0 || Connect > 0;
 
-        /// <summary>Reads --dir DIR, --headless, --no-jotunn, --plugin PATH, --server PORT and --connect PORT; the first other word is the script.</summary>
+        /// <summary>Reads --dir DIR, --headless, --no-jotunn, --plugin PATH, --server PORT, --connect PORT and --character NAME; the first other word is the script.</summary>
         public static SessionOptions Parse(string[] args, out string script)
         {
             var options = new SessionOptions();
@@ -52,6 +55,7 @@ namespace Host
                     case "--plugin": options.Plugins.Add(Assembly.LoadFrom(Path.GetFullPath(args[++i]))); break;
                     case "--server": options.Server = int.Parse(args[++i]); break;
                     case "--connect": options.Connect = int.Parse(args[++i]); break;
+                    case "--character": options.Character = args[++i]; break;
                     default: script = args[i]; break;
                 }
             }
@@ -156,7 +160,7 @@ namespace Host
             camera.AddComponent<Camera>();
             camera.AddComponent<GameCamera>();
             // The game loads the character's profile and gives the new player its saved data.
-            profile = new PlayerProfile("Host");
+            profile = new PlayerProfile(Options.Character);
             profile.Load();
             Game.instance.SetPlayerProfile(profile);
             Vector3 spawn = new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f);

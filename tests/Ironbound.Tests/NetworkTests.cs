@@ -123,7 +123,7 @@ namespace Ironbound.Tests
         }
 
         /// <summary>Runs the session's frames (in real time) until the condition holds.</summary>
-        private static void Until(Session session, Func<bool> done)
+        internal static void Until(Session session, Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
@@ -172,8 +172,8 @@ namespace Ironbound.Tests
             return folder;
         }
 
-        /// <summary>A headless server host in its own process: `dotnet Host.dll --server PORT`, with its output kept.</summary>
-        private sealed class Remote : IDisposable
+        /// <summary>A server host in its own process (headless unless other options are given): `dotnet Host.dll --server PORT`, with its output kept.</summary>
+        internal sealed class Remote : IDisposable
         {
             public readonly int Port;
             public readonly string Dir = NewDir();
@@ -182,7 +182,7 @@ namespace Ironbound.Tests
             private readonly List<string> output = new List<string>();
             private bool disposed;
 
-            public Remote(string cfg, string folder = null)
+            public Remote(string cfg, string folder = null, string options = "--headless")
             {
                 this.folder = folder;
                 var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -191,7 +191,7 @@ namespace Ironbound.Tests
                 listener.Stop();
                 Hosted.Write(Dir, "com.zentafen.ironbound.cfg", cfg);
                 var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Dir };
-                foreach (string arg in new[] { Path.Combine(folder ?? AppContext.BaseDirectory, "Host.dll"), "--dir", Dir, "--headless", "--server", Port.ToString() }) start.ArgumentList.Add(arg);
+                foreach (string arg in new[] { Path.Combine(folder ?? AppContext.BaseDirectory, "Host.dll"), "--dir", Dir, "--server", Port.ToString() }.Concat(options.Split(' ', StringSplitOptions.RemoveEmptyEntries))) start.ArgumentList.Add(arg);
                 process = Process.Start(start);
                 process.OutputDataReceived += (_, e) => { lock (output) if (e.Data != null) output.Add(e.Data); };
                 process.BeginOutputReadLine();
@@ -208,6 +208,22 @@ namespace Ironbound.Tests
             public string[] Output
             {
                 get { lock (output) return output.ToArray(); }
+            }
+
+            /// <summary>Runs a command on the host and returns what it printed, log lines left out.</summary>
+            public string Run(string command)
+            {
+                int from = Output.Length;
+                process.StandardInput.WriteLine(command);
+                process.StandardInput.WriteLine("wait");
+                var clock = Stopwatch.StartNew();
+                string[] lines;
+                while ((lines = Output.Skip(from).SkipWhile(l => l != "> " + command).ToArray()).Length == 0 || !lines.Skip(1).Contains("> wait"))
+                {
+                    if (clock.Elapsed.TotalSeconds > 20 || process.HasExited) throw new TimeoutException("the server host did not run " + command);
+                    System.Threading.Thread.Sleep(20);
+                }
+                return string.Join("\n", lines.Skip(1).TakeWhile(l => l != "> wait").Where(l => !l.StartsWith("[")));
             }
 
             /// <summary>Quits the host; one that does not end by itself is killed.</summary>

@@ -39,6 +39,46 @@ namespace Ironbound.Tests
             Assert.Contains("\"0 chests in range\"", s.Run("ui Status"));
         }
 
+        /// <summary>
+        /// Another host's chest is asked for: quick stack waits for it, its owner hands it over,
+        /// and what moves into it shows on the owner's host.
+        /// </summary>
+        [Fact]
+        public void AnotherHostsChestIsHandedOverWhenAskedFor()
+        {
+            using var owner = new NetworkTests.Remote("", options: "--character Owner");
+            foreach (string line in new[] { "give Wood 10", "build piece_chest_wood", "put piece_chest_wood Wood 10" }) owner.Run(line);
+            using var s = Hosted.Start(setup: o => { o.Connect = owner.Port; o.Character = "Guest"; });
+            NetworkTests.Until(s, () => s.Run("inv piece_chest_wood") == "Wood (0, 1) x10 q1");
+            s.Run("give Wood 5");
+            s.Run("key Tab");
+            s.Run("click Quick Stack: All");
+            Assert.Contains("\"Waiting for a chest\"", s.Run("ui Status"));
+            NetworkTests.Until(s, () => s.Find("piece_chest_wood").GetComponent<ZNetView>().IsOwner());
+            s.Run("click Quick Stack: All");
+            Assert.Contains("\"5 items → 1 chest\"", s.Run("ui Status"));
+            s.Run("wait 0.2");
+            Assert.Equal("Wood (0, 1) x15 q1", owner.Run("inv piece_chest_wood"));
+        }
+
+        /// <summary>A chest whose owner never answers (its host runs without the plug-in) holds the craft, which gives up after 8 s.</summary>
+        [Fact]
+        public void CraftWaitsForAnUnansweredChestThenGivesUp()
+        {
+            using var owner = new NetworkTests.Remote("", options: "--character Owner --no-jotunn");
+            foreach (string line in new[] { "give Wood 10", "build piece_chest_wood", "put piece_chest_wood Wood 10" }) owner.Run(line);
+            using var s = Hosted.Start(setup: o => { o.Connect = owner.Port; o.Character = "Guest"; });
+            NetworkTests.Until(s, () => s.Run("inv piece_chest_wood") == "Wood (0, 1) x10 q1");
+            foreach (string line in new[] { "give Wood 10", "move 3 31 0", "build piece_workbench", "look piece_workbench", "key E", "click Recipe Recipe_ShieldWood", "click CraftButton", "wait 1" }) s.Run(line);
+            Assert.Contains("\"Ironbound: waiting for access to a shared chest.\"", s.Run("ui CenterMessage"));
+            Assert.Contains("CraftProgress", s.Run("ui CraftProgress"));
+            s.Run("wait 7.5");
+            Assert.Contains("\"Ironbound: chest access timed out. Check that every player and the server use the same mod build, then retry.\"", s.Run("ui CenterMessage"));
+            Assert.Equal("no visible UI object CraftProgress", s.Run("ui CraftProgress"));
+            Assert.Equal("empty", s.Run("inv"));
+            Assert.Equal("Wood (0, 1) x10 q1", s.Run("inv piece_chest_wood"));
+        }
+
         [Fact]
         public void CraftingAndBuildingTakeCarriedItemsFirstThenTheNearestChests()
         {
@@ -126,9 +166,9 @@ namespace Ironbound.Tests
             Assert.Equal("no visible UI object Search Modal", s.Run("ui Search Modal"));
         }
 
-        /// <summary>The trail leads to the chosen chest and ends when that chest is opened or the player dies.</summary>
+        /// <summary>The trail leads to the chosen chest and ends when that chest is opened, the player dies, its time is up or access is lost.</summary>
         [Fact]
-        public void GuideTrailRunsUntilTheChestOpensOrThePlayerDies()
+        public void GuideTrailEndsWhenTheChestOpensThePlayerDiesTimeIsUpOrAccessIsLost()
         {
             using var s = Chests();
             Choose(s, "DownArrow");
@@ -147,6 +187,13 @@ namespace Ironbound.Tests
             Assert.Equal("no visible UI object Chest Guide", s.Run("ui Chest Guide"));
             Choose(s, "Return");
             s.Run("wait 20");
+            Assert.Equal("no visible UI object Chest Guide", s.Run("ui Chest Guide"));
+            // Access lost: a ward of another's is set up over the chests.
+            Choose(s, "Return");
+            s.Run("spawn guard_stone ward 0 31 -10");
+            Assert.Contains("Magic Trail [", s.Run("ui Chest Guide"));
+            s.Find("ward").GetComponent<PrivateArea>().SetEnabled(true);
+            s.Run("wait");
             Assert.Equal("no visible UI object Chest Guide", s.Run("ui Chest Guide"));
         }
 
