@@ -108,6 +108,21 @@ namespace Ironbound.Tests
             Assert.Equal("cannot build piece_workbench", s.Run("build piece_workbench"));
         }
 
+        [Fact]
+        public void SmelterTakesOreAndFuelFromChests()
+        {
+            using var s = Hosted.Start();
+            foreach (string line in new[] { "give Wood 10", "build piece_chest_wood", "put piece_chest_wood CopperOre 3", "put piece_chest_wood Coal 4", "give Coal 1", "spawn smelter 3 31 0",
+                "look smelter/ore", "key E", "look smelter/fuel", "key E", "key E" }) s.Run(line);
+            Assert.StartsWith("Smelter ( 1/10 )", s.Run("look smelter/ore"));
+            Assert.StartsWith("Smelter ( Coal 2/20 )", s.Run("look smelter/fuel"));
+            Assert.Equal("empty", s.Run("inv"));
+            Assert.Equal("CopperOre (0, 1) x2 q1\nCoal (1, 1) x3 q1", s.Run("inv piece_chest_wood"));
+            Setting<bool>("QualityOfLife.NearbyChests", "Enabled").Value = false;
+            s.Run("key E");
+            Assert.StartsWith("Smelter ( Coal 2/20 )", s.Run("look smelter/fuel"));
+        }
+
         /// <summary>A taking that the chests cannot cover in full takes nothing at all.</summary>
         [Fact]
         public void ShortTakingTakesNothing()
@@ -201,7 +216,7 @@ namespace Ironbound.Tests
         public void MapMarkerShowsAtTheGuidedChestWhileTheTrailRuns()
         {
             using var s = Chests("[QualityOfLife.NearbyChests]\nChestSearchMarker = true\n");
-            Choose(s, "DownArrow");
+            Choose(s, "Result 1");
             s.Run("key M");
             Assert.Contains("Ironbound Chest Search [100x100] texture=Ironbound Chest Search", s.Run("ui JotunnMapOverlays"));
             var overlay = MinimapManager.Instance.GetMapOverlay("Ironbound Chest Search");
@@ -214,14 +229,18 @@ namespace Ironbound.Tests
         [Fact]
         public void PowerKeyIsHeldBackWithTheSearch()
         {
-            using var s = Chests();
-            s.Player.SetGuardianPower("GP_Eikthyr");
+            using var s = Hosted.Start();
+            s.Run("spawn BossStone_Eikthyr stone 0 31 2");
+            s.Run("look stone");
+            s.Run("key E");
             s.Run("key LeftControl+F");
             s.Run("key F");
+            // The game's power call itself is refused while the search is open.
+            Assert.False(s.Player.StartGuardianPower());
+            s.Run("key LeftControl+F");
             Assert.Contains("effects none", s.Run("player"));
-            s.Run("key Escape");
             s.Run("key F");
-            Assert.Contains("effects GP_Eikthyr", s.Run("player"));
+            Assert.Contains("effects GP_Eikthyr 10:00", s.Run("player"));
         }
 
         [Fact]
@@ -258,13 +277,18 @@ namespace Ironbound.Tests
             return s;
         }
 
-        /// <summary>Searches for wood and chooses a row with the key given (Return: the nearest, DownArrow: the next).</summary>
-        private static void Choose(Session s, string key)
+        /// <summary>Searches for wood and chooses a row: with a key (Return: the nearest, DownArrow: the next) or a click on the row named.</summary>
+        private static void Choose(Session s, string how)
         {
             s.Run("key LeftControl+F");
             s.Run("type wood");
             s.Run("wait 0.1");
-            if (key != "Return") s.Run("key " + key);
+            if (how.StartsWith("Result"))
+            {
+                s.Run("click " + how);
+                return;
+            }
+            if (how != "Return") s.Run("key " + how);
             s.Run("key Return");
         }
 
