@@ -636,8 +636,12 @@ public class Player : Humanoid
         m_inventory.m_onChanged += OnInventoryChanged;
     }
 
-    /// <summary>Whatever is carried may teach recipes.</summary>
-    private void OnInventoryChanged() => UpdateKnownRecipesList();
+    /// <summary>Whatever the player has carried becomes known, and may teach recipes.</summary>
+    private void OnInventoryChanged()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) AddKnownItem(item);
+        UpdateKnownRecipesList();
+    }
 
     /// <summary>A recipe is learned once any of each of its materials is at hand.</summary>
     private void UpdateKnownRecipesList()
@@ -1883,15 +1887,13 @@ public class ZSyncTransform : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
     }
 
-    /// <summary>The owner writes the object's place to its record; on other peers the object follows the record.</summary>
+    /// <summary>The owner writes the place into the record; on other hosts the object follows it.</summary>
     private void LateUpdate()
     {
-        if (m_nview && m_nview.IsValid() && !m_nview.IsOwner())
-        {
-            transform.SetPositionAndRotation(m_nview.GetZDO().GetPosition(), m_nview.GetZDO().GetRotation());
-            return;
-        }
         SyncNow();
+        if (!m_nview || !m_nview.IsValid() || m_nview.IsOwner()) return;
+        transform.position = m_nview.GetZDO().GetPosition();
+        transform.rotation = m_nview.GetZDO().GetRotation();
     }
 
     public void SyncNow()

@@ -42,6 +42,7 @@ namespace Host
             Gameplay();
             Messages();
             Standing();
+            Storage();
         }
 
         private static void Words()
@@ -154,8 +155,6 @@ namespace Host
         private static void PlayerPrefab()
         {
             var player = Prefab("Player", typeof(ZNetView), typeof(Skills), typeof(Player), typeof(PlayerController), typeof(VisEquipment), typeof(ZSyncTransform));
-            // A player's record goes with its peer and is not kept in the world save.
-            player.GetComponent<ZNetView>().m_persistent = false;
             Skills skills = player.GetComponent<Skills>();
             foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
             {
@@ -163,6 +162,8 @@ namespace Host
                 string token = type.ToString().ToLowerInvariant();
                 skills.m_skills.Add(new Skills.SkillDef { m_skill = type, m_icon = Icon("skill_" + token), m_description = "$skill_" + token + "_description" });
             }
+            // A character goes with its player; it is not kept in the world.
+            player.GetComponent<ZNetView>().m_persistent = false;
             Player body = player.GetComponent<Player>();
             body.m_name = "Human";
             body.m_tombstone = Prefabs["Player_tombstone"];

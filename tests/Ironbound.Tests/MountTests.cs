@@ -12,6 +12,7 @@ namespace Ironbound.Tests
     {
         private const string Quick = "[QualityOfLife.Mounts]\nCombatQuietSeconds = 5\nSummonCooldownSeconds = 5\n";
 
+        /// <summary>An unsaddled tame takes no bind; Riding XP comes with the first bond to an animal only.</summary>
         [Fact]
         public void HoldingTheBindKeyBindsAndHoldingAgainReleases()
         {
@@ -37,6 +38,21 @@ namespace Ironbound.Tests
             Bind(s);
             Assert.Equal("Mount bound. Whistle outdoors to call it.", Said());
             Assert.Equal(0.5f, Riding(s));
+        }
+
+        /// <summary>A tame inside a ward the player is not let into is not bound, and the player is told why.</summary>
+        [Fact]
+        public void BindInsideAnothersWardIsRefusedWithTheReason()
+        {
+            using var s = Hosted.Start();
+            s.Run("spawn Lox Lox 3 31 0");
+            Tame(s);
+            Saddle(s);
+            s.Run("spawn guard_stone ward 0 31 -10");
+            s.Find("ward").GetComponent<PrivateArea>().SetEnabled(true);
+            Bind(s);
+            Assert.Equal("That mount is inside a protected area.", Said());
+            Assert.False(File.Exists(Path.Combine(s.Options.Dir, "ragnarok", "mount-bonds", "1.txt")));
         }
 
         [Fact]
@@ -172,8 +188,8 @@ namespace Ironbound.Tests
         [Fact]
         public void ClientBindsAndWhistlesThroughTheServer()
         {
-            using var server = new NetworkTests.Remote("", headless: false);
-            foreach (string command in new[] { "spawn Lox Lox 3 31 0", "console tame", "key F5", "give SaddleLox", "look Lox", "use SaddleLox" }) server.Send(command);
+            using var server = new NetworkTests.Remote("", options: "");
+            foreach (string command in new[] { "spawn Lox Lox 3 31 0", "console tame", "key F5", "give SaddleLox", "look Lox", "use SaddleLox" }) server.Run(command);
             using var s = Hosted.Start(setup: o => o.Connect = server.Port);
             Until(s, () => s.Log.Contains("[Info: Ironbound] Mount server handshake received.") && Lox(s) && s.Run("look Lox").Contains("Bind mount"));
             Bind(s);
