@@ -224,6 +224,7 @@ namespace Ironbound
             window = new ConfigWindow(Config, ui, theme, PluginVersion, ChestsInRange, jotunn);
             // When Jotunn rebuilds the GUI, the settings window is closed.
             if (jotunn != null) jotunn.GuiRecreated = () => window?.SetOpen(false);
+            window.AddAction("HUD", "Preview HUD", "Draws the whole Ironbound HUD on sample values over the screen, in either style. Press again to hide it.", () => hud.Preview = !hud.Preview);
             window.AddAction("HUD.Notifications", "Test notifications", "Sends a sample unlock and two small messages through Valheim, so they show in the style that is on. In a world only.", NotificationFeed.Test);
             // Sends with ZDOID.None, so the release is not tied to a nearby mount instance.
             window.AddAction("QualityOfLife.Mounts", "Release mount bond", "Release your bond without approaching the mount. Its saddle and position are preserved.", () => mounts?.Send(MountCommand.Release, ZDOID.None));

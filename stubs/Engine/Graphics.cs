@@ -411,6 +411,8 @@ namespace UnityEngine
             return new Vector3(halfWidth + local.x * scale, halfHeight + local.y * scale, local.z);
         }
 
+        /// <summary>Draws nothing; kept out of line so a hook on it sees every call.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Render() { }
     }
 

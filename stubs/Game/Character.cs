@@ -231,6 +231,10 @@ public class Character : MonoBehaviour, Hoverable
     {
         if (IsDead()) return;
         m_lastHit = hit;
+        // Poison is not dealt at once: it poisons the character, which then takes it over time.
+        float poison = hit.m_damage.m_poison;
+        hit.m_damage.m_poison = 0f;
+        if (poison > 0f && m_seman.AddStatusEffect("Poison".GetStableHashCode(), true) is SE_Poison poisoned) poisoned.AddDamage(poison);
         float damage = Mathf.Max(0f, hit.GetTotalDamage() - GetBodyArmor() * 0.5f);
         SetHealth(GetHealth() - damage);
         OnDamaged(hit, damage);
@@ -375,6 +379,7 @@ public class Humanoid : Character
                 return false;
         }
         item.m_equipped = true;
+        SetupVisEquipment();
         if (triggerEquipEffects) UpdateEquipmentStatusEffects();
         return true;
     }
@@ -405,7 +410,14 @@ public class Humanoid : Character
         if (m_utilityItem == item) m_utilityItem = null;
         if (m_trinketItem == item) m_trinketItem = null;
         item.m_equipped = false;
+        SetupVisEquipment();
         if (triggerEquipEffects) UpdateEquipmentStatusEffects();
+    }
+
+    /// <summary>Tells the visible gear what is worn on the head.</summary>
+    private void SetupVisEquipment()
+    {
+        if (TryGetComponent(out VisEquipment visEquipment)) visEquipment.SetHelmetItem(m_helmetItem != null && m_helmetItem.m_dropPrefab ? m_helmetItem.m_dropPrefab.name : "");
     }
 
     public void UnequipAllItems()
@@ -587,7 +599,6 @@ public class Player : Humanoid
     private float m_eitr;
     private float m_maxEitr;
     private float m_adrenaline;
-    private float m_maxAdrenaline;
     private readonly List<Food> m_foods = new List<Food>();
     private readonly List<EquipQueueEntry> m_equipQueue = new List<EquipQueueEntry>();
     private StatusEffect m_guardianSE;
@@ -611,6 +622,7 @@ public class Player : Humanoid
     private float m_comfortLevel;
     private GameObject m_hovering;
     private float m_foodRegenTimer;
+    private static readonly List<Piece> s_comfortPieces = new List<Piece>();
 
     protected override void Awake()
     {
@@ -669,6 +681,16 @@ public class Player : Humanoid
 
     public Vector3 GetHairColor() => m_hairColor;
 
+    public void SetHair(string hair)
+    {
+        if (TryGetComponent(out VisEquipment visEquipment)) visEquipment.SetHairItem(hair);
+    }
+
+    public void SetBeard(string beard)
+    {
+        if (TryGetComponent(out VisEquipment visEquipment)) visEquipment.SetBeardItem(beard);
+    }
+
     public BiomeData GetCurrentBiomeData() => new BiomeData(m_currentBiome);
 
     public IDoodadController GetDoodadController() => m_doodadController;
@@ -721,8 +743,6 @@ public class Player : Humanoid
 
     public int GetComfortLevel() => (int)m_comfortLevel;
 
-    public void SetComfortLevel(int level) => m_comfortLevel = level;
-
     /// <summary>Mouse movement turns the player's view.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMouseLook(Vector2 mouseLook)
@@ -751,11 +771,10 @@ public class Player : Humanoid
     public override float GetEitr() => m_eitr;
     public override float GetMaxEitr() => m_maxEitr;
     public float GetAdrenaline() => m_adrenaline;
-    public float GetMaxAdrenaline() => m_maxAdrenaline;
+    /// <summary>Adrenaline is held by the worn trinket; without one there is none.</summary>
+    public float GetMaxAdrenaline() => m_trinketItem != null ? m_trinketItem.m_shared.m_maxAdrenaline : 0f;
 
-    public void SetMaxAdrenaline(float max) => m_maxAdrenaline = max;
-
-    public void AddAdrenaline(float amount) => m_adrenaline = Mathf.Clamp(m_adrenaline + amount, 0f, m_maxAdrenaline);
+    public void AddAdrenaline(float amount) => m_adrenaline = Mathf.Clamp(m_adrenaline + amount, 0f, GetMaxAdrenaline());
 
     public override void UseStamina(float stamina)
     {
@@ -894,6 +913,7 @@ public class Player : Humanoid
             UpdateMovement(dt);
         }
         UpdateEquipQueue(dt);
+        UpdateEnvStatusEffects();
         UpdateStats(dt);
         m_seman.Update(dt);
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
@@ -1010,6 +1030,8 @@ public class Player : Humanoid
         if (m_staminaRegenTimer > 0f) m_staminaRegenTimer -= dt;
         else if (m_stamina < m_maxStamina) m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt * Game.m_staminaRate);
         if (m_eitr < m_maxEitr) m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * dt);
+        // Adrenaline ebbs away once the fight is over, half a point a second.
+        if (m_adrenaline > 0f) m_adrenaline = Mathf.Max(0f, m_adrenaline - dt * 0.5f);
         bool changed = false;
         for (int i = m_foods.Count - 1; i >= 0; i--)
         {
@@ -1028,6 +1050,26 @@ public class Player : Humanoid
         float multiplier = 1f;
         m_seman.ModifyHealthRegen(ref multiplier);
         Heal(regen * multiplier);
+    }
+
+    /// <summary>Warmth by a burning fire (the campfire comfort source), and the comfort of the pieces around: one, plus theirs.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateEnvStatusEffects()
+    {
+        s_comfortPieces.Clear();
+        Piece.GetAllComfortPiecesInRadius(transform.position, 10f, s_comfortPieces);
+        int comfort = 1;
+        bool warm = false;
+        foreach (Piece piece in s_comfortPieces)
+        {
+            comfort += piece.m_comfort;
+            Fireplace fire = piece.GetComponent<Fireplace>();
+            warm |= fire && fire.IsBurning() && Vector3.Distance(fire.transform.position, transform.position) <= 3f;
+        }
+        m_comfortLevel = comfort;
+        if (warm == m_seman.HaveStatusEffect(SEMan.s_statusEffectCampFire)) return;
+        if (warm) m_seman.AddStatusEffect(SEMan.s_statusEffectCampFire);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCampFire, true);
     }
 
     // Guardian power
@@ -1175,7 +1217,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_OnTargeted(long sender, bool sensed, bool alerted)
     {
-        if (alerted && m_maxAdrenaline > 0f) AddAdrenaline(1f);
+        if (alerted && GetMaxAdrenaline() > 0f) AddAdrenaline(1f);
     }
 
     // Messages and death
@@ -1187,7 +1229,7 @@ public class Player : Humanoid
 
     protected override void OnDamaged(HitData hit, float damage)
     {
-        if (damage > 0f && m_maxAdrenaline > 0f) AddAdrenaline(damage * 0.1f);
+        if (damage > 0f && GetMaxAdrenaline() > 0f) AddAdrenaline(damage * 0.1f);
     }
 
     /// <summary>Death: skills drop, the inventory goes into a grave, the player is told.</summary>
@@ -1481,8 +1523,31 @@ public class SE_Stats : StatusEffect
     }
 }
 
+/// <summary>Poison: the damage taken in is dealt over the effect's time, once a second.</summary>
 public class SE_Poison : StatusEffect
 {
+    private float m_damageLeft;
+    private float m_timer;
+
+    /// <summary>More poison adds to what is left and starts the time again.</summary>
+    public void AddDamage(float damage)
+    {
+        m_damageLeft += damage;
+        ResetTime();
+    }
+
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        m_timer += dt;
+        if (m_timer < 1f || m_damageLeft <= 0f || !m_character) return;
+        m_timer -= 1f;
+        float damage = Mathf.Min(m_damageLeft, m_damageLeft / Mathf.Max(1f, m_ttl - m_time));
+        m_damageLeft -= damage;
+        var hit = new HitData { m_point = m_character.transform.position };
+        hit.m_damage.m_damage = damage;
+        m_character.Damage(hit);
+    }
 }
 
 public class SE_Burning : StatusEffect
@@ -1585,7 +1650,10 @@ public class SEMan
     }
 }
 
-/// <summary>The visible gear and hair of a character.</summary>
+/// <summary>
+/// The visible gear and hair of a character: the worn helmet's model hangs from the helmet point,
+/// hair and beard are skinned to the body's bones.
+/// </summary>
 public class VisEquipment : MonoBehaviour
 {
     public SkinnedMeshRenderer m_bodyModel;
@@ -1596,6 +1664,65 @@ public class VisEquipment : MonoBehaviour
     private GameObject m_beardItemInstance;
     private int m_hairItem;
     private int m_beardItem;
+    private int m_helmetItem;
+    private int m_currentHelmetItem;
+    private int m_currentHairItem;
+    private int m_currentBeardItem;
+
+    public void SetHelmetItem(string name) => m_helmetItem = Hash(name);
+
+    public void SetHairItem(string name) => m_hairItem = Hash(name);
+
+    public void SetBeardItem(string name) => m_beardItem = Hash(name);
+
+    private static int Hash(string name) => string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
+
+    private void LateUpdate()
+    {
+        UpdateVisuals();
+    }
+
+    /// <summary>Rebuilds what changed since the last frame.</summary>
+    private void UpdateVisuals()
+    {
+        if (m_currentHelmetItem != m_helmetItem && m_helmet)
+        {
+            m_currentHelmetItem = m_helmetItem;
+            Replace(ref m_helmetItemInstance, AttachItem(m_helmetItem, m_helmet, "attach"));
+        }
+        if (m_currentHairItem != m_hairItem && m_bodyModel)
+        {
+            m_currentHairItem = m_hairItem;
+            Replace(ref m_hairItemInstance, AttachItem(m_hairItem, m_bodyModel.transform.parent, "attach_skin"));
+        }
+        if (m_currentBeardItem != m_beardItem && m_bodyModel)
+        {
+            m_currentBeardItem = m_beardItem;
+            Replace(ref m_beardItemInstance, AttachItem(m_beardItem, m_bodyModel.transform.parent, "attach_skin"));
+        }
+    }
+
+    private static void Replace(ref GameObject instance, GameObject next)
+    {
+        if (instance) Destroy(instance);
+        instance = next;
+    }
+
+    /// <summary>A copy of the item prefab's attach child under the joint; a skinned one takes the body's bones.</summary>
+    private GameObject AttachItem(int hash, Transform joint, string child)
+    {
+        GameObject prefab = hash != 0 && ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(hash) : null;
+        Transform attach = prefab ? prefab.transform.Find(child) : null;
+        if (!attach) return null;
+        GameObject instance = Instantiate(attach.gameObject, joint, false);
+        instance.SetActive(true);
+        foreach (SkinnedMeshRenderer skin in instance.GetComponentsInChildren<SkinnedMeshRenderer>())
+        {
+            skin.bones = m_bodyModel.bones;
+            skin.rootBone = m_bodyModel.rootBone;
+        }
+        return instance;
+    }
 }
 
 /// <summary>A tamed creature's bond: tame state, saddle and feeding.</summary>

@@ -83,6 +83,7 @@ public class ItemDrop : MonoBehaviour
             public float m_foodEitr;
             public float m_foodBurnTime;
             public float m_foodRegen;
+            public float m_maxAdrenaline;
             public string m_ammoType = "";
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
@@ -147,6 +148,7 @@ public class ItemDrop : MonoBehaviour
                 case ItemType.TwoHandedWeapon:
                 case ItemType.TwoHandedWeaponLeft:
                 case ItemType.Torch:
+                case ItemType.Tool:
                 case ItemType.Attach_Atgeir:
                     return true;
                 default:

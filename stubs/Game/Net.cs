@@ -322,6 +322,7 @@ public class ZNet : MonoBehaviour
     private readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
     private ZDOMan m_zdoMan;
     private TcpListener m_listener;
+    private float m_periodicTimer;
 
     private void Awake()
     {
@@ -352,7 +353,60 @@ public class ZNet : MonoBehaviour
             while (m_peers.Contains(peer) && (pkg = peer.m_socket.Recv()) != null) peer.m_rpc.HandlePackage(pkg);
             if (!open) Disconnect(peer);
         }
-        UpdatePlayerList();
+        // A client's list is the one its server sends.
+        if (m_isServer) UpdatePlayerList();
+        m_periodicTimer += Time.deltaTime;
+        if (m_periodicTimer < 1f) return;
+        m_periodicTimer = 0f;
+        SendPeriodicData();
+    }
+
+    /// <summary>Once a second a client tells the server where its player is, and the server sends its clients the player list.</summary>
+    private void SendPeriodicData()
+    {
+        if (!m_isServer)
+        {
+            ZNetPeer server = GetServerPeer();
+            if (server == null || !server.IsReady() || !Player.m_localPlayer) return;
+            var pos = new ZPackage();
+            pos.Write(Player.m_localPlayer.transform.position);
+            // Players here always share their position with the others.
+            pos.Write(true);
+            server.m_rpc.Invoke("RefPos", pos);
+            return;
+        }
+        var list = new ZPackage();
+        list.Write(m_players.Count);
+        foreach (PlayerInfo info in m_players)
+        {
+            list.Write(info.m_name);
+            list.Write(info.m_characterID);
+            list.Write(info.m_publicPosition);
+            list.Write(info.m_position);
+            list.Write(info.m_userId);
+        }
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (peer.IsReady()) peer.m_rpc.Invoke("PlayerList", list);
+        }
+    }
+
+    private void RPC_RefPos(ZRpc rpc, ZPackage pkg)
+    {
+        ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
+        if (peer == null || !m_isServer) return;
+        peer.m_refPos = pkg.ReadVector3();
+        peer.m_publicRefPos = pkg.ReadBool();
+    }
+
+    private void RPC_PlayerList(ZRpc rpc, ZPackage pkg)
+    {
+        if (m_isServer) return;
+        m_players.Clear();
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            m_players.Add(new PlayerInfo { m_name = pkg.ReadString(), m_characterID = pkg.ReadZDOID(), m_publicPosition = pkg.ReadBool(), m_position = pkg.ReadVector3(), m_userId = pkg.ReadLong() });
+        }
     }
 
     /// <summary>Opens this world as a server that players on this machine join at the port.</summary>
@@ -418,6 +472,8 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Add(peer);
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        peer.m_rpc.Register<ZPackage>("RefPos", RPC_RefPos);
+        peer.m_rpc.Register<ZPackage>("PlayerList", RPC_PlayerList);
         if (!m_isServer) SendPeerInfo(peer.m_rpc);
     }
 

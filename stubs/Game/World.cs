@@ -40,12 +40,29 @@ public class Piece : MonoBehaviour
     public bool m_isUpgrade;
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
+    public int m_comfort;
+    private static readonly List<Piece> s_allPieces = new List<Piece>();
     private ZNetView m_nview;
     private long m_creator;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        s_allPieces.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        s_allPieces.Remove(this);
+    }
+
+    /// <summary>The pieces giving comfort within the radius.</summary>
+    public static void GetAllComfortPiecesInRadius(Vector3 point, float radius, List<Piece> pieces)
+    {
+        foreach (Piece piece in s_allPieces)
+        {
+            if (piece.m_comfort > 0 && Vector3.Distance(piece.transform.position, point) <= radius) pieces.Add(piece);
+        }
     }
 
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator) : m_creator;
@@ -780,6 +797,8 @@ public class Fireplace : MonoBehaviour, Interactable
     public float m_maxFuel = 10f;
     private float m_fuel;
 
+    public bool IsBurning() => m_fuel > 0f;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -797,6 +816,27 @@ public class Fireplace : MonoBehaviour, Interactable
         if (item == null || !m_fuelItem || item.m_shared.m_name != m_fuelItem.m_itemData.m_shared.m_name) return false;
         return Interact(user, false, false);
     }
+}
+
+/// <summary>A stand of the sacrificial stones: using it takes up the Forsaken power it holds.</summary>
+public class ItemStand : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "";
+    public StatusEffect m_guardianPower;
+
+    public string GetHoverName() => m_name;
+
+    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $guardianstone_hook_activate";
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !m_guardianPower || !(user is Player player) || player.GetGuardianPowerName() == m_guardianPower.name) return false;
+        player.SetGuardianPower(m_guardianPower.name);
+        player.Message(MessageHud.MessageType.Center, "$guardianstone_hook_power_activate " + m_guardianPower.m_name);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>Anything the game updates through its own loop rather than by message.</summary>

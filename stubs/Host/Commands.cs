@@ -48,7 +48,7 @@ namespace Host
                 case "put": return Put(args);
                 case "equip": return Equip(rest);
                 case "use": return Use(rest);
-                case "hurt": return Hurt(Number(args[0]));
+                case "hurt": return Hurt(Number(args[0]), args.Length > 1 ? args[1] : "damage");
                 case "die": return Die();
                 case "attack": return Attack();
                 case "inv": return rest.Length == 0 ? RequirePlayer() ?? Inventory(Player.GetInventory()) : Inventory(Container(rest)?.GetInventory(), rest);
@@ -238,11 +238,16 @@ namespace Host
             return "";
         }
 
-        private string Hurt(float damage)
+        /// <summary>A hit of one damage type (a DamageTypes field without "m_": damage, poison, fire…), taken as the game takes any hit.</summary>
+        private string Hurt(float damage, string type)
         {
             if (RequirePlayer() is string missing) return missing;
             var hit = new HitData();
-            hit.m_damage.m_damage = damage;
+            object damages = hit.m_damage;
+            System.Reflection.FieldInfo field = typeof(HitData.DamageTypes).GetField("m_" + type.ToLowerInvariant());
+            if (field == null) return "no damage type " + type;
+            field.SetValue(damages, damage);
+            hit.m_damage = (HitData.DamageTypes)damages;
             hit.m_point = Player.transform.position;
             Player.Damage(hit);
             EngineHost.Frame();

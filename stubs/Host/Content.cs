@@ -38,6 +38,7 @@ namespace Host
             Creatures();
             PlayerPrefab();
             Recipes();
+            Hud();
         }
 
         private static void Words()

@@ -34,7 +34,8 @@ namespace Host
             Hud(root);
             MessageHud(root);
             KeyHints(root);
-            HotkeyBar(root);
+            // The hotbar is part of the HUD, so it hides with it.
+            HotkeyBar(global::Hud.instance.m_rootObject.transform);
             InventoryGui(root);
             Minimap(root);
             Menu(root);
@@ -152,6 +153,8 @@ namespace Host
             GameObject go = Screen(parent, "HotKeyBar");
             HotkeyBar bar = go.AddComponent<HotkeyBar>();
             RectTransform element = Node(templates, "HotkeyElement", 0f, 0f, 64f, 64f);
+            // Elements are clicked to use their item.
+            element.gameObject.AddComponent<Button>();
             Image(element, "selected", "selected", 0f, 0f, 70f, 70f);
             Image(element, "icon", null, 0f, 0f, 56f, 56f);
             Text(element, "amount", "", 10f, -22f, 60f, 20f);
@@ -383,11 +386,12 @@ namespace Host
         private static GameObject Hints(Transform parent, string name, params (string Key, string Label)[] hints)
         {
             RectTransform group = Node(parent, name, 600f, -480f, 600f, 40f);
+            // Each hint reads as its action, then its keycap to the right on the same line.
             for (int i = 0; i < hints.Length; i++)
             {
-                Image key = Image(group, "keyboard_hint" + i, "keycap", -250f + i * 180f, 0f, 40f, 32f);
+                Text(group, "Text" + i, hints[i].Label, -250f + i * 180f, 0f, 110f, 32f);
+                Image key = Image(group, "keyboard_hint" + i, "keycap", -160f + i * 180f, 0f, 40f, 32f);
                 Text(key.transform, "Key", hints[i].Key, 0f, 0f, 40f, 32f);
-                Text(group, "Text" + i, hints[i].Label, -170f + i * 180f, 0f, 110f, 32f);
             }
             group.gameObject.SetActive(false);
             return group.gameObject;

@@ -175,6 +175,9 @@ namespace Host
             Vector3 spawn = new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f);
             Player player = UnityEngine.Object.Instantiate(Content.Prefabs["Player"], spawn, Quaternion.identity).GetComponent<Player>();
             player.SetLocalPlayer();
+            // The look chosen when the character was made.
+            player.SetHair("Hair1");
+            player.SetBeard("Beard1");
             profile.LoadPlayerData(player);
         }
 

@@ -123,7 +123,7 @@ namespace Ironbound.Tests
         }
 
         /// <summary>Runs the session's frames (in real time) until the condition holds.</summary>
-        private static void Until(Session session, Func<bool> done)
+        internal static void Until(Session session, Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
@@ -172,8 +172,8 @@ namespace Ironbound.Tests
             return folder;
         }
 
-        /// <summary>A headless server host in its own process: `dotnet Host.dll --server PORT`, with its output kept.</summary>
-        private sealed class Remote : IDisposable
+        /// <summary>A server host in its own process: `dotnet Host.dll --headless --server PORT` (or with a player, not headless), with its output kept.</summary>
+        internal sealed class Remote : IDisposable
         {
             public readonly int Port;
             public readonly string Dir = NewDir();
@@ -182,7 +182,7 @@ namespace Ironbound.Tests
             private readonly List<string> output = new List<string>();
             private bool disposed;
 
-            public Remote(string cfg, string folder = null)
+            public Remote(string cfg, string folder = null, bool headless = true)
             {
                 this.folder = folder;
                 var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -191,7 +191,8 @@ namespace Ironbound.Tests
                 listener.Stop();
                 Hosted.Write(Dir, "com.zentafen.ironbound.cfg", cfg);
                 var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Dir };
-                foreach (string arg in new[] { Path.Combine(folder ?? AppContext.BaseDirectory, "Host.dll"), "--dir", Dir, "--headless", "--server", Port.ToString() }) start.ArgumentList.Add(arg);
+                foreach (string arg in new[] { Path.Combine(folder ?? AppContext.BaseDirectory, "Host.dll"), "--dir", Dir, headless ? "--headless" : "", "--server", Port.ToString() })
+                    if (arg.Length > 0) start.ArgumentList.Add(arg);
                 process = Process.Start(start);
                 process.OutputDataReceived += (_, e) => { lock (output) if (e.Data != null) output.Add(e.Data); };
                 process.BeginOutputReadLine();
