@@ -72,6 +72,7 @@ public class Attack
     public float m_reloadStaminaDrain;
     public float m_reloadEitrDrain;
     public float m_reloadTime = 2f;
+    public bool m_requiresReload;
     public float m_projectileVel = 10f;
     public float m_projectileAccuracy = 10f;
     public float m_attackRange = 2f;
@@ -609,6 +610,8 @@ public class Player : Humanoid
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly HashSet<string> m_trophies = new HashSet<string>();
     private readonly Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
+    private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    private readonly HashSet<Heightmap.Biome> m_knownBiome = new HashSet<Heightmap.Biome>();
     private IDoodadController m_doodadController;
     private Vector2 m_lookYawPitch;
     private bool m_run;
@@ -619,6 +622,8 @@ public class Player : Humanoid
     private string m_emote = "";
     private float m_bowDraw;
     private bool m_weaponLoaded;
+    private bool m_reloading;
+    private float m_reloadTimer;
     private float m_comfortLevel;
     private GameObject m_hovering;
     private float m_foodRegenTimer;
@@ -631,6 +636,62 @@ public class Player : Humanoid
         if (!m_skills) m_skills = gameObject.AddComponent<Skills>();
         s_players.Add(this);
         m_stamina = m_maxStamina = m_baseStamina;
+        m_inventory.m_onChanged += OnInventoryChanged;
+    }
+
+    /// <summary>Whatever is carried may teach recipes.</summary>
+    private void OnInventoryChanged() => UpdateKnownRecipesList();
+
+    /// <summary>A recipe is learned once any of each of its materials is at hand.</summary>
+    private void UpdateKnownRecipesList()
+    {
+        if (!ObjectDB.instance) return;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe && recipe.m_enabled && recipe.m_item && !m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name)
+                && HaveRequirements(recipe, true, 0)) AddKnownRecipe(recipe);
+        }
+    }
+
+    /// <summary>A newly learned recipe is announced with the unlock card.</summary>
+    private void AddKnownRecipe(Recipe recipe)
+    {
+        ItemDrop.ItemData item = recipe.m_item.m_itemData;
+        if (!m_knownRecipes.Add(item.m_shared.m_name)) return;
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.QueueUnlockMsg(item.GetIcon(), "$msg_newrecipe", item.m_shared.m_name);
+    }
+
+    /// <summary>Entering a biome never seen before shows its banner.</summary>
+    private void UpdateBiome()
+    {
+        Heightmap.Biome biome = WorldGenerator.GetBiome(transform.position);
+        if (biome == m_currentBiome) return;
+        m_currentBiome = biome;
+        if (m_knownBiome.Add(biome) && MessageHud.instance) MessageHud.instance.ShowBiomeFoundMsg("$biome_" + biome.ToString().ToLowerInvariant(), true);
+    }
+
+    /// <summary>
+    /// Rain soaks a player who is not under a roof; a burning fire close by warms (the campfire
+    /// comfort source); the comfort of the pieces around is one, plus theirs.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateEnvStatusEffects()
+    {
+        if (EnvMan.instance && EnvMan.instance.IsWet() && !InShelter()) m_seman.AddStatusEffect(SEMan.s_statusEffectWet, true);
+        s_comfortPieces.Clear();
+        Piece.GetAllComfortPiecesInRadius(transform.position, 10f, s_comfortPieces);
+        int comfort = 1;
+        bool warm = false;
+        foreach (Piece piece in s_comfortPieces)
+        {
+            comfort += piece.m_comfort;
+            Fireplace fire = piece.GetComponent<Fireplace>();
+            warm |= fire && fire.IsBurning() && Vector3.Distance(fire.transform.position, transform.position) <= 3f;
+        }
+        m_comfortLevel = comfort;
+        if (warm == m_seman.HaveStatusEffect(SEMan.s_statusEffectCampFire)) return;
+        if (warm) m_seman.AddStatusEffect(SEMan.s_statusEffectCampFire);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCampFire, true);
     }
 
     protected override void OnDestroy()
@@ -911,9 +972,10 @@ public class Player : Humanoid
             UpdateHover();
             if (TakeInput()) UpdateActionInput();
             UpdateMovement(dt);
+            UpdateBiome();
+            UpdateEnvStatusEffects();
         }
         UpdateEquipQueue(dt);
-        UpdateEnvStatusEffects();
         UpdateStats(dt);
         m_seman.Update(dt);
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
@@ -939,14 +1001,25 @@ public class Player : Humanoid
             ItemDrop.ItemData weapon = GetCurrentWeapon();
             if (weapon != null && weapon != m_unarmedWeapon) UnequipItem(weapon);
         }
-        if (m_attack)
+        ItemDrop.ItemData held = GetCurrentWeapon();
+        if (held != null && held.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)
         {
-            ItemDrop.ItemData weapon = GetCurrentWeapon();
-            if (weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) UpdateAttackBowDraw(weapon, Time.deltaTime);
-            else StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false);
-            m_attack = false;
+            // A bow draws while the attack button is held and shoots when it is let go.
+            if (ZInput.GetButton("Attack")) UpdateAttackBowDraw(held, Time.deltaTime);
+            else if (m_bowDraw > 0f)
+            {
+                StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false);
+                m_bowDraw = 0f;
+            }
         }
-        else if (m_bowDraw > 0f) m_bowDraw = 0f;
+        else if (m_attack)
+        {
+            // A crossbow is loaded by the first press and shot by the next.
+            if (held != null && held.m_shared.m_attack.m_requiresReload && !m_weaponLoaded) QueueReloadAction();
+            else if (StartAttack(m_hovering ? m_hovering.GetComponent<Character>() : null, false) && held != null && held.m_shared.m_attack.m_requiresReload) m_weaponLoaded = false;
+        }
+        m_attack = false;
+        if (held != null) UpdateWeaponLoading(held, Time.deltaTime);
     }
 
     /// <summary>Uses what the player aims at: the Use key on an interactable, holding it repeats.</summary>
@@ -958,6 +1031,13 @@ public class Player : Humanoid
 
     private void UpdateMovement(float dt)
     {
+        if (m_doodadController is ShipControlls helm)
+        {
+            // At the helm the movement keys steer the ship, and the player rides at the helm.
+            helm.ApplyControlls(m_moveDir);
+            transform.position = helm.transform.position;
+            return;
+        }
         Vector3 move = m_moveDir;
         bool running = CheckRun(move, dt);
         float speed = running ? m_runSpeed : m_walkSpeed;
@@ -1005,23 +1085,30 @@ public class Player : Humanoid
         m_bowDraw += dt;
     }
 
-    /// <summary>Loading a crossbow drains stamina by the second until it is loaded.</summary>
+    /// <summary>Loading a crossbow drains stamina by the second over its reload time; then it is loaded.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWeaponLoading(ItemDrop.ItemData weapon, float dt)
     {
-        if (m_weaponLoaded) return;
+        if (!m_reloading) return;
         UseStamina(weapon.m_shared.m_attack.m_reloadStaminaDrain * dt);
+        m_reloadTimer += dt;
+        if (m_reloadTimer < weapon.m_shared.m_attack.m_reloadTime) return;
+        m_reloading = false;
+        m_weaponLoaded = true;
     }
 
-    /// <summary>Starting a reload needs the reload's stamina and eitr at hand.</summary>
+    /// <summary>Starts a reload: it needs the reload's stamina at hand and pays its eitr up front.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool QueueReloadAction()
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || m_weaponLoaded) return false;
+        if (weapon == null || m_weaponLoaded || m_reloading) return false;
         Attack attack = weapon.m_shared.m_attack;
-        if (!HaveStamina(attack.m_reloadStaminaDrain) || !HaveEitr(attack.m_reloadEitrDrain)) return false;
-        m_weaponLoaded = true;
+        float eitr = attack.m_reloadEitrDrain;
+        if (!HaveStamina(attack.m_reloadStaminaDrain) || !HaveEitr(eitr)) return false;
+        UseEitr(eitr);
+        m_reloading = true;
+        m_reloadTimer = 0f;
         return true;
     }
 
@@ -1050,26 +1137,6 @@ public class Player : Humanoid
         float multiplier = 1f;
         m_seman.ModifyHealthRegen(ref multiplier);
         Heal(regen * multiplier);
-    }
-
-    /// <summary>Warmth by a burning fire (the campfire comfort source), and the comfort of the pieces around: one, plus theirs.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateEnvStatusEffects()
-    {
-        s_comfortPieces.Clear();
-        Piece.GetAllComfortPiecesInRadius(transform.position, 10f, s_comfortPieces);
-        int comfort = 1;
-        bool warm = false;
-        foreach (Piece piece in s_comfortPieces)
-        {
-            comfort += piece.m_comfort;
-            Fireplace fire = piece.GetComponent<Fireplace>();
-            warm |= fire && fire.IsBurning() && Vector3.Distance(fire.transform.position, transform.position) <= 3f;
-        }
-        m_comfortLevel = comfort;
-        if (warm == m_seman.HaveStatusEffect(SEMan.s_statusEffectCampFire)) return;
-        if (warm) m_seman.AddStatusEffect(SEMan.s_statusEffectCampFire);
-        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCampFire, true);
     }
 
     // Guardian power
@@ -1461,14 +1528,18 @@ public class StatusEffect : ScriptableObject
     public bool m_hidden;
     public float m_cooldown;
     public float m_ttl;
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
+    public string m_startMessage = "";
     public Character m_character;
     protected float m_time;
 
     public int NameHash() => name.GetStableHashCode();
 
+    /// <summary>The effect starts on a character, who is told so when it has a start message.</summary>
     public virtual void Setup(Character character)
     {
         m_character = character;
+        if (m_startMessage.Length > 0) character.Message(m_startMessageType, m_startMessage);
     }
 
     public virtual void UpdateStatusEffect(float dt)
@@ -1565,6 +1636,7 @@ public class SEMan
     public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
     public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();
     public static readonly int s_statusEffectShelter = "Shelter".GetStableHashCode();
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
 
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly Character m_character;

@@ -1,4 +1,4 @@
-// Host content for the HUD jobs: an eitr food, a mead, poison and campfire effects, a fire pit, a guardian stone, the player's model with hair and beard, and helmet models.
+// Host content for the HUD jobs: a mead, poison and campfire effects, a fire pit, adrenaline in the trinket, the player's model with hair and beard, and helmet models.
 using UnityEngine;
 using ItemType = ItemDrop.ItemData.ItemType;
 
@@ -8,12 +8,9 @@ namespace Host
     {
         private static void Hud()
         {
-            Word("guardianstone_hook_activate", "Activate");
-            Word("guardianstone_hook_power_activate", "Power activated:");
             Effect<SE_Poison>("Poison", "$se_poison", "Poisoned", 10f);
             Effect<SE_Stats>("CampFire", "$se_campfire", "Campfire", 0f);
             Effect<SE_Stats>("Potion_tasty", "$se_tasty", "Tasty", 600f, e => e.m_staminaRegenMultiplier = 1.25f);
-            Item("MushroomMagecap", "Magecap", ItemType.Consumable, s => { Food(s, 25f, 25f, 900f, 1f, 50); s.m_foodEitr = 25f; });
             Item("MeadTasty", "Tasty mead", ItemType.Consumable, s => { s.m_consumeStatusEffect = Effect("Potion_tasty"); s.m_maxStackSize = 10; });
             Prefabs["TrinketBronze"].GetComponent<ItemDrop>().m_itemData.m_shared.m_maxAdrenaline = 20f;
 
@@ -21,10 +18,6 @@ namespace Host
             Piece(fire, "$piece_firepit", "Campfire", ("Stone", 5), ("Wood", 2));
             fire.GetComponent<Piece>().m_comfort = 1;
             fire.GetComponent<Fireplace>().m_fuelItem = Prefabs["Wood"].GetComponent<ItemDrop>();
-            ItemStand stone = Prefab("BossStone_Eikthyr", typeof(ZNetView), typeof(ItemStand)).GetComponent<ItemStand>();
-            stone.m_name = "$piece_guardianstone";
-            stone.m_guardianPower = Effect("GP_Eikthyr");
-            Word("piece_guardianstone", "Sacrificial stone");
 
             // The body is skinned to two bones; hair and beard bind to the same two.
             GameObject player = Prefabs["Player"];

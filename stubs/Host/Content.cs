@@ -38,6 +38,9 @@ namespace Host
             Creatures();
             PlayerPrefab();
             Recipes();
+            Gameplay();
+            Messages();
+            Standing();
             Hud();
         }
 
@@ -218,6 +221,7 @@ namespace Host
             shared.m_description = "$" + token + "_description";
             shared.m_itemType = type;
             shared.m_icons = new[] { Icon(prefab) };
+            drop.m_itemData.m_dropPrefab = drop.gameObject;
             setup?.Invoke(shared);
             db.m_items.Add(drop.gameObject);
             return drop;

@@ -37,18 +37,18 @@ namespace Ironbound.Tests
             s.Run("hurt 10");
             hud = Ui(s, "Ironbound HUD");
             Assert.StartsWith("Ironbound HUD [513x94]", hud);
-            Assert.Matches("Eitr \\[513x6\\][^§]*\"\\d <size=85%>/ 25</size>\"", hud);
+            Assert.Matches("Eitr \\[513x6\\][^§]*\"\\d <size=85%>/ 50</size>\"", hud);
             Assert.Contains("\"1 <size=85%>/ 20</size>\"", hud);
             Assert.Contains("Equipped weapon [513x28] \"Bronze sword\"", hud);
-            Assert.Contains("\"15 <size=75%>/ 50</size>\"", hud);
-            Assert.Contains("Recent loss [116x9]", hud);
-            Assert.Contains("Fill [69.6x9]", hud);
+            Assert.Contains("\"15 <size=75%>/ 35</size>\"", hud);
+            Assert.Contains("Recent loss [165.7x9]", hud);
+            Assert.Contains("Fill [99.4x9]", hud);
             Assert.DoesNotContain("Critical", hud);
             s.Run("wait 3");
             hud = Ui(s, "Ironbound HUD");
-            Assert.Contains("Recent loss [69.6x9]", hud);
+            Assert.Contains("Recent loss [99.4x9]", hud);
             Assert.DoesNotContain("Adrenaline", hud);
-            s.Run("hurt 5");
+            s.Run("hurt 7");
             Assert.Contains("Critical glow", Ui(s, "Health"));
             Assert.Matches(@"^Critical health vignette \[1920x1080\] a=0\.[1-2]\d at", Ui(s, "Critical health vignette"));
 
@@ -86,7 +86,7 @@ namespace Ironbound.Tests
             Assert.Contains("Caption [198x26] \"UNCLAIMED\"", power);
             Assert.Contains("\"A POWER AWAITS\"", power);
             s.Run("spawn BossStone_Eikthyr stone");
-            Assert.EndsWith("] Activate", s.Run("look stone"));
+            Assert.StartsWith("Guardian stone\nEikthyr", s.Run("look stone"));
             s.Run("key E");
             power = Ui(s, "Forsaken Power");
             Assert.Contains("Name [198x33] \"EIKTHYR\"", power);
