@@ -110,8 +110,8 @@ public class Recipe : ScriptableObject
     public CraftingStation GetRequiredStation(int quality) => m_craftingStation ? m_craftingStation : m_repairStation;
 }
 
-/// <summary>A workbench, forge or similar: recipes that need it are craftable near it.</summary>
-public class CraftingStation : MonoBehaviour
+/// <summary>A workbench, forge or similar: recipes that need it are craftable near it; using it opens the inventory at it.</summary>
+public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public Sprite m_icon;
@@ -134,6 +134,21 @@ public class CraftingStation : MonoBehaviour
     }
 
     public int GetLevel() => 1;
+
+    public string GetHoverName() => m_name;
+
+    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
+
+    /// <summary>The player crafts here: the inventory window opens with this station's recipes.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !(user is Player player)) return false;
+        player.SetCraftingStation(this);
+        if (InventoryGui.instance) InventoryGui.instance.Show(null);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_rangeBuild;
 
@@ -181,6 +196,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_piece = GetComponent<Piece>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
+        if (m_nview && m_nview.IsValid()) Load();
+    }
+
+    /// <summary>Items another host changed in the record are read in.</summary>
+    private void Update()
+    {
         if (m_nview && m_nview.IsValid()) Load();
     }
 

@@ -126,13 +126,14 @@ namespace Ironbound.Tests
         [Fact]
         public void CharacterPanelShowsNameArmourWeightAndParty()
         {
-            using var server = new NetworkTests.Remote(Ironbound, headless: false);
+            using var server = new NetworkTests.Remote(Ironbound, options: "--character Ragna");
             using var s = Hosted.Start(Ironbound, o => o.Connect = server.Port);
             s.Run("move 40 31 30");
-            NetworkTests.Until(s, () => Ui(s, "Visible players").Contains("PARTY  ·  1"));
+            NetworkTests.Until(s, () => Ui(s, "Visible players").Contains("Health [186x4]"));
             string panel = Ui(s, "Ironbound Character");
             Assert.Contains("Name [205x43] \"HOST\"", panel);
-            Assert.Matches("Name \\[130x24\\] \"Host\"\\s+Distance \\[55x24\\] \"50m\"", panel);
+            Assert.Contains("Heading [270x18] \"PARTY  ·  1\"", panel);
+            Assert.Matches("Name \\[130x24\\] \"Ragna\"\\s+Distance \\[55x24\\] \"50m\" a=0.60\\s+Health \\[186x4\\]", panel);
             Assert.Contains("Carry weight [112x22] \"0 <size=85%>/ 300</size>\"", panel);
             TMP_Text weight = UiTree.Find("Carry weight").GetComponent<TMP_Text>();
             Color normal = weight.color;
