@@ -114,6 +114,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodEitr;
             public float m_foodBurnTime;
             public float m_foodRegen;
+            public float m_maxAdrenaline;
             public string m_ammoType = "";
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
@@ -178,6 +179,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 case ItemType.TwoHandedWeapon:
                 case ItemType.TwoHandedWeaponLeft:
                 case ItemType.Torch:
+                case ItemType.Tool:
                 case ItemType.Attach_Atgeir:
                     return true;
                 default:

@@ -40,12 +40,29 @@ public class Piece : MonoBehaviour
     public bool m_isUpgrade;
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
+    public int m_comfort;
+    private static readonly List<Piece> s_allPieces = new List<Piece>();
     private ZNetView m_nview;
     private long m_creator;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        s_allPieces.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        s_allPieces.Remove(this);
+    }
+
+    /// <summary>The pieces giving comfort within the radius.</summary>
+    public static void GetAllComfortPiecesInRadius(Vector3 point, float radius, List<Piece> pieces)
+    {
+        foreach (Piece piece in s_allPieces)
+        {
+            if (piece.m_comfort > 0 && Vector3.Distance(piece.transform.position, point) <= radius) pieces.Add(piece);
+        }
     }
 
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator) : m_creator;
@@ -996,6 +1013,8 @@ public class Fireplace : MonoBehaviour, Interactable
     public ItemDrop m_fuelItem;
     public float m_maxFuel = 10f;
     private float m_fuel;
+
+    public bool IsBurning() => m_fuel > 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -43,6 +43,7 @@ namespace Host
             Messages();
             Standing();
             Storage();
+            Hud();
         }
 
         private static void Words()
