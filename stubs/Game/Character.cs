@@ -627,8 +627,12 @@ public class Player : Humanoid
         m_inventory.m_onChanged += OnInventoryChanged;
     }
 
-    /// <summary>Whatever is carried may teach recipes.</summary>
-    private void OnInventoryChanged() => UpdateKnownRecipesList();
+    /// <summary>Whatever is carried becomes known (a trophy taken counts on the wall) and may teach recipes.</summary>
+    private void OnInventoryChanged()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) AddKnownItem(item);
+        UpdateKnownRecipesList();
+    }
 
     /// <summary>A recipe is learned once any of each of its materials is at hand.</summary>
     private void UpdateKnownRecipesList()
@@ -876,10 +880,11 @@ public class Player : Humanoid
 
     // Equipping through the equip queue
 
-    /// <summary>Gear with an equip time is queued; the rest is worn at once.</summary>
+    /// <summary>Gear with an equip time (the player's or the item's own) is queued; the rest is worn at once.</summary>
     protected override void ToggleEquipped(ItemDrop.ItemData item)
     {
-        if (m_equipDuration <= 0f || IsItemEquiped(item))
+        float duration = Mathf.Max(m_equipDuration, item.m_shared.m_equipDuration);
+        if (duration <= 0f || IsItemEquiped(item))
         {
             base.ToggleEquipped(item);
             return;
@@ -889,7 +894,7 @@ public class Player : Humanoid
             RemoveEquipAction(item);
             return;
         }
-        m_equipQueue.Add(new EquipQueueEntry { m_item = item, m_duration = m_equipDuration });
+        m_equipQueue.Add(new EquipQueueEntry { m_item = item, m_duration = duration });
     }
 
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => item != null && m_equipQueue.Exists(entry => entry.m_item == item);
@@ -1033,6 +1038,7 @@ public class Player : Humanoid
         float cost = m_jumpStaminaUsage - m_jumpStaminaUsage * skill * 0.25f;
         UseStamina(cost);
         RaiseSkill(Skills.SkillType.Jump, 1f);
+        if (this == m_localPlayer && Game.instance) Game.instance.GetPlayerProfile().IncrementStat(PlayerStatType.Jumps);
         return true;
     }
 
@@ -1218,6 +1224,11 @@ public class Player : Humanoid
         Piece built = placed.GetComponent<Piece>();
         if (built) built.SetCreator(GetPlayerID());
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
+        if (this == m_localPlayer && Game.instance)
+        {
+            Game.instance.GetPlayerProfile().IncrementStat(PlayerStatType.Builds);
+            Game.instance.GetPlayerProfile().IncrementStat(stats => stats.m_piecesPlacedStats, piece.gameObject.name);
+        }
         return true;
     }
 
@@ -1264,6 +1275,7 @@ public class Player : Humanoid
     protected override void OnDeath()
     {
         m_skills.OnDeath();
+        if (this == m_localPlayer && Game.instance) Game.instance.GetPlayerProfile().IncrementStat(PlayerStatType.Deaths);
         CreateTombStone();
         m_foods.Clear();
         UpdateFoodStats();
@@ -1429,7 +1441,13 @@ public class Skills : MonoBehaviour
         return list;
     }
 
-    public float GetSkillLevel(SkillType type) => m_skillData.TryGetValue(type, out Skill skill) ? skill.m_level : 0f;
+    /// <summary>The effective level: the skill's own, raised or lowered by the player's active effects.</summary>
+    public float GetSkillLevel(SkillType type)
+    {
+        float level = m_skillData.TryGetValue(type, out Skill skill) ? skill.m_level : 0f;
+        if (m_player) m_player.GetSEMan().ModifySkillLevel(type, ref level);
+        return level;
+    }
 
     public void SetSkillLevel(SkillType type, float level)
     {
@@ -1512,6 +1530,11 @@ public class StatusEffect : ScriptableObject
 
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 
+    /// <summary>An effect may raise or lower a skill's effective level; most leave it.</summary>
+    public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    {
+    }
+
     public float GetRemaningTime() => m_ttl - m_time;
 
     public virtual string GetIconText() => m_ttl > 0f ? GetTimeString(m_ttl - m_time) : "";
@@ -1542,6 +1565,13 @@ public class SE_Stats : StatusEffect
     public float m_eitrOverTime;
     public float m_eitrUpFront;
     public float m_eitrRegenMultiplier = 1f;
+    public Skills.SkillType m_skillLevel = Skills.SkillType.None;
+    public float m_skillLevelModifier;
+
+    public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    {
+        if (skill == m_skillLevel) level += m_skillLevelModifier;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string GetTooltipString()
@@ -1551,6 +1581,7 @@ public class SE_Stats : StatusEffect
         if (m_healthRegenMultiplier != 1f) text += "$se_healthregen: <color=orange>" + (m_healthRegenMultiplier * 100f - 100f).ToString("+0;-0") + "%</color>\n";
         if (m_staminaRegenMultiplier != 1f) text += "$se_staminaregen: <color=orange>" + (m_staminaRegenMultiplier * 100f - 100f).ToString("+0;-0") + "%</color>\n";
         if (m_eitrRegenMultiplier != 1f) text += "$se_eitrregen: <color=orange>" + (m_eitrRegenMultiplier * 100f - 100f).ToString("+0;-0") + "%</color>\n";
+        if (m_skillLevelModifier != 0f) text += "$skill_" + m_skillLevel.ToString().ToLowerInvariant() + ": <color=orange>" + m_skillLevelModifier.ToString("+0;-0") + "</color>\n";
         return text;
     }
 }
@@ -1635,6 +1666,11 @@ public class SEMan
         {
             if (effect is SE_Stats stats) regenMultiplier *= stats.m_healthRegenMultiplier;
         }
+    }
+
+    public void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    {
+        foreach (StatusEffect effect in m_statusEffects) effect.ModifySkillLevel(skill, ref level);
     }
 
     /// <summary>The effects the HUD shows: those with an icon.</summary>

@@ -102,6 +102,25 @@ public class PlayerProfile
         m_playerID = Math.Abs((long)filename.GetStableHashCode()) + 1L;
     }
 
+    /// <summary>The host's worlds play at normal difficulty: what is done there counts for the easy and normal achievements.</summary>
+    private const Achievement.Difficulty WorldDifficulty = Achievement.Difficulty.Normal;
+
+    public void IncrementStat(PlayerStatType stat, float amount = 1f)
+    {
+        for (int i = 0; i <= (int)WorldDifficulty; i++) m_playerStats[i].Increment(stat, amount);
+    }
+
+    /// <summary>Counts one more of a named thing (a piece placed, a pickable picked) in the table chosen.</summary>
+    public void IncrementStat(Func<PlayerProfileStats, Dictionary<string, float>> table, string name)
+    {
+        for (int i = 0; i <= (int)WorldDifficulty; i++)
+        {
+            Dictionary<string, float> counts = table(m_playerStats[i]);
+            counts.TryGetValue(name, out float value);
+            counts[name] = value + 1f;
+        }
+    }
+
     public string GetName() => m_playerName;
 
     public void SetName(string name) => m_playerName = name;
@@ -287,5 +306,52 @@ public class Achievements : MonoBehaviour
     private void OnDestroy()
     {
         if (m_instance == this) m_instance = null;
+    }
+
+    /// <summary>An achievement unlocks once the profile's stats at its difficulty meet every trigger it has.</summary>
+    private void Update()
+    {
+        PlayerProfile profile = Game.instance ? Game.instance.GetPlayerProfile() : null;
+        if (profile == null) return;
+        foreach (AchievementList list in m_achievementLists)
+        {
+            foreach (Achievement achievement in list.m_achievements)
+            {
+                if (!achievement.m_unlocked && Met(achievement, profile.m_playerStats[(int)achievement.m_difficultyRequirement])) achievement.m_unlocked = true;
+            }
+        }
+    }
+
+    private static bool Met(Achievement a, PlayerProfileStats stats)
+    {
+        int triggers = 0;
+        bool met = true;
+        foreach (Achievement.StatTrigger trigger in a.m_statTrigger)
+        {
+            stats.m_stats.TryGetValue(trigger.m_stat, out float value);
+            met &= value >= trigger.m_amountAboveEquals;
+            triggers++;
+        }
+        foreach (Achievement.EnemyStatTrigger trigger in a.m_enemyStatsTriggers)
+        {
+            stats.m_enemyStats[(int)trigger.m_modifier].TryGetValue(trigger.m_stat, out float value);
+            met &= value >= trigger.m_amount;
+            triggers++;
+        }
+        foreach (var (named, table) in new[]
+        {
+            (a.m_foodEatenTriggers, stats.m_foodEatenStats), (a.m_itemCraftTriggers, stats.m_itemCraftStats), (a.m_itemPickupTriggers, stats.m_itemPickupStats),
+            (a.m_knownCommandsTriggers, stats.m_knownCommands), (a.m_knownWorldKeysTriggers, stats.m_knownWorldKeys), (a.m_knownWorldTriggers, stats.m_knownWorlds),
+            (a.m_pickableTriggers, stats.m_pickableStats), (a.m_piecePlacedTriggers, stats.m_piecesPlacedStats),
+        })
+        {
+            foreach (Achievement.NamedTrigger trigger in named)
+            {
+                table.TryGetValue(trigger.m_stat, out float value);
+                met &= value >= trigger.m_amount;
+                triggers++;
+            }
+        }
+        return triggers > 0 && met;
     }
 }

@@ -391,6 +391,8 @@ public class InventoryGui : MonoBehaviour
     public GameObject m_trophiesPanel;
     public RectTransform m_achievementsPanel;
     public TMP_Text m_achievementsCheatedText;
+    public TMP_Text m_trophyList;
+    public TMP_Text m_achievementsList;
     private bool m_visible;
     private Container m_currentContainer;
     private ItemDrop.ItemData m_dragItem;
@@ -470,7 +472,20 @@ public class InventoryGui : MonoBehaviour
         SetupDragItem(null, null, 1);
         m_craftTimer = -1f;
         SetVisible(false);
+        CloseInfoDialogs();
         UITooltip.HideTooltip();
+    }
+
+    /// <summary>Closes the skills, texts, trophies and achievements dialogs; true when one was open.</summary>
+    private bool CloseInfoDialogs()
+    {
+        bool open = m_skillsDialog && m_skillsDialog.gameObject.activeSelf || m_textsDialog && m_textsDialog.gameObject.activeSelf
+            || m_trophiesPanel && m_trophiesPanel.activeSelf || m_achievementsPanel && m_achievementsPanel.gameObject.activeSelf;
+        if (m_skillsDialog) m_skillsDialog.OnClose();
+        if (m_textsDialog) m_textsDialog.OnClose();
+        OnCloseTrophies();
+        OnCloseAchievements();
+        return open;
     }
 
     /// <summary>The Inventory key toggles the window; while open the grids and the craft in progress are updated.</summary>
@@ -485,6 +500,8 @@ public class InventoryGui : MonoBehaviour
                 Show(null);
             return;
         }
+        // Escape closes an open info dialog before the window itself.
+        if (ZInput.GetKeyDown(KeyCode.Escape) && !player.IsDead() && CloseInfoDialogs()) return;
         if (toggle || ZInput.GetKeyDown(KeyCode.Escape) || player.IsDead())
         {
             Hide();
@@ -814,9 +831,22 @@ public class InventoryGui : MonoBehaviour
         m_textsDialog.Setup(Player.m_localPlayer);
     }
 
+    /// <summary>Shows the trophy wall: every trophy the player has taken, in the order the wall places them.</summary>
     public void OnOpenTrophies()
     {
-        if (m_trophiesPanel) m_trophiesPanel.SetActive(true);
+        if (!m_trophiesPanel || !Player.m_localPlayer) return;
+        m_trophiesPanel.SetActive(true);
+        if (!m_trophyList || !ObjectDB.instance) return;
+        List<string> taken = Player.m_localPlayer.GetTrophies();
+        var trophies = ObjectDB.instance.m_items.FindAll(prefab => prefab && taken.Contains(prefab.name));
+        trophies.Sort((a, b) => Place(a).CompareTo(Place(b)));
+        m_trophyList.text = string.Join("\n", trophies.ConvertAll(prefab => Localization.instance.Localize(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name)));
+    }
+
+    private static int Place(GameObject trophy)
+    {
+        Vector2Int at = trophy.GetComponent<ItemDrop>().m_itemData.m_shared.m_trophyPos;
+        return at.y * 1000 + at.x;
     }
 
     public void OnCloseTrophies()
@@ -824,9 +854,22 @@ public class InventoryGui : MonoBehaviour
         if (m_trophiesPanel) m_trophiesPanel.SetActive(false);
     }
 
+    /// <summary>Shows every achievement, each marked unlocked or not, secret ones unnamed until unlocked.</summary>
     public void OnOpenAchievements()
     {
-        if (m_achievementsPanel) m_achievementsPanel.gameObject.SetActive(true);
+        if (!m_achievementsPanel) return;
+        m_achievementsPanel.gameObject.SetActive(true);
+        if (!m_achievementsList || !Achievements.m_instance) return;
+        var lines = new List<string>();
+        foreach (AchievementList list in Achievements.m_instance.m_achievementLists)
+        {
+            foreach (Achievement achievement in list.m_achievements)
+            {
+                string name = achievement.m_isSecret && !achievement.m_unlocked ? "$inventory_achievement_secret" : achievement.m_name;
+                lines.Add(Localization.instance.Localize(name) + (achievement.m_unlocked ? " ✓" : ""));
+            }
+        }
+        m_achievementsList.text = string.Join("\n", lines);
     }
 
     public void OnCloseAchievements()
@@ -835,16 +878,22 @@ public class InventoryGui : MonoBehaviour
     }
 }
 
-/// <summary>The skills dialog.</summary>
+/// <summary>The skills dialog: each skill the player has begun, with its level.</summary>
 public class SkillsDialog : MonoBehaviour
 {
-    private readonly List<Skills.Skill> m_shown = new List<Skills.Skill>();
+    public TMP_Text m_list;
 
     public void Setup(Player player)
     {
         gameObject.SetActive(true);
-        m_shown.Clear();
-        m_shown.AddRange(player.GetSkills().GetSkillList());
+        var lines = new List<string>();
+        Skills skills = player.GetSkills();
+        foreach (Skills.Skill skill in skills.GetSkillList())
+        {
+            if (skill.m_level < 1f) continue;
+            lines.Add(Localization.instance.Localize("$skill_" + skill.m_info.m_skill.ToString().ToLowerInvariant()) + " " + Mathf.FloorToInt(skills.GetSkillLevel(skill.m_info.m_skill)));
+        }
+        if (m_list) m_list.text = string.Join("\n", lines);
     }
 
     public void OnClose() => gameObject.SetActive(false);
@@ -865,13 +914,30 @@ public class TextsDialog : MonoBehaviour
         }
     }
 
+    public TMP_Text m_topics;
+    public TMP_Text m_text;
     private List<TextInfo> m_texts = new List<TextInfo>();
 
+    /// <summary>
+    /// The active effects come first, then every known text under its localized topic; the first
+    /// one is shown.
+    /// </summary>
     public void Setup(Player player)
     {
         gameObject.SetActive(true);
         m_texts.Clear();
-        foreach (KeyValuePair<string, string> text in player.GetKnownTexts()) m_texts.Add(new TextInfo(text.Key, text.Value));
+        string effects = "";
+        foreach (StatusEffect effect in player.GetSEMan().GetStatusEffects())
+        {
+            effects += "<color=orange>" + effect.m_name + "</color>\n" + effect.GetTooltipString() + "\n";
+        }
+        m_texts.Add(new TextInfo(Localization.instance.Localize("$inventory_activeeffects"), Localization.instance.Localize(effects)));
+        foreach (KeyValuePair<string, string> text in player.GetKnownTexts())
+        {
+            m_texts.Add(new TextInfo(Localization.instance.Localize(text.Key.Replace("\u0016", "")), Localization.instance.Localize(text.Value)));
+        }
+        if (m_topics) m_topics.text = string.Join("\n", m_texts.ConvertAll(info => info.m_topic));
+        if (m_text) m_text.text = m_texts[0].m_text;
     }
 
     public void OnClose() => gameObject.SetActive(false);

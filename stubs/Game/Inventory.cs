@@ -106,6 +106,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_armorPerLevel;
             public float m_blockPower;
             public float m_blockPowerPerLevel;
+            public float m_equipDuration;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;

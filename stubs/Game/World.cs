@@ -453,8 +453,16 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
     }
 
-    /// <summary>1 while the pickable can be taken, 0 once picked.</summary>
-    public int GetEnabled => GetPicked() ? 0 : 1;
+    /// <summary>1 unless the world has switched the pickable off (its "enabled" record).</summary>
+    public int GetEnabled => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_enabled, 1) : 1;
+
+    /// <summary>A picked one that regrows is ready again once its respawn time has passed since the picking.</summary>
+    private void Update()
+    {
+        if (m_respawnTimeMinutes <= 0f || !GetPicked() || !ZNet.instance) return;
+        long picked = m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime);
+        if (ZNet.instance.GetTime().Ticks - picked >= (long)(m_respawnTimeMinutes * 60f * TimeSpan.TicksPerSecond)) m_nview.GetZDO().Set(ZDOVars.s_picked, false);
+    }
 
     public bool GetPicked() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_picked);
 
@@ -473,6 +481,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         Drop(m_itemPrefab, 0, m_amount);
         m_nview.GetZDO().Set(ZDOVars.s_picked, true);
         m_nview.GetZDO().Set(ZDOVars.s_pickedTime, ZNet.instance ? ZNet.instance.GetTime().Ticks : 0L);
+        if (character == Player.m_localPlayer && Game.instance) Game.instance.GetPlayerProfile().IncrementStat(stats => stats.m_pickableStats, Utils.GetPrefabName(gameObject));
         return true;
     }
 
@@ -508,6 +517,8 @@ public class Plant : MonoBehaviour, Hoverable
     public float m_growTime = 10f;
     public float m_growTimeMax = 2000f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
+    /// <summary>The biomes it grows in; none named means any.</summary>
+    public Heightmap.Biome m_biome;
     private ZNetView m_nview;
     private Status m_status;
 
@@ -521,6 +532,12 @@ public class Plant : MonoBehaviour, Hoverable
     public Status GetStatus() => m_status;
 
     public void SetStatus(Status status) => m_status = status;
+
+    /// <summary>The plant checks where it stands: outside its biomes it does not grow.</summary>
+    private void Update()
+    {
+        m_status = m_biome != Heightmap.Biome.None && (WorldGenerator.GetBiome(transform.position) & m_biome) == 0 ? Status.WrongBiome : Status.Healthy;
+    }
 
     /// <summary>Seconds from planting to grown; the same plant always rolls the same value between min and max.</summary>
     private float GetGrowTime()
@@ -536,6 +553,48 @@ public class Plant : MonoBehaviour, Hoverable
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name + (m_status == Status.Healthy ? " ( $piece_plant_healthy )" : " ( $piece_plant_" + m_status.ToString().ToLowerInvariant() + " )");
+}
+
+/// <summary>A stone with lore carved in it: reading it adds its text to the player's known texts.</summary>
+public class RuneStone : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "Runestone";
+    public string m_label = "";
+    public string m_text = "";
+
+    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_rune_read";
+
+    public string GetHoverName() => m_name;
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !(user is Player player)) return false;
+        player.AddKnownText(m_label, m_text);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}
+
+/// <summary>The raven who teaches: talking to him adds his lesson to the player's known texts.</summary>
+public class Raven : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "Raven";
+    public string m_topic = "";
+    public string m_text = "";
+
+    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact";
+
+    public string GetHoverName() => m_name;
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !(user is Player player)) return false;
+        player.AddKnownText(m_topic, m_text);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>A kiln, smelter or similar: ore and fuel in, products out over time.</summary>

@@ -82,6 +82,7 @@ namespace Host
             Pickable bush = Prefab("RaspberryBush", typeof(ZNetView), typeof(Pickable)).GetComponent<Pickable>();
             bush.m_itemPrefab = Prefabs["Raspberry"];
             bush.m_amount = 2;
+            bush.m_respawnTimeMinutes = 5f;
             Pickable flint = Prefab("Pickable_Flint", typeof(ZNetView), typeof(Pickable)).GetComponent<Pickable>();
             flint.m_itemPrefab = Prefabs["Flint"];
             flint.m_amount = 2;

@@ -40,6 +40,7 @@ namespace Host
             Recipes();
             Gameplay();
             Messages();
+            Books();
             Standing();
         }
 

@@ -202,11 +202,20 @@ namespace Host
             pvp.gameObject.AddComponent<Toggle>().targetGraphic = pvp;
             Image(pvp.transform, "Icon", "pvp", 0f, 0f, 32f, 32f);
 
-            gui.m_skillsDialog = Dialog(go.transform, "SkillsDialog").AddComponent<SkillsDialog>();
-            gui.m_textsDialog = Dialog(go.transform, "TextsDialog").AddComponent<TextsDialog>();
-            gui.m_trophiesPanel = Dialog(go.transform, "TrophiesFrame");
-            GameObject achievements = Dialog(go.transform, "AchievementsPanel");
+            SkillsDialog skills = Dialog(go.transform, "SkillsDialog", null).AddComponent<SkillsDialog>();
+            skills.m_list = Text(skills.transform, "SkillList", "", 0f, 20f, 800f, 480f);
+            skills.transform.Find("Close").GetComponent<Button>().onClick.AddListener(skills.OnClose);
+            gui.m_skillsDialog = skills;
+            TextsDialog texts = Dialog(go.transform, "TextsDialog", null).AddComponent<TextsDialog>();
+            texts.m_topics = Text(texts.transform, "TopicList", "", -280f, 20f, 300f, 480f);
+            texts.m_text = Text(texts.transform, "Text", "", 150f, 20f, 520f, 480f);
+            texts.transform.Find("Close").GetComponent<Button>().onClick.AddListener(texts.OnClose);
+            gui.m_textsDialog = texts;
+            gui.m_trophiesPanel = Dialog(go.transform, "TrophiesFrame", gui.OnCloseTrophies);
+            gui.m_trophyList = Text(gui.m_trophiesPanel.transform, "TrophyList", "", 0f, 20f, 800f, 480f);
+            GameObject achievements = Dialog(go.transform, "AchievementsPanel", gui.OnCloseAchievements);
             gui.m_achievementsPanel = achievements.transform as RectTransform;
+            gui.m_achievementsList = Text(achievements.transform, "AchievementList", "", 0f, 20f, 800f, 440f);
             gui.m_achievementsCheatedText = Text(achievements.transform, "CheatedText", "", 0f, -250f, 400f, 24f);
             go.SetActive(true);
         }
@@ -403,11 +412,13 @@ namespace Host
             frame.gameObject.AddComponent<UITooltip>().m_text = tooltip;
         }
 
-        private static GameObject Dialog(Transform parent, string name)
+        /// <summary>An info dialog with its Close button (wired by the caller when the dialog's own method closes it).</summary>
+        private static GameObject Dialog(Transform parent, string name, UnityEngine.Events.UnityAction close)
         {
             RectTransform dialog = Node(parent, name, 0f, 0f, 900f, 600f);
             Image(dialog, "Bkg", "panel_bkg", 0f, 0f, 900f, 600f);
-            Button(dialog, "Close", "Close", 0f, -270f, 160f, 36f);
+            Button shut = Button(dialog, "Close", "Close", 0f, -270f, 160f, 36f);
+            if (close != null) shut.onClick.AddListener(close);
             dialog.gameObject.SetActive(false);
             return dialog.gameObject;
         }
