@@ -1664,6 +1664,8 @@ public class Terminal : MonoBehaviour
         {
             if (EnvMan.instance) EnvMan.instance.SetForceEnvironment(args.ArgsAll);
         }, true);
+        new ConsoleCommand("tame", "Tames all nearby creatures", args =>
+            Tameable.TameAllInArea(Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero, 20f), true);
     }
 
     public void AddString(string text)

@@ -37,10 +37,13 @@ namespace Host
         /// <summary>A port on this machine whose server this session joins as a client (0: none).</summary>
         public int Connect;
 
+        /// <summary>The character played, as picked at the start (its profile, so its player id).</summary>
+        public string Character = "Host";
+
         /// <summary>Whether this session talks to another host; its frames then keep real time.</summary>
         public bool Networked => Server > 0 || Connect > 0;
 
-        /// <summary>Reads --dir DIR, --headless, --no-jotunn, --archery, --plugin PATH, --server PORT and --connect PORT; the first other word is the script.</summary>
+        /// <summary>Reads --dir DIR, --headless, --no-jotunn, --archery, --plugin PATH, --server PORT, --connect PORT and --character NAME; the first other word is the script.</summary>
         public static SessionOptions Parse(string[] args, out string script)
         {
             var options = new SessionOptions();
@@ -56,6 +59,7 @@ namespace Host
                     case "--plugin": options.Plugins.Add(Assembly.LoadFrom(Path.GetFullPath(args[++i]))); break;
                     case "--server": options.Server = int.Parse(args[++i]); break;
                     case "--connect": options.Connect = int.Parse(args[++i]); break;
+                    case "--character": options.Character = args[++i]; break;
                     default: script = args[i]; break;
                 }
             }
@@ -152,9 +156,13 @@ namespace Host
             main.AddComponent<EnvMan>();
             main.AddComponent<Achievements>();
             net.m_world = new World { m_name = "HostWorld", m_uid = 1L };
+            // The terrain is the ground physics stands on.
+            EngineHost.Ground = ZoneSystem.instance.m_groundHeight;
             ZInput.Initialize();
             Localization.Initialize();
             Content.Build(db, scene);
+            // A server opens the world as it was saved; a client gets it from the server.
+            if (Options.Connect == 0) net.LoadWorld();
             if (Options.Headless) return;
             Interface.Build();
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -169,7 +177,7 @@ namespace Host
         private void SpawnPlayer()
         {
             if (Options.Headless) return;
-            profile = new PlayerProfile("Host");
+            profile = new PlayerProfile(Options.Character);
             profile.Load();
             Game.instance.SetPlayerProfile(profile);
             Vector3 spawn = new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f);
@@ -198,7 +206,7 @@ namespace Host
         }
 
         /// <summary>
-        /// Leaves the world as the game does: the character is saved, then the plug-ins are
+        /// Leaves the world as the game does: the character and the world are saved, then the plug-ins are
         /// destroyed (their OnDestroy runs). The world stays until Dispose, so it can be looked at.
         /// </summary>
         public void Quit()
@@ -210,6 +218,7 @@ namespace Host
                 profile.SavePlayerData(Player);
                 profile.Save();
             }
+            if (ZNet.instance) ZNet.instance.Shutdown();
             Chainloader.Reset();
             ManualLogSource.LineWritten += Capture;
         }

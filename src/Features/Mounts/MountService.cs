@@ -352,7 +352,7 @@ namespace Ironbound.Features.Mounts
             {
                 var target = ZDOMan.instance.GetZDO(id);
                 string why = "Approach a tamed, saddled mount first.";
-                if (target == null || Vector3.Distance(player.Data.GetPosition(), target.GetPosition()) > 6f || !MountSafety.MountReady(target, 0f, out why) || !MountSafety.WardAccess(target.GetPosition(), user, true)) { Reply(sender, user, why); return; }
+                if (target == null || Vector3.Distance(player.Data.GetPosition(), target.GetPosition()) > 6f || !MountSafety.MountReady(target, 0f, out why) || !MountSafety.WardAccess(target.GetPosition(), user, true)) { Reply(sender, user, why.Length > 0 ? why : "That mount is inside a protected area."); return; }
                 var bindLedger = store.Current.Copy();
                 // Binding the animal you are already bound to releases the bond instead, so this
                 // action works as a toggle.
@@ -554,7 +554,7 @@ namespace Ironbound.Features.Mounts
                     || !ReferenceEquals(ZDOMan.instance.GetZDO(tx.Animal.m_uid), tx.Animal)
                     || net.GetTimeSeconds() >= tx.Deadline || Vector3.Distance(player.Data.GetPosition(), tx.Animal.GetPosition()) > 6f
                     || !MountSafety.MountReady(tx.Animal, 0f, out why) || !MountSafety.WardAccess(tx.Animal.GetPosition(), user, true))
-                { binding.Remove(user); Reply(tx.Requester, user, why); return; }
+                { binding.Remove(user); Reply(tx.Requester, user, why.Length > 0 ? why : "That mount is inside a protected area."); return; }
                 // The bond is committed only after the acknowledgment and after the server copy
                 // shows the new marker, so an owner's write that has not yet replicated keeps the
                 // binding waiting until the 8 second deadline.
