@@ -1,5 +1,4 @@
 // Host content for the books, the weapon dial and the plants: trophies with their lore, a mead that raises a skill, runestones and the raven whose texts the player learns, the achievements, the iron sword slow to draw, a sapling and a ripe crop.
-using System.Collections.Generic;
 using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace Host
