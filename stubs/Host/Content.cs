@@ -41,6 +41,7 @@ namespace Host
             Recipes();
             Gameplay();
             Messages();
+            Books();
             Standing();
             Storage();
             Hud();
