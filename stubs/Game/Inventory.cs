@@ -209,7 +209,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
-        /// <summary>The item's description, then a blank line, then one "$item_…: value" line per stat.</summary>
+        /// <summary>The item's description, then a blank line, then one "$item_…: value" line per stat (damage as "$inventory_…"), then a set's effect.</summary>
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, int worldLevel, int stackOverride = -1, bool comparing = false)
         {
             var text = new System.Text.StringBuilder();
@@ -227,6 +227,18 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             if (item.m_shared.m_foodEitr > 0f) text.Append("$item_food_eitr: " + item.m_shared.m_foodEitr + "\n");
             if (item.m_shared.m_foodBurnTime > 0f) text.Append("$item_food_duration: " + StatusEffect.GetTimeString(item.m_shared.m_foodBurnTime) + "\n");
             if (item.m_shared.m_value > 0) text.Append("$item_value: " + item.m_shared.m_value * stack + "\n");
+            HitData.DamageTypes damage = item.m_shared.m_damages;
+            damage.Add(item.m_shared.m_damagesPerLevel, Mathf.Max(0, qualityLevel - 1));
+            foreach (var (token, amount) in new[] { ("damage", damage.m_damage), ("blunt", damage.m_blunt), ("slash", damage.m_slash), ("pierce", damage.m_pierce),
+                ("chop", damage.m_chop), ("pickaxe", damage.m_pickaxe), ("fire", damage.m_fire), ("frost", damage.m_frost), ("lightning", damage.m_lightning),
+                ("poison", damage.m_poison), ("spirit", damage.m_spirit) })
+            {
+                if (amount > 0f) text.Append("$inventory_" + token + ": " + amount + "\n");
+            }
+            if (!item.m_shared.m_teleportable) text.Append("$item_noteleport\n");
+            // A set's effect follows in a paragraph of its own: the parts it takes, then what it does.
+            if (item.m_shared.m_setStatusEffect && item.m_shared.m_setSize > 0)
+                text.Append("\n$item_seteffect: " + item.m_shared.m_setSize + " $item_parts\n" + item.m_shared.m_setStatusEffect.GetTooltipString().TrimStart('\n') + "\n");
             return text.ToString().TrimEnd('\n');
         }
     }

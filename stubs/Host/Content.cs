@@ -44,6 +44,7 @@ namespace Host
             Books();
             Standing();
             Storage();
+            InventoryWindows();
             Hud();
         }
 

@@ -175,7 +175,8 @@ namespace Host
             gui.m_inventoryRoot = root;
             GameObject element = Element(Tooltip());
 
-            RectTransform player = Node(root, "Player", -300f, 150f, 590f, 300f);
+            // The player's panel sits left, leaving room on its right for the info bar over the crafting panel.
+            RectTransform player = Node(root, "Player", -560f, 150f, 590f, 300f);
             gui.m_player = player;
             Image(player, "Bkg", "panel_bkg", 0f, 0f, 590f, 300f);
             Node(player, "sunken", 0f, -10f, 570f, 250f);
@@ -183,7 +184,7 @@ namespace Host
             gui.m_weight = Text(player, "Weight", "", 250f, 130f, 80f, 24f);
             gui.m_armor = Text(player, "Armor", "", 250f, -130f, 80f, 24f);
 
-            RectTransform container = Node(root, "Container", -300f, -200f, 590f, 220f);
+            RectTransform container = Node(root, "Container", -560f, -200f, 590f, 220f);
             gui.m_container = container;
             Image(container, "Bkg", "panel_bkg", 0f, 0f, 590f, 220f);
             gui.m_containerGrid = Grid(container, "ContainerGrid", element, 0f, -10f);
@@ -195,14 +196,18 @@ namespace Host
 
             Crafting(gui, root);
 
-            RectTransform info = Node(root, "Info", -650f, 150f, 60f, 300f);
+            // The info bar: its buttons in a row, from left to right.
+            RectTransform info = Node(root, "Info", 550f, 370f, 620f, 120f);
             gui.m_infoPanel = info;
-            InfoButton(info, "Texts", "$inventory_texts", 100f, gui.OnOpenTexts);
-            InfoButton(info, "Skills", "$inventory_skills", 40f, gui.OnOpenSkills);
-            InfoButton(info, "Trophies", "$inventory_trophies", -20f, gui.OnOpenTrophies);
-            InfoButton(info, "Achievements", "$inventory_achievements", -80f, gui.OnOpenAchievements);
-            Image pvp = Image(info, "PVP", "pvp_bkg", 0f, -140f, 48f, 48f);
-            pvp.gameObject.AddComponent<Toggle>().targetGraphic = pvp;
+            InfoButton(info, "Texts", "$inventory_texts", -240f, gui.OnOpenTexts);
+            InfoButton(info, "Skills", "$inventory_skills", -120f, gui.OnOpenSkills);
+            InfoButton(info, "Trophies", "$inventory_trophies", 0f, gui.OnOpenTrophies);
+            InfoButton(info, "Achievements", "$inventory_achievements", 120f, gui.OnOpenAchievements);
+            Image pvp = Image(info, "PVP", "pvp_bkg", 240f, -20f, 48f, 48f);
+            Toggle fight = pvp.gameObject.AddComponent<Toggle>();
+            fight.targetGraphic = pvp;
+            // Player-versus-player starts off.
+            fight.SetIsOnWithoutNotify(false);
             Image(pvp.transform, "Icon", "pvp", 0f, 0f, 32f, 32f);
 
             SkillsDialog skills = Dialog(go.transform, "SkillsDialog", null).AddComponent<SkillsDialog>();
@@ -225,7 +230,7 @@ namespace Host
 
         private static void Crafting(InventoryGui gui, RectTransform root)
         {
-            RectTransform crafting = Node(root, "Crafting", 350f, 0f, 620f, 600f);
+            RectTransform crafting = Node(root, "Crafting", 550f, -10f, 620f, 600f);
             gui.m_crafting = crafting;
             Image(crafting, "Bkg", "panel_bkg", 0f, 0f, 620f, 600f);
             gui.m_craftingStationName = Text(crafting, "StationName", "", -100f, 270f, 300f, 30f);
@@ -406,9 +411,9 @@ namespace Host
             return group.gameObject;
         }
 
-        private static void InfoButton(Transform parent, string name, string tooltip, float y, UnityEngine.Events.UnityAction open)
+        private static void InfoButton(Transform parent, string name, string tooltip, float x, UnityEngine.Events.UnityAction open)
         {
-            Image frame = Image(parent, name, "button_bkg", 0f, y, 48f, 48f);
+            Image frame = Image(parent, name, "button_bkg", x, -20f, 48f, 48f);
             Button button = frame.gameObject.AddComponent<Button>();
             button.targetGraphic = frame;
             button.onClick.AddListener(open);

@@ -64,7 +64,8 @@ namespace UnityEngine.UI
             get => colorValue;
             set
             {
-                if (colorValue == value) return;
+                // Components are compared exactly, so a fade's last small step to zero is kept.
+                if (colorValue.Equals(value)) return;
                 colorValue = value;
                 SetVerticesDirty();
             }
