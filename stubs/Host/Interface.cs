@@ -196,14 +196,14 @@ namespace Host
 
             Crafting(gui, root);
 
-            // The info bar: its buttons in a row, from left to right.
-            RectTransform info = Node(root, "Info", 550f, 370f, 620f, 120f);
+            // The info bar, clear of the map: its buttons in a row, from left to right.
+            RectTransform info = Node(root, "Info", 455f, 370f, 430f, 120f);
             gui.m_infoPanel = info;
-            InfoButton(info, "Texts", "$inventory_texts", -240f, gui.OnOpenTexts);
-            InfoButton(info, "Skills", "$inventory_skills", -120f, gui.OnOpenSkills);
+            InfoButton(info, "Texts", "$inventory_texts", -160f, gui.OnOpenTexts);
+            InfoButton(info, "Skills", "$inventory_skills", -80f, gui.OnOpenSkills);
             InfoButton(info, "Trophies", "$inventory_trophies", 0f, gui.OnOpenTrophies);
-            InfoButton(info, "Achievements", "$inventory_achievements", 120f, gui.OnOpenAchievements);
-            Image pvp = Image(info, "PVP", "pvp_bkg", 240f, -20f, 48f, 48f);
+            InfoButton(info, "Achievements", "$inventory_achievements", 80f, gui.OnOpenAchievements);
+            Image pvp = Image(info, "PVP", "pvp_bkg", 160f, -20f, 48f, 48f);
             Toggle fight = pvp.gameObject.AddComponent<Toggle>();
             fight.targetGraphic = pvp;
             // Player-versus-player starts off.

@@ -210,11 +210,11 @@ namespace Ironbound.Tests
         internal static void LoadArchery() => Assembly.LoadFrom(Path.Combine(System.AppContext.BaseDirectory, "BetterArchery.dll"));
 
         /// <summary>A session with the archery plug-in's stand-in; the plug-in's cached look-up is forgotten so it makes its own.</summary>
-        private static Session StartArchery(string dir = null)
+        internal static Session StartArchery(string dir = null, string cfg = null)
         {
             foreach (Assembly loaded in System.AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == "Ironbound"))
                 loaded.GetType("Ironbound.Features.Equipment.BetterArcheryCompat").GetField("resolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            return Hosted.Start(setup: o =>
+            return Hosted.Start(cfg, o =>
             {
                 o.Archery = true;
                 if (dir != null) o.Dir = dir;
