@@ -115,6 +115,9 @@ namespace Ironbound.Tests
             Run(s, "click Ironbound Chest/Take all", "wait");
             Assert.Equal("empty", s.Run("inv piece_chest_wood"));
             Assert.Equal("SwordBronze (0, 0) x1 q1\nStone (1, 0) x5 q1\nWood (2, 0) x11 q1", s.Run("inv"));
+            // Control moves a slot's item across, as the game's grid does.
+            Run(s, "hold LeftControl", "click Ironbound Inventory/Slot 1,0", "release LeftControl", "wait");
+            Assert.Equal("Stone (0, 1) x5 q1", s.Run("inv piece_chest_wood"));
         }
 
         [Fact]
@@ -141,7 +144,13 @@ namespace Ironbound.Tests
             Set(s, "Style = Ironbound", "Style = Vanilla");
             Run(s, "key Tab", "look piece_chest_wood", "key E", "wait");
             Assert.Equal(UnityEngine.Vector3.one, InventoryGui.instance.m_player.localScale);
-            Assert.EndsWith(" at 400,690", s.Run("ui Player").Split('\n')[0]);
+            string player = s.Run("ui Player");
+            Assert.EndsWith(" at 400,690", player.Split('\n')[0]);
+            Assert.DoesNotContain("Ironbound Inventory", player);
+            Set(s, "Style = Vanilla", "Style = Ironbound");
+            Assert.Equal(1.3f, InventoryGui.instance.m_player.localScale.x, 3);
+            Run(s, "quit", "wait");
+            Assert.Equal(UnityEngine.Vector3.one, InventoryGui.instance.m_player.localScale);
         }
 
         [Fact]
@@ -213,6 +222,29 @@ namespace Ironbound.Tests
             Assert.StartsWith("health 25/32", s.Run("player"));
             Set(s, "VanillaPlacement = BesidePower", "VanillaPlacement = AfterHotbar");
             Assert.Matches("^Ironbound Provisions [^\n]* at 1555,", s.Run("ui Ironbound Provisions"));
+        }
+
+        /// <summary>With confirmation off, Delete takes a drop at once, asks for a held item, refuses quest items, unequips what it destroys, and hides when off.</summary>
+        [Fact]
+        public void DeleteKeepsItsRules()
+        {
+            using var s = Hosted.Start(Own + "[QualityOfLife.Delete]\nConfirm = false\n");
+            Run(s, "give SwordBronze", "give Wishbone", "give Wood 10", "equip SwordBronze", "key Tab", "wait");
+            // A drag let go over the button: the press began elsewhere.
+            Run(s, "hold LeftShift", "click Ironbound Inventory/Slot 0,3", "release LeftShift", "hover Ironbound Inventory/Delete", "key Mouse0", "wait");
+            Assert.Contains("Wood (0, 3) x5 q1", s.Run("inv"));
+            Assert.Contains("\"Deleted 5 Wood\"", s.Run("ui Ironbound Inventory/Result"));
+            Run(s, "click Ironbound Inventory/Delete", "wait");
+            Assert.Contains("\"Pick up an item, then press Delete\"", s.Run("ui Ironbound Inventory/Result"));
+            ItemDrop.ItemData sword = s.Player.GetInventory().GetAllItems()[0];
+            s.Player.GetInventory().GetAllItems()[1].m_shared.m_questItem = true;
+            Run(s, "click Ironbound Inventory/Slot 1,0", "click Ironbound Inventory/Delete", "wait");
+            Assert.Contains("\"Quest items cannot be deleted\"", s.Run("ui Ironbound Inventory/Result"));
+            Run(s, "click Ironbound Inventory/Slot 1,0", "click Ironbound Inventory/Slot 0,0", "click Ironbound Inventory/Delete", "wait");
+            Assert.False(s.Player.IsItemEquiped(sword));
+            Assert.Equal("Wishbone (1, 0) x1 q1\nWood (0, 3) x5 q1", s.Run("inv"));
+            Set(s, "Enabled = true\n\n## Ask", "Enabled = false\n\n## Ask");
+            Assert.StartsWith("no visible UI object", s.Run("ui Ironbound Inventory/Delete"));
         }
     }
 }
