@@ -515,6 +515,8 @@ public class Humanoid : Character
         if (!HaveStamina(stamina) || !HaveEitr(eitr)) return false;
         UseStamina(stamina);
         UseEitr(eitr);
+        // Each swing wears the weapon.
+        if (weapon.m_shared.m_useDurability) weapon.m_durability = Mathf.Max(0f, weapon.m_durability - weapon.m_shared.m_useDurabilityDrain);
         if (target && !target.IsDead())
         {
             var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.transform.position, m_skill = weapon.m_shared.m_skillType };
@@ -972,7 +974,7 @@ public class Player : Humanoid
     public bool TakeInput()
     {
         bool blocked = PlayerController.InputBlocked || Chat.instance && Chat.instance.HasFocus() || Console.IsVisible() || TextInput.IsVisible() || Menu.IsVisible()
-            || StoreGui.IsVisible() || InventoryGui.IsVisible() || Minimap.IsOpen();
+            || StoreGui.IsVisible() || InventoryGui.IsVisible() || Hud.IsPieceSelectionVisible() || Minimap.IsOpen();
         return !blocked;
     }
 

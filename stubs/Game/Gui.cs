@@ -1,6 +1,7 @@
 // Stand-in for the game's interface: the inventory window and its grids, HUD, messages, key hints, hotbar, map, build menu, dialogs, menu, chat and console.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -513,6 +514,7 @@ public class InventoryGui : MonoBehaviour
             return;
         }
         UpdateRecipe(player, Time.deltaTime);
+        UpdateRepair(player);
         if (m_playerGrid) m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
         if (m_containerGrid && m_currentContainer) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
         if (m_containerName && m_currentContainer) m_containerName.text = Localization.instance.Localize(m_currentContainer.GetHoverName());
@@ -602,15 +604,36 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    /// <summary>Repairs one worn item that this station can mend.</summary>
     private void OnRepairPressed()
     {
         Player player = Player.m_localPlayer;
-        CraftingStation station = player ? player.GetCurrentCraftingStation() : null;
-        if (!station || !station.m_canRepair) return;
+        ItemDrop.ItemData item = player ? FindRepairable(player) : null;
+        if (item != null) item.m_durability = item.GetMaxDurability();
+    }
+
+    /// <summary>The first carried item that is worn and made at (or mended at) the station the player stands at.</summary>
+    private static ItemDrop.ItemData FindRepairable(Player player)
+    {
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (!station || !station.m_canRepair || !ObjectDB.instance) return null;
         foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
         {
-            if (item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability()) item.m_durability = item.GetMaxDurability();
+            if (!item.m_shared.m_useDurability || item.m_durability >= item.GetMaxDurability()) continue;
+            Recipe recipe = ObjectDB.instance.GetRecipe(item);
+            CraftingStation needed = recipe ? recipe.GetRequiredStation(item.m_quality) : null;
+            if (needed && needed.m_name == station.m_name) return item;
         }
+        return null;
+    }
+
+    /// <summary>The repair button shows at a station that repairs, and is usable while something there can be mended.</summary>
+    private void UpdateRepair(Player player)
+    {
+        if (!m_repairButton) return;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        m_repairButton.gameObject.SetActive(station && station.m_canRepair);
+        m_repairButton.interactable = FindRepairable(player) != null;
     }
 
     public void OnTabCraftPressed()
@@ -645,7 +668,16 @@ public class InventoryGui : MonoBehaviour
         }
         if (m_crafting) m_crafting.gameObject.SetActive(station || recipes.Count > 0);
         if (m_craftingStationName) m_craftingStationName.text = station ? Localization.instance.Localize(station.m_name) : "";
-        if (m_craftingStationIcon) m_craftingStationIcon.sprite = station ? station.m_icon : null;
+        if (m_craftingStationIcon)
+        {
+            m_craftingStationIcon.sprite = station ? station.m_icon : null;
+            m_craftingStationIcon.gameObject.SetActive(station);
+        }
+        if (m_craftingStationLevelRoot) m_craftingStationLevelRoot.gameObject.SetActive(station);
+        if (m_craftingStationLevel && station) m_craftingStationLevel.text = station.GetLevel().ToString();
+        // The chosen tab is the one that cannot be pressed.
+        if (m_tabCraft) m_tabCraft.interactable = m_upgradeTab;
+        if (m_tabUpgrade) m_tabUpgrade.interactable = !m_upgradeTab;
         UpdateRecipeList(recipes);
     }
 
@@ -688,14 +720,21 @@ public class InventoryGui : MonoBehaviour
                 {
                     if (label.name == "name") label.text = Localization.instance.Localize(pair.Recipe.m_item.m_itemData.m_shared.m_name);
                 }
-                int index = i;
                 Button button = element.GetComponent<Button>();
-                if (button) button.onClick.AddListener(() => SetRecipe(index, false));
+                GameObject row = element;
+                if (button) button.onClick.AddListener(() => OnSelectedRecipe(row));
             }
             m_availableRecipes.Add(new RecipeDataPair(pair.Recipe, pair.ItemData, element, pair.CanCraft));
         }
         int selected = m_availableRecipes.FindIndex(pair => pair.Recipe == previous);
         SetRecipe(selected >= 0 ? selected : m_availableRecipes.Count > 0 ? 0 : -1, false);
+    }
+
+    /// <summary>A clicked row chooses its recipe, wherever the list has put it.</summary>
+    private void OnSelectedRecipe(GameObject element)
+    {
+        int index = m_availableRecipes.FindIndex(pair => pair.InterfaceElement == element);
+        if (index >= 0) SetRecipe(index, false);
     }
 
     /// <summary>Chooses a listed recipe and shows its name, icon, description and requirement rows.</summary>
@@ -714,8 +753,16 @@ public class InventoryGui : MonoBehaviour
             m_recipeIcon.enabled = recipe;
             m_recipeIcon.sprite = recipe ? recipe.m_item.m_itemData.GetIcon() : null;
         }
-        if (m_recipeDecription) m_recipeDecription.text = recipe ? Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_description) : "";
         int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+        if (m_recipeDecription) m_recipeDecription.text = recipe ? Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(recipe.m_item.m_itemData, quality, true, Game.m_worldLevel)) : "";
+        CraftingStation needed = recipe ? recipe.GetRequiredStation(quality) : null;
+        if (m_minStationLevelIcon) m_minStationLevelIcon.gameObject.SetActive(needed);
+        if (m_minStationLevelText)
+        {
+            CraftingStation station = player ? player.GetCurrentCraftingStation() : null;
+            m_minStationLevelText.text = needed ? recipe.m_minStationLevel.ToString() : "";
+            m_minStationLevelText.color = needed && (!station || station.GetLevel() < recipe.m_minStationLevel) ? Color.red : Color.white;
+        }
         for (int i = 0; i < m_recipeRequirementList.Length; i++)
         {
             GameObject row = m_recipeRequirementList[i];
@@ -738,6 +785,7 @@ public class InventoryGui : MonoBehaviour
         int have = player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name);
         if (icon && icon.GetComponent<Image>()) icon.GetComponent<Image>().sprite = req.m_resItem.m_itemData.GetIcon();
         if (label && label.GetComponent<TMP_Text>()) label.GetComponent<TMP_Text>().text = Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name);
+        if (elementRoot.GetComponent<UITooltip>()) elementRoot.GetComponent<UITooltip>().m_text = req.m_resItem.m_itemData.m_shared.m_name;
         if (amountLabel && amountLabel.GetComponent<TMP_Text>())
         {
             TMP_Text text = amountLabel.GetComponent<TMP_Text>();
@@ -755,10 +803,12 @@ public class InventoryGui : MonoBehaviour
         Recipe recipe = m_selectedRecipe.Recipe;
         if (!player || !recipe || m_craftTimer >= 0f) return;
         int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
-        if (!player.HaveRequirements(recipe, false, quality, m_multiCraftAmount)) return;
+        // Holding AltPlace, or a touch multi-craft, makes m_multiCraftAmount items at once; an upgrade is always one.
+        bool multi = m_selectedRecipe.ItemData == null && (ZInput.GetButton("AltPlace") || m_touchMultiCrafting);
+        if (!player.HaveRequirements(recipe, false, quality, multi ? m_multiCraftAmount : 1)) return;
         m_craftRecipe = recipe;
         m_craftUpgradeItem = m_selectedRecipe.ItemData;
-        m_multiCrafting = m_multiCraftAmount > 1;
+        m_multiCrafting = multi;
         m_craftTimer = 0f;
     }
 
@@ -791,7 +841,7 @@ public class InventoryGui : MonoBehaviour
         Recipe recipe = m_craftRecipe;
         if (!recipe) return;
         int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
-        int amount = m_craftUpgradeItem != null ? 1 : m_multiCraftAmount;
+        int amount = m_craftUpgradeItem == null && m_multiCrafting ? m_multiCraftAmount : 1;
         if (!player.HaveRequirements(recipe, false, quality, amount)) return;
         if (m_craftUpgradeItem != null)
         {
@@ -1038,6 +1088,7 @@ public class Hud : MonoBehaviour
     {
         bool building = player.GetBuildTool() && player.GetCurrentWeapon() != null && player.GetCurrentWeapon().m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool;
         if (m_buildHud) m_buildHud.SetActive(building);
+        UpdatePieceSelection(player, building);
         if (!building) return;
         Piece piece = player.GetSelectedPiece();
         if (m_buildSelection) m_buildSelection.text = piece ? Localization.instance.Localize(piece.m_name) : "";
@@ -1053,6 +1104,18 @@ public class Hud : MonoBehaviour
             m_requirementItems[i].SetActive(used);
             if (used && InventoryGui.instance) InventoryGui.instance.SetupRequirement(m_requirementItems[i].transform, piece.m_resources[i], player, false, 0);
         }
+    }
+
+    /// <summary>While building, the build menu key opens the piece selection; it, or Escape, closes it, as does leaving build mode.</summary>
+    private void UpdatePieceSelection(Player player, bool building)
+    {
+        if (!m_buildUi) return;
+        GameObject menu = m_buildUi.gameObject;
+        if (menu.activeSelf)
+        {
+            if (!building || ZInput.GetButtonDown("BuildMenu") || ZInput.GetKeyDown(KeyCode.Escape)) menu.SetActive(false);
+        }
+        else if (building && ZInput.GetButtonDown("BuildMenu") && player.TakeInput()) menu.SetActive(true);
     }
 
     private void UpdateMount(Player player)
@@ -1395,6 +1458,20 @@ public class BuildUiPieceButton : MonoBehaviour
 
     public Piece Piece { get; set; }
 
+    /// <summary>Shows a piece: its icon, tinted when it cannot be built now, and the upgrade arrow.</summary>
+    internal void SetPiece(Piece piece, bool buildable)
+    {
+        Piece = piece;
+        gameObject.SetActive(piece);
+        if (!piece) return;
+        if (m_icon)
+        {
+            m_icon.sprite = piece.m_icon;
+            m_icon.color = buildable ? Color.white : new Color(0.45f, 0.45f, 0.45f, 1f);
+        }
+        if (m_upgradeArrow) m_upgradeArrow.gameObject.SetActive(piece.m_isUpgrade);
+    }
+
     /// <summary>Choosing the piece in the build menu it belongs to.</summary>
     private void OnClickButton()
     {
@@ -1403,16 +1480,33 @@ public class BuildUiPieceButton : MonoBehaviour
     }
 }
 
-/// <summary>A category tag button in the build menu.</summary>
+/// <summary>A category tag button in the build menu: its Button shows that category's pieces.</summary>
 public class BuildUiTagButton : MonoBehaviour
 {
     private GameObject m_toggledOnObject;
     private string m_displayName = "";
+    private Piece.PieceCategory m_category;
 
     public string CurrentText => m_displayName;
+
+    internal Piece.PieceCategory Category => m_category;
+
+    private void Awake()
+    {
+        Button button = GetComponent<Button>();
+        if (button) button.onClick.AddListener(() => GetComponentInParent<BuildUi>()?.SelectTag(this));
+    }
+
+    internal void SetToggled(bool on)
+    {
+        if (m_toggledOnObject) m_toggledOnObject.SetActive(on);
+    }
 }
 
-/// <summary>The build menu: the tool's pieces by category, search and favourites.</summary>
+/// <summary>
+/// The build menu: the tool's pieces in four lists (Building by category, Materials, Recent,
+/// Favourites), search, favourites and the repair piece on its own button.
+/// </summary>
 public class BuildUi : MonoBehaviour
 {
     private List<BuildUiPieceButton> m_pieceButtons = new List<BuildUiPieceButton>();
@@ -1423,7 +1517,19 @@ public class BuildUi : MonoBehaviour
     private UIGroupHandler m_tabHandler;
     private int m_currentPieceList;
     private string m_search = "";
-    private readonly HashSet<Piece> m_favorites = new HashSet<Piece>();
+    private Piece.PieceCategory m_category = Piece.PieceCategory.All;
+    private readonly List<Piece> m_favorites = new List<Piece>();
+    private readonly List<Piece> m_recent = new List<Piece>();
+
+    private void Awake()
+    {
+        if (m_searchField) m_searchField.onValueChanged.AddListener(UpdateSearch);
+    }
+
+    private void OnEnable()
+    {
+        UpdatePieceButtons();
+    }
 
     private void SelectPieceList(int index, bool force)
     {
@@ -1436,21 +1542,35 @@ public class BuildUi : MonoBehaviour
     {
     }
 
-    /// <summary>Makes a piece the player's selection.</summary>
+    /// <summary>Makes a piece the player's selection; it heads the Recent list.</summary>
     private void OnSelectPiece(Piece piece)
     {
-        if (Player.m_localPlayer) Player.m_localPlayer.SetSelectedPiece(piece);
+        if (!Player.m_localPlayer) return;
+        Player.m_localPlayer.SetSelectedPiece(piece);
+        m_recent.Remove(piece);
+        m_recent.Insert(0, piece);
+        if (m_recent.Count > 10) m_recent.RemoveAt(10);
+        UpdatePieceButtons();
     }
 
     internal void SelectPiece(Piece piece) => OnSelectPiece(piece);
 
+    /// <summary>A tag shows its category's pieces on the Building list.</summary>
+    internal void SelectTag(BuildUiTagButton tag)
+    {
+        m_category = tag.Category;
+        m_currentPieceList = 0;
+        UpdatePieceButtons();
+    }
+
     private bool IsFavoritePiece(Piece piece) => m_favorites.Contains(piece);
 
-    /// <summary>Adds or removes a favourite; true when it is now a favourite.</summary>
+    /// <summary>Adds or removes a favourite (at the index, or last); true when it is now a favourite.</summary>
     private bool ToggleFavorite(Piece piece, int index)
     {
-        if (!m_favorites.Add(piece)) m_favorites.Remove(piece);
-        return m_favorites.Contains(piece);
+        if (m_favorites.Remove(piece)) return false;
+        m_favorites.Insert(index >= 0 && index < m_favorites.Count ? index : m_favorites.Count, piece);
+        return true;
     }
 
     private void RemoveFromFavorites(Piece piece) => m_favorites.Remove(piece);
@@ -1461,41 +1581,75 @@ public class BuildUi : MonoBehaviour
         UpdatePieceButtons();
     }
 
-    /// <summary>Puts the tool's pieces matching the search on the buttons in order; spare buttons are hidden.</summary>
+    /// <summary>
+    /// Puts the current list's pieces matching the search on the buttons in order (spare buttons
+    /// are hidden), the repair piece on the special button, and shows the tags of the categories
+    /// the tool has, the chosen one toggled on.
+    /// </summary>
     private void UpdatePieceButtons()
     {
         Player player = Player.m_localPlayer;
         PieceTable table = player ? player.GetBuildTool() : null;
-        var pieces = new List<Piece>();
+        var tools = new List<Piece>();
+        Piece repair = null;
         if (table)
         {
             foreach (GameObject prefab in table.m_pieces)
             {
                 Piece piece = prefab ? prefab.GetComponent<Piece>() : null;
                 if (!piece) continue;
-                if (m_search.Length > 0 && Localization.instance.Localize(piece.m_name).IndexOf(m_search, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                pieces.Add(piece);
+                if (piece.m_repairPiece) repair = piece;
+                else tools.Add(piece);
             }
         }
+        var present = new HashSet<Piece.PieceCategory>();
+        foreach (Piece piece in tools) present.Add(piece.m_category);
+        if (m_category != Piece.PieceCategory.All && !present.Contains(m_category)) m_category = Piece.PieceCategory.All;
+        List<Piece> shown = m_currentPieceList switch
+        {
+            1 => tools.OrderBy(MainMaterial).ToList(),
+            2 => m_recent.Where(tools.Contains).ToList(),
+            3 => m_favorites.Where(tools.Contains).ToList(),
+            _ => tools.Where(piece => m_category == Piece.PieceCategory.All || piece.m_category == m_category).ToList(),
+        };
+        if (m_search.Length > 0) shown.RemoveAll(piece => Localization.instance.Localize(piece.m_name).IndexOf(m_search, StringComparison.OrdinalIgnoreCase) < 0);
         for (int i = 0; i < m_pieceButtons.Count; i++)
         {
-            BuildUiPieceButton button = m_pieceButtons[i];
-            button.Piece = i < pieces.Count ? pieces[i] : null;
-            button.gameObject.SetActive(button.Piece);
+            Piece piece = i < shown.Count ? shown[i] : null;
+            m_pieceButtons[i].SetPiece(piece, piece && player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+        }
+        if (m_specialPieceButton) m_specialPieceButton.SetPiece(repair, true);
+        foreach (BuildUiTagButton tag in m_tagButtons)
+        {
+            bool all = tag == m_showAllTagsButton;
+            tag.gameObject.SetActive(all || present.Contains(tag.Category));
+            tag.SetToggled(m_currentPieceList == 0 && (all ? m_category == Piece.PieceCategory.All : m_category == tag.Category));
         }
     }
 
-    /// <summary>Gamepad and key navigation of the menu.</summary>
+    /// <summary>The localized name of the first thing a piece is made of.</summary>
+    private static string MainMaterial(Piece piece)
+    {
+        foreach (Piece.Requirement requirement in piece.m_resources)
+        {
+            if (requirement.m_resItem) return Localization.instance.Localize(requirement.m_resItem.m_itemData.m_shared.m_name);
+        }
+        return "";
+    }
+
+    /// <summary>Gamepad navigation of the menu: the triggers step through the lists.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void NavigationUpdate()
     {
         if (ZInput.GetButtonDown("JoyLTrigger")) SelectPieceList(Mathf.Max(0, m_currentPieceList - 1), false);
-        if (ZInput.GetButtonDown("JoyRTrigger")) SelectPieceList(m_currentPieceList + 1, false);
+        if (ZInput.GetButtonDown("JoyRTrigger")) SelectPieceList(Mathf.Min(3, m_currentPieceList + 1), false);
     }
 
+    /// <summary>The buttons follow what can be built as the inventory changes.</summary>
     private void Update()
     {
         NavigationUpdate();
+        UpdatePieceButtons();
     }
 }
 
@@ -1529,7 +1683,7 @@ public class Menu : MonoBehaviour
     {
         if (!m_root || !ZInput.GetKeyDown(KeyCode.Escape)) return;
         if (m_root.gameObject.activeSelf) Hide();
-        else if (!InventoryGui.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !(Chat.instance && Chat.instance.HasFocus())) Show();
+        else if (!InventoryGui.IsVisible() && !Hud.IsPieceSelectionVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !(Chat.instance && Chat.instance.HasFocus())) Show();
     }
 }
 
@@ -1806,7 +1960,7 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMouseCapture()
     {
-        bool free = PlayerController.InputBlocked || InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || Minimap.IsOpen() || TextInput.IsVisible() || StoreGui.IsVisible() || Hud.InRadial();
+        bool free = PlayerController.InputBlocked || InventoryGui.IsVisible() || Hud.IsPieceSelectionVisible() || Menu.IsVisible() || Console.IsVisible() || Minimap.IsOpen() || TextInput.IsVisible() || StoreGui.IsVisible() || Hud.InRadial();
         if (free)
         {
             ZCursor.LockState = CursorLockMode.None;

@@ -110,6 +110,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
+            public float m_useDurabilityDrain = 1f;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -219,7 +220,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             if (item.m_shared.m_maxStackSize > 1) text.Append("$item_stack: " + stack + "/" + item.m_shared.m_maxStackSize + "\n");
             text.Append("$item_weight: " + item.GetWeight(stack).ToString("0.0") + "\n");
             if (item.m_shared.m_maxQuality > 1) text.Append("$item_quality: " + qualityLevel + "\n");
-            if (item.m_shared.m_useDurability) text.Append("$item_durability: " + Mathf.RoundToInt(item.GetDurabilityPercentage() * 100f) + "%\n");
+            // A recipe's item is shown as it will be made: at full durability for its quality.
+            if (item.m_shared.m_useDurability) text.Append("$item_durability: " + (crafting ? Mathf.RoundToInt(item.GetMaxDurability(qualityLevel)).ToString() : Mathf.RoundToInt(item.GetDurabilityPercentage() * 100f) + "%") + "\n");
             if (item.m_shared.m_armor > 0f) text.Append("$item_armor: " + item.GetArmor() + "\n");
             if (item.m_shared.m_blockPower > 0f) text.Append("$item_blockpower: " + item.GetBaseBlockPower() + "\n");
             if (item.m_shared.m_food > 0f) text.Append("$item_food_health: " + item.m_shared.m_food + "\n");

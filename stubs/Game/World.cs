@@ -34,9 +34,21 @@ public class Piece : MonoBehaviour
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
+    /// <summary>The build menu's categories; All stands for the tag that shows every piece.</summary>
+    public enum PieceCategory
+    {
+        Misc,
+        Crafting,
+        Building,
+        Furniture,
+        All = 100
+    }
+
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
+    public PieceCategory m_category;
+    public bool m_repairPiece;
     public bool m_isUpgrade;
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;

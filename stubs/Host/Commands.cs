@@ -351,6 +351,7 @@ namespace Host
                 if (text.Length > 0) text.Append('\n');
                 text.Append(ItemName(item)).Append(' ').Append(item.m_gridPos).Append(" x").Append(item.m_stack).Append(" q").Append(item.m_quality);
                 if (Player && Player.IsItemEquiped(item)) text.Append(" equipped");
+                if (item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability()) text.Append(" worn ").Append(Fixed(item.m_durability)).Append('/').Append(Fixed(item.GetMaxDurability()));
             }
             return text.Length > 0 ? text.ToString() : "empty";
         }

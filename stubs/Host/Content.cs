@@ -45,6 +45,7 @@ namespace Host
             Standing();
             Storage();
             Hud();
+            Crafting();
         }
 
         private static void Words()

@@ -99,20 +99,28 @@ namespace Host
             }
             Set(ui, "m_pieceButtons", pieces);
             var tags = new System.Collections.Generic.List<BuildUiTagButton>();
-            string[] names = { "All", "Misc", "Crafting", "Building", "Furniture" };
-            for (int i = 0; i < names.Length; i++)
+            Piece.PieceCategory[] categories = { Piece.PieceCategory.All, Piece.PieceCategory.Misc, Piece.PieceCategory.Crafting, Piece.PieceCategory.Building, Piece.PieceCategory.Furniture };
+            for (int i = 0; i < categories.Length; i++)
             {
-                Image frame = Image(menu, "Tab" + names[i], "tab", -400f + i * 130f, 250f, 120f, 36f);
+                string name = categories[i].ToString();
+                Image frame = Image(menu, "Tab" + name, "tab", -400f + i * 130f, 250f, 120f, 36f);
                 frame.gameObject.AddComponent<Button>().targetGraphic = frame;
                 BuildUiTagButton tag = frame.gameObject.AddComponent<BuildUiTagButton>();
-                Text(frame.transform, "Text", names[i], 0f, 0f, 120f, 36f);
-                Set(tag, "m_displayName", names[i]);
+                Text(frame.transform, "Text", name, 0f, 0f, 120f, 36f);
+                Set(tag, "m_displayName", name);
+                Set(tag, "m_category", categories[i]);
                 Set(tag, "m_toggledOnObject", Image(frame.transform, "Selected", "tab_selected", 0f, 0f, 120f, 36f).gameObject);
                 tags.Add(tag);
             }
             Set(ui, "m_tagButtons", tags);
             Set(ui, "m_showAllTagsButton", tags[0]);
-            Set(ui, "m_specialPieceButton", pieces[0]);
+            Image special = Image(menu, "RepairPiece", "piece_frame", -450f, -250f, 64f, 64f);
+            Button repair = special.gameObject.AddComponent<Button>();
+            repair.targetGraphic = special;
+            BuildUiPieceButton repairPiece = special.gameObject.AddComponent<BuildUiPieceButton>();
+            Set(repairPiece, "m_icon", Image(special.transform, "Icon", null, 0f, 0f, 48f, 48f));
+            repair.onClick.AddListener(() => click.Invoke(repairPiece, null));
+            Set(ui, "m_specialPieceButton", repairPiece);
             Set(ui, "m_searchField", Field(menu, "SearchField", 350f, 250f, 200f, 36f));
             Set(ui, "m_tabHandler", list.gameObject.AddComponent<UIGroupHandler>());
         }
@@ -123,6 +131,8 @@ namespace Host
             MessageHud hud = go.AddComponent<MessageHud>();
             hud.m_messageText = Text(go.transform, "TopLeftMessage", "", -700f, 480f, 500f, 30f);
             hud.m_messageCenterText = Text(go.transform, "CenterMessage", "", 0f, 250f, 900f, 60f);
+            // Messages show over the windows without taking the pointer.
+            hud.m_messageText.raycastTarget = hud.m_messageCenterText.raycastTarget = false;
             RectTransform unlock = Node(templates, "UnlockMessage", 700f, 200f, 360f, 80f);
             Image(unlock, "Icon", null, -140f, 0f, 64f, 64f);
             Text(unlock, "Topic", "", 40f, 15f, 260f, 30f);
@@ -173,7 +183,8 @@ namespace Host
             RectTransform root = Node(go.transform, "root");
             Stretch(root);
             gui.m_inventoryRoot = root;
-            GameObject element = Element(Tooltip());
+            GameObject tooltip = Tooltip();
+            GameObject element = Element(tooltip);
 
             RectTransform player = Node(root, "Player", -300f, 150f, 590f, 300f);
             gui.m_player = player;
@@ -193,7 +204,7 @@ namespace Host
             gui.m_takeAllButton = Button(container, "TakeAll", "Take all", 150f, -95f, 120f, 30f);
             gui.m_stackAllButton = Button(container, "StackAll", "Place stacks", 20f, -95f, 120f, 30f);
 
-            Crafting(gui, root);
+            Crafting(gui, root, tooltip);
 
             RectTransform info = Node(root, "Info", -650f, 150f, 60f, 300f);
             gui.m_infoPanel = info;
@@ -223,7 +234,7 @@ namespace Host
             go.SetActive(true);
         }
 
-        private static void Crafting(InventoryGui gui, RectTransform root)
+        private static void Crafting(InventoryGui gui, RectTransform root, GameObject tooltip)
         {
             RectTransform crafting = Node(root, "Crafting", 350f, 0f, 620f, 600f);
             gui.m_crafting = crafting;
@@ -251,6 +262,8 @@ namespace Host
             gui.m_minStationLevelIcon = Image(details, "MinLevelIcon", "station_level", 100f, -200f, 20f, 20f);
             gui.m_minStationLevelText = Text(details, "MinLevel", "", 130f, -200f, 40f, 20f);
             gui.m_recipeRequirementList = Requirements(details, 4, -40f);
+            // A recipe's requirement names its item on hover.
+            foreach (GameObject row in gui.m_recipeRequirementList) row.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
             gui.m_craftButton = Button(crafting, "CraftButton", "Craft", 150f, -250f, 200f, 40f);
             gui.m_repairButton = Button(crafting, "RepairButton", "Repair", -270f, 200f, 40f, 40f);
             gui.m_variantButton = Button(crafting, "VariantButton", "Style", 270f, -250f, 60f, 40f);

@@ -1,0 +1,28 @@
+// Host content for the crafting and building jobs: the hammer's pieces by build-menu category, with walls, a floor and its repair piece.
+using UnityEngine;
+
+namespace Host
+{
+    public static partial class Content
+    {
+        private static void Crafting()
+        {
+            GameObject wall = Prefab("wood_wall", typeof(ZNetView), typeof(Piece));
+            Piece(wall, "$piece_woodwall", "Wood wall", ("Wood", 2));
+            Word("piece_woodwall_description", "A wall of planks.");
+            GameObject floor = Prefab("wood_floor", typeof(ZNetView), typeof(Piece));
+            Piece(floor, "$piece_woodfloor", "Wood floor", ("Wood", 2));
+            Word("piece_woodfloor_description", "A floor of planks.");
+            GameObject stair = Prefab("stone_stair", typeof(ZNetView), typeof(Piece));
+            Piece(stair, "$piece_stonestair", "Stone stair", ("Stone", 6));
+            Word("piece_stonestair_description", "Steps of cut stone.");
+            GameObject repair = Prefab("piece_repair", typeof(Piece));
+            Piece(repair, "$piece_repair", "Repair");
+            repair.GetComponent<Piece>().m_repairPiece = true;
+            wall.GetComponent<Piece>().m_category = floor.GetComponent<Piece>().m_category = stair.GetComponent<Piece>().m_category = global::Piece.PieceCategory.Building;
+            Prefabs["piece_workbench"].GetComponent<Piece>().m_category = global::Piece.PieceCategory.Crafting;
+            Prefabs["piece_chest_wood"].GetComponent<Piece>().m_category = global::Piece.PieceCategory.Furniture;
+            Prefabs["_HammerPieceTable"].GetComponent<PieceTable>().m_pieces.AddRange(new[] { repair, wall, floor, stair, Prefabs["fire_pit"] });
+        }
+    }
+}
