@@ -18,6 +18,7 @@ namespace Host
             Word("piece_stonestair_description", "Steps of cut stone.");
             GameObject repair = Prefab("piece_repair", typeof(Piece));
             Piece(repair, "$piece_repair", "Repair");
+            Word("piece_repair_description", "Mends damaged building pieces.");
             repair.GetComponent<Piece>().m_repairPiece = true;
             wall.GetComponent<Piece>().m_category = floor.GetComponent<Piece>().m_category = stair.GetComponent<Piece>().m_category = global::Piece.PieceCategory.Building;
             Prefabs["piece_workbench"].GetComponent<Piece>().m_category = global::Piece.PieceCategory.Crafting;
