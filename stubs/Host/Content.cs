@@ -46,6 +46,7 @@ namespace Host
             Storage();
             InventoryWindows();
             Hud();
+            Crafting();
         }
 
         private static void Words()
