@@ -36,6 +36,7 @@ internal sealed class MinimapInfo : IDisposable
     private long predictedPeriod = -1;
     private string predicted = "";
     private Vector2Int screen;
+    private float measuredAbove;
 
     private const float StripHeight = 24f;
     private const float Margin = 6f;
@@ -167,14 +168,15 @@ internal sealed class MinimapInfo : IDisposable
     private void MakeRoom(Minimap map)
     {
         Vector2Int screen = new Vector2Int(Screen.width, Screen.height);
-        // The map is only measured again after the screen size changes, so a shift applied once is
-        // not stacked on every frame.
-        if (shifted != null && screen == this.screen)
+        // The map is only measured again after the screen size or the skin's margin changes, so a
+        // shift applied once is not stacked on every frame.
+        if (shifted != null && screen == this.screen && MinimapSkin.AboveMap == measuredAbove)
         {
             return;
         }
 
         this.screen = screen;
+        measuredAbove = MinimapSkin.AboveMap;
         RectTransform root = (RectTransform)map.m_smallRoot.transform;
         if (shifted == null)
         {

@@ -789,7 +789,8 @@ public class Player : Humanoid
 
     public PieceTable GetBuildTool() => m_buildPieces;
 
-    public Piece GetSelectedPiece() => m_selectedPiece;
+    /// <summary>The piece chosen in the build menu; until one is chosen, the tool's first.</summary>
+    public Piece GetSelectedPiece() => m_selectedPiece ? m_selectedPiece : m_buildPieces && m_buildPieces.m_pieces.Count > 0 ? m_buildPieces.m_pieces[0].GetComponent<Piece>() : null;
 
     public void SetSelectedPiece(Piece piece) => m_selectedPiece = piece;
 

@@ -1038,6 +1038,9 @@ public class Hud : MonoBehaviour
     {
         bool building = player.GetBuildTool() && player.GetCurrentWeapon() != null && player.GetCurrentWeapon().m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool;
         if (m_buildHud) m_buildHud.SetActive(building);
+        // The build menu key opens and closes the tool's piece menu; leaving build mode closes it.
+        if (m_buildUi && building && ZInput.GetButtonDown("BuildMenu")) m_buildUi.gameObject.SetActive(!m_buildUi.gameObject.activeSelf);
+        else if (!building) CloseBuildUi();
         if (!building) return;
         Piece piece = player.GetSelectedPiece();
         if (m_buildSelection) m_buildSelection.text = piece ? Localization.instance.Localize(piece.m_name) : "";
@@ -1059,7 +1062,7 @@ public class Hud : MonoBehaviour
     {
         Sadle saddle = player.GetDoodadController() as Sadle;
         if (m_mountPanel) m_mountPanel.SetActive(saddle);
-        if (saddle && m_mountNameText) m_mountNameText.text = saddle.GetCharacter() ? saddle.GetCharacter().GetHoverName() : "";
+        if (saddle && m_mountNameText) m_mountNameText.text = saddle.GetCharacter() ? Localization.instance.Localize(saddle.GetCharacter().GetHoverName()) : "";
     }
 
     private void UpdateGuardianPower(Player player)

@@ -45,6 +45,7 @@ namespace Host
             Standing();
             Storage();
             Hud();
+            HudWorld();
         }
 
         private static void Words()
@@ -267,6 +268,7 @@ namespace Host
             piece.m_icon = Icon(prefab.name);
             piece.m_resources = Requirements(resources);
             Word(token.TrimStart('$'), english);
+            Word(token.TrimStart('$') + "_description", english + ".");
         }
 
         private static Piece.Requirement[] Requirements((string Item, int Amount)[] resources)

@@ -269,6 +269,7 @@ namespace Host
             Minimap map = go.AddComponent<Minimap>();
             RectTransform small = Node(go.transform, "small", 800f, 380f, 240f, 240f);
             map.m_smallRoot = small.gameObject;
+            Image(small, "bkg", "minimap_bkg", 0f, 0f, 250f, 250f);
             map.m_mapImageSmall = Map(small, "map", 240f);
             map.m_biomeNameSmall = Text(small, "biome", "", 0f, -135f, 240f, 24f);
             map.m_pinRootSmall = Node(small, "pin_root", 0f, 0f, 240f, 240f);
