@@ -1122,7 +1122,7 @@ public class Hud : MonoBehaviour
     {
         Sadle saddle = player.GetDoodadController() as Sadle;
         if (m_mountPanel) m_mountPanel.SetActive(saddle);
-        if (saddle && m_mountNameText) m_mountNameText.text = saddle.GetCharacter() ? saddle.GetCharacter().GetHoverName() : "";
+        if (saddle && m_mountNameText) m_mountNameText.text = saddle.GetCharacter() ? Localization.instance.Localize(saddle.GetCharacter().GetHoverName()) : "";
     }
 
     private void UpdateGuardianPower(Player player)

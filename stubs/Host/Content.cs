@@ -47,6 +47,7 @@ namespace Host
             InventoryWindows();
             Hud();
             Crafting();
+            HudWorld();
         }
 
         private static void Words()
@@ -269,6 +270,7 @@ namespace Host
             piece.m_icon = Icon(prefab.name);
             piece.m_resources = Requirements(resources);
             Word(token.TrimStart('$'), english);
+            Word(token.TrimStart('$') + "_description", english + ".");
         }
 
         private static Piece.Requirement[] Requirements((string Item, int Amount)[] resources)
