@@ -20,12 +20,6 @@ namespace BepInEx.Bootstrap
         /// <summary>The object that carries every plug-in component; it survives scene changes.</summary>
         private static GameObject managerObject;
 
-        /// <summary>Loads assemblies from their file paths, in the given order.</summary>
-        public static void Load(params string[] paths)
-        {
-            Load(paths.Select(Assembly.LoadFrom).ToArray());
-        }
-
         /// <summary>
         /// Loads the plug-ins found in the assemblies: each one after the plug-ins it depends on,
         /// skipping those whose hard dependencies are missing or too old, or that are incompatible

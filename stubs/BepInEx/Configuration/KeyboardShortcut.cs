@@ -40,21 +40,11 @@ namespace BepInEx.Configuration
         /// <summary>True on the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
 
-        /// <summary>True while the main key and every modifier are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
-        /// <summary>True on the frame the main key is released while every modifier is held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
 
         public override bool Equals(object obj) => obj is KeyboardShortcut other && Equals(other);
 
         public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (hash, key) => hash * 31 + (int)key);
-
-        public static bool operator ==(KeyboardShortcut left, KeyboardShortcut right) => left.Equals(right);
-
-        public static bool operator !=(KeyboardShortcut left, KeyboardShortcut right) => !left.Equals(right);
 
         public override string ToString() => Serialize();
 

@@ -25,8 +25,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write("Info", data);
 
-        public void LogDebug(object data) => Write("Debug", data);
-
         internal static void ClearListeners()
         {
             LineWritten = null;

@@ -111,14 +111,11 @@ namespace Jotunn.Managers
 
             protected MapOverlayBase(string name, Transform panel)
             {
-                Name = name;
                 Toggle = new GameObject(name + " Toggle", typeof(Toggle)).GetComponent<Toggle>();
                 Toggle.transform.SetParent(panel, false);
                 Toggle.isOn = true;
                 Toggle.onValueChanged.AddListener(value => Enabled = value);
             }
-
-            public string Name { get; }
 
             /// <summary>Whether the overlay shows on the map; its toggle follows.</summary>
             public bool Enabled
