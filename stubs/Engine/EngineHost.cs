@@ -110,25 +110,11 @@ namespace UnityEngine
             Input.nextAxes["JoyAxis 5"] = value.y;
         }
 
-        /// <summary>The mouse position in screen pixels from the lower-left corner.</summary>
-        public static Vector2 MousePosition
-        {
-            get => Input.mousePosition;
-            set => Input.mousePosition = value;
-        }
-
         /// <summary>A headless server has no graphics device (SystemInfo.graphicsDeviceType is Null); Reset makes a client again.</summary>
         public static bool Headless
         {
             get => SystemInfo.graphicsDeviceType == Rendering.GraphicsDeviceType.Null;
             set => SystemInfo.graphicsDeviceType = value ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Direct3D11;
-        }
-
-        /// <summary>The screen size in pixels (1920 × 1080 until set, and again after Reset).</summary>
-        public static void SetScreen(int width, int height)
-        {
-            Screen.width = width;
-            Screen.height = height;
         }
 
         /// <summary>What GUI.Box drew in the last frame: the rectangle (top-left origin) and the text.</summary>

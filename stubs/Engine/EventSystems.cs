@@ -50,13 +50,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) => currentInputModule = eventSystem;
-
-        internal EventSystem currentInputModule { get; }
-
-        public bool used { get; private set; }
-
-        public void Use() => used = true;
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData
@@ -99,8 +93,6 @@ namespace UnityEngine.EventSystems
         }
 
         public GameObject currentSelectedGameObject => selected ? selected : null;
-
-        public bool alreadySelecting => selecting;
 
         /// <summary>Moves the selection: the old object gets OnDeselect, the new one OnSelect.</summary>
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));

@@ -31,8 +31,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) => Add(call);
 
-        public void RemoveListener(UnityAction call) => Remove(call);
-
         public void Invoke()
         {
             foreach (var call in listeners.ToArray()) ((UnityAction)call)();

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -13,7 +12,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool activeSelfFlag = true;
         internal bool dontDestroy;
-        internal Scene sceneOf;
 
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -23,7 +21,6 @@ namespace UnityEngine
         public GameObject(string name)
         {
             this.name = name;
-            sceneOf = SceneManager.GetActiveScene();
             components.Add(new Transform { go = this });
         }
 
@@ -33,10 +30,6 @@ namespace UnityEngine
         }
 
         public Transform transform => components.Count > 0 ? (Transform)components[0] : null;
-
-        public GameObject gameObject => this;
-
-        public Scene scene => sceneOf;
 
         public bool activeSelf => activeSelfFlag;
 
@@ -127,12 +120,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-
         public T GetComponentInChildren<T>() => transform.FindInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => transform.FindInChildren<T>(includeInactive);
@@ -180,13 +167,9 @@ namespace UnityEngine
 
         public T GetComponent<T>() => go.GetComponent<T>();
 
-        public Component GetComponent(Type type) => go.GetComponent(type);
-
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
 
         public T[] GetComponents<T>() => go.GetComponents<T>();
-
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
 
         public T GetComponentInChildren<T>() => transform.FindInChildren<T>(false);
 

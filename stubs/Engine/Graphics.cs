@@ -65,13 +65,10 @@ namespace UnityEngine
         {
             w = Math.Max(1, width);
             h = Math.Max(1, height);
-            format = textureFormat;
         }
 
         /// <summary>Allocated on first use, so large atlases nobody touches cost nothing.</summary>
         private Color[] pixels => pixelData ??= new Color[w * h];
-
-        public TextureFormat format { get; }
 
         public override bool isReadable => readable;
 
@@ -91,8 +88,6 @@ namespace UnityEngine
         public Color GetPixel(int x, int y) => Readable()[Index(x, y)];
 
         public void SetPixel(int x, int y, Color color) => Readable()[Index(x, y)] = color;
-
-        public Color[] GetPixels() => (Color[])Readable().Clone();
 
         /// <summary>The block of pixels, row by row from the bottom.</summary>
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
@@ -120,8 +115,6 @@ namespace UnityEngine
         }
 
         public void Apply() => Apply(true, false);
-
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
 
         /// <summary>Uploads the pixels; makeNoLongerReadable drops read access, as the engine does.</summary>
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
@@ -209,12 +202,6 @@ namespace UnityEngine
             if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1;
             return id;
         }
-
-        internal static string PropertyName(int id)
-        {
-            foreach (var pair in ids) if (pair.Value == id) return pair.Key;
-            return "#" + id;
-        }
     }
 
     /// <summary>A shader with named colour, float and texture properties that read back what was set.</summary>
@@ -238,23 +225,11 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => properties.ContainsKey(name);
 
-        public bool HasProperty(int id) => HasProperty(Shader.PropertyName(id));
-
         public Color GetColor(string name) => properties.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
-
-        public Color GetColor(int id) => GetColor(Shader.PropertyName(id));
-
-        public void SetColor(string name, Color value) => properties[name] = value;
-
-        public void SetColor(int id, Color value) => SetColor(Shader.PropertyName(id), value);
 
         public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0f;
 
-        public float GetFloat(int id) => GetFloat(Shader.PropertyName(id));
-
         public void SetFloat(string name, float value) => properties[name] = value;
-
-        public void SetFloat(int id, float value) => SetFloat(Shader.PropertyName(id), value);
 
         public void CopyPropertiesFromMaterial(Material source)
         {
@@ -268,42 +243,20 @@ namespace UnityEngine
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
         public void SetColor(int nameID, Color value) => values[nameID] = value;
-
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : Color.clear;
-
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
-
-        public void Clear() => values.Clear();
     }
 
     public struct Matrix4x4
     {
-        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
     }
 
     public struct Bounds
     {
-        public Bounds(Vector3 center, Vector3 size)
-        {
-            this.center = center;
-            this.size = size;
-        }
-
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; }
-        public Vector3 extents => size * 0.5f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public sealed class Mesh : Object
     {
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public int blendShapeCount { get; set; }
-        public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Bounds bounds { get; set; }
     }
 
     public class Renderer : Component
@@ -323,8 +276,6 @@ namespace UnityEngine
             get => materials.Length > 0 ? materials[0] : null;
             set => materials = new[] { value };
         }
-
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -361,7 +312,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public enum CameraClearFlags
@@ -395,7 +345,6 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
-        public float depth { get; set; }
 
         public int pixelWidth => targetTexture ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;
@@ -437,7 +386,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
         public LightShadows shadows { get; set; }
-        public float range { get; set; } = 10f;
     }
 
     public sealed class ParticleSystem : Component

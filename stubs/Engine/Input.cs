@@ -197,8 +197,6 @@ namespace UnityEngine
 
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
-        public static bool anyKey => held.Count > 0;
-
         public static bool anyKeyDown => held.Any(k => !previous.Contains(k));
 
         /// <summary>The characters typed this frame; '\b' is a backspace and '\n' a return.</summary>

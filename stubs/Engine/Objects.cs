@@ -99,8 +99,6 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
-
         internal virtual void DestroyNow()
         {
             destroyed = true;
@@ -120,8 +118,6 @@ namespace UnityEngine
 
         public static Object[] FindObjectsOfType(Type type) => Registry.Find(type, false);
 
-        public static T FindObjectOfType<T>() where T : Object => (T)Registry.Find(typeof(T), false).FirstOrDefault();
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType(typeof(T), sortMode).Cast<T>().ToArray();
 
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
@@ -131,16 +127,6 @@ namespace UnityEngine
             return found;
         }
 
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null);
-
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, (position, rotation));
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, (position, rotation));
-
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null);
@@ -148,8 +134,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, (position, rotation));
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, true, (position, rotation));
     }
 
     /// <summary>A data object that lives outside any GameObject.</summary>

@@ -13,7 +13,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
@@ -66,14 +65,12 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public sealed class CapsuleCollider : Collider
     {
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public Vector3 center { get; set; }
     }
 
     public sealed class Rigidbody : Component
@@ -98,12 +95,6 @@ namespace UnityEngine
         {
             ["Default"] = 0, ["TransparentFX"] = 1, ["Ignore Raycast"] = 2, ["Water"] = 4, ["UI"] = 5,
         };
-
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         /// <summary>The layer with this name; names the engine does not know get the next free layer from 8 up.</summary>
         public static int NameToLayer(string layerName)
@@ -147,9 +138,6 @@ namespace UnityEngine
             hitInfo = new RaycastHit { point = origin + direction * distance, normal = Vector3.up, distance = distance };
             return true;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         /// <summary>True when the capsule reaches down to the ground plane.</summary>
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>

@@ -13,11 +13,6 @@ namespace UnityEngine.SceneManagement
 
         public string name { get; }
         public int handle { get; }
-
-        public bool IsValid() => handle != 0;
-
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public override bool Equals(object other) => other is Scene s && s.handle == handle;
         public override int GetHashCode() => handle;
     }

@@ -34,8 +34,6 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
         /// <summary>
         /// Moves this object under parent. With worldPositionStays the world position, rotation and
         /// scale are kept; otherwise the local values are. Activation messages follow the change.
@@ -178,10 +176,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
 
-        public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 right => rotation * Vector3.right;
-
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.rotation = rotation;
@@ -189,10 +183,6 @@ namespace UnityEngine
         }
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
 
         public Vector3 TransformPoint(Vector3 point)
         {

@@ -50,19 +50,6 @@ namespace TMPro
         PreserveWhitespaceNoWrap,
     }
 
-    [Flags]
-    public enum FontStyles
-    {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64,
-    }
-
     public enum FontWeight
     {
         Thin = 100,
@@ -99,11 +86,8 @@ namespace TMPro
             }
         }
 
-        public void SetText(string sourceText) => text = sourceText;
-
         public TMP_FontAsset font { get => fontValue; set { fontValue = value; SetAllDirty(); } }
         public float fontSize { get => size; set { size = value; SetVerticesDirty(); } }
-        public FontStyles fontStyle { get; set; }
         public FontWeight fontWeight { get; set; } = FontWeight.Regular;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }

@@ -136,7 +136,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get => reference; set { reference = value; Apply(); } }
         public ScreenMatchMode screenMatchMode { get => match; set { match = value; Apply(); } }
         public float matchWidthOrHeight { get => matchValue; set { matchValue = value; Apply(); } }
-        public float scaleFactor { get => constantScale; set { constantScale = value; Apply(); } }
 
         internal void Apply()
         {

@@ -49,12 +49,6 @@ namespace UnityEngine.UI
         private bool dirty = true;
         private Vector2 builtSize;
 
-        /// <summary>The colour a Selectable's ColorTint multiplies in (the engine keeps it on the canvas renderer).</summary>
-        internal Color tint = Color.white;
-
-        /// <summary>How many vertices the last rebuild produced.</summary>
-        internal int builtVertices;
-
         private static Material defaultMaterial;
 
         private static Material DefaultMaterial => defaultMaterial ? defaultMaterial : defaultMaterial = new Material(Shader.Find("UI/Default"));
@@ -91,7 +85,7 @@ namespace UnityEngine.UI
 
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
 
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => tint = targetColor;
+        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
 
         /// <summary>The default mesh: one quad over the rectangle in the graphic's colour.</summary>
         protected virtual void OnPopulateMesh(VertexHelper vh)
@@ -149,7 +143,6 @@ namespace UnityEngine.UI
                 {
                     Debug.LogException(error);
                 }
-                graphic.builtVertices = vh.currentVertCount;
             }
         }
 

@@ -91,13 +91,6 @@ namespace UnityEngine.UI
         /// <summary>Interactable, and no CanvasGroup above it turns interaction off.</summary>
         public bool IsInteractable() => interactableValue && go != null && CanvasGroup.Allows(go, true);
 
-        public virtual void Select()
-        {
-            var system = EventSystem.current;
-            if (system == null || system.alreadySelecting) return;
-            system.SetSelectedGameObject(gameObject);
-        }
-
         public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
@@ -160,10 +153,6 @@ namespace UnityEngine.UI
             {
                 swapped.overrideSprite = disabled ? spriteStateValue.disabledSprite : pointerDown ? spriteStateValue.pressedSprite
                     : hasSelection ? spriteStateValue.selectedSprite : pointerInside ? spriteStateValue.highlightedSprite : null;
-            }
-            else
-            {
-                target.tint = Color.white;
             }
         }
     }
@@ -345,20 +334,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get => handle; set { handle = value; Place(); } }
         public Direction direction { get => directionValue; set { directionValue = value; Place(); } }
         public float size { get => sizeValue; set { sizeValue = Mathf.Clamp01(value); Place(); } }
-
-        /// <summary>The handle's position from 0 to 1; a change raises onValueChanged.</summary>
-        public float value
-        {
-            get => current;
-            set
-            {
-                float next = Mathf.Clamp01(value);
-                if (current == next) return;
-                current = next;
-                Place();
-                onValueChanged.Invoke(next);
-            }
-        }
 
         internal void SetValueWithoutNotify(float input)
         {
@@ -569,8 +544,6 @@ namespace UnityEngine.UI
     /// <summary>The legacy text field; it has focus while it is the selected object.</summary>
     public class InputField : Selectable
     {
-        public string text { get; set; } = "";
-
         public bool isFocused => isActiveAndEnabled && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject;
     }
 }
