@@ -6,8 +6,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "$piece_bed";
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_bed_setspawn";
 
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -43,11 +43,7 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point;
-    public Vector3 m_dir;
-    public float m_pushForce;
     public ZDOID m_attacker = ZDOID.None;
-    public Skills.SkillType m_skill;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 
@@ -75,7 +71,6 @@ public class Attack
     public bool m_requiresReload;
     public float m_projectileVel = 10f;
     public float m_projectileAccuracy = 10f;
-    public float m_attackRange = 2f;
     private Character m_character;
 
     internal void SetCharacter(Character character) => m_character = character;
@@ -167,11 +162,6 @@ public class Character : MonoBehaviour, Hoverable
 
     public Vector3 GetVelocity() => m_velocity;
 
-    public void SetVisible(bool visible)
-    {
-        foreach (Renderer renderer in GetVisual().GetComponentsInChildren<Renderer>(true)) renderer.enabled = visible;
-    }
-
     public bool IsDead() => m_dead || m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_dead);
 
     public bool IsTamed() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
@@ -205,8 +195,6 @@ public class Character : MonoBehaviour, Hoverable
     public virtual void UseEitr(float eitr) { }
     public virtual bool HaveEitr(float amount = 0f) => true;
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
-    public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
-
     public bool InInterior() => InInterior(transform.position);
 
     /// <summary>Interiors are placed far above the ground.</summary>
@@ -300,8 +288,6 @@ public class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
 
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
-
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     private ItemDrop.ItemData GetRightItem() => m_rightItem;
 
@@ -519,7 +505,7 @@ public class Humanoid : Character
         if (weapon.m_shared.m_useDurability) weapon.m_durability = Mathf.Max(0f, weapon.m_durability - weapon.m_shared.m_useDurabilityDrain);
         if (target && !target.IsDead())
         {
-            var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.transform.position, m_skill = weapon.m_shared.m_skillType };
+            var hit = new HitData { m_damage = weapon.GetDamage() };
             hit.SetAttacker(this);
             target.Damage(hit);
         }
@@ -531,7 +517,6 @@ public class Humanoid : Character
 /// <summary>Anything a player can ride or steer.</summary>
 public interface IDoodadController
 {
-    Component GetControlledComponent();
 }
 
 /// <summary>What a player is standing in.</summary>
@@ -591,7 +576,6 @@ public class Player : Humanoid
     public float m_eitrRegen = 2f;
     public float m_runStaminaDrain = 10f;
     public float m_equipDuration;
-    public float m_guardianPowerCooldownDefault = 1200f;
     public GameObject m_tombstone;
     public EffectList m_spawnEffects = new EffectList();
     public EffectList m_skillLevelupEffects = new EffectList();
@@ -747,13 +731,9 @@ public class Player : Humanoid
 
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
 
-    public override float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
-
     public float GetMaxCarryWeight() => m_maxCarryWeight;
 
     public bool NoCostCheat() => m_noPlacementCost;
-
-    public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
 
     public Vector3 GetHairColor() => m_hairColor;
 
@@ -1658,7 +1638,7 @@ public class SE_Poison : StatusEffect
         m_timer -= 1f;
         float damage = Mathf.Min(m_damageLeft, m_damageLeft / Mathf.Max(1f, m_ttl - m_time));
         m_damageLeft -= damage;
-        var hit = new HitData { m_point = m_character.transform.position };
+        var hit = new HitData();
         hit.m_damage.m_damage = damage;
         m_character.Damage(hit);
     }
@@ -1683,12 +1663,10 @@ public class SEMan
 
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly Character m_character;
-    private readonly ZNetView m_nview;
 
     public SEMan(Character character, ZNetView nview)
     {
         m_character = character;
-        m_nview = nview;
     }
 
     /// <summary>Adds an effect from the object database by name hash.</summary>
@@ -1939,8 +1917,6 @@ public class Sadle : MonoBehaviour, IDoodadController
         m_stamina = m_maxStamina;
     }
 
-    public Component GetControlledComponent() => m_character;
-
     public Character GetCharacter() => m_character;
 
     public float GetStamina() => m_stamina;
@@ -1971,16 +1947,12 @@ public class BaseAI : MonoBehaviour
 {
     private static readonly List<BaseAI> m_instances = new List<BaseAI>();
 
-    public float m_viewRange = 30f;
-    protected Character m_character;
     protected ZNetView m_nview;
     private Character m_targetCreature;
     private bool m_alerted;
-    private Vector3 m_moveTarget;
 
     protected virtual void Awake()
     {
-        m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
         m_instances.Add(this);
     }
@@ -2005,17 +1977,9 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAlerted() => m_alerted;
 
-    public void SetAlerted(bool alerted) => m_alerted = alerted;
-
     public Character GetTargetCreature() => m_targetCreature;
 
-    public void SetTargetCreature(Character target)
-    {
-        m_targetCreature = target;
-        if (target is Player player) player.OnTargeted(true, m_alerted);
-    }
-
-    public void StopMoving() => m_moveTarget = transform.position;
+    public void StopMoving() { }
 
     /// <summary>Remembers where the creature stands as the place it patrols.</summary>
     public void SetPatrolPoint()
@@ -2029,11 +1993,7 @@ public class BaseAI : MonoBehaviour
 /// <summary>A monster that may follow someone.</summary>
 public class MonsterAI : BaseAI
 {
-    private GameObject m_follow;
-
-    public void SetFollowTarget(GameObject go) => m_follow = go;
-
-    public GameObject GetFollowTarget() => m_follow;
+    public void SetFollowTarget(GameObject go) { }
 }
 
 /// <summary>Keeps a world object's record in step with its transform.</summary>

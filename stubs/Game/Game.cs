@@ -32,8 +32,6 @@ public class Game : MonoBehaviour
 
     public static bool IsPaused() => s_paused;
 
-    public static void Pause(bool paused) => s_paused = paused;
-
     /// <summary>A drop count scaled by the world's resource rate, never below one.</summary>
     public static int ScaleDrops(ItemDrop.ItemData item, int amount) => Mathf.Max(1, Mathf.RoundToInt(amount * m_resourceRate));
 }
@@ -123,10 +121,6 @@ public class PlayerProfile
     }
 
     public string GetName() => m_playerName;
-
-    public void SetName(string name) => m_playerName = name;
-
-    public long GetPlayerID() => m_playerID;
 
     public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
 
@@ -288,7 +282,6 @@ public class Achievement
 [Serializable]
 public class AchievementList
 {
-    public string m_name = "";
     public List<Achievement> m_achievements = new List<Achievement>();
 }
 

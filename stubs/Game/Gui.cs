@@ -117,8 +117,6 @@ public class GuiBar : MonoBehaviour
         UpdateBar();
     }
 
-    public float GetValue() => m_value;
-
     public void SetColor(Color color)
     {
         if (!m_barImage) return;
@@ -150,8 +148,6 @@ public class UIGroupHandler : MonoBehaviour
     public bool m_active;
 
     public bool IsActive => m_active && isActiveAndEnabled;
-
-    public void SetActive(bool active) => m_active = active;
 }
 
 /// <summary>One cell of an inventory grid.</summary>
@@ -1022,7 +1018,6 @@ public class Hud : MonoBehaviour
     private Image m_snappingIcon;
     private BuildUi m_buildUi;
     private GameObject m_pieceSelectionWindow;
-    private float m_staminaFlashTime = -100f;
 
     private void Awake()
     {
@@ -1039,8 +1034,6 @@ public class Hud : MonoBehaviour
 
     public static bool IsUserHidden() => s_userHidden;
 
-    public static void SetUserHidden(bool hidden) => s_userHidden = hidden;
-
     /// <summary>Whether a radial menu is open.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool InRadial() => instance && instance.m_radialMenu && instance.m_radialMenu.gameObject.activeSelf;
@@ -1056,10 +1049,7 @@ public class Hud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StaminaBarEmptyFlash()
     {
-        m_staminaFlashTime = Time.time;
     }
-
-    public bool IsStaminaFlashing() => Time.time - m_staminaFlashTime < 1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
@@ -1147,7 +1137,6 @@ public class MessageHud : MonoBehaviour
 
     public class UnlockMsg
     {
-        public Sprite m_icon;
         public string m_topic;
         public string m_description;
     }
@@ -1206,7 +1195,7 @@ public class MessageHud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void QueueUnlockMsg(Sprite icon, string topic, string description)
     {
-        m_unlockMsgQueue.Enqueue(new UnlockMsg { m_icon = icon, m_topic = topic, m_description = description });
+        m_unlockMsgQueue.Enqueue(new UnlockMsg { m_topic = topic, m_description = description });
         AddLog(topic + ": " + description);
     }
 
@@ -1357,15 +1346,10 @@ public class Minimap : MonoBehaviour
     public GameObject m_smallRoot;
     public GameObject m_largeRoot;
     public RawImage m_mapImageSmall;
-    public RawImage m_mapImageLarge;
     public TMP_Text m_biomeNameSmall;
-    public TMP_Text m_biomeNameLarge;
     public RectTransform m_pinRootSmall;
-    public RectTransform m_pinRootLarge;
     public RectTransform m_pinNameRootSmall;
-    public RectTransform m_pinNameRootLarge;
     public RectTransform m_smallMarker;
-    public RectTransform m_largeMarker;
     public RectTransform m_smallShipMarker;
     public RectTransform m_largeShipMarker;
     public RectTransform m_windMarker;
@@ -1747,16 +1731,12 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleEventArgs
     {
-        public string[] Args;
         public string ArgsAll;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
             Context = context;
-            FullLine = line;
-            Args = line.Split(' ');
             int space = line.IndexOf(' ');
             ArgsAll = space > 0 ? line.Substring(space + 1) : "";
         }
@@ -1766,34 +1746,14 @@ public class Terminal : MonoBehaviour
     public class ConsoleCommand
     {
         public string Command;
-        public string Description;
-        public bool IsCheat;
-        public bool IsNetwork;
-        public bool OnlyServer;
-        public bool IsSecret;
-        public bool AllowInDevBuild;
-        public bool RemoteCommand;
-        public bool OnlyAdmin;
         private readonly ConsoleEvent m_action;
-        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool remoteCommand = false, ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool onlyAdmin = false, bool onlyInDevBuild = false)
         {
             Command = command.ToLowerInvariant();
-            Description = description;
             m_action = action;
-            IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
-            IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            RemoteCommand = remoteCommand;
-            OnlyAdmin = onlyAdmin;
-            m_tabOptionsFetcher = optionsFetcher;
             commands[Command] = this;
         }
-
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
 
         public void RunAction(ConsoleEventArgs args) => m_action?.Invoke(args);
     }
@@ -1805,7 +1765,6 @@ public class Terminal : MonoBehaviour
     public TMP_InputField m_input;
     public TMP_Text m_output;
     protected readonly List<string> m_chatBuffer = new List<string>();
-    private readonly List<string> m_commandList = new List<string>();
 
     public List<string> GetOutput() => m_chatBuffer;
 
@@ -1840,15 +1799,9 @@ public class Terminal : MonoBehaviour
         else AddString("Unknown command " + name);
     }
 
-    /// <summary>Rebuilds the sorted list of command names used for completion.</summary>
     private void updateCommandList()
     {
-        m_commandList.Clear();
-        m_commandList.AddRange(commands.Keys);
-        m_commandList.Sort(StringComparer.Ordinal);
     }
-
-    public List<string> GetCommandList() => m_commandList;
 }
 
 /// <summary>The developer console, opened with F5.</summary>
@@ -1915,11 +1868,9 @@ public static class ZCursor
         set => Cursor.lockState = value;
     }
 
-    public static bool Visible => Cursor.visible;
+    public static void Show() { }
 
-    public static void Show() => Cursor.visible = true;
-
-    public static void Hide() => Cursor.visible = false;
+    public static void Hide() { }
 }
 
 /// <summary>The camera following the player; the wheel zooms it, and it frees the cursor while a window is open.</summary>

@@ -23,8 +23,6 @@ public class ZInput
 
         public bool Disposed { get; private set; }
 
-        public void Rebind(KeyCode key) => Key = key;
-
         public void Dispose() => Disposed = true;
     }
 
@@ -32,11 +30,8 @@ public class ZInput
     {
         public ButtonDef(string name, KeyCode key)
         {
-            Name = name;
             ButtonAction = new KeyBinding(key);
         }
-
-        public string Name { get; }
 
         public KeyBinding ButtonAction { get; }
 
@@ -146,13 +141,6 @@ public class ZInput
 
     public bool HasButton(string name) => m_buttons.ContainsKey(name);
 
-    /// <summary>Rebinds an existing button's key.</summary>
-    public void Setbutton(string name, KeyCode key)
-    {
-        if (m_buttons.TryGetValue(name, out ButtonDef def)) def.ButtonAction.Rebind(key);
-        else AddButton(name, key);
-    }
-
     /// <summary>A button answers for its key under its name and for its pad button under "Joy!"+name.</summary>
     private static bool Test(string name, Func<ButtonDef, bool> test)
     {
@@ -173,10 +161,6 @@ public class ZInput
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
-
-    public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
 
     public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
 
@@ -199,9 +183,6 @@ public class ZInput
     public static bool IsMouseActive() => !IsGamepadActive();
 
     public static bool IsTouchActive() => false;
-
-    /// <summary>Switches between gamepad and keyboard-and-mouse prompts.</summary>
-    public void SetGamepadActive(bool active) => m_gamepadActive = active;
 
     /// <summary>The key a button is bound to, as shown in hints ("Tab", "E", "1", "Mouse1"); empty when unbound.</summary>
     public string GetBoundKeyString(string name, bool emptyStringOnMissingBinding = false)

@@ -250,7 +250,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 public class Inventory
 {
     private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private int m_width;
     private int m_height;
@@ -262,7 +261,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -613,12 +611,6 @@ public class Inventory
         m_inventory.AddRange(original.m_inventory);
         original.m_inventory.Clear();
         original.Changed();
-        Changed();
-    }
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
         Changed();
     }
 

@@ -235,8 +235,6 @@ public class ZRpc : IDisposable
         m_socket = socket;
     }
 
-    public ISocket GetSocket() => m_socket;
-
     public void Register(string name, Action<ZRpc> f)
         => m_functions[name.GetStableHashCode()] = (new Type[0], (rpc, pkg) => f(rpc));
 
@@ -305,7 +303,6 @@ public partial class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
         public bool m_publicPosition;
         public Vector3 m_position;
@@ -427,8 +424,6 @@ public partial class ZNet : MonoBehaviour
     public static long GetUID() => m_uid;
 
     public bool IsServer() => m_isServer;
-
-    public bool IsDedicated() => m_isServer && Player.m_localPlayer == null;
 
     public World GetWorld() => m_world;
 
@@ -931,13 +926,11 @@ public struct SimulationDistance
 {
     public int m_near;
     public int m_far;
-    public bool m_includeFar;
 
     public SimulationDistance(int near, int far, bool includeFar)
     {
         m_near = near;
         m_far = far;
-        m_includeFar = includeFar;
     }
 }
 
@@ -981,11 +974,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
 
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-
-    public void ClaimOwnership()
-    {
-        if (m_zdo != null) m_zdo.SetOwner(ZNet.GetUID());
-    }
 
     public void Register(string name, Action<long> f)
         => m_functions[name.GetStableHashCode()] = (new Type[0], (sender, args) => f(sender));

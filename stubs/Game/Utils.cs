@@ -11,8 +11,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public int x;
     public int y;
 
-    public static readonly Vector2i zero = new Vector2i(0, 0);
-
     public Vector2i(int x, int y)
     {
         this.x = x;

@@ -8,7 +8,6 @@ using UnityEngine;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 /// <summary>Something the player can use (the Use key) or give an item to.</summary>
@@ -27,7 +26,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         public bool m_upgraderResource;
 
         /// <summary>The first quality costs m_amount, each further quality m_amountPerLevel.</summary>
@@ -85,8 +83,6 @@ public class Piece : MonoBehaviour
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
     }
 
-    public bool IsCreator() => Player.m_localPlayer && GetCreator() == Player.m_localPlayer.GetPlayerID();
-
     /// <summary>The world key under which this piece costs nothing.</summary>
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 }
@@ -95,7 +91,6 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_canRemovePieces = true;
 
     public bool IsPieceAvailable(Piece piece)
     {
@@ -128,9 +123,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public Sprite m_icon;
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof;
-    public bool m_craftRequireFire;
-    public bool m_showBasicRecipies;
     public bool m_upgrader;
     public bool m_canRepair = true;
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
@@ -147,8 +139,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public int GetLevel() => 1;
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
 
     /// <summary>The player crafts here: the inventory window opens with this station's recipes.</summary>
@@ -162,22 +152,11 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_rangeBuild;
-
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
         foreach (CraftingStation station in m_allStations)
         {
             if (station.m_name == name && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
-        }
-        return null;
-    }
-
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (CraftingStation station in m_allStations)
-        {
-            if (Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
         }
         return null;
     }
@@ -361,7 +340,6 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
 /// <summary>A ward: inside its radius only its creator and the permitted may use things.</summary>
 public class PrivateArea : MonoBehaviour
 {
-    public string m_name = "Ward";
     public float m_radius = 32f;
     private static List<PrivateArea> m_allAreas = new List<PrivateArea>();
     private ZNetView m_nview;
@@ -427,8 +405,6 @@ public class Switch : MonoBehaviour, Hoverable, Interactable
     public Callback m_onUse;
     public TooltipCallback m_onHover;
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText() => (m_onHover != null ? m_onHover() : m_name) + "\n[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText;
 
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, character, null);
@@ -441,8 +417,6 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public StatusEffect m_guardianPower;
-
-    public string GetHoverName() => m_name;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
@@ -566,7 +540,6 @@ public class Plant : MonoBehaviour, Hoverable
     public string m_name = "Plant";
     public float m_growTime = 10f;
     public float m_growTimeMax = 2000f;
-    public GameObject[] m_grownPrefabs = new GameObject[0];
     /// <summary>The biomes it grows in; none named means any.</summary>
     public Heightmap.Biome m_biome;
     private ZNetView m_nview;
@@ -580,8 +553,6 @@ public class Plant : MonoBehaviour, Hoverable
     }
 
     public Status GetStatus() => m_status;
-
-    public void SetStatus(Status status) => m_status = status;
 
     /// <summary>The plant checks where it stands: outside its biomes it does not grow.</summary>
     private void Update()
@@ -599,8 +570,6 @@ public class Plant : MonoBehaviour, Hoverable
         return time;
     }
 
-    public string GetHoverName() => m_name;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name + (m_status == Status.Healthy ? " ( $piece_plant_healthy )" : " ( $piece_plant_" + m_status.ToString().ToLowerInvariant() + " )");
 }
@@ -613,8 +582,6 @@ public class RuneStone : MonoBehaviour, Hoverable, Interactable
     public string m_text = "";
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_rune_read";
-
-    public string GetHoverName() => m_name;
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -634,8 +601,6 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
     public string m_text = "";
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact";
-
-    public string GetHoverName() => m_name;
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -715,10 +680,6 @@ public class Smelter : MonoBehaviour
         if (conversion != null) ItemDrop.DropItem(conversion.m_to.m_itemData, 1, transform.position + transform.rotation * Vector3.forward, Quaternion.identity);
     }
 
-    public int GetQueueSize() => m_queue.Count;
-
-    public float GetFuel() => m_fuel;
-
     /// <summary>The first item in the inventory this station can take.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private ItemDrop.ItemData FindCookableItem(Inventory inventory)
@@ -781,8 +742,6 @@ public class SapCollector : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set(ZDOVars.s_level, GetLevel() + 1);
     }
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText() => m_name + " ( " + GetLevel() + "/" + m_maxLevel + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_sapcollector_extract";
 
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -843,8 +802,6 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         UpdateBees();
     }
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText() => m_name + " ( " + GetHoneyLevel() + " / " + m_maxHoney + " )";
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
@@ -882,14 +839,12 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public string m_name = "$piece_fermenter";
     public float m_fermentationDuration = 2400f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
-    private ZNetView m_nview;
     private string m_content = "";
     private float m_time;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
     }
 
     private bool IsDone() => m_content.Length > 0 && m_time >= m_fermentationDuration;
@@ -898,8 +853,6 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     {
         if (m_content.Length > 0) m_time += Time.deltaTime;
     }
-
-    public string GetHoverName() => m_name;
 
     public string GetHoverText()
     {
@@ -982,14 +935,12 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public int m_slots = 2;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Switch m_addFuelSwitch;
-    private ZNetView m_nview;
     private readonly List<Slot> m_cooking = new List<Slot>();
     private int m_fuel;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
         if (m_addFuelSwitch)
         {
             m_addFuelSwitch.m_onUse = OnAddFuelSwitch;
@@ -1008,8 +959,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
             if (slot.m_time >= slot.m_conversion.m_cookTime && m_useFuel) m_fuel--;
         }
     }
-
-    public string GetHoverName() => m_name;
 
     public string GetHoverText()
     {
@@ -1080,7 +1029,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
 /// <summary>A fire that burns the fuel it is given.</summary>
 public class Fireplace : MonoBehaviour, Interactable
 {
-    public string m_name = "Fire";
     public ItemDrop m_fuelItem;
     public float m_maxFuel = 10f;
     private float m_fuel;
@@ -1109,7 +1057,6 @@ public class Fireplace : MonoBehaviour, Interactable
 /// <summary>Anything the game updates through its own loop rather than by message.</summary>
 public interface IMonoUpdater
 {
-    void CustomFixedUpdate(float fixedDeltaTime);
 }
 
 /// <summary>A ship: sail and oars drive it forward or back, the rudder turns it, waves wear it.</summary>
@@ -1173,8 +1120,6 @@ public class Ship : MonoBehaviour, IMonoUpdater
 
     public float GetRudderValue() => m_rudderValue;
 
-    public void SetSpeed(Speed speed) => m_speed = speed;
-
     /// <summary>Steering input: x turns the rudder at the rudder speed, each new press forward or back steps the speed setting.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyControlls(Vector3 dir)
@@ -1237,10 +1182,6 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable, IDoodadCont
         if (!m_ship) m_ship = GetComponentInParent<Ship>();
     }
 
-    public Component GetControlledComponent() => m_ship;
-
-    public string GetHoverName() => m_hoverText;
-
     public string GetHoverText() => "[<color=yellow><b>$KEY_Use</b></color>] " + (m_user ? "$piece_ship_release" : m_hoverText);
 
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -1299,14 +1240,8 @@ public class Turret : MonoBehaviour, Hoverable, Interactable
         if (m_target && IsAimed() && !IsCoolingDown()) ShootProjectile();
     }
 
-    public int GetAmmo() => m_ammo;
-
-    public void SetAmmo(int ammo) => m_ammo = ammo;
-
     /// <summary>It fires only once it points at where the target will be.</summary>
     private bool IsAimed() => Mathf.Abs(Mathf.DeltaAngle(m_aimYaw, m_wantedYaw)) < 2f;
-
-    public string GetHoverName() => m_name;
 
     public string GetHoverText() => m_name + " ( " + (m_ammoItem ? m_ammoItem.m_itemData.m_shared.m_name + " " : "") + m_ammo + "/" + m_maxAmmo + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_turret_addammo";
 
@@ -1430,8 +1365,6 @@ public class Projectile : MonoBehaviour
             Vector3 flat = new Vector3(step.x, 0f, step.z);
             float along = flat.sqrMagnitude > 0f ? Mathf.Clamp01((to.x * flat.x + to.z * flat.z) / flat.sqrMagnitude) : 0f;
             if ((to - flat * along).magnitude > m_rayRadius + character.GetRadius()) continue;
-            m_hitData.m_point = character.transform.position;
-            m_hitData.m_dir = m_vel.normalized;
             character.Damage(m_hitData);
             Destroy(gameObject);
             return;
@@ -1470,10 +1403,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
-
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString().ToLowerInvariant());
-
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString().ToLowerInvariant());
 }
 
 /// <summary>A kind of weather.</summary>
@@ -1481,17 +1410,13 @@ public class ZoneSystem : MonoBehaviour
 public class EnvSetup
 {
     public string m_name = "";
-    public bool m_default;
     public bool m_isWet;
-    public float m_windMin;
-    public float m_windMax = 1f;
 }
 
 /// <summary>A weather a biome may roll, with its weight.</summary>
 [Serializable]
 public class EnvEntry
 {
-    public string m_environment = "";
     public float m_weight = 1f;
     public bool m_ashlandsOverride;
     public bool m_deepnorthOverride;
@@ -1540,12 +1465,6 @@ public class EnvMan : MonoBehaviour
     public int GetDay() => (int)(Now() / m_dayLengthSec);
 
     public float GetDayFraction() => (float)(Now() % m_dayLengthSec / m_dayLengthSec);
-
-    public bool IsDay()
-    {
-        float fraction = GetDayFraction();
-        return fraction > 0.25f && fraction < 0.75f;
-    }
 
     public void SetForceEnvironment(string name) => m_forceEnv = name ?? "";
 

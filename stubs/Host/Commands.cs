@@ -262,7 +262,6 @@ namespace Host
             if (field == null) return "no damage type " + type;
             field.SetValue(damages, damage);
             hit.m_damage = (HitData.DamageTypes)damages;
-            hit.m_point = Player.transform.position;
             Player.Damage(hit);
             EngineHost.Frame();
             return "health " + Fixed(Player.GetHealth()) + "/" + Fixed(Player.GetMaxHealth());
@@ -274,7 +273,6 @@ namespace Host
             if (RequirePlayer() is string missing) return missing;
             var hit = new HitData();
             hit.m_damage.m_damage = 1e6f;
-            hit.m_point = Player.transform.position;
             Player.Damage(hit);
             EngineHost.Frame();
             TombStone grave = UnityEngine.Object.FindObjectsOfType<TombStone>().LastOrDefault(t => t.GetOwner() == Player.GetPlayerID());

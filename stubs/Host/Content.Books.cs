@@ -74,7 +74,7 @@ namespace Host
         /// <summary>One list of four: two in the first group, one in the second, a secret one in the third.</summary>
         private static void AchievementLists()
         {
-            var list = new AchievementList { m_name = "Deeds" };
+            var list = new AchievementList();
             list.m_achievements.Add(Deed("leap", "01", "Light on your feet", "Jump three times.", a => a.m_statTrigger.Add(new Achievement.StatTrigger { m_stat = PlayerStatType.Jumps, m_amountAboveEquals = 3f })));
             list.m_achievements.Add(Deed("fallen", "03", "Not yet", "Die once.", a =>
             {
@@ -121,7 +121,6 @@ namespace Host
             Pickable barley = Prefab("Pickable_Barley", typeof(ZNetView), typeof(Pickable)).GetComponent<Pickable>();
             barley.m_itemPrefab = Prefabs["Barley"];
             barley.m_amount = 2;
-            sapling.m_grownPrefabs = new[] { barley.gameObject };
             Word("piece_sapling_barley", "Barley sapling");
         }
     }

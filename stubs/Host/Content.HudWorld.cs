@@ -19,7 +19,7 @@ namespace Host
             {
                 var env = new EnvSetup { m_name = name };
                 EnvMan.instance.m_environments.Add(env);
-                meadows.m_environments.Add(new EnvEntry { m_environment = name, m_weight = weight, m_env = env });
+                meadows.m_environments.Add(new EnvEntry { m_weight = weight, m_env = env });
             }
             EnvMan.instance.m_biomes.Add(meadows);
         }

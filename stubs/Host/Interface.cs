@@ -299,11 +299,11 @@ namespace Host
             RectTransform large = Node(go.transform, "large");
             Stretch(large);
             map.m_largeRoot = large.gameObject;
-            map.m_mapImageLarge = Map(large, "map", 1000f);
-            map.m_biomeNameLarge = Text(large, "biome", "", 0f, 480f, 400f, 30f);
-            map.m_pinRootLarge = Node(large, "pin_root", 0f, 0f, 1000f, 1000f);
-            map.m_pinNameRootLarge = Node(large, "pin_name_root", 0f, 0f, 1000f, 1000f);
-            map.m_largeMarker = Image(large, "player_marker", "player_marker", 0f, 0f, 24f, 24f).rectTransform;
+            Map(large, "map", 1000f);
+            Text(large, "biome", "", 0f, 480f, 400f, 30f);
+            Node(large, "pin_root", 0f, 0f, 1000f, 1000f);
+            Node(large, "pin_name_root", 0f, 0f, 1000f, 1000f);
+            Image(large, "player_marker", "player_marker", 0f, 0f, 24f, 24f);
             map.m_largeShipMarker = Image(large, "ship_marker", "ship_marker", 0f, 0f, 24f, 24f).rectTransform;
             map.m_largeShipMarker.gameObject.SetActive(false);
             go.SetActive(true);
