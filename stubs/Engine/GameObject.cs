@@ -156,7 +156,7 @@ namespace UnityEngine
 
         public Transform transform => go?.transform;
 
-        public string tag { get => go.tag; set => go.tag = value; }
+        public string tag => go.tag;
 
         internal override string GetName() => go != null ? go.name : base.GetName();
 

@@ -44,8 +44,8 @@ namespace UnityEngine
     {
         internal int w, h;
 
-        public virtual int width { get => w; set => w = value; }
-        public virtual int height { get => h; set => h = value; }
+        public virtual int width => w;
+        public virtual int height => h;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
 
@@ -129,12 +129,8 @@ namespace UnityEngine
         {
             w = width;
             h = height;
-            this.depth = depth;
-            this.format = format;
         }
 
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
 
         public static RenderTexture active { get; set; }
@@ -150,7 +146,7 @@ namespace UnityEngine
         public UnityException(string message) : base(message) { }
     }
 
-    /// <summary>A rectangle of a texture with a pivot and a nine-slice border, all kept as given.</summary>
+    /// <summary>A rectangle of a texture with a nine-slice border, kept as given.</summary>
     public sealed class Sprite : Object
     {
         private Sprite() { }
@@ -158,8 +154,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        /// <summary>The pivot in pixels from the rectangle's lower-left corner.</summary>
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         /// <summary>Left, bottom, right, top in pixels.</summary>
         public Vector4 border { get; private set; }
@@ -176,7 +170,6 @@ namespace UnityEngine
             {
                 texture = texture,
                 rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 pixelsPerUnit = pixelsPerUnit,
                 border = border,
             };
@@ -256,7 +249,7 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
-        public int blendShapeCount { get; set; }
+        public int blendShapeCount { get; }
     }
 
     public class Renderer : Component
@@ -334,7 +327,7 @@ namespace UnityEngine
             }
         }
 
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float nearClipPlane { get; set; } = 0.3f;

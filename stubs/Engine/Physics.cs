@@ -12,10 +12,9 @@ namespace UnityEngine
 
         public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+            new AudioClip { name = name, samples = lengthSamples, channels = channels, data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] data, int offsetSamples)
         {
@@ -44,16 +43,14 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public bool isPlaying { get; private set; }
 
         public void Play()
         {
             if (!isActiveAndEnabled || !clip) return;
-            isPlaying = true;
             played.Add(clip.name);
         }
 
-        public void Stop() => isPlaying = false;
+        public void Stop() { }
     }
 
     public enum QueryTriggerInteraction
@@ -69,24 +66,22 @@ namespace UnityEngine
 
     public sealed class CapsuleCollider : Collider
     {
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        public float radius { get; } = 0.5f;
+        public float height { get; } = 2f;
     }
 
     public sealed class Rigidbody : Component
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public bool isKinematic { get; set; }
+        public bool isKinematic { get; }
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
     }
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
-        public float distance { get; set; }
     }
 
     public struct LayerMask
@@ -135,7 +130,7 @@ namespace UnityEngine
             if (layerMask == 0 || Math.Abs(direction.y) < 1e-6f) return false;
             float distance = (ground - origin.y) / direction.y;
             if (distance < 0f || distance > maxDistance) return false;
-            hitInfo = new RaycastHit { point = origin + direction * distance, normal = Vector3.up, distance = distance };
+            hitInfo = new RaycastHit { normal = Vector3.up };
             return true;
         }
 

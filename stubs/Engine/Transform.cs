@@ -16,7 +16,7 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
 
         public Transform root
         {
@@ -170,7 +170,7 @@ namespace UnityEngine
             set => localRotation = parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 lossyScale => parentTransform != null && !ScreenRoot(out _) ? Vector3.Scale(parentTransform.lossyScale, localScale) : localScale;
 

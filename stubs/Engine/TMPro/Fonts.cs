@@ -24,7 +24,7 @@ namespace TMPro
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
         public Material material { get; set; }
         public Texture2D[] atlasTextures { get; set; } = new Texture2D[0];
-        public TMP_FontWeightPair[] fontWeightTable { get; set; } = new TMP_FontWeightPair[10];
+        public TMP_FontWeightPair[] fontWeightTable { get; } = new TMP_FontWeightPair[10];
 
         /// <summary>A font asset for a TrueType or OpenType file, or null when the file cannot be read as one.</summary>
         public static TMP_FontAsset CreateFontAsset(string fontFilePath, int faceIndex, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode, int atlasWidth, int atlasHeight)

@@ -56,11 +56,11 @@ namespace TMPro
         private TMP_Text component;
         private Graphic placeholderValue;
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
-        public SelectionEvent onDeselect { get; set; } = new SelectionEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
+        public SubmitEvent onSubmit { get; } = new SubmitEvent();
+        public SelectionEvent onSelect { get; } = new SelectionEvent();
+        public SelectionEvent onDeselect { get; } = new SelectionEvent();
 
         public RectTransform textViewport { get; set; }
         public TMP_Text textComponent { get => component; set { component = value; Show(); } }

@@ -27,8 +27,8 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingLayerID { get; set; }
-        public Camera worldCamera { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
+        public Camera worldCamera { get; }
+        public float referencePixelsPerUnit { get; } = 100f;
 
         /// <summary>Set by a CanvasScaler on the root canvas; nested canvases use their root's.</summary>
         public float scaleFactor

@@ -33,14 +33,14 @@ namespace UnityEngine.UI
     /// <summary>Overrides the layout sizes of its object; -1 leaves a size to the other components.</summary>
     public class LayoutElement : EventSystems.UIBehaviour, ILayoutSource
     {
-        public bool ignoreLayout { get; set; }
+        public bool ignoreLayout { get; }
         public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
+        public float flexibleWidth { get; } = -1f;
+        public float flexibleHeight { get; } = -1f;
+        public int layoutPriority { get; } = 1;
 
         int ILayoutSource.Priority => layoutPriority;
         float ILayoutSource.Min(int axis) => axis == 0 ? minWidth : minHeight;

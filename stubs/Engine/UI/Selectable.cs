@@ -35,7 +35,7 @@ namespace UnityEngine.UI
         public Sprite highlightedSprite { get; set; }
         public Sprite pressedSprite { get; set; }
         public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
+        public Sprite disabledSprite { get; }
     }
 
     [Serializable]
@@ -86,7 +86,7 @@ namespace UnityEngine.UI
         public SpriteState spriteState { get => spriteStateValue; set { spriteStateValue = value; Refresh(); } }
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Graphic targetGraphic { get => target; set { target = value; Refresh(); } }
-        public Image image { get => target as Image; set => targetGraphic = value; }
+        public Image image => target as Image;
 
         /// <summary>Interactable, and no CanvasGroup above it turns interaction off.</summary>
         public bool IsInteractable() => interactableValue && go != null && CanvasGroup.Allows(go, true);
@@ -183,9 +183,9 @@ namespace UnityEngine.UI
 
         private bool on = true;
 
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public ToggleEvent onValueChanged { get; } = new ToggleEvent();
 
-        public Graphic graphic { get; set; }
+        public Graphic graphic { get; }
 
         /// <summary>Changing the value raises onValueChanged.</summary>
         public bool isOn
@@ -254,7 +254,7 @@ namespace UnityEngine.UI
         private Direction directionValue;
         private RectTransform fill, handle;
 
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public SliderEvent onValueChanged { get; } = new SliderEvent();
         public RectTransform fillRect { get => fill; set { fill = value; Place(); } }
         public RectTransform handleRect { get => handle; set { handle = value; Place(); } }
         public Direction direction { get => directionValue; set { directionValue = value; Place(); } }
@@ -330,7 +330,7 @@ namespace UnityEngine.UI
         private RectTransform handle;
         private Direction directionValue;
 
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
+        public ScrollEvent onValueChanged { get; } = new ScrollEvent();
         public RectTransform handleRect { get => handle; set { handle = value; Place(); } }
         public Direction direction { get => directionValue; set { directionValue = value; Place(); } }
         public float size { get => sizeValue; set { sizeValue = Mathf.Clamp01(value); Place(); } }
@@ -379,12 +379,12 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
+        public bool vertical { get; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public bool inertia { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
+        public ScrollRectEvent onValueChanged { get; } = new ScrollRectEvent();
 
         /// <summary>Moving the scrollbar scrolls the content; the canvas update moves the scrollbar with the content.</summary>
         public Scrollbar verticalScrollbar
@@ -424,16 +424,12 @@ namespace UnityEngine.UI
             if (excess.y > 0f) { contentMin.y -= excess.y * pivot.y; contentMax.y += excess.y * (1f - pivot.y); }
         }
 
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
+        public Vector2 normalizedPosition => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
 
-        public float horizontalNormalizedPosition { get => Normalized(0); set => SetNormalized(value, 0); }
+        public float horizontalNormalizedPosition => Normalized(0);
 
         /// <summary>1 at the top of the content, 0 at the bottom.</summary>
-        public float verticalNormalizedPosition { get => Normalized(1); set => SetNormalized(value, 1); }
+        public float verticalNormalizedPosition => Normalized(1);
 
         private float Normalized(int axis)
         {
