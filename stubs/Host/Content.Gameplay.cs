@@ -1,5 +1,4 @@
 // Host content for the gameplay jobs: pickables, a beehive, a guardian stone, ranged and magic weapons, a ship, a ballista and the production stations, with one smelter already standing in the world.
-using System.Collections.Generic;
 using UnityEngine;
 using ItemType = ItemDrop.ItemData.ItemType;
 

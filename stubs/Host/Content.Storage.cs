@@ -1,5 +1,4 @@
 // Host content for the nearby-chest jobs: a private chest, a ward and a cart that holds a chest.
-using UnityEngine;
 
 namespace Host
 {

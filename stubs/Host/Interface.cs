@@ -1,5 +1,4 @@
 // Host interface: builds the game's own screens (HUD, messages, key hints, hotbar, inventory window, map, menu, console, chat) with the named children the plug-in looks for.
-using System;
 using System.Reflection;
 using TMPro;
 using UnityEngine;

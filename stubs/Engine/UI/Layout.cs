@@ -1,7 +1,6 @@
 // Stand-in for uGUI's auto layout: horizontal and vertical layout groups, ContentSizeFitter, LayoutElement, LayoutRebuilder and LayoutUtility.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
