@@ -69,15 +69,16 @@ public partial class ZNetScene
 
 public partial class ZNet
 {
-    /// <summary>Loads the world's saved records, as a server does when it opens the world.</summary>
-    public void LoadWorld()
+    /// <summary>Loads the world's saved records, as a server does when it opens the world; false for a new world.</summary>
+    public bool LoadWorld()
     {
-        if (m_world == null) return;
+        if (m_world == null) return false;
         string path = Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "worlds", m_world.m_name + ".db");
-        if (!File.Exists(path)) return;
+        if (!File.Exists(path)) return false;
         var pkg = new ZPackage(File.ReadAllBytes(path));
         m_netTime = pkg.ReadDouble();
         m_zdoMan.Load(pkg);
+        return true;
     }
 
     /// <summary>Leaving the world: a server saves it.</summary>

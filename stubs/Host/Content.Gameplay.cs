@@ -189,7 +189,8 @@ namespace Host
         private static ItemDrop Drop(string prefab) => Prefabs[prefab].GetComponent<ItemDrop>();
 
         /// <summary>Builds the world's standing pieces: a smelter that stood before any plug-in loaded.</summary>
-        private static void Standing()
+        /// <summary>What a new world already holds: a smelter the plug-in finds standing at start.</summary>
+        internal static void Standing()
         {
             Vector3 at = StandingSmelter + Vector3.up * (ZoneSystem.instance ? ZoneSystem.instance.m_groundHeight : 0f);
             Object.Instantiate(Prefabs["smelter"], at, Quaternion.identity);

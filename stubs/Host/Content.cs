@@ -42,7 +42,6 @@ namespace Host
             Gameplay();
             Messages();
             Books();
-            Standing();
             Storage();
             InventoryWindows();
             Hud();

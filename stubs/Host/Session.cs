@@ -161,8 +161,9 @@ namespace Host
             ZInput.Initialize();
             Localization.Initialize();
             Content.Build(db, scene);
-            // A server opens the world as it was saved; a client gets it from the server.
-            if (Options.Connect == 0) net.LoadWorld();
+            // A server opens the world as it was saved, or a new one with what stands in it; a client
+            // gets it from the server.
+            if (Options.Connect == 0 && !net.LoadWorld()) Content.Standing();
             if (Options.Headless) return;
             Interface.Build();
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
