@@ -574,38 +574,23 @@ public class Plant : MonoBehaviour, Hoverable
     public string GetHoverText() => m_name + (m_status == Status.Healthy ? " ( $piece_plant_healthy )" : " ( $piece_plant_" + m_status.ToString().ToLowerInvariant() + " )");
 }
 
-/// <summary>A stone with lore carved in it: reading it adds its text to the player's known texts.</summary>
+/// <summary>
+/// A stone with lore carved in it, or the raven who teaches: reading it (or talking to him) adds its
+/// text to the player's known texts.
+/// </summary>
 public class RuneStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Runestone";
     public string m_label = "";
     public string m_text = "";
+    public string m_action = "$piece_rune_read";
 
-    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_rune_read";
+    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + m_action;
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !(user is Player player)) return false;
         player.AddKnownText(m_label, m_text);
-        return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-}
-
-/// <summary>The raven who teaches: talking to him adds his lesson to the player's known texts.</summary>
-public class Raven : MonoBehaviour, Hoverable, Interactable
-{
-    public string m_name = "Raven";
-    public string m_topic = "";
-    public string m_text = "";
-
-    public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact";
-
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || !(user is Player player)) return false;
-        player.AddKnownText(m_topic, m_text);
         return true;
     }
 

@@ -57,10 +57,11 @@ namespace Host
             note.m_name = "$piece_note";
             note.m_label = "$note_camp_label";
             note.m_text = "$note_camp";
-            Raven hugin = Prefab("Hugin", typeof(ZNetView), typeof(Raven)).GetComponent<Raven>();
+            RuneStone hugin = Prefab("Hugin", typeof(ZNetView), typeof(RuneStone)).GetComponent<RuneStone>();
             hugin.m_name = "$raven_hugin";
-            hugin.m_topic = "$tutorial_fire_label";
+            hugin.m_label = "$tutorial_fire_label";
             hugin.m_text = "$tutorial_fire_text";
+            hugin.m_action = "$raven_interact";
             Word("piece_runestone", "Runestone");
             Word("piece_note", "Note");
             Word("lore_meadows_label", "The first guardian");
