@@ -666,7 +666,9 @@ namespace Ironbound.Configuration {
       float keyY = 52;
       foreach (var key in shortcuts) {
         keyY += 40;
-        KeyLine(controls.transform, keyY, right, ConfigControls.Pretty(key.Definition.Key.Replace("Key", "")), () => key.Value.ToString());
+        // A shortcut named just "Key" strips to nothing, so its row takes its section's title.
+        string label = ConfigControls.Pretty(key.Definition.Key.Replace("Key", ""));
+        KeyLine(controls.transform, keyY, right, label.Length > 0 ? label : Title(key.Definition.Section), () => key.Value.ToString());
       }
       // Page height is that of the taller of the two cards, plus an 8 px bottom margin.
       return tableTop + Mathf.Max(leftHeight, rightHeight) + 8;

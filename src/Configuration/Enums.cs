@@ -3,23 +3,6 @@ namespace Ironbound.Configuration
     /// <summary>
     /// Each member's number comes from its position, so inserting a member shifts every later one.
     /// </summary>
-    /// <summary>
-    /// Row-major, so HudPlacement.Apply reads the column as i % 3 and the row as i / 3, in the
-    /// same order as TextAnchor.
-    /// </summary>
-    internal enum ScreenAnchor
-    {
-        TopLeft,
-        TopCenter,
-        TopRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        BottomLeft,
-        BottomCenter,
-        BottomRight
-    }
-
     internal enum HudStyle
     {
         Vanilla,
@@ -57,5 +40,22 @@ namespace Ironbound.Configuration
     {
         BesidePower,
         AfterHotbar
+    }
+
+    /// <summary>
+    /// Row-major, so HudPlacement.Apply reads the column as i % 3 and the row as i / 3, in the
+    /// same order as TextAnchor.
+    /// </summary>
+    internal enum ScreenAnchor
+    {
+        TopLeft,
+        TopCenter,
+        TopRight,
+        MiddleLeft,
+        MiddleCenter,
+        MiddleRight,
+        BottomLeft,
+        BottomCenter,
+        BottomRight
     }
 }

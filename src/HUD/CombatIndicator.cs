@@ -8,7 +8,7 @@ namespace Ironbound.HUD
 {
     /// <summary>
     /// Publishes a static combat status while the local player is in combat and draws it as a
-    /// one-entry status strip on the game HUD when the HUD mode is Auto.
+    /// one-entry status strip on the game HUD when the HUD style is Vanilla.
     /// </summary>
     internal sealed class CombatIndicator : System.IDisposable
     {

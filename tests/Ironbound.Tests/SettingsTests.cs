@@ -193,6 +193,7 @@ namespace Ironbound.Tests
             Assert.Contains("Label [124x48] \"Nearby Chests  ·  Personal Range\"", overview);
             Assert.Matches("\"Config Window\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"F10\"", overview);
             Assert.Matches("\"Slot6\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"LeftAlt \\+ Alpha9\"", overview);
+            Assert.Matches("\"Weapon Dial\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"V\"", overview);
             ZNetScene.instance.Destroy(s.Player.gameObject);
             s.Run("wait 0.6");
             Assert.Matches("\"in range\" a=0.60\\n *Value \\[133.5x48\\] \"—\"", s.Run("ui Scroll"));

@@ -9,8 +9,6 @@ namespace Ironbound.Features.Mounts
         internal const int Bind = 1;
         internal const int Release = 2;
         internal const int Whistle = 3;
-        /// <summary>Cancels a summon that is not sent yet, when the player enters combat.</summary>
-        internal const int CombatCancel = 4;
     }
 
     /// <summary>

@@ -821,7 +821,7 @@ namespace Ironbound.Features.Mounts
             {
                 net.GetServerPeer()?.m_rpc?.Invoke(CombatRpc, zdo.m_uid);
                 // Ask the server to cancel the local player's pending summon.
-                if (ReferenceEquals(character, Player.m_localPlayer)) net.GetServerPeer()?.m_rpc?.Invoke(RequestRpc, Package(MountCommand.CombatCancel, ZDOID.None));
+                if (ReferenceEquals(character, Player.m_localPlayer)) net.GetServerPeer()?.m_rpc?.Invoke(RequestRpc, Package(4, ZDOID.None));
             }
         }
         private void Unregister(ZRpc rpc)

@@ -698,7 +698,7 @@ internal sealed class CraftPanel : IDisposable
         bool armorSelected = CraftFilter.Categories.Contains(CraftCategory.Armor);
         foreach (var (value, backing, label) in slotChips)
         {
-            // Armor slot chips show only while Armor is a selected category. The Any chip always
+            // Armor slot chips show only while Armor is a selected category. The All chip always
             // shows among them; the other slots show only if present.
             bool visible = armorSelected && (value == CraftArmorSlot.All || CraftFilter.PresentSlots.Contains(value));
             backing.gameObject.SetActive(visible);

@@ -392,7 +392,7 @@ namespace Ironbound.UI.Windows
         /// <summary>Sweep the active category into nearby storage, feeding back what it did.</summary>
         private void QuickStackNow()
         {
-            // None sweeps everything.
+            // All sweeps everything.
             var selected = category;
             var text = QuickStackCommand.Run(gui, item => selected == PackCategory.All ||
                 InventoryCategories.Of(item.m_shared) == selected);
