@@ -8,12 +8,21 @@ using UnityEngine;
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
+    private ZNetView m_nview;
 
-    /// <summary>A placed copy knows the item prefab it was made from, by its name.</summary>
+    /// <summary>A placed copy knows the item prefab it was made from, by its name, and takes the stack its world record holds (one another host dropped).</summary>
     private void Awake()
     {
         GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (prefab) m_itemData.m_dropPrefab = prefab;
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview && m_nview.IsValid()) m_itemData.m_stack = m_nview.GetZDO().GetInt(ZDOVars.s_stack, m_itemData.m_stack);
+    }
+
+    /// <summary>Writes the stack to the world record, so other hosts and a loaded world show the same amount.</summary>
+    private void Save()
+    {
+        if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_stack, m_itemData.m_stack);
     }
 
     public string GetHoverName() => m_itemData.m_shared.m_name;
@@ -32,7 +41,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return false;
         }
         character.Message(MessageHud.MessageType.TopLeft, "$msg_added " + m_itemData.m_shared.m_name, all ? stack : stack - m_itemData.m_stack, m_itemData.GetIcon());
-        if (!all) return true;
+        if (!all)
+        {
+            Save();
+            return true;
+        }
         if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
         return true;
@@ -49,6 +62,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
         if (amount > 0) drop.m_itemData.m_stack = amount;
+        drop.Save();
         return drop;
     }
 

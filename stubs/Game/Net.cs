@@ -751,6 +751,7 @@ public static class ZDOVars
     public static readonly int s_picked = "picked".GetStableHashCode();
     public static readonly int s_lastTime = "lastTime".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
 }
 

@@ -41,7 +41,8 @@ namespace Ironbound.Tests
 
         /// <summary>
         /// Another host's chest is asked for: quick stack waits for it, its owner hands it over,
-        /// and what moves into it shows on the owner's host.
+        /// and what moves into it shows on the owner's host. A stack the owner drops shows and is
+        /// picked up whole on the guest's host.
         /// </summary>
         [Fact]
         public void AnotherHostsChestIsHandedOverWhenAskedFor()
@@ -59,6 +60,14 @@ namespace Ironbound.Tests
             Assert.Contains("\"5 items → 1 chest\"", s.Run("ui Status"));
             s.Run("wait 0.2");
             Assert.Equal("Wood (0, 1) x15 q1", owner.Run("inv piece_chest_wood"));
+
+            // The berries the owner picks drop as one stack of 2, and the guest sees and takes 2.
+            foreach (string line in new[] { "spawn RaspberryBush bush 0 31 3", "look bush", "key E" }) owner.Run(line);
+            s.Run("key Tab");
+            NetworkTests.Until(s, () => s.Find("Raspberry"));
+            Assert.StartsWith("Raspberries x2\n", s.Run("look Raspberry"));
+            s.Run("key E");
+            Assert.Equal("Raspberry (0, 0) x2 q1", s.Run("inv"));
         }
 
         /// <summary>A chest whose owner never answers (its host runs without the plug-in) holds the craft, which gives up after 8 s.</summary>
