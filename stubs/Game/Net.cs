@@ -439,10 +439,11 @@ public partial class ZNet : MonoBehaviour
 
     public ZNetPeer GetPeer(long uid) => m_peers.Find(peer => peer.m_uid == uid);
 
+    /// <summary>The server's peer once the handshake has told who it is; calls sent before that would run ahead of the handshake.</summary>
     public ZNetPeer GetServerPeer()
     {
         if (m_isServer) return null;
-        return m_peers.Find(peer => peer.m_server);
+        return m_peers.Find(peer => peer.m_server && peer.IsReady());
     }
 
     public List<PlayerInfo> GetPlayerList() => m_players;

@@ -41,6 +41,8 @@ namespace Ironbound.Tests
             client.Run("key Escape");
             client.Run("key F7");
             Assert.Equal(20f, Value<float>("QualityOfLife.NearbyChests", "Range"));
+            // The join delivered the table once.
+            Assert.Single(client.Log, l => l.Contains("The server sets"));
             client.Run("disconnect");
             Until(client, () => Value<float>("QualityOfLife.NearbyChests", "Range") == 300f);
             Assert.Equal(5, Value<int>("Gameplay.Harvesting", "YieldMultiplier"));
