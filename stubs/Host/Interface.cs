@@ -240,7 +240,8 @@ namespace Host
 
         private static void Crafting(InventoryGui gui, RectTransform root, GameObject tooltip)
         {
-            RectTransform crafting = Node(root, "Crafting", 550f, -10f, 620f, 600f);
+            // Right of the player's panel and under the small map, clear of both.
+            RectTransform crafting = Node(root, "Crafting", 550f, -60f, 620f, 600f);
             gui.m_crafting = crafting;
             Image(crafting, "Bkg", "panel_bkg", 0f, 0f, 620f, 600f);
             gui.m_craftingStationName = Text(crafting, "StationName", "", -100f, 270f, 300f, 30f);

@@ -54,6 +54,8 @@ namespace Ironbound.Tests
             s.Run("click Repair");
             Assert.StartsWith("SwordBronze (0, 0) x1 q1 equipped\n", s.Run("inv"));
             Assert.Equal("no visible UI object Repair", s.Run("ui Repair"));
+            s.Run("click Upgrade");
+            Assert.Contains("\"Quality 1 to 2\"", s.Run("ui Recipes"));
         }
 
         [Fact]
