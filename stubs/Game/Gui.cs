@@ -256,7 +256,12 @@ public class InventoryGrid : MonoBehaviour
                 GameObject cell = Instantiate(m_elementPrefab, root);
                 cell.SetActive(true);
                 cell.name = "Element " + x + "," + y;
-                if (cell.transform is RectTransform rect) rect.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
+                // Cells are laid out from the root's top-left corner, each centred in its space.
+                if (cell.transform is RectTransform rect)
+                {
+                    rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
+                    rect.anchoredPosition = new Vector2((x + 0.5f) * m_elementSpace, -(y + 0.5f) * m_elementSpace);
+                }
                 InventoryElement element = cell.GetComponent<InventoryElement>();
                 if (!element) element = cell.AddComponent<InventoryElement>();
                 element.Initialize(x, y);

@@ -190,14 +190,15 @@ namespace Host
             gui.m_player = player;
             Image(player, "Bkg", "panel_bkg", 0f, 0f, 590f, 300f);
             Node(player, "sunken", 0f, -10f, 570f, 250f);
-            gui.m_playerGrid = Grid(player, "PlayerGrid", element, 0f, -10f);
+            gui.m_playerGrid = Grid(player, "PlayerGrid", element, 20f, 0f);
             gui.m_weight = Text(player, "Weight", "", 250f, 130f, 80f, 24f);
             gui.m_armor = Text(player, "Armor", "", 250f, -130f, 80f, 24f);
 
             RectTransform container = Node(root, "Container", -560f, -200f, 590f, 220f);
             gui.m_container = container;
             Image(container, "Bkg", "panel_bkg", 0f, 0f, 590f, 220f);
-            gui.m_containerGrid = Grid(container, "ContainerGrid", element, 0f, -10f);
+            // Between the name row and the buttons: two rows of cells.
+            gui.m_containerGrid = Grid(container, "ContainerGrid", element, 40f, 40f);
             gui.m_containerName = Text(container, "container_name", "", -150f, 95f, 250f, 24f);
             // The chest's weight reads inside its own small panel, as the game lays it out.
             gui.m_containerWeight = Text(Node(container, "Weight", 250f, 95f, 80f, 24f), "Text", "", 0f, 0f, 80f, 24f);
@@ -384,12 +385,17 @@ namespace Host
             return tooltip.gameObject;
         }
 
-        private static InventoryGrid Grid(Transform parent, string name, GameObject element, float x, float y)
+        /// <summary>A grid that stretches with its panel, inside the given top and bottom margins; its root covers it.</summary>
+        private static InventoryGrid Grid(Transform parent, string name, GameObject element, float top, float bottom)
         {
-            RectTransform rect = Node(parent, name, x, y, 560f, 280f);
+            RectTransform rect = Node(parent, name);
+            Stretch(rect);
+            rect.offsetMin = new Vector2(15f, bottom);
+            rect.offsetMax = new Vector2(-15f, -top);
             InventoryGrid grid = rect.gameObject.AddComponent<InventoryGrid>();
             grid.m_elementPrefab = element;
-            grid.m_gridRoot = Node(rect, "Root", -245f, 105f, 0f, 0f);
+            grid.m_gridRoot = Node(rect, "Root");
+            Stretch(grid.m_gridRoot);
             grid.m_tooltipAnchor = rect;
             grid.m_uiGroup = rect.gameObject.AddComponent<UIGroupHandler>();
             return grid;

@@ -206,6 +206,9 @@ namespace Ironbound.Tests
             Assert.StartsWith("Element 0,1 [64x64] sprite=slot_bkg a=0.28", s.Run("ui ContainerGrid/Root/Element 0,1"));
             Run(s, "click Place Stacks", "wait");
             Assert.Equal("Raspberry (0, 0) x2 q1\nWood (0, 1) x25 q1", s.Run("inv piece_chest_wood"));
+            // The tabs sit above the top row, so its cells take the clicks.
+            Run(s, "click ContainerGrid/Root/Element 0,0", "click ContainerGrid/Root/Element 4,0", "wait");
+            Assert.Equal("Raspberry (4, 0) x2 q1\nWood (0, 1) x25 q1", s.Run("inv piece_chest_wood"));
             Run(s, "click Ironbound Chest Sort/Actions/Take all", "wait");
             Assert.Equal("empty", s.Run("inv piece_chest_wood"));
         }
