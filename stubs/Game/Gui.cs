@@ -1648,6 +1648,7 @@ public class Menu : MonoBehaviour
     public static Menu instance;
 
     public Transform m_root;
+    private bool m_windowOpen;
 
     private void Awake()
     {
@@ -1672,8 +1673,14 @@ public class Menu : MonoBehaviour
     {
         if (!m_root || !ZInput.GetKeyDown(KeyCode.Escape)) return;
         if (m_root.gameObject.activeSelf) Hide();
-        else if (!InventoryGui.IsVisible() && !Hud.IsPieceSelectionVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !(Chat.instance && Chat.instance.HasFocus())) Show();
+        else if (!m_windowOpen) Show();
     }
+
+    /// <summary>
+    /// What is open as a frame ends: the next Escape closes that window and no more, whether the
+    /// window updates before the menu or after it.
+    /// </summary>
+    private void LateUpdate() => m_windowOpen = InventoryGui.IsVisible() || Hud.IsPieceSelectionVisible() || Minimap.IsOpen() || Console.IsVisible() || Chat.instance && Chat.instance.HasFocus();
 }
 
 /// <summary>A trader's window.</summary>

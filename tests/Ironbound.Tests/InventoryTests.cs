@@ -198,7 +198,8 @@ namespace Ironbound.Tests
         public void GameChestViewGetsSummaryTabsAndItsButtons()
         {
             using var s = Hosted.Start();
-            Run(s, "give Wood 30", "give Raspberry 4", "build piece_chest_wood", "put piece_chest_wood Wood 5", "put piece_chest_wood Raspberry 2", "look piece_chest_wood", "key E", "wait");
+            // An Escape that closes the inventory leaves E free to open the chest.
+            Run(s, "give Wood 30", "give Raspberry 4", "build piece_chest_wood", "put piece_chest_wood Wood 5", "put piece_chest_wood Raspberry 2", "key Tab", "key Escape", "look piece_chest_wood", "key E", "wait");
             string view = s.Run("ui Container");
             Assert.Matches("Ironbound Chest Sort [^\n]*\n *Name [^\n]*\"Chest\"\n *Context [^\n]*\"STORAGE\"[^§]*Weight [^\n]*\"11\"", view);
             Assert.DoesNotContain("TakeAll", view);
