@@ -595,6 +595,7 @@ public class Player : Humanoid
     private float m_eitr;
     private float m_maxEitr;
     private float m_adrenaline;
+    private bool m_pvp;
     private readonly List<Food> m_foods = new List<Food>();
     private readonly List<EquipQueueEntry> m_equipQueue = new List<EquipQueueEntry>();
     private StatusEffect m_guardianSE;
@@ -724,6 +725,11 @@ public class Player : Humanoid
     public long GetPlayerID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, m_playerID) : m_playerID;
 
     public string GetPlayerName() => m_playerName;
+
+    /// <summary>Player-versus-player, which the inventory's toggle switches; it starts off.</summary>
+    public void SetPVP(bool enabled) => m_pvp = enabled;
+
+    public bool IsPVPEnabled() => m_pvp;
 
     public override string GetHoverName() => m_playerName;
 

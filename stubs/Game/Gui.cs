@@ -356,6 +356,7 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_container;
     public RectTransform m_crafting;
     public RectTransform m_infoPanel;
+    public Toggle m_pvp;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public TMP_Text m_containerName;
@@ -435,6 +436,7 @@ public class InventoryGui : MonoBehaviour
         m_tabCraft?.onClick.AddListener(OnTabCraftPressed);
         m_tabUpgrade?.onClick.AddListener(OnTabUpgradePressed);
         m_repairButton?.onClick.AddListener(OnRepairPressed);
+        m_pvp?.onValueChanged.AddListener(on => { if (Player.m_localPlayer) Player.m_localPlayer.SetPVP(on); });
         SetVisible(false);
     }
 
@@ -495,6 +497,8 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (!player) return;
+        // The PvP toggle shows the player's own state.
+        if (m_pvp) m_pvp.SetIsOnWithoutNotify(player.IsPVPEnabled());
         bool toggle = ZInput.GetButtonDown("Inventory");
         if (!m_visible)
         {

@@ -361,6 +361,7 @@ namespace Host
             text.Append(" stamina ").Append(Fixed(player.GetStamina())).Append('/').Append(Fixed(player.GetMaxStamina()));
             text.Append(" eitr ").Append(Fixed(player.GetEitr())).Append('/').Append(Fixed(player.GetMaxEitr())).Append('\n');
             text.Append("position ").Append(Format(player.transform.position)).Append('\n');
+            text.Append("pvp ").Append(player.IsPVPEnabled() ? "on" : "off").Append('\n');
             text.Append("skills ").Append(List(player.GetSkills().GetSkillList()
                 .Where(s => s.m_level > 0f).Select(s => s.m_info.m_skill + " " + Fixed(s.m_level)))).Append('\n');
             text.Append("effects ").Append(List(player.GetSEMan().GetStatusEffects().Select(e => e.name + (e.m_ttl > 0f ? " " + StatusEffect.GetTimeString(e.GetRemaningTime()) : ""))));

@@ -215,11 +215,10 @@ namespace Host
             InfoButton(info, "Trophies", "$inventory_trophies", 0f, gui.OnOpenTrophies);
             InfoButton(info, "Achievements", "$inventory_achievements", 80f, gui.OnOpenAchievements);
             Image pvp = Image(info, "PVP", "pvp_bkg", 160f, -20f, 48f, 48f);
-            Toggle fight = pvp.gameObject.AddComponent<Toggle>();
-            fight.targetGraphic = pvp;
-            // Player-versus-player starts off.
-            fight.SetIsOnWithoutNotify(false);
+            gui.m_pvp = pvp.gameObject.AddComponent<Toggle>();
+            gui.m_pvp.targetGraphic = pvp;
             Image(pvp.transform, "Icon", "pvp", 0f, 0f, 32f, 32f);
+            gui.m_pvp.graphic = Image(pvp.transform, "Checkmark", "pvp_on", 0f, 0f, 48f, 48f);
 
             SkillsDialog skills = Dialog(go.transform, "SkillsDialog", null).AddComponent<SkillsDialog>();
             skills.m_list = Text(skills.transform, "SkillList", "", 0f, 20f, 800f, 480f);

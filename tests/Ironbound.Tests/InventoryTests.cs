@@ -2,7 +2,6 @@
 using System.IO;
 using System.Linq;
 using Host;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Ironbound.Tests
@@ -126,9 +125,8 @@ namespace Ironbound.Tests
             using var s = Hosted.Start(Own + "[HUD.Skills]\nStyle = Ironbound\n");
             Run(s, "key Tab", "wait");
             Assert.Matches("Name [^\n]*\"Host\"[^§]*\"Compendium\"\n *Icon [^\n]*sprite=texts \\(monochrome\\)[^§]*\"Skills\"[^§]*\"Trophies\"[^§]*\"Achievements\"[^§]*\"PvP\"\n *Icon [^\n]*sprite=pvp", s.Run("ui Ironbound Info"));
-            Toggle pvp = InventoryGui.instance.m_infoPanel.Find("PVP").GetComponent<Toggle>();
             Run(s, "click Ironbound Info/PVP/Label", "wait");
-            Assert.True(pvp.isOn);
+            Assert.Contains("\npvp on\n", s.Run("player"));
             Run(s, "click Ironbound Info/Skills/Label", "wait");
             Assert.StartsWith("Ironbound Skills [", s.Run("ui Ironbound Skills"));
         }

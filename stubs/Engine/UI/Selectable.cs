@@ -185,7 +185,8 @@ namespace UnityEngine.UI
 
         public ToggleEvent onValueChanged { get; } = new ToggleEvent();
 
-        public Graphic graphic { get; }
+        /// <summary>What shows the toggle is on (a check mark, a highlight): drawn only while it is.</summary>
+        public Graphic graphic;
 
         /// <summary>Changing the value raises onValueChanged.</summary>
         public bool isOn
