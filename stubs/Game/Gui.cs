@@ -256,7 +256,12 @@ public class InventoryGrid : MonoBehaviour
                 GameObject cell = Instantiate(m_elementPrefab, root);
                 cell.SetActive(true);
                 cell.name = "Element " + x + "," + y;
-                if (cell.transform is RectTransform rect) rect.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
+                // Cells are laid out from the root's top-left corner, each centred in its space.
+                if (cell.transform is RectTransform rect)
+                {
+                    rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
+                    rect.anchoredPosition = new Vector2((x + 0.5f) * m_elementSpace, -(y + 0.5f) * m_elementSpace);
+                }
                 InventoryElement element = cell.GetComponent<InventoryElement>();
                 if (!element) element = cell.AddComponent<InventoryElement>();
                 element.Initialize(x, y);
@@ -351,6 +356,7 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_container;
     public RectTransform m_crafting;
     public RectTransform m_infoPanel;
+    public Toggle m_pvp;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
     public TMP_Text m_containerName;
@@ -430,6 +436,7 @@ public class InventoryGui : MonoBehaviour
         m_tabCraft?.onClick.AddListener(OnTabCraftPressed);
         m_tabUpgrade?.onClick.AddListener(OnTabUpgradePressed);
         m_repairButton?.onClick.AddListener(OnRepairPressed);
+        m_pvp?.onValueChanged.AddListener(on => { if (Player.m_localPlayer) Player.m_localPlayer.SetPVP(on); });
         SetVisible(false);
     }
 
@@ -490,6 +497,8 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (!player) return;
+        // The PvP toggle shows the player's own state.
+        if (m_pvp) m_pvp.SetIsOnWithoutNotify(player.IsPVPEnabled());
         bool toggle = ZInput.GetButtonDown("Inventory");
         if (!m_visible)
         {
@@ -1643,6 +1652,7 @@ public class Menu : MonoBehaviour
     public static Menu instance;
 
     public Transform m_root;
+    private bool m_windowOpen;
 
     private void Awake()
     {
@@ -1667,8 +1677,14 @@ public class Menu : MonoBehaviour
     {
         if (!m_root || !ZInput.GetKeyDown(KeyCode.Escape)) return;
         if (m_root.gameObject.activeSelf) Hide();
-        else if (!InventoryGui.IsVisible() && !Hud.IsPieceSelectionVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !(Chat.instance && Chat.instance.HasFocus())) Show();
+        else if (!m_windowOpen) Show();
     }
+
+    /// <summary>
+    /// What is open as a frame ends: the next Escape closes that window and no more, whether the
+    /// window updates before the menu or after it.
+    /// </summary>
+    private void LateUpdate() => m_windowOpen = InventoryGui.IsVisible() || Hud.IsPieceSelectionVisible() || Minimap.IsOpen() || Console.IsVisible() || Chat.instance && Chat.instance.HasFocus();
 }
 
 /// <summary>A trader's window.</summary>

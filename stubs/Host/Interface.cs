@@ -190,14 +190,15 @@ namespace Host
             gui.m_player = player;
             Image(player, "Bkg", "panel_bkg", 0f, 0f, 590f, 300f);
             Node(player, "sunken", 0f, -10f, 570f, 250f);
-            gui.m_playerGrid = Grid(player, "PlayerGrid", element, 0f, -10f);
+            gui.m_playerGrid = Grid(player, "PlayerGrid", element, 20f, 0f);
             gui.m_weight = Text(player, "Weight", "", 250f, 130f, 80f, 24f);
             gui.m_armor = Text(player, "Armor", "", 250f, -130f, 80f, 24f);
 
             RectTransform container = Node(root, "Container", -560f, -200f, 590f, 220f);
             gui.m_container = container;
             Image(container, "Bkg", "panel_bkg", 0f, 0f, 590f, 220f);
-            gui.m_containerGrid = Grid(container, "ContainerGrid", element, 0f, -10f);
+            // Between the name row and the buttons: two rows of cells.
+            gui.m_containerGrid = Grid(container, "ContainerGrid", element, 40f, 40f);
             gui.m_containerName = Text(container, "container_name", "", -150f, 95f, 250f, 24f);
             // The chest's weight reads inside its own small panel, as the game lays it out.
             gui.m_containerWeight = Text(Node(container, "Weight", 250f, 95f, 80f, 24f), "Text", "", 0f, 0f, 80f, 24f);
@@ -214,11 +215,10 @@ namespace Host
             InfoButton(info, "Trophies", "$inventory_trophies", 0f, gui.OnOpenTrophies);
             InfoButton(info, "Achievements", "$inventory_achievements", 80f, gui.OnOpenAchievements);
             Image pvp = Image(info, "PVP", "pvp_bkg", 160f, -20f, 48f, 48f);
-            Toggle fight = pvp.gameObject.AddComponent<Toggle>();
-            fight.targetGraphic = pvp;
-            // Player-versus-player starts off.
-            fight.SetIsOnWithoutNotify(false);
+            gui.m_pvp = pvp.gameObject.AddComponent<Toggle>();
+            gui.m_pvp.targetGraphic = pvp;
             Image(pvp.transform, "Icon", "pvp", 0f, 0f, 32f, 32f);
+            gui.m_pvp.graphic = Image(pvp.transform, "Checkmark", "pvp_on", 0f, 0f, 48f, 48f);
 
             SkillsDialog skills = Dialog(go.transform, "SkillsDialog", null).AddComponent<SkillsDialog>();
             skills.m_list = Text(skills.transform, "SkillList", "", 0f, 20f, 800f, 480f);
@@ -240,7 +240,8 @@ namespace Host
 
         private static void Crafting(InventoryGui gui, RectTransform root, GameObject tooltip)
         {
-            RectTransform crafting = Node(root, "Crafting", 550f, -10f, 620f, 600f);
+            // Right of the player's panel and under the small map, clear of both.
+            RectTransform crafting = Node(root, "Crafting", 550f, -60f, 620f, 600f);
             gui.m_crafting = crafting;
             Image(crafting, "Bkg", "panel_bkg", 0f, 0f, 620f, 600f);
             gui.m_craftingStationName = Text(crafting, "StationName", "", -100f, 270f, 300f, 30f);
@@ -383,12 +384,17 @@ namespace Host
             return tooltip.gameObject;
         }
 
-        private static InventoryGrid Grid(Transform parent, string name, GameObject element, float x, float y)
+        /// <summary>A grid that stretches with its panel, inside the given top and bottom margins; its root covers it.</summary>
+        private static InventoryGrid Grid(Transform parent, string name, GameObject element, float top, float bottom)
         {
-            RectTransform rect = Node(parent, name, x, y, 560f, 280f);
+            RectTransform rect = Node(parent, name);
+            Stretch(rect);
+            rect.offsetMin = new Vector2(15f, bottom);
+            rect.offsetMax = new Vector2(-15f, -top);
             InventoryGrid grid = rect.gameObject.AddComponent<InventoryGrid>();
             grid.m_elementPrefab = element;
-            grid.m_gridRoot = Node(rect, "Root", -245f, 105f, 0f, 0f);
+            grid.m_gridRoot = Node(rect, "Root");
+            Stretch(grid.m_gridRoot);
             grid.m_tooltipAnchor = rect;
             grid.m_uiGroup = rect.gameObject.AddComponent<UIGroupHandler>();
             return grid;

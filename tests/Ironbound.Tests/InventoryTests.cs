@@ -2,7 +2,6 @@
 using System.IO;
 using System.Linq;
 using Host;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Ironbound.Tests
@@ -126,9 +125,8 @@ namespace Ironbound.Tests
             using var s = Hosted.Start(Own + "[HUD.Skills]\nStyle = Ironbound\n");
             Run(s, "key Tab", "wait");
             Assert.Matches("Name [^\n]*\"Host\"[^§]*\"Compendium\"\n *Icon [^\n]*sprite=texts \\(monochrome\\)[^§]*\"Skills\"[^§]*\"Trophies\"[^§]*\"Achievements\"[^§]*\"PvP\"\n *Icon [^\n]*sprite=pvp", s.Run("ui Ironbound Info"));
-            Toggle pvp = InventoryGui.instance.m_infoPanel.Find("PVP").GetComponent<Toggle>();
             Run(s, "click Ironbound Info/PVP/Label", "wait");
-            Assert.True(pvp.isOn);
+            Assert.Contains("\npvp on\n", s.Run("player"));
             Run(s, "click Ironbound Info/Skills/Label", "wait");
             Assert.StartsWith("Ironbound Skills [", s.Run("ui Ironbound Skills"));
         }
@@ -198,7 +196,8 @@ namespace Ironbound.Tests
         public void GameChestViewGetsSummaryTabsAndItsButtons()
         {
             using var s = Hosted.Start();
-            Run(s, "give Wood 30", "give Raspberry 4", "build piece_chest_wood", "put piece_chest_wood Wood 5", "put piece_chest_wood Raspberry 2", "look piece_chest_wood", "key E", "wait");
+            // An Escape that closes the inventory leaves E free to open the chest.
+            Run(s, "give Wood 30", "give Raspberry 4", "build piece_chest_wood", "put piece_chest_wood Wood 5", "put piece_chest_wood Raspberry 2", "key Tab", "key Escape", "look piece_chest_wood", "key E", "wait");
             string view = s.Run("ui Container");
             Assert.Matches("Ironbound Chest Sort [^\n]*\n *Name [^\n]*\"Chest\"\n *Context [^\n]*\"STORAGE\"[^§]*Weight [^\n]*\"11\"", view);
             Assert.DoesNotContain("TakeAll", view);
@@ -206,6 +205,9 @@ namespace Ironbound.Tests
             Assert.StartsWith("Element 0,1 [64x64] sprite=slot_bkg a=0.28", s.Run("ui ContainerGrid/Root/Element 0,1"));
             Run(s, "click Place Stacks", "wait");
             Assert.Equal("Raspberry (0, 0) x2 q1\nWood (0, 1) x25 q1", s.Run("inv piece_chest_wood"));
+            // The tabs sit above the top row, so its cells take the clicks.
+            Run(s, "click ContainerGrid/Root/Element 0,0", "click ContainerGrid/Root/Element 4,0", "wait");
+            Assert.Equal("Raspberry (4, 0) x2 q1\nWood (0, 1) x25 q1", s.Run("inv piece_chest_wood"));
             Run(s, "click Ironbound Chest Sort/Actions/Take all", "wait");
             Assert.Equal("empty", s.Run("inv piece_chest_wood"));
         }
