@@ -94,7 +94,8 @@ namespace Host
 
         private static bool Matches(Transform t, string name)
         {
-            if (t.name == name || name.Contains('/') && Path(t).EndsWith("/" + name, StringComparison.Ordinal)) return true;
+            // A path may start anywhere above the object, its root canvas included.
+            if (t.name == name || name.Contains('/') && ("/" + Path(t)).EndsWith("/" + name, StringComparison.Ordinal)) return true;
             TMP_Text label = t.GetComponent<TMP_Text>();
             return label && label.enabled && Plain(label.text) == name;
         }

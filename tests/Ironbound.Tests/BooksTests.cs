@@ -127,7 +127,7 @@ namespace Ironbound.Tests
             Assert.Contains("sprite=ShieldWood", dial);
             Assert.StartsWith("RadialHints [", s.Run("ui RadialHints"));
             Run(s, "stick 0.9 -0.5", "wait 0.2");
-            Assert.Contains("\"Wood shield\"", s.Run("ui Title"));
+            Assert.Contains("\"Wood shield\"", s.Run("ui Ironbound Weapon Dial/Dial/Title"));
             Run(s, "stick 0 0", "mouse -300 200", "wait 0.2");
             Assert.Contains("\"Iron sword\"", s.Run("ui Title"));
             Assert.Contains("\"Slash 55\"", s.Run("ui Detail"));
