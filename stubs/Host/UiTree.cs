@@ -13,8 +13,9 @@ namespace Host
 {
     /// <summary>
     /// What the player could see: an object counts while it is active, not scaled to nothing and
-    /// not under a fully transparent CanvasGroup; a graphic that is off or fully transparent is
-    /// not listed itself, though its children may be.
+    /// not under a fully transparent CanvasGroup; a graphic that is off or fully transparent, or
+    /// an object that a RectMask2D above clips wholly out of view, is not listed itself, though
+    /// its children may be.
     /// </summary>
     public static class UiTree
     {
@@ -30,7 +31,7 @@ namespace Host
             {
                 GameObject start = Find(name);
                 if (!start) return "no visible UI object " + name;
-                Print(start.transform, 0, Alpha(start.transform.parent), text);
+                Print(start.transform, 0, Alpha(start.transform.parent), Clip(start.transform.parent), text);
                 // The named object's place: its centre in screen pixels from the lower-left corner.
                 Vector2 centre = Centre(start);
                 int end = text.ToString().IndexOf('\n');
@@ -38,7 +39,7 @@ namespace Host
             }
             else
             {
-                foreach (Canvas canvas in Canvases()) Print(canvas.transform, 0, 1f, text);
+                foreach (Canvas canvas in Canvases()) Print(canvas.transform, 0, 1f, null, text);
                 // Immediate-mode boxes are drawn over every canvas.
                 foreach ((Rect rect, string box) in EngineHost.GuiBoxes)
                 {
@@ -117,19 +118,20 @@ namespace Host
             foreach (Canvas canvas in Canvases())
             {
                 if (raycast && !canvas.GetComponent<GraphicRaycaster>()) continue;
-                foreach (var item in Visible(canvas.transform, canvas.sortingOrder, 1f, raycast)) yield return item;
+                foreach (var item in Visible(canvas.transform, canvas.sortingOrder, 1f, null, raycast)) yield return item;
             }
         }
 
-        private static IEnumerable<(Transform, int)> Visible(Transform t, int order, float alpha, bool raycast)
+        private static IEnumerable<(Transform, int)> Visible(Transform t, int order, float alpha, Rect? clip, bool raycast)
         {
             if (Hidden(t, ref alpha) || raycast && t.GetComponents<CanvasGroup>().Any(g => g.enabled && !g.blocksRaycasts)) yield break;
             Canvas nested = t.GetComponent<Canvas>();
             if (nested && nested.overrideSorting) order = nested.sortingOrder;
-            if (raycast || Drawn(t, alpha)) yield return (t, order);
+            if ((raycast || Drawn(t, alpha)) && !Clipped(t, clip)) yield return (t, order);
+            clip = Clip(t, clip);
             for (int i = 0; i < t.childCount; i++)
             {
-                foreach (var child in Visible(t.GetChild(i), order, alpha, raycast)) yield return child;
+                foreach (var child in Visible(t.GetChild(i), order, alpha, clip, raycast)) yield return child;
             }
         }
 
@@ -146,11 +148,11 @@ namespace Host
             return true;
         }
 
-        private static void Print(Transform t, int depth, float alpha, StringBuilder text)
+        private static void Print(Transform t, int depth, float alpha, Rect? clip, StringBuilder text)
         {
             if (Hidden(t, ref alpha)) return;
             int next = depth;
-            if (Drawn(t, alpha))
+            if (Drawn(t, alpha) && !Clipped(t, clip))
             {
                 text.Append(' ', depth * 2).Append(t.name);
                 if (t is RectTransform rect) text.Append(string.Format(CultureInfo.InvariantCulture, " [{0:0.#}x{1:0.#}]", rect.rect.width, rect.rect.height));
@@ -165,7 +167,47 @@ namespace Host
                 text.Append('\n');
                 next = depth + 1;
             }
-            for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), next, alpha, text);
+            clip = Clip(t, clip);
+            for (int i = 0; i < t.childCount; i++) Print(t.GetChild(i), next, alpha, clip, text);
+        }
+
+        /// <summary>The screen area the RectMask2Ds at and above the object leave in view, or null for none.</summary>
+        private static Rect? Clip(Transform t)
+        {
+            Rect? clip = null;
+            for (; t; t = t.parent) clip = Clip(t, clip);
+            return clip;
+        }
+
+        private static Rect? Clip(Transform t, Rect? clip)
+        {
+            RectMask2D mask = t.GetComponent<RectMask2D>();
+            if (!mask || !mask.enabled) return clip;
+            Rect area = Area((RectTransform)t);
+            return clip is Rect c ? Rect.MinMaxRect(Math.Max(c.xMin, area.xMin), Math.Max(c.yMin, area.yMin), Math.Min(c.xMax, area.xMax), Math.Min(c.yMax, area.yMax)) : area;
+        }
+
+        /// <summary>Whether the object's rectangle lies wholly outside the area left in view, as uGUI culls a graphic.</summary>
+        private static bool Clipped(Transform t, Rect? clip)
+        {
+            if (!(clip is Rect c) || !(t is RectTransform rect)) return false;
+            Rect area = Area(rect);
+            return area.xMax <= c.xMin || area.xMin >= c.xMax || area.yMax <= c.yMin || area.yMin >= c.yMax;
+        }
+
+        /// <summary>The object's rectangle on the screen; a text that overflows it shows its whole height, from the edge it is aligned to.</summary>
+        private static Rect Area(RectTransform rect)
+        {
+            Rect area = rect.rect;
+            TMP_Text label = rect.GetComponent<TMP_Text>();
+            if (label && label.overflowMode == TextOverflowModes.Overflow && label.preferredHeight > area.height)
+            {
+                float grow = label.preferredHeight - area.height;
+                int align = (int)label.alignment;
+                area = new Rect(area.x, area.y - ((align & 0x100) != 0 ? grow : (align & 0x400) != 0 ? 0f : grow / 2f), area.width, label.preferredHeight);
+            }
+            Vector2 a = rect.TransformPoint(area.min), b = rect.TransformPoint(area.max);
+            return Rect.MinMaxRect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y));
         }
 
         /// <summary>Inactive, scaled to nothing, or faded out by a CanvasGroup: nothing below shows.</summary>

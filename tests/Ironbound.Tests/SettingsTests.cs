@@ -76,6 +76,9 @@ namespace Ironbound.Tests
             Assert.DoesNotContain("Sub Title", nav);
             s.Run("click Gameplay");
             Assert.Contains("Title [684x24] \"Equipment\"", s.Run("ui Scroll"));
+            // The Ballista card lies below the scroll's view, so the sidebar's entry takes the click.
+            s.Run("click Ballista");
+            Assert.Contains("Page Title [720x38] \"Gameplay  ·  Ballista\"", s.Run("ui Window"));
             s.Run("click Equipment");
             string page = s.Run("ui Window");
             Assert.Contains("Page Title [720x38] \"Gameplay  ·  Equipment\"", page);
@@ -191,9 +194,13 @@ namespace Ironbound.Tests
             Assert.Matches("\"in range\" a=0.60\\n *Value \\[133.5x48\\] \"2\"", overview);
             Assert.Contains("Value [133.5x48] \"v0.5.7\"", overview);
             Assert.Contains("Label [124x48] \"Nearby Chests  ·  Personal Range\"", overview);
+            s.Run("hover Scroll");
+            s.Run("scroll -20");
+            overview = s.Run("ui Scroll");
             Assert.Matches("\"Config Window\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"F10\"", overview);
             Assert.Matches("\"Slot6\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"LeftAlt \\+ Alpha9\"", overview);
             ZNetScene.instance.Destroy(s.Player.gameObject);
+            s.Run("scroll 20");
             s.Run("wait 0.6");
             Assert.Matches("\"in range\" a=0.60\\n *Value \\[133.5x48\\] \"—\"", s.Run("ui Scroll"));
         }
