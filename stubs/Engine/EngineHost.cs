@@ -137,7 +137,8 @@ namespace UnityEngine
         /// Sends a pointer action to target, as the event system does for the mouse: "enter" moves
         /// the pointer onto it (exit and enter go to the objects left and entered, up the parents),
         /// "exit" moves it off everything, "down" and "up" press and release, "click" moves onto it
-        /// and presses and releases there, "select" and "deselect" move the selection. Pointer
+        /// and presses there, runs a frame with the mouse button held, and releases there (the
+        /// button is up from the next frame on), "select" and "deselect" move the selection. Pointer
         /// events reach the first object at or above target with a handler. Nothing is sent without
         /// an EventSystem, or to a target that is inactive, not under a canvas with a
         /// GraphicRaycaster, under a CanvasGroup that blocks no raycasts, or refused by an
@@ -176,7 +177,11 @@ namespace UnityEngine
                     return Press(target, data, system);
                 case "click":
                     if (Hovered != target) Hover(target, data);
+                    var mouse = KeyCode.Mouse0 + (int)button;
+                    SetKey(mouse, true);
                     Press(target, data, system);
+                    Frame();
+                    SetKey(mouse, false);
                     return Release(target, button, system, true);
                 default:
                     throw new ArgumentException("Unknown pointer action: " + action, nameof(action));

@@ -224,18 +224,18 @@ namespace Ironbound.Tests
             Assert.Matches("^Ironbound Provisions [^\n]* at 1555,", s.Run("ui Ironbound Provisions"));
         }
 
-        /// <summary>With confirmation off, Delete takes a drop at once, asks for a held item, refuses quest items, unequips what it destroys, and hides when off.</summary>
+        /// <summary>With confirmation off, Delete asks for a held item, then takes a drop at once, refuses quest items, unequips what it destroys, and hides when off.</summary>
         [Fact]
         public void DeleteKeepsItsRules()
         {
             using var s = Hosted.Start(Own + "[QualityOfLife.Delete]\nConfirm = false\n");
             Run(s, "give SwordBronze", "give Wishbone", "give Wood 10", "equip SwordBronze", "key Tab", "wait");
+            Run(s, "click Ironbound Inventory/Delete", "wait");
+            Assert.Contains("\"Pick up an item, then press Delete\"", s.Run("ui Ironbound Inventory/Result"));
             // A drag let go over the button: the press began elsewhere.
             Run(s, "hold LeftShift", "click Ironbound Inventory/Slot 0,3", "release LeftShift", "hover Ironbound Inventory/Delete", "key Mouse0", "wait");
             Assert.Contains("Wood (0, 3) x5 q1", s.Run("inv"));
             Assert.Contains("\"Deleted 5 Wood\"", s.Run("ui Ironbound Inventory/Result"));
-            Run(s, "click Ironbound Inventory/Delete", "wait");
-            Assert.Contains("\"Pick up an item, then press Delete\"", s.Run("ui Ironbound Inventory/Result"));
             ItemDrop.ItemData sword = s.Player.GetInventory().GetAllItems()[0];
             s.Player.GetInventory().GetAllItems()[1].m_shared.m_questItem = true;
             Run(s, "click Ironbound Inventory/Slot 1,0", "click Ironbound Inventory/Delete", "wait");
