@@ -254,7 +254,7 @@ namespace Ironbound.Tests
             session.Run("wait 61");
             Assert.Equal("Beehive ( 3 / 4 )", session.Run("look hive"));
             foreach (string command in new[] { "key F10", "wait 0.5", "click Gameplay", "wait 0.2", "hover Gameplay.Equipment", "scroll -20", "wait 0.3",
-                "click Gameplay.Beehive", "wait 0.2", "click Row OutputCapacity/Control/Value Box", "type \\b\\b\\b2\\n", "key Escape" })
+                "click Gameplay.Beehive", "wait 0.2", "click Row OutputCapacity/Control/Value Box", "type 2\\n", "key Escape" })
             {
                 Assert.Equal("", session.Run(command));
             }

@@ -135,7 +135,7 @@ namespace Ironbound.Tests
             s.Run("scroll -20");
             s.Run("click Development");
             s.Run("click Row BadgeText/Control/Field");
-            s.Run("type !");
+            s.Run("type Hail!");
             var settings = Hosted.Settings(s.ConfigPath());
             Assert.Equal("Ironbound", settings["HUD/Style"]);
             Assert.Equal("false", settings["HUD/CrosshairAmmo"]);
@@ -143,7 +143,7 @@ namespace Ironbound.Tests
             Assert.Equal("RightTrigger", settings["HUD.Window/GamepadButton"]);
             Assert.Equal("1.5", settings["HUD.Window/Scale"]);
             Assert.Equal("LeftControl + F9", settings["HUD.Window/ConfigWindowKey"]);
-            Assert.Equal("Ironbound loaded!", settings["HUD.Development/BadgeText"]);
+            Assert.Equal("Hail!", settings["HUD.Development/BadgeText"]);
             s.Run("click Restore Defaults");
             Assert.Equal("Ironbound loaded", Hosted.Settings(s.ConfigPath())["HUD.Development/BadgeText"]);
         }
@@ -356,7 +356,7 @@ namespace Ironbound.Tests
         private static void Type(Session s, string box, string text)
         {
             s.Run("click " + box);
-            s.Run("type " + new string('\b', 12) + text + "\\n");
+            s.Run("type " + text + "\\n");
         }
 
         /// <summary>Rewrites one key of one section in the settings file, as an editor would.</summary>

@@ -8,8 +8,9 @@ using UnityEngine.UI;
 namespace TMPro
 {
     /// <summary>
-    /// A text field. Focus comes from ActivateInputField, a click or selection; while focused it takes
-    /// the characters the host types (EngineHost.Type), Return submits a single-line field and
+    /// A text field. Focus comes from ActivateInputField, a click or selection, and selects the whole
+    /// text (onFocusSelectAll is on by default), so what is typed first replaces it; while focused it
+    /// takes the characters the host types (EngineHost.Type), Return submits a single-line field and
     /// Escape cancels the edit.
     /// </summary>
     public class TMP_InputField : Selectable, IPointerClickHandler
@@ -53,6 +54,7 @@ namespace TMPro
         private string textValue = "";
         private string original = "";
         private bool focused;
+        private bool allSelected;
         private TMP_Text component;
         private Graphic placeholderValue;
 
@@ -108,6 +110,7 @@ namespace TMPro
             if (!isActiveAndEnabled || focused) return;
             if (typing != null && typing != this) typing.DeactivateInputField();
             focused = true;
+            allSelected = true;
             wasCanceled = false;
             original = textValue;
             typing = this;
@@ -178,28 +181,32 @@ namespace TMPro
                 }
                 if (c == '\b')
                 {
-                    if (field.textValue.Length > 0) field.SetText(field.textValue.Substring(0, field.textValue.Length - 1), true);
+                    if (field.textValue.Length > 0) field.SetText(field.allSelected ? "" : field.textValue.Substring(0, field.textValue.Length - 1), true);
+                    field.allSelected = false;
                     continue;
                 }
                 field.Append(c);
             }
         }
 
+        /// <summary>Adds the character at the end, or in place of the selected text.</summary>
         private void Append(char c)
         {
-            if (characterLimit > 0 && textValue.Length >= characterLimit || !Valid(c)) return;
-            SetText(textValue + c, true);
+            string kept = allSelected ? "" : textValue;
+            if (characterLimit > 0 && kept.Length >= characterLimit || !Valid(c, kept)) return;
+            allSelected = false;
+            SetText(kept + c, true);
         }
 
-        /// <summary>Whether the content type lets the character in at the end of the text.</summary>
-        private bool Valid(char c)
+        /// <summary>Whether the content type lets the character in after the text before it.</summary>
+        private bool Valid(char c, string before)
         {
             switch (contentType)
             {
                 case ContentType.IntegerNumber:
-                    return char.IsDigit(c) || c == '-' && textValue.Length == 0;
+                    return char.IsDigit(c) || c == '-' && before.Length == 0;
                 case ContentType.DecimalNumber:
-                    return char.IsDigit(c) || c == '-' && textValue.Length == 0 || (c == '.' || c == ',') && textValue.IndexOfAny(new[] { '.', ',' }) < 0;
+                    return char.IsDigit(c) || c == '-' && before.Length == 0 || (c == '.' || c == ',') && before.IndexOfAny(new[] { '.', ',' }) < 0;
                 case ContentType.Pin:
                     return char.IsDigit(c);
                 case ContentType.Alphanumeric:
