@@ -149,6 +149,7 @@ namespace Ironbound.Tests
             s.Run("scroll -20");
             s.Run("click Run");
             Assert.Equal("Mount bond released.", Said());
+            s.Run("scroll 20");
             s.Run("wait 0.6");
             Assert.Contains("\"No mount bound\\nRiding 0", s.Run("ui Current status"));
         }
