@@ -96,9 +96,8 @@ namespace Ironbound.Tests
             Assert.Equal(6, bar.Split('\n').Count(l => l == "  Slot edge [58x58] a=0.65"));
             Assert.EndsWith("at 743,64", s.Run("ui Action 1/Item").Split('\n')[0]);
 
-            s.Run("click Action 1");
-            s.Run("click Action 2");
-            s.Run("wait 0.5");
+            // The open inventory gives the pointer; without it a click swings the sword.
+            foreach (string line in new[] { "key Tab", "click Action 1", "click Action 2", "key Tab", "wait 0.5" }) s.Run(line);
             Assert.Equal("SwordBronze (0, 0) x1 q3 equipped\nMeadTasty (1, 0) x1 q1", s.Run("inv"));
             Assert.EndsWith("at 743,70", s.Run("ui Action 1/Item").Split('\n')[0]);
             bar = Ui(s, "Ironbound Action Bar");
