@@ -76,6 +76,9 @@ namespace Ironbound.Tests
             Assert.DoesNotContain("Sub Title", nav);
             s.Run("click Gameplay");
             Assert.Contains("Title [684x24] \"Equipment\"", s.Run("ui Scroll"));
+            // The Ballista card lies below the scroll's view, so the sidebar's entry takes the click.
+            s.Run("click Ballista");
+            Assert.Contains("Page Title [720x38] \"Gameplay  ·  Ballista\"", s.Run("ui Window"));
             s.Run("click Equipment");
             string page = s.Run("ui Window");
             Assert.Contains("Page Title [720x38] \"Gameplay  ·  Equipment\"", page);
@@ -132,7 +135,7 @@ namespace Ironbound.Tests
             s.Run("scroll -20");
             s.Run("click Development");
             s.Run("click Row BadgeText/Control/Field");
-            s.Run("type !");
+            s.Run("type Hail!");
             var settings = Hosted.Settings(s.ConfigPath());
             Assert.Equal("Ironbound", settings["HUD/Style"]);
             Assert.Equal("false", settings["HUD/CrosshairAmmo"]);
@@ -140,7 +143,7 @@ namespace Ironbound.Tests
             Assert.Equal("RightTrigger", settings["HUD.Window/GamepadButton"]);
             Assert.Equal("1.5", settings["HUD.Window/Scale"]);
             Assert.Equal("LeftControl + F9", settings["HUD.Window/ConfigWindowKey"]);
-            Assert.Equal("Ironbound loaded!", settings["HUD.Development/BadgeText"]);
+            Assert.Equal("Hail!", settings["HUD.Development/BadgeText"]);
             s.Run("click Restore Defaults");
             Assert.Equal("Ironbound loaded", Hosted.Settings(s.ConfigPath())["HUD.Development/BadgeText"]);
         }
@@ -191,10 +194,14 @@ namespace Ironbound.Tests
             Assert.Matches("\"in range\" a=0.60\\n *Value \\[133.5x48\\] \"2\"", overview);
             Assert.Contains("Value [133.5x48] \"v0.5.7\"", overview);
             Assert.Contains("Label [124x48] \"Nearby Chests  ·  Personal Range\"", overview);
+            s.Run("hover Scroll");
+            s.Run("scroll -20");
+            overview = s.Run("ui Scroll");
             Assert.Matches("\"Config Window\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"F10\"", overview);
             Assert.Matches("\"Slot6\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"LeftAlt \\+ Alpha9\"", overview);
             Assert.Matches("\"Weapon Dial\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"V\"", overview);
             ZNetScene.instance.Destroy(s.Player.gameObject);
+            s.Run("scroll 20");
             s.Run("wait 0.6");
             Assert.Matches("\"in range\" a=0.60\\n *Value \\[133.5x48\\] \"—\"", s.Run("ui Scroll"));
         }
@@ -350,7 +357,7 @@ namespace Ironbound.Tests
         private static void Type(Session s, string box, string text)
         {
             s.Run("click " + box);
-            s.Run("type " + new string('\b', 12) + text + "\\n");
+            s.Run("type " + text + "\\n");
         }
 
         /// <summary>Rewrites one key of one section in the settings file, as an editor would.</summary>
