@@ -194,12 +194,12 @@ namespace Ironbound.Tests
             Assert.Matches("\"in range\" a=0.60\\n *Value \\[133.5x48\\] \"2\"", overview);
             Assert.Contains("Value [133.5x48] \"v0.5.7\"", overview);
             Assert.Contains("Label [124x48] \"Nearby Chests  ·  Personal Range\"", overview);
+            Assert.Matches("\"Weapon Dial\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"V\"", overview);
             s.Run("hover Scroll");
             s.Run("scroll -20");
             overview = s.Run("ui Scroll");
             Assert.Matches("\"Config Window\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"F10\"", overview);
             Assert.Matches("\"Slot6\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"LeftAlt \\+ Alpha9\"", overview);
-            Assert.Matches("\"Weapon Dial\"\\n *Key [^\\n]*\\n *Label [^\\n]*\"V\"", overview);
             ZNetScene.instance.Destroy(s.Player.gameObject);
             s.Run("scroll 20");
             s.Run("wait 0.6");
