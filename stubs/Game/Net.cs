@@ -472,6 +472,7 @@ public partial class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("RefPos", RPC_RefPos);
         peer.m_rpc.Register<ZPackage>("PlayerList", RPC_PlayerList);
         peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => m_zdoMan.RPC_ZDOData(peer, pkg));
+        peer.m_rpc.Register<ZDOID>("DestroyZDO", (rpc, id) => m_zdoMan.RPC_DestroyZDO(peer, id));
         peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => RPC_RoutedRPC(pkg));
         if (!m_isServer) SendPeerInfo(peer.m_rpc);
     }
@@ -794,7 +795,24 @@ public partial class ZDOMan
         return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     }
 
-    public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
+    public void DestroyZDO(ZDO zdo) => Destroyed(zdo, 0L);
+
+    /// <summary>Removes the record and sends its destruction to the hosts but the one it came from; so the server passes on what a client destroys.</summary>
+    private void Destroyed(ZDO zdo, long from)
+    {
+        if (!m_objectsByID.Remove(zdo.m_uid)) return;
+        foreach (ZNetPeer peer in ZNet.instance.GetPeers()) if (peer.IsReady() && peer.m_uid != from) peer.m_rpc.Invoke("DestroyZDO", zdo.m_uid);
+    }
+
+    /// <summary>A record another host destroyed: it goes here too, with its object.</summary>
+    internal void RPC_DestroyZDO(ZNetPeer peer, ZDOID id)
+    {
+        ZDO zdo = GetZDO(id);
+        if (zdo == null) return;
+        ZNetView view = ZNetScene.instance ? ZNetScene.instance.FindInstance(zdo) : null;
+        Destroyed(zdo, peer.m_uid);
+        if (view) ZNetScene.instance.Destroy(view.gameObject);
+    }
 
     /// <summary>Sends the record to every connected host now.</summary>
     public void ForceSendZDO(ZDOID id)

@@ -61,13 +61,15 @@ namespace Ironbound.Tests
             s.Run("wait 0.2");
             Assert.Equal("Wood (0, 1) x15 q1", owner.Run("inv piece_chest_wood"));
 
-            // The berries the owner picks drop as one stack of 2, and the guest sees and takes 2.
+            // The berries the owner picks drop as one stack of 2, and the guest sees and takes 2; they are gone on the owner's side.
             foreach (string line in new[] { "spawn RaspberryBush bush 0 31 3", "look bush", "key E" }) owner.Run(line);
             s.Run("key Tab");
             NetworkTests.Until(s, () => s.Find("Raspberry"));
             Assert.StartsWith("Raspberries x2\n", s.Run("look Raspberry"));
             s.Run("key E");
             Assert.Equal("Raspberry (0, 0) x2 q1", s.Run("inv"));
+            s.Run("wait 0.2");
+            Assert.Equal("nothing named Raspberry", owner.Run("look Raspberry"));
         }
 
         /// <summary>A chest whose owner never answers (its host runs without the plug-in) holds the craft, which gives up after 8 s.</summary>
