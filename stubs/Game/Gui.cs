@@ -1122,7 +1122,7 @@ public class Hud : MonoBehaviour
         if (!power) return;
         if (m_gpIcon) m_gpIcon.sprite = power.m_icon;
         if (m_gpName) m_gpName.text = Localization.instance.Localize(power.m_name);
-        if (m_gpCooldown) m_gpCooldown.text = cooldown > 0f ? StatusEffect.GetTimeString(cooldown) : "$hud_ready";
+        if (m_gpCooldown) m_gpCooldown.text = cooldown > 0f ? StatusEffect.GetTimeString(cooldown) : Localization.instance.Localize("$hud_ready");
     }
 }
 

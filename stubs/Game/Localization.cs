@@ -12,6 +12,7 @@ public class Localization
     public static Localization instance;
 
     private Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    private readonly Dictionary<string, string> m_gameWords = new Dictionary<string, string>();
     private string m_language = "English";
 
     /// <summary>Creates the table for the language the player chose (the "language" setting, English by default).</summary>
@@ -28,15 +29,18 @@ public class Localization
 
     public string GetSelectedLanguage() => m_language;
 
-    /// <summary>Switches language: the setting is stored and a fresh, empty table replaces the old one.</summary>
+    /// <summary>Switches language: the setting is stored and a fresh table of the game's own words replaces the old one, so words plug-ins added are gone.</summary>
     public void SetLanguage(string language)
     {
         m_language = language;
         PlayerPrefs.SetString("language", language);
-        m_translations = new Dictionary<string, string>();
+        m_translations = new Dictionary<string, string>(m_gameWords);
     }
 
     public void AddWord(string key, string text) => m_translations[key] = text;
+
+    /// <summary>A word of the game's own files: it stays under every language (the stand-in has its words in English only).</summary>
+    public void AddGameWord(string key, string text) => m_translations[key] = m_gameWords[key] = text;
 
     public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
 

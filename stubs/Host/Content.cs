@@ -80,6 +80,7 @@ namespace Host
             foreach (Skills.SkillType type in Enum.GetValues(typeof(Skills.SkillType)))
             {
                 Word("skill_" + type.ToString().ToLowerInvariant(), type.ToString());
+                Word("skill_" + type.ToString().ToLowerInvariant() + "_description", type + ".");
             }
         }
 
@@ -193,8 +194,8 @@ namespace Host
 
         // Helpers for this and the other parts of Content.
 
-        /// <summary>An English word for a "$token" of the game's table.</summary>
-        public static void Word(string token, string text) => Localization.instance?.AddWord(token, text);
+        /// <summary>An English word for a "$token" of the game's own table.</summary>
+        public static void Word(string token, string text) => Localization.instance?.AddGameWord(token, text);
 
         /// <summary>A blank placeholder icon named after what it shows.</summary>
         public static Sprite Icon(string name)

@@ -22,7 +22,7 @@ namespace Ironbound.Tests
             InventoryGui gui = InventoryGui.instance;
             Run(s, "key Tab", "click Skills", "wait");
             string book = s.Run("ui Ironbound Skills");
-            foreach (string part in new[] { "Library [", "Details [", "Preview [", "\"Skills\"", "\"Trophies\"", "\"Compendium\"", "\"Achievements\"", "Close [" }) Assert.Contains(part, book);
+            foreach (string part in new[] { "Library [", "Details [", "Preview [", "\"Skills\"", "\"Trophies\"", "\"Compendium\"", "\"Achievements\"", "Close [", "Description [470x356] \"Swords.\"" }) Assert.Contains(part, book);
             Assert.True(gui.m_skillsDialog.gameObject.activeSelf);
             Assert.Equal("no visible UI object SkillsDialog", s.Run("ui SkillsDialog"));
             Run(s, "click Trophies", "wait");

@@ -28,6 +28,7 @@ namespace Ironbound.Tests
             session.Run("spawn BossStone_Eikthyr stone 0 31 3");
             Assert.Contains("Duration: <color=orange>2:00</color>", session.Run("look stone"));
             session.Run("key E");
+            Assert.Contains("TimeText [120x20] \"Ready\"", session.Run("ui GuardianPower"));
             session.Run("key F");
             session.Run("wait 1");
             Assert.Contains("effects GP_Eikthyr 1:59", session.Run("player"));

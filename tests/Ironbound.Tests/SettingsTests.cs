@@ -233,6 +233,8 @@ namespace Ironbound.Tests
             Assert.Contains("Label [130x36] \"Kapat  ·  Esc\"", window);
             Assert.Contains("Page Title [720x38] \"Overview\"", window);
             s.Run("key F10");
+            s.Run("spawn piece_chest_wood box");
+            Assert.StartsWith("Chest ( Empty )\n", s.Run("look box"));
             s.Run("key LeftControl+F");
             Assert.Contains("\"YAKINDAKİ SANDIKLARDA BUL\"", s.Run("ui Ironbound Chest Search"));
             Assert.True(Localization.instance.TryTranslate("ironbound_ui_config_close", out _));
