@@ -1240,7 +1240,7 @@ public class Player : Humanoid
         if (!discover && recipe.m_craftingStation && !m_noPlacementCost)
         {
             CraftingStation station = m_currentStation;
-            if (!station || station.m_name != recipe.m_craftingStation.m_name) return false;
+            if (!station || station.m_name != recipe.m_craftingStation.m_name || station.GetLevel() < recipe.m_minStationLevel) return false;
         }
         return m_noPlacementCost && !discover || HaveRequirementItems(recipe, discover, qualityLevel, amount);
     }

@@ -137,7 +137,16 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         m_allStations.Remove(this);
     }
 
-    public int GetLevel() => 1;
+    /// <summary>1 plus the kinds of this station's extensions standing within their reach: a kind counts once, so the level tops out at 1 plus the kinds there are.</summary>
+    public int GetLevel()
+    {
+        var kinds = new HashSet<string>();
+        foreach (StationExtension extension in StationExtension.m_allExtensions)
+        {
+            if (extension.m_craftingStation.m_name == m_name && Vector3.Distance(extension.transform.position, transform.position) < extension.m_maxStationDistance) kinds.Add(Utils.GetPrefabName(extension.gameObject));
+        }
+        return 1 + kinds.Count;
+    }
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
 
@@ -159,6 +168,24 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
             if (station.m_name == name && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
         }
         return null;
+    }
+}
+
+/// <summary>A piece that raises a crafting station's level while it stands near it (a chopping block by the workbench).</summary>
+public class StationExtension : MonoBehaviour
+{
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+    internal static readonly List<StationExtension> m_allExtensions = new List<StationExtension>();
+
+    private void Awake()
+    {
+        m_allExtensions.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        m_allExtensions.Remove(this);
     }
 }
 

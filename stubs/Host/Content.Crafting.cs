@@ -1,4 +1,4 @@
-// Host content for the crafting and building jobs: the hammer's pieces by build-menu category, with walls, a floor and its repair piece.
+// Host content for the crafting and building jobs: the hammer's pieces by build-menu category, with walls, a floor, its repair piece and the workbench's chopping block, and a bow that needs the workbench at level 2.
 using UnityEngine;
 
 namespace Host
@@ -20,10 +20,16 @@ namespace Host
             Piece(repair, "$piece_repair", "Repair");
             Word("piece_repair_description", "Mends damaged building pieces.");
             repair.GetComponent<Piece>().m_repairPiece = true;
+            CraftingStation bench = Prefabs["piece_workbench"].GetComponent<CraftingStation>();
+            GameObject block = Prefab("piece_workbench_ext1", typeof(ZNetView), typeof(Piece), typeof(StationExtension));
+            Piece(block, "$piece_workbench_ext1", "Chopping block", ("Wood", 5));
+            block.GetComponent<Piece>().m_craftingStation = block.GetComponent<StationExtension>().m_craftingStation = bench;
+            block.GetComponent<Piece>().m_category = global::Piece.PieceCategory.Crafting;
+            Recipe("Recipe_Bow", "Bow", 1, bench, ("Wood", 6)).m_minStationLevel = 2;
             wall.GetComponent<Piece>().m_category = floor.GetComponent<Piece>().m_category = stair.GetComponent<Piece>().m_category = global::Piece.PieceCategory.Building;
             Prefabs["piece_workbench"].GetComponent<Piece>().m_category = global::Piece.PieceCategory.Crafting;
             Prefabs["piece_chest_wood"].GetComponent<Piece>().m_category = global::Piece.PieceCategory.Furniture;
-            Prefabs["_HammerPieceTable"].GetComponent<PieceTable>().m_pieces.AddRange(new[] { repair, wall, floor, stair, Prefabs["fire_pit"] });
+            Prefabs["_HammerPieceTable"].GetComponent<PieceTable>().m_pieces.AddRange(new[] { repair, wall, floor, stair, Prefabs["fire_pit"], block });
         }
     }
 }

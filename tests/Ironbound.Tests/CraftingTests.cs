@@ -30,14 +30,17 @@ namespace Ironbound.Tests
             string panel = s.Run("ui Ironbound Crafting");
             Assert.Contains("Station [358x32] \"Workbench\"", panel);
             Assert.Contains("\"Level 1\"", panel);
-            Assert.Contains("\"6 recipes\"", panel);
+            Assert.Contains("\"7 recipes\"", panel);
             s.Run("key Slash");
             s.Run("type sword");
             s.Run("wait 0.2");
             Assert.Contains("\"1 recipes\"", s.Run("ui Result count"));
             s.Run("click ×");
             s.Run("wait 0.2");
-            Assert.Contains("\"6 recipes\"", s.Run("ui Result count"));
+            Assert.Contains("\"7 recipes\"", s.Run("ui Result count"));
+            s.Run("click Crude bow");
+            Assert.Contains("\"Needs station level 2\"", s.Run("ui Station Need"));
+            Assert.Contains("\"Higher station level required\"", s.Run("ui Craft readiness"));
 
             // Wood shield takes 10 of the 20 wood left: the stepper stops at 2.
             s.Run("click Wood shield");
@@ -54,6 +57,11 @@ namespace Ironbound.Tests
             s.Run("click Repair");
             Assert.StartsWith("SwordBronze (0, 0) x1 q1 equipped\n", s.Run("inv"));
             Assert.Equal("no visible UI object Repair", s.Run("ui Repair"));
+
+            // A chopping block by the workbench raises it to level 2: two pips lit, and the bow can be made.
+            foreach (string line in new[] { "key Tab", "give Wood 11", "move 2 31 0", "build piece_workbench_ext1", "look piece_workbench", "key E", "wait 0.3", "click Crude bow" }) s.Run(line);
+            Assert.Matches("Station level \\[13x4\\]\n *Station level \\[13x4\\]\n *Station level \\[13x4\\] a=0.40\n(.|\n)*\"Level 2\"", s.Run("ui Ironbound Crafting"));
+            Assert.Contains("\"Ready to craft\"", s.Run("ui Craft readiness"));
         }
 
         [Fact]
@@ -155,7 +163,7 @@ namespace Ironbound.Tests
             string menu = s.Run("ui Ironbound Build Menu");
             Assert.Contains("Layout [1120x580]", menu);
             Assert.Contains("\"Hammer · durability 100%\"", menu);
-            Assert.Contains("\"6 pieces\"", menu);
+            Assert.Contains("\"8 pieces\"", menu);
             Assert.Matches("sprite=stone_stair a=0.35\\n *Capacity \\[[\\d.x]+\\] \"×0\"", menu);
             Assert.Matches("sprite=wood_wall\\n *Capacity \\[[\\d.x]+\\] \"×10\"", menu);
             Assert.Equal("no visible UI object PieceSelection", s.Run("ui PieceSelection"));
