@@ -127,7 +127,13 @@ namespace Ironbound.Tests
             s.Run("wait 0.2");
             Assert.Equal("Layout [1120x580] at 960,678", s.Run("ui Layout").Split('\n')[0]);
             Assert.StartsWith("Ironbound Building Task [200x121] at 960,257.4", Ui(s, "Ironbound Building Task"));
+            // Five long-named offerings take three rows of chips: under the open menu the panel shrinks to the 200-high slot, and grows back when it closes.
+            foreach (string line in new[] { "key Slash", "type altar", "wait 0.3", "click Piece", "wait 0.2" }) s.Run(line);
+            Assert.StartsWith("Ironbound Building Task [356x222]", Ui(s, "Ironbound Building Task"));
+            Assert.Equal(0.85f * 200f / 222f, UiTree.Find("Ironbound Building Task").transform.localScale.x, 3);
             s.Run("key Mouse1");
+            s.Run("wait 0.2");
+            Assert.Equal(0.85f, UiTree.Find("Ironbound Building Task").transform.localScale.x, 3);
             s.Run("use Hammer");
             s.Run("wait 0.2");
             Assert.Equal("no visible UI object Ironbound Building Task", s.Run("ui Ironbound Building Task"));
