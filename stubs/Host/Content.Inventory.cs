@@ -1,4 +1,6 @@
-// Host content for the inventory windows: ore that may not be teleported, the leather set's effect, and the words of the item tooltips.
+// Host content for the inventory windows: ore that may not be teleported, a quest item that may not be deleted, the leather set's effect, and the words of the item tooltips.
+using ItemType = ItemDrop.ItemData.ItemType;
+
 namespace Host
 {
     public static partial class Content
@@ -6,6 +8,7 @@ namespace Host
         private static void InventoryWindows()
         {
             Prefabs["CopperOre"].GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = false;
+            Item("CryptKey", "Swamp key", ItemType.Material, s => s.m_questItem = true);
             var set = Effect<SE_Stats>("SetEffect_Leather", "$se_leatherset", "Leather set", 0f, e => e.m_staminaRegenMultiplier = 1.1f);
             foreach (string piece in new[] { "HelmetLeather", "ArmorLeatherChest", "ArmorLeatherLegs" })
             {

@@ -229,7 +229,7 @@ namespace Ironbound.Tests
         public void DeleteKeepsItsRules()
         {
             using var s = Hosted.Start(Own + "[QualityOfLife.Delete]\nConfirm = false\n");
-            Run(s, "give SwordBronze", "give Wishbone", "give Wood 10", "equip SwordBronze", "key Tab", "wait");
+            Run(s, "give SwordBronze", "give Wood 10", "give CryptKey", "equip SwordBronze", "key Tab", "wait");
             // A drag let go over the button: the press began elsewhere.
             Run(s, "hold LeftShift", "click Ironbound Inventory/Slot 0,3", "release LeftShift", "hover Ironbound Inventory/Delete", "key Mouse0", "wait");
             Assert.Contains("Wood (0, 3) x5 q1", s.Run("inv"));
@@ -237,12 +237,11 @@ namespace Ironbound.Tests
             Run(s, "click Ironbound Inventory/Delete", "wait");
             Assert.Contains("\"Pick up an item, then press Delete\"", s.Run("ui Ironbound Inventory/Result"));
             ItemDrop.ItemData sword = s.Player.GetInventory().GetAllItems()[0];
-            s.Player.GetInventory().GetAllItems()[1].m_shared.m_questItem = true;
-            Run(s, "click Ironbound Inventory/Slot 1,0", "click Ironbound Inventory/Delete", "wait");
+            Run(s, "click Ironbound Inventory/Slot 1,3", "click Ironbound Inventory/Delete", "wait");
             Assert.Contains("\"Quest items cannot be deleted\"", s.Run("ui Ironbound Inventory/Result"));
-            Run(s, "click Ironbound Inventory/Slot 1,0", "click Ironbound Inventory/Slot 0,0", "click Ironbound Inventory/Delete", "wait");
+            Run(s, "click Ironbound Inventory/Slot 1,3", "click Ironbound Inventory/Slot 0,0", "click Ironbound Inventory/Delete", "wait");
             Assert.False(s.Player.IsItemEquiped(sword));
-            Assert.Equal("Wishbone (1, 0) x1 q1\nWood (0, 3) x5 q1", s.Run("inv"));
+            Assert.Equal("Wood (0, 3) x5 q1\nCryptKey (1, 3) x1 q1", s.Run("inv"));
             Set(s, "Enabled = true\n\n## Ask", "Enabled = false\n\n## Ask");
             Assert.StartsWith("no visible UI object", s.Run("ui Ironbound Inventory/Delete"));
         }
