@@ -364,9 +364,10 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-/// <summary>A ward: inside its radius only its creator and the permitted may use things.</summary>
-public class PrivateArea : MonoBehaviour
+/// <summary>A ward: inside its radius only its creator and the permitted may use things, while its creator has it switched on.</summary>
+public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "";
     public float m_radius = 32f;
     private static List<PrivateArea> m_allAreas = new List<PrivateArea>();
     private ZNetView m_nview;
@@ -386,7 +387,17 @@ public class PrivateArea : MonoBehaviour
 
     private bool IsEnabled() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
 
-    public void SetEnabled(bool enabled) => m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled);
+    public string GetHoverText() => m_name + (IsEnabled() ? " ( $piece_guardstone_active )" : " ( $piece_guardstone_inactive )") + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
+
+    /// <summary>The Use key of its creator switches it on or off; anyone else's does nothing.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !(user is Player player) || !m_piece || m_piece.GetCreator() != player.GetPlayerID()) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_enabled, !IsEnabled());
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     private bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
 

@@ -1,4 +1,4 @@
-// Host content for the nearby-chest jobs: a private chest, a ward and a cart that holds a chest.
+// Host content for the nearby-chest jobs: a private chest, a ward its creator switches on and off, and a cart that holds a chest.
 
 namespace Host
 {
@@ -14,6 +14,9 @@ namespace Host
             box.m_privacy = true;
             var ward = Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea));
             Piece(ward, "$piece_guardstone", "Ward", ("Wood", 5));
+            ward.GetComponent<PrivateArea>().m_name = "$piece_guardstone";
+            Word("piece_guardstone_active", "Active");
+            Word("piece_guardstone_inactive", "Inactive");
             var cart = Prefab("Cart", typeof(ZNetView), typeof(Piece), typeof(Vagon), typeof(Container));
             Piece(cart, "$tool_cart", "Cart", ("Wood", 10));
             Container load = cart.GetComponent<Container>();

@@ -48,8 +48,9 @@ namespace Ironbound.Tests
             s.Run("spawn Lox Lox 3 31 0");
             Tame(s);
             Saddle(s);
-            s.Run("spawn guard_stone ward 0 31 -10");
-            s.Find("ward").GetComponent<PrivateArea>().SetEnabled(true);
+            // The player sets up a ward and switches it on with Use; then it passes to another player.
+            foreach (string line in new[] { "give Wood 5", "move 0 31 -12", "build guard_stone", "look guard_stone", "key E", "move 0 31 0" }) s.Run(line);
+            s.Find("guard_stone").GetComponent<Piece>().SetCreator(7L);
             Bind(s);
             Assert.Equal("That mount is inside a protected area.", Said());
             Assert.False(File.Exists(Path.Combine(s.Options.Dir, "ragnarok", "mount-bonds", "1.txt")));

@@ -18,12 +18,11 @@ namespace Ironbound.Tests
             using var s = Hosted.Start("[QualityOfLife.NearbyChests]\nRange = 20\n");
             s.Run("give Wood 60");
             foreach (string line in new[] { "move 0 31 3", "build piece_chest_wood", "move 0 31 48", "build piece_chest_wood",
-                "move 15 31 -12", "build piece_chest_wood", "move -5 31 0", "build Cart", "move 0 31 0" }) s.Run(line);
-            // Another's private chest, a chest inside another's ward, and a grave.
+                "move 15 31 -12", "build piece_chest_wood", "move -5 31 0", "build Cart", "move 15 31 -42", "build guard_stone", "look guard_stone", "key E", "move 0 31 0" }) s.Run(line);
+            // Another's private chest, a chest inside another's ward (switched on, then passed on), and a grave.
             s.Run("spawn piece_chest_private private 5 31 0");
             s.Find("private").GetComponent<Piece>().SetCreator(7L);
-            s.Run("spawn guard_stone ward 15 31 -40");
-            s.Find("ward").GetComponent<PrivateArea>().SetEnabled(true);
+            s.Find("guard_stone").GetComponent<Piece>().SetCreator(7L);
             s.Run("die");
             s.Run("key F10");
             s.Run("wait 0.3");
@@ -203,11 +202,11 @@ namespace Ironbound.Tests
             Choose(s, "Return");
             s.Run("wait 20");
             Assert.Equal("no visible UI object Chest Guide", s.Run("ui Chest Guide"));
-            // Access lost: a ward of another's is set up over the chests.
+            // Access lost: the player's own switched-on ward over the chests passes to another.
             Choose(s, "Return");
-            s.Run("spawn guard_stone ward 0 31 -10");
+            foreach (string line in new[] { "give Wood 5", "move 0 31 -12", "build guard_stone", "look guard_stone", "key E" }) s.Run(line);
             Assert.Contains("Magic Trail [", s.Run("ui Chest Guide"));
-            s.Find("ward").GetComponent<PrivateArea>().SetEnabled(true);
+            s.Find("guard_stone").GetComponent<Piece>().SetCreator(7L);
             s.Run("wait");
             Assert.Equal("no visible UI object Chest Guide", s.Run("ui Chest Guide"));
         }
