@@ -86,7 +86,7 @@ public class Attack
     public float GetDrawEitrDrain() => m_drawEitrDrain;
 
     /// <summary>The ammo a ranged weapon shoots: the equipped ammo of its kind, else the first such ammo carried.</summary>
-    private static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon)
+    internal static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon)
     {
         if (weapon == null || string.IsNullOrEmpty(weapon.m_shared.m_ammoType)) return null;
         ItemDrop.ItemData ammo = character.GetAmmoItem();
@@ -498,9 +498,12 @@ public class Humanoid : Character
         attack.SetCharacter(this);
         float stamina = attack.GetAttackStamina();
         float eitr = Attack.GetAttackEitr(this, weapon);
-        if (!HaveStamina(stamina) || !HaveEitr(eitr)) return false;
+        // A weapon that shoots ammo (a bow's arrows) uses up one per attack, and without any does not attack.
+        ItemDrop.ItemData ammo = Attack.FindAmmo(this, weapon);
+        if (!HaveStamina(stamina) || !HaveEitr(eitr) || ammo == null && !string.IsNullOrEmpty(weapon.m_shared.m_ammoType)) return false;
         UseStamina(stamina);
         UseEitr(eitr);
+        if (ammo != null) m_inventory.RemoveItem(ammo, 1);
         // Each swing wears the weapon.
         if (weapon.m_shared.m_useDurability) weapon.m_durability = Mathf.Max(0f, weapon.m_durability - weapon.m_shared.m_useDurabilityDrain);
         if (target && !target.IsDead())

@@ -75,6 +75,7 @@ namespace Ironbound.Tests
             session.Run("equip SwordBronze");
             Assert.Equal(20f, Spent("attack"), 1);
             session.Run("give Bow");
+            session.Run("give ArrowWood");
             session.Run("equip Bow");
             Assert.Equal(20.4f + 20f, Spent("hold Mouse0", "wait 1", "release Mouse0"), 1);
             session.Run("give Crossbow");

@@ -54,6 +54,9 @@ namespace Ironbound.Tests
             Assert.Contains("Ammo icon [20x20] sprite=ArrowWood a=0.90\n  Ammo count [22x24] \"×30\" a=0.60", Ui(s, "Ironbound Crosshair Ammo"));
             Color stocked = UiTree.Find("Ammo count").GetComponent<TMP_Text>().color;
             Assert.False(stocked.r > 2 * stocked.g);
+            // A shot uses up one arrow.
+            foreach (string line in new[] { "hold Mouse0", "wait 1", "release Mouse0", "wait 0.2" }) s.Run(line);
+            Assert.Contains("Ammo count [22x24] \"×29\"", Ui(s, "Ironbound Crosshair Ammo"));
             s.Run("key Tab");
             Assert.Equal("no visible UI object Ironbound Crosshair Ammo", s.Run("ui Ironbound Crosshair Ammo"));
             s.Run("key Tab");
