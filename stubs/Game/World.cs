@@ -137,7 +137,16 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         m_allStations.Remove(this);
     }
 
-    public int GetLevel() => 1;
+    /// <summary>1 plus the kinds of this station's extensions standing within their reach: a kind counts once, so the level tops out at 1 plus the kinds there are.</summary>
+    public int GetLevel()
+    {
+        var kinds = new HashSet<string>();
+        foreach (StationExtension extension in StationExtension.m_allExtensions)
+        {
+            if (extension.m_craftingStation.m_name == m_name && Vector3.Distance(extension.transform.position, transform.position) < extension.m_maxStationDistance) kinds.Add(Utils.GetPrefabName(extension.gameObject));
+        }
+        return 1 + kinds.Count;
+    }
 
     public string GetHoverText() => m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
 
@@ -159,6 +168,24 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
             if (station.m_name == name && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
         }
         return null;
+    }
+}
+
+/// <summary>A piece that raises a crafting station's level while it stands near it (a chopping block by the workbench).</summary>
+public class StationExtension : MonoBehaviour
+{
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+    internal static readonly List<StationExtension> m_allExtensions = new List<StationExtension>();
+
+    private void Awake()
+    {
+        m_allExtensions.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        m_allExtensions.Remove(this);
     }
 }
 
@@ -337,9 +364,10 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-/// <summary>A ward: inside its radius only its creator and the permitted may use things.</summary>
-public class PrivateArea : MonoBehaviour
+/// <summary>A ward: inside its radius only its creator and the permitted may use things, while its creator has it switched on.</summary>
+public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "";
     public float m_radius = 32f;
     private static List<PrivateArea> m_allAreas = new List<PrivateArea>();
     private ZNetView m_nview;
@@ -359,7 +387,17 @@ public class PrivateArea : MonoBehaviour
 
     private bool IsEnabled() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
 
-    public void SetEnabled(bool enabled) => m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled);
+    public string GetHoverText() => m_name + (IsEnabled() ? " ( $piece_guardstone_active )" : " ( $piece_guardstone_inactive )") + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
+
+    /// <summary>The Use key of its creator switches it on or off; anyone else's does nothing.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !(user is Player player) || !m_piece || m_piece.GetCreator() != player.GetPlayerID()) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_enabled, !IsEnabled());
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     private bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
 
