@@ -293,17 +293,21 @@ namespace Ironbound.Tests
             s.Run("click Row Key/Control/Key");
             s.Run("key Mouse3");
             Assert.False(ZInput.instance.HasButton("IronboundWeaponDial!com.zentafen.ironbound"));
+            // The sidebar keeps Quality Of Life open: scroll down to HUD, then up to its Window.
+            s.Run("hover Navigation");
+            s.Run("scroll -20");
             s.Run("click HUD");
+            s.Run("scroll -2");
             s.Run("click Window");
             s.Run("click Row ConfigWindowKey/Control/Key");
             s.Run("key F9");
             s.Run("key F10");
-            Assert.Contains("Ironbound Config Window", s.Run("ui Ironbound Config Window"));
+            Assert.Contains("Title [450x38] \"IRONBOUND\"", s.Run("ui Ironbound Config Window"));
             s.Run("key F9");
             Assert.StartsWith("no visible UI object", s.Run("ui Ironbound Config Window"));
             s.Run("hold Mouse3");
             s.Run("wait 0.2");
-            Assert.Contains("Ironbound Weapon Dial", s.Run("ui Ironbound Weapon Dial"));
+            Assert.Contains("Detail [165x32] \"Aim to choose\"", s.Run("ui Ironbound Weapon Dial"));
             s.Run("release Mouse3");
             s.Run("quit");
             Assert.False(ZInput.instance.HasButton("IronboundSettings!com.zentafen.ironbound"));
@@ -317,7 +321,7 @@ namespace Ironbound.Tests
             using var s = Hosted.Start(setup: o => InputManager.Instance.AddButton("com.zentafen.ironbound", new ButtonConfig { Name = "IronboundSettings", Key = KeyCode.F11 }));
             Assert.Contains(s.Log, l => l.StartsWith("[Warning: Ironbound] Jotunn button registration failed; using native key: "));
             s.Run("key F10");
-            Assert.Contains("Ironbound Config Window", s.Run("ui Ironbound Config Window"));
+            Assert.Contains("Title [450x38] \"IRONBOUND\"", s.Run("ui Ironbound Config Window"));
         }
 
         [Fact]

@@ -71,7 +71,7 @@ namespace Ironbound.Tests
             NetworkTests.Until(s, () => s.Run("inv piece_chest_wood") == "Wood (0, 1) x10 q1");
             foreach (string line in new[] { "give Wood 10", "move 3 31 0", "build piece_workbench", "look piece_workbench", "key E", "click Recipe Recipe_ShieldWood", "click CraftButton", "wait 1" }) s.Run(line);
             Assert.Contains("\"Ironbound: waiting for access to a shared chest.\"", s.Run("ui CenterMessage"));
-            Assert.Contains("CraftProgress", s.Run("ui CraftProgress"));
+            Assert.Contains("bar [0x16] sprite=bar", s.Run("ui CraftProgress"));
             s.Run("wait 7.5");
             Assert.Contains("\"Ironbound: chest access timed out. Check that every player and the server use the same mod build, then retry.\"", s.Run("ui CenterMessage"));
             Assert.Equal("no visible UI object CraftProgress", s.Run("ui CraftProgress"));
