@@ -260,16 +260,22 @@ namespace Ironbound.Tests
         /// <summary>
         /// Whistles and runs frames up to the one the mount arrives in. A mount whose temperament
         /// refuses is whistled for again once its five-second pause is over; it is then willing.
+        /// A server whose busy host runs behind may find the pause not yet over: the player waits
+        /// a moment more and whistles again.
         /// </summary>
         private static void Whistle(Session s)
         {
+            int heard = s.Log.Count;
             s.Run("key H");
             for (int frame = 0; Said() != "Your mount has arrived."; frame++)
             {
                 Assert.True(frame < 500, "no arrival: " + Said());
-                if (Said().Contains("ignores your whistle"))
+                // Only an answer to the last whistle counts: a client hears it some frames later.
+                string answer = s.Log.Skip(heard).LastOrDefault(l => l.Contains("Mount message: ")) ?? "";
+                if (answer.Contains("ignores your whistle") || answer.Contains("needs a moment"))
                 {
-                    s.Run("wait 5");
+                    s.Run(answer.Contains("ignores") ? "wait 5" : "wait 2");
+                    heard = s.Log.Count;
                     s.Run("key H");
                 }
                 s.Frames(1);
