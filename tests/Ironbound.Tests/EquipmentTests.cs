@@ -163,11 +163,11 @@ namespace Ironbound.Tests
             using var session = Hosted.Start();
             Run(session, "give HelmetLeather", "give BeltStrength", "give Wishbone", "give CookedMeat 5", "give SwordBronze", "equip HelmetLeather", "equip BeltStrength", "equip SwordBronze",
                 "key Tab", "wait", "rclick Element 2,0", "click Element 3,0", "click Slot 1,65", "key Tab", "wait", "die",
-                // 27 full stacks leave 5 free cells for a grave of 5 items: only the slots make it fit.
-                "give ArrowWood 2700", "look Player_tombstone", "key E", "wait 2");
+                // 28 full stacks leave 4 free cells for a grave of 5 items: only the slots make it fit.
+                "give ArrowWood 2800", "look Player_tombstone", "key E", "wait 2");
             Assert.Equal("no container Player_tombstone", session.Run("inv Player_tombstone"));
             string inv = session.Run("inv");
-            Assert.Contains("SwordBronze (3, 3) x1 q1 equipped", inv);
+            Assert.Contains("SwordBronze (4, 3) x1 q1 equipped", inv);
             Assert.EndsWith("HelmetLeather (0, 64) x1 q1 equipped\nBeltStrength (4, 64) x1 q1 equipped\nWishbone (6, 64) x1 q1\nCookedMeat (1, 65) x5 q1", inv);
             Assert.EndsWith("effects Wishbone, BeltStrength", session.Run("player"));
         }
