@@ -1,6 +1,7 @@
 // Tests of the nearby-chest jobs: the chests in range, crafting and building from chests, quick stack, the chest search with its guide and map marker, the held-back power and the chest preview.
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Host;
@@ -186,8 +187,11 @@ namespace Ironbound.Tests
         public void GuideTrailEndsWhenTheChestOpensThePlayerDiesTimeIsUpOrAccessIsLost()
         {
             using var s = Chests();
+            // The trail ends at the chosen chest: the near one's end and the far one's lie apart.
+            Choose(s, "Return");
+            string near = End(s);
             Choose(s, "DownArrow");
-            Assert.Contains("Magic Trail [", s.Run("ui Chest Guide"));
+            Assert.NotEqual(near, End(s));
             s.Run("look piece_chest_wood2");
             s.Run("key E");
             Assert.Contains("Magic Trail [", s.Run("ui Chest Guide"));
@@ -290,6 +294,13 @@ namespace Ironbound.Tests
             }
             if (how != "Return") s.Run("key " + how);
             s.Run("key Return");
+        }
+
+        /// <summary>Where the grown trail's last dash, the one at the chest, lies on screen.</summary>
+        private static string End(Session s)
+        {
+            s.Run("wait 1");
+            return Regex.Match(s.Run("ui Magic Trail"), " at .*").Value;
         }
 
         private static ConfigEntry<T> Setting<T>(string section, string key)
