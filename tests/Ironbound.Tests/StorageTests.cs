@@ -180,6 +180,18 @@ namespace Ironbound.Tests
             s.Run("key LeftControl+F");
             s.Run("key LeftControl+F");
             Assert.Equal("no visible UI object Search Modal", s.Run("ui Search Modal"));
+            // Ten matches: the nearest eight are listed.
+            foreach (string item in new[] { "ArrowWood", "ShieldWood", "SwordBronze", "SwordIron" })
+            {
+                s.Run("put piece_chest_wood " + item);
+                s.Run("put piece_chest_wood2 " + item);
+            }
+            s.Run("key LeftControl+F");
+            s.Run("type wo");
+            s.Run("wait 0.1");
+            string modal = s.Run("ui Search Modal");
+            Assert.Contains("\"Nearest 8 of 10 matches · refine your search\"", modal);
+            Assert.Equal(8, Regex.Matches(modal, "Result ").Count);
         }
 
         /// <summary>The trail leads to the chosen chest and ends when that chest is opened, the player dies, its time is up or access is lost.</summary>
