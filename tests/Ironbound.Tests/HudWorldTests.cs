@@ -1,6 +1,7 @@
 // Tests of the HUD-in-the-world jobs: hover prompt, crosshair ammo, combat indicator, action bar, build task panel, compass, minimap info and skin, large map, mount panel, tamed animal dots.
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Host;
 using TMPro;
 using UnityEngine;
@@ -173,6 +174,17 @@ namespace Ironbound.Tests
             Reload(s, "[HUD.Minimap]\nTwentyFourHourClock = false\n");
             Assert.Contains("Now [160x24] \"Rain\"\n  Next [134x24] \"Next —\" a=0.85", Ui(s, "Ironbound Weather"));
             Assert.Contains("\"4:48 PM\"", Ui(s, "Ironbound Day Clock"));
+
+            // Without the override each forecast names the weather the next period brings (period 8 brings Mist).
+            s.Run("console env");
+            s.Run("key F5");
+            for (int period = 4; period <= 8; period++)
+            {
+                string next = Regex.Match(Ui(s, "Ironbound Weather"), "Next: (\\w+)").Groups[1].Value;
+                ZNet.instance.SetNetTime(period * 666);
+                s.Run("wait 0.1");
+                Assert.Contains("Now [160x24] \"" + next + "\"", Ui(s, "Ironbound Weather"));
+            }
         }
 
         [Fact]
