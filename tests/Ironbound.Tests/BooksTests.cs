@@ -39,18 +39,18 @@ namespace Ironbound.Tests
             Assert.Equal("no visible UI object Ironbound Compendium", s.Run("ui Ironbound Compendium"));
         }
 
-        /// <summary>Three jumps and a mead: Jump at 2 with +15 from the mead, its bar and description; at 100 the next-level bar reads Mastered.</summary>
+        /// <summary>Four jumps and a mead: Jump at 2 with +15 from the mead, a third of the way to 3 on its bar, and its description; at 100 the next-level bar reads Mastered.</summary>
         [Fact]
         public void SkillsBookShowsLevelBonusAndProgress()
         {
             using var s = Hosted.Start(Books);
-            Run(s, "key Space", "key Space", "key Space", "give MeadLeap", "use MeadLeap", "key Tab", "click Skills", "wait", "click Jump", "wait");
+            Run(s, "key Space", "key Space", "key Space", "key Space", "give MeadLeap", "use MeadLeap", "key Tab", "click Skills", "wait", "click Jump", "wait");
             Assert.Contains("\"<color=#9A9184>TOTAL</color>   2 / 2300\"", s.Run("ui Total"));
             Assert.Contains("\"17\"", s.Run("ui Scroll"));
             Assert.Contains("\"Jump\"", s.Run("ui Title"));
             Assert.Contains("\"2\"", s.Run("ui Level"));
             Assert.Contains("\"+15\"", s.Run("ui Bonus"));
-            Assert.Contains("%\"", s.Run("ui Next Value"));
+            Assert.Contains("\"32%\"", s.Run("ui Next Value"));
             Assert.Contains("\"Jump higher and tire less doing it.\"", s.Run("ui Description"));
             s.Player.GetSkills().SetSkillLevel(Skills.SkillType.Jump, 100f);
             s.Run("wait");
