@@ -1,6 +1,7 @@
 // Tests of the nearby-chest jobs: the chests in range, crafting and building from chests, quick stack, the chest search with its guide and map marker, the held-back power and the chest preview.
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Host;
@@ -81,7 +82,7 @@ namespace Ironbound.Tests
             NetworkTests.Until(s, () => s.Run("inv piece_chest_wood") == "Wood (0, 1) x10 q1");
             foreach (string line in new[] { "give Wood 10", "move 3 31 0", "build piece_workbench", "look piece_workbench", "key E", "click Recipe Recipe_ShieldWood", "click CraftButton", "wait 1" }) s.Run(line);
             Assert.Contains("\"Ironbound: waiting for access to a shared chest.\"", s.Run("ui CenterMessage"));
-            Assert.Contains("CraftProgress", s.Run("ui CraftProgress"));
+            Assert.Contains("bar [0x16] sprite=bar", s.Run("ui CraftProgress"));
             s.Run("wait 7.5");
             Assert.Contains("\"Ironbound: chest access timed out. Check that every player and the server use the same mod build, then retry.\"", s.Run("ui CenterMessage"));
             Assert.Equal("no visible UI object CraftProgress", s.Run("ui CraftProgress"));
@@ -189,6 +190,18 @@ namespace Ironbound.Tests
             s.Run("key LeftControl+F");
             s.Run("key LeftControl+F");
             Assert.Equal("no visible UI object Search Modal", s.Run("ui Search Modal"));
+            // Ten matches: the nearest eight are listed.
+            foreach (string item in new[] { "ArrowWood", "ShieldWood", "SwordBronze", "SwordIron" })
+            {
+                s.Run("put piece_chest_wood " + item);
+                s.Run("put piece_chest_wood2 " + item);
+            }
+            s.Run("key LeftControl+F");
+            s.Run("type wo");
+            s.Run("wait 0.1");
+            string modal = s.Run("ui Search Modal");
+            Assert.Contains("\"Nearest 8 of 10 matches · refine your search\"", modal);
+            Assert.Equal(8, Regex.Matches(modal, "Result ").Count);
         }
 
         /// <summary>The trail leads to the chosen chest and ends when that chest is opened, the player dies, its time is up or access is lost.</summary>
@@ -196,8 +209,11 @@ namespace Ironbound.Tests
         public void GuideTrailEndsWhenTheChestOpensThePlayerDiesTimeIsUpOrAccessIsLost()
         {
             using var s = Chests();
+            // The trail ends at the chosen chest: the near one's end and the far one's lie apart.
+            Choose(s, "Return");
+            string near = End(s);
             Choose(s, "DownArrow");
-            Assert.Contains("Magic Trail [", s.Run("ui Chest Guide"));
+            Assert.NotEqual(near, End(s));
             s.Run("look piece_chest_wood2");
             s.Run("key E");
             Assert.Contains("Magic Trail [", s.Run("ui Chest Guide"));
@@ -300,6 +316,13 @@ namespace Ironbound.Tests
             }
             if (how != "Return") s.Run("key " + how);
             s.Run("key Return");
+        }
+
+        /// <summary>Where the grown trail's last dash, the one at the chest, lies on screen.</summary>
+        private static string End(Session s)
+        {
+            s.Run("wait 1");
+            return Regex.Match(s.Run("ui Magic Trail"), " at .*").Value;
         }
 
         private static ConfigEntry<T> Setting<T>(string section, string key)
