@@ -59,7 +59,7 @@ internal static class RecipeDetails
             var matchingNameRun = customTail ? 6 : Group(key);
             // A line without a key continues the group of the line above it unless a blank line
             // came between.
-            if (key.Length == 0 && seenLine && !blankLine) matchingNameRun = group;
+            if (key.Length == 0 && !blankLine) matchingNameRun = group;
             // A blank line is only kept as a separator inside a group that already holds lines.
             if (blankLine && groups[matchingNameRun].Count > 0) groups[matchingNameRun].Add("");
             groups[matchingNameRun].Add(line); group = matchingNameRun;
