@@ -258,7 +258,7 @@ namespace Ironbound.UI.Windows
                 {
                     group.alpha = alpha;
                     group.blocksRaycasts = blocks;
-                    if (added) Object.Destroy(group);
+                    if (added) Object.DestroyImmediate(group);
                 }));
             }
         }
