@@ -180,7 +180,10 @@ namespace Ironbound.UI.Windows
                 {
                     container.GetWorldCorners(corners);
                     foreach (var corner in corners)
-                        lowest = Mathf.Min(lowest, playerAt.y + panel.InverseTransformPoint(corner).y);
+                    {
+                        var home = containerAt + new Vector3(0f, container.InverseTransformPoint(corner).y, 0f);
+                        lowest = Mathf.Min(lowest, space.InverseTransformPoint(container.parent.TransformPoint(home)).y);
+                    }
                 }
                 else
                 {
