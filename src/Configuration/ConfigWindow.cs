@@ -660,15 +660,15 @@ namespace Ironbound.Configuration {
         Control(entry, row, new Rect(left - 40 - 250, 7, 250, 34));
         rowY += 56;
       }
-      var controls = Ugui.At(Ugui.Image(content, "Controls", theme.ConfigCard, Color.white), left + 14, tableTop, right, rightHeight);
-      CardTitle(controls.transform, UiLocalization.Text("config.controls", "controls"));
-      KeyLine(controls.transform, 52, right, UiLocalization.Text("config.reload", "Reload code"), () => "F6");
+      var controlsCard = Ugui.At(Ugui.Image(content, "Controls", theme.ConfigCard, Color.white), left + 14, tableTop, right, rightHeight);
+      CardTitle(controlsCard.transform, UiLocalization.Text("config.controls", "controls"));
+      KeyLine(controlsCard.transform, 52, right, UiLocalization.Text("config.reload", "Reload code"), () => "F6");
       float keyY = 52;
       foreach (var key in shortcuts) {
         keyY += 40;
         // A shortcut named just "Key" strips to nothing, so its row takes its section's title.
         string label = ConfigControls.Pretty(key.Definition.Key.Replace("Key", ""));
-        KeyLine(controls.transform, keyY, right, label.Length > 0 ? label : Title(key.Definition.Section), () => key.Value.ToString());
+        KeyLine(controlsCard.transform, keyY, right, label.Length > 0 ? label : Title(key.Definition.Section), () => key.Value.ToString());
       }
       // Page height is that of the taller of the two cards, plus an 8 px bottom margin.
       return tableTop + Mathf.Max(leftHeight, rightHeight) + 8;
