@@ -637,21 +637,21 @@ namespace Ironbound.Configuration {
         });
 
       float tableTop = 138;
-      var toggles = new List<ConfigEntryBase>
+      var quickSettings = new List<ConfigEntryBase>
         { settings.Hud, chests, range }.Where(e => e != null).ToList();
       var shortcuts = config.Select(kv => kv.Value).OfType<ConfigEntry<KeyboardShortcut>>().ToList();
       // The quick settings card gets 60% of the width after the 14 px gap, and the controls card
       // gets the rest.
       float left = Mathf.Round((RowWidth - 14) * 0.60f);
       float right = RowWidth - 14 - left;
-      float leftHeight = 54 + toggles.Count * 56;
+      float leftHeight = 54 + quickSettings.Count * 56;
       // The extra row is the fixed reload line drawn before the shortcuts.
       float rightHeight = 54 + (shortcuts.Count + 1) * 40;
 
       var settingsCard = Ugui.At(Ugui.Image(content, "Quick Settings", theme.ConfigCard, Color.white), 0, tableTop, left, leftHeight);
       CardTitle(settingsCard.transform, UiLocalization.Text("config.quick", "quick settings"));
       float rowY = 52;
-      foreach (var entry in toggles) {
+      foreach (var entry in quickSettings) {
         if (rowY > 52) Ugui.At(Ugui.Image(settingsCard.transform, "Rule", theme.White, Palette.WithAlpha(Palette.Rule, 0.6f)), 20, rowY - 4, left - 40, 1);
         var row = Ugui.At(Ugui.Image(settingsCard.transform, "Row", null, Color.clear, true), 20, rowY, left - 40, 48).rectTransform;
         string description = SettingDescription(entry);
