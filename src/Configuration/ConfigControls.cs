@@ -86,7 +86,7 @@ namespace Ironbound.Configuration
             button.transition = Selectable.Transition.None;
             Image outline = Ugui.Stretch(Ugui.Image(body.transform, "Iron edge", theme.HudKeyEdge, Palette.Iron, false), 0f, 0f, 0f, 0f);
             Image line = Ugui.At(Ugui.Image(body.transform, "Line", theme.White, Palette.GoldBright, false), 4f, 11f, 30f, 2f);
-            Image lamp = Ugui.At(Ugui.Image(body.transform, "Knob", theme.HudKeySurface, Color.white, false), 4f, 3f, 18f, 18f);
+            Image knob = Ugui.At(Ugui.Image(body.transform, "Knob", theme.HudKeySurface, Color.white, false), 4f, 3f, 18f, 18f);
             bool hover = false;
             void Paint()
             {
@@ -99,8 +99,8 @@ namespace Ironbound.Configuration
                 line.enabled = on;
                 // The knob's x is 4 when off and 34 when on: 56 track minus 18 knob minus a 4 px
                 // margin.
-                Ugui.At(lamp, on ? 34f : 4f, 3f, 18f, 18f);
-                lamp.color = on ? Palette.GoldBright : Palette.Faint;
+                Ugui.At(knob, on ? 34f : 4f, 3f, 18f, 18f);
+                knob.color = on ? Palette.GoldBright : Palette.Faint;
             }
             // This writes the entry but does not repaint. Paint runs on hover or on the next
             // Refresh.
