@@ -94,8 +94,7 @@ namespace Ironbound.Configuration
                 state.text = on ? UiLocalization.Text("config.on_caps", "ON") : UiLocalization.Text("config.off_caps", "OFF");
                 state.color = on ? Palette.GoldBright : Palette.Faint;
                 body.color = on ? Palette.SwitchOn : Palette.Ink;
-                Color frame = on ? (hover ? Palette.GoldBright : Palette.Gold) : (hover ? Palette.Muted : Palette.Faint);
-                outline.color = frame;
+                outline.color = on ? (hover ? Palette.GoldBright : Palette.Gold) : (hover ? Palette.Muted : Palette.Faint);
                 line.enabled = on;
                 // The knob's x is 4 when off and 34 when on: 56 track minus 18 knob minus a 4 px
                 // margin.
@@ -298,8 +297,7 @@ namespace Ironbound.Configuration
                 if (updating || !window.CanEdit(entry)) { return; }
                 // The dragged value is snapped to the step and clamped to min..Max before it is
                 // stored.
-                object pick = ConfigSliderValue.Snap(v, isInt, min, Max(), step);
-                Set(entry, pick);
+                Set(entry, ConfigSliderValue.Snap(v, isInt, min, Max(), step));
                 bar.SetValueWithoutNotify(RangeLimit.Display(entry)); // the shown value is the authority (0..1 converts)
             });
             Refreshers.Add(() =>
