@@ -205,7 +205,6 @@ namespace Ironbound.Configuration
             float min = Convert.ToSingle(range.GetType().GetProperty("MinValue").GetValue(range, null));
             float max = Convert.ToSingle(range.GetType().GetProperty("MaxValue").GetValue(range, null));
             bool isInt = entry.SettingType == typeof(int);
-            bool whole = isInt;
             bool percent = entry.Definition.Key.EndsWith("Opacity", StringComparison.Ordinal); // stored 0..1, shown 0..100%
             string key = entry.Definition.Key;
             // The exact Section.Key table wins over the suffix and prefix rules below.
@@ -242,7 +241,7 @@ namespace Ironbound.Configuration
             bar.transition = Selectable.Transition.ColorTint;
             bar.colors = new ColorBlock { normalColor = Color.white, highlightedColor = new Color(1.25f, 1.2f, 1.1f), pressedColor = new Color(1.3f, 1.25f, 1.1f), selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1f, fadeDuration = 0.08f };
             bar.direction = UnityEngine.UI.Slider.Direction.LeftToRight;
-            bar.minValue = min; bar.maxValue = Max(); bar.wholeNumbers = whole;
+            bar.minValue = min; bar.maxValue = Max(); bar.wholeNumbers = isInt;
 
             Image box = Ugui.At(Ugui.Image(parent, "Value Box", theme.PackSurface, Palette.Hex(0x080B0C), true), r.xMax - 72f, r.y, 72f, r.height);
             Ugui.Stretch(Ugui.Image(box.transform, "Edge", theme.PackEdge, Palette.Iron, false), 0f, 0f, 0f, 0f);
@@ -284,7 +283,7 @@ namespace Ironbound.Configuration
                 float shown = percent ? value * 100f : value;
                 // The invariant culture keeps a dot as the decimal mark. "0.##" drops trailing
                 // zeros: 1.5 shows as "1.5", and 2 shows as "2".
-                return shown.ToString(whole ? "0" : "0.##", CultureInfo.InvariantCulture);
+                return shown.ToString(isInt ? "0" : "0.##", CultureInfo.InvariantCulture);
             }
 
             float step = ConfigSliderValue.Step(key, isInt);
