@@ -375,16 +375,16 @@ namespace Ironbound.Networking
         private Dictionary<ConfigEntryBase, object> BeforeSave(ConfigFile file)
         {
             if (!ReferenceEquals(file, config) || held.Count == 0) return null;
-            var local = new Dictionary<ConfigEntryBase, object>();
+            var live = new Dictionary<ConfigEntryBase, object>();
             foreach (var pair in held)
             {
-                local[pair.Key] = pair.Key.BoxedValue;
+                live[pair.Key] = pair.Key.BoxedValue;
                 var value = Current(pair.Key);
                 if (!applying && value != pair.Value) own[pair.Key] = value;
                 if (own.TryGetValue(pair.Key, out var serialized))
                     QuietSet(pair.Key, TomlTypeConverter.ConvertToValue(serialized, pair.Key.SettingType));
             }
-            return local;
+            return live;
         }
 
         private static void QuietSet(ConfigEntryBase entry, object value)
