@@ -15,22 +15,22 @@ namespace Ironbound.Configuration
             // read at startup.
             if (BrandingMigration.ImportConfig(config.ConfigFilePath)) config.Reload();
 
-            var definitions = HarmonyLib.AccessTools
+            var orphans = HarmonyLib.AccessTools
                 .Property(typeof(ConfigFile), "OrphanedEntries")?.GetValue(config, null)
                 as Dictionary<ConfigDefinition, string>;
 
             // Never replace unreadable bindings with a new empty file.
-            if (definitions == null)
+            if (orphans == null)
                 throw new System.InvalidOperationException(
                     "Cannot read unbound configuration; refusing to reset saved settings.");
 
             var values = new Dictionary<(string Section, string Key), string>();
-            foreach (var entry in definitions) values[(entry.Key.Section, entry.Key.Key)] = entry.Value;
+            foreach (var entry in orphans) values[(entry.Key.Section, entry.Key.Key)] = entry.Value;
             ConfigSchema.Migrate(values);
             // A changed count means a key was dropped or two keys merged; the loop below catches
             // renamed sections and rewritten values.
-            bool changed = values.Count != definitions.Count;
-            foreach (var entry in values) changed |= !definitions.TryGetValue(
+            bool changed = values.Count != orphans.Count;
+            foreach (var entry in values) changed |= !orphans.TryGetValue(
                 new ConfigDefinition(entry.Key.Section, entry.Key.Key), out var old)
                 || old != entry.Value;
             // Nothing is copied or rewritten when the migration leaves every entry as it was.
@@ -43,9 +43,9 @@ namespace Ironbound.Configuration
                 // state.
                 if (!System.IO.File.Exists(before)) System.IO.File.Copy(config.ConfigFilePath, before);
             }
-            definitions.Clear();
+            orphans.Clear();
             foreach (var entry in values)
-                definitions[new ConfigDefinition(entry.Key.Section, entry.Key.Key)] = entry.Value;
+                orphans[new ConfigDefinition(entry.Key.Section, entry.Key.Key)] = entry.Value;
         }
     }
 }
