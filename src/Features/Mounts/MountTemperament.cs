@@ -18,8 +18,8 @@ internal static class MountTemperament {
  internal static MountResponse Respond(bool hungry, bool frightened, float riding, double roll, bool grace) {
   if (grace)
    return MountResponse.Willing;
-  var a = Chance(hungry, frightened, riding);
-  return roll < a / 3 ? MountResponse.Refuse : roll < a ? MountResponse.Hesitate : MountResponse.Willing;
+  var chance = Chance(hungry, frightened, riding);
+  return roll < chance / 3 ? MountResponse.Refuse : roll < chance ? MountResponse.Hesitate : MountResponse.Willing;
  }
 
  internal static string Message(bool hungry, bool frightened, MountResponse response) {
