@@ -89,11 +89,11 @@ namespace Ironbound.Features.Mounts
             if (!wasHolding && !bindModifiers && whistle.Down &&
                 Modifiers(service.Settings.WhistleKey.Value))
             {
-                string quiet;
+                string reason;
                 // Calling is refused during combat, within the configured quiet window. The player
                 // gets the reason instead.
-                if (!MountSafety.PlayerReady(player, service.Settings.CombatQuiet.Value, out quiet))
-                { service.Message(quiet); return; }
+                if (!MountSafety.PlayerReady(player, service.Settings.CombatQuiet.Value, out reason))
+                { service.Message(reason); return; }
                 service.Send(MountCommand.Whistle, ZDOID.None);
             }
         }
