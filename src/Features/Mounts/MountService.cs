@@ -343,12 +343,12 @@ namespace Ironbound.Features.Mounts
             if (!Settings.Enabled.Value) { Reply(sender, user, "Mount summoning is disabled by the server."); return; }
             if (pending.ContainsKey(user) || binding.ContainsKey(user)) { Reply(sender, user, "A mount action is already in progress."); return; }
             if (player.Data.GetFloat(ZDOVars.s_health) <= 0f || player.Data.GetBool(ZDOVars.s_dead)) { Reply(sender, user, "Finish your current action first."); return; }
-            if (action == 2)
+            if (action == MountCommand.Release)
             {
                 var releaseLedger = store.Current.Copy();
                 releaseLedger.Release(user); store.Commit(releaseLedger); Reply(sender, user, "Mount bond released."); return;
             }
-            if (action == 1)
+            if (action == MountCommand.Bind)
             {
                 var target = ZDOMan.instance.GetZDO(id);
                 string why = "Approach a tamed, saddled mount first.";
@@ -360,7 +360,7 @@ namespace Ironbound.Features.Mounts
                 BeginBinding(user, player, target, sender);
                 return;
             }
-            if (action != 3) return;
+            if (action != MountCommand.Whistle) return;
             if (cooldowns.TryGetValue(user, out var cool) && now < cool) { Reply(sender, user, "Your mount needs a moment. Try again shortly."); return; }
             if (!store.Current.TryGet(user, out var bond)) { Reply(sender, user, "Bind a saddled, tamed mount first."); return; }
             if (string.IsNullOrEmpty(bond.Marker)) { Reply(sender, user, "Your old mount bond needs recovery or rebinding after this update."); return; }
