@@ -810,7 +810,7 @@ namespace Ironbound.Features.Mounts
             // Combat marks for the same character are limited to one every 0.5 seconds, which
             // limits network traffic during sustained fighting.
             if (combat.TryGetValue(zdo.m_uid, out var last) && now - last < .5d) return;
-            combat[zdo.m_uid] = now; zdo.Set("ragnarok.mount.combat", (long)(now * 1000d)); ZDOMan.instance.ForceSendZDO(zdo.m_uid);
+            combat[zdo.m_uid] = now; zdo.Set(MountSafety.CombatKey, (long)(now * 1000d)); ZDOMan.instance.ForceSendZDO(zdo.m_uid);
             if (net.IsServer())
             {
                 // Mirror client-local combat immediately on the server-owned tx.
