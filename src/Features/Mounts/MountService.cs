@@ -331,7 +331,7 @@ namespace Ironbound.Features.Mounts
             if (player == null || user == 0) { Reply(sender, user, "Your player record is still loading. Try again shortly."); return; }
             // A combat cancel only stops a summon that has not yet been sent; once the move is
             // underway it is left to finish.
-            if (action == 4) { if (pending.TryGetValue(user, out var gestureTx) && !gestureTx.Sent) Finish(user, gestureTx, "Summon cancelled by combat."); return; }
+            if (action == 4) { if (pending.TryGetValue(user, out var summonTx) && !summonTx.Sent) Finish(user, summonTx, "Summon cancelled by combat."); return; }
             double now = net.GetTimeSeconds();
             // Requests from the same player less than 0.75 seconds apart are dropped without a
             // reply.
