@@ -409,8 +409,8 @@ namespace Ironbound.Features.Mounts
             if (player.Live && !MountSafety.PlayerReady(player.Live, Settings.CombatQuiet.Value, out reason)
                 || !MountSafety.MountReady(tx.Animal, Settings.CombatQuiet.Value, out reason)) return false;
             double now = net.GetTimeSeconds();
-            if (combat.TryGetValue(tx.Player.Data.m_uid, out var playerQuiet) && now - playerQuiet < Settings.CombatQuiet.Value
-                || combat.TryGetValue(tx.Animal.m_uid, out var mountQuiet) && now - mountQuiet < Settings.CombatQuiet.Value)
+            if (combat.TryGetValue(tx.Player.Data.m_uid, out var playerCombat) && now - playerCombat < Settings.CombatQuiet.Value
+                || combat.TryGetValue(tx.Animal.m_uid, out var mountCombat) && now - mountCombat < Settings.CombatQuiet.Value)
             { reason = "You or your mount are still in combat."; return false; }
             if (!MountSafety.WardAccess(tx.Animal.GetPosition(), user, true)) { reason = "Your mount is inside a protected area."; return false; }
             // Only the player's yaw is kept, so the summoned mount arrives upright and facing the
