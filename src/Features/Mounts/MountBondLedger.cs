@@ -74,9 +74,9 @@ sealed class MountBondLedger
   /// marker is written as "-".
   /// </summary>
   internal string Serialize() =>
-    "RagnarokMountBonds 2 " + nk(World) + "\n" +
+    "RagnarokMountBonds 2 " + Invariant(World) + "\n" +
     string.Join("\n", bonds.OrderBy(p => p.Key).Select(p =>
-      nk(p.Key) + " " + nk(p.Value.User) + " " + nk(p.Value.Object) + " " +
+      Invariant(p.Key) + " " + Invariant(p.Value.User) + " " + Invariant(p.Value.Object) + " " +
       (string.IsNullOrEmpty(p.Value.Marker) ? "-" : p.Value.Marker))) + "\n";
 
   internal static MountBondLedger Parse(long world, string text)
@@ -107,6 +107,6 @@ sealed class MountBondLedger
     return ledger;
   }
 
-  internal static string nk<T>(T value) where T : IFormattable =>
+  internal static string Invariant<T>(T value) where T : IFormattable =>
     value.ToString(null, CultureInfo.InvariantCulture);
 }
