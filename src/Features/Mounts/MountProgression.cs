@@ -133,7 +133,7 @@ namespace Ironbound.Features.Mounts
             catch { receipts.Add(pending); throw; }
         }
 
-        private static string N(IFormattable value) => value.ToString(null, CultureInfo.InvariantCulture);
+        private static string Invariant(IFormattable value) => value.ToString(null, CultureInfo.InvariantCulture);
         /// <summary>
         /// Writes to a uniquely named pending file, flushes it to disk, then swaps it in, keeping
         /// the old file as .bak. A crash mid-write leaves the previous file intact.
@@ -141,13 +141,13 @@ namespace Ironbound.Features.Mounts
         private void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            var text = new StringBuilder("RagnarokMountProgress 1 " + N(world) + "\n");
+            var text = new StringBuilder("RagnarokMountProgress 1 " + Invariant(world) + "\n");
             foreach (var row in sequences.OrderBy(p => p.Key))
-                text.AppendLine("P " + N(row.Key) + " " + N(row.Value) + " " +
-                    N(summonTimes.TryGetValue(row.Key, out long summon) ? summon : -1));
+                text.AppendLine("P " + Invariant(row.Key) + " " + Invariant(row.Value) + " " +
+                    Invariant(summonTimes.TryGetValue(row.Key, out long summon) ? summon : -1));
             foreach (var id in bindings.OrderBy(k => k, StringComparer.Ordinal)) text.AppendLine("B " + id);
             foreach (var row in receipts.OrderBy(r => r.User).ThenBy(r => r.Sequence))
-                text.AppendLine("R " + N(row.User) + " " + N(row.Sequence) + " " + N(row.Cost) + " " + N(row.Xp));
+                text.AppendLine("R " + Invariant(row.User) + " " + Invariant(row.Sequence) + " " + Invariant(row.Cost) + " " + Invariant(row.Xp));
             string pending = path + ".pending-" + Guid.NewGuid().ToString("N");
             try
             {
@@ -170,7 +170,7 @@ namespace Ironbound.Features.Mounts
         {
             using (var reader = new StringReader(text))
             {
-                if (reader.ReadLine() != "RagnarokMountProgress 1 " + N(world))
+                if (reader.ReadLine() != "RagnarokMountProgress 1 " + Invariant(world))
                     throw new InvalidDataException("Mount progression world/version mismatch.");
                 string line;
                 while ((line = reader.ReadLine()) != null)
