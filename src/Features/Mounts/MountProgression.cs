@@ -94,16 +94,16 @@ namespace Ironbound.Features.Mounts
             bool first = bindReward && !bindings.Contains(key);
             // Bind rewards grant xp only the first time per marker. Plain summons grant xp only
             // when quietSeconds have passed since the last rewarded summon.
-            bool summon = bindReward ? first : oldSummon < 0 || now - oldSummon >= quietSeconds;
+            bool rewarded = bindReward ? first : oldSummon < 0 || now - oldSummon >= quietSeconds;
             // Sequence is checked, so overflowing long.MaxValue throws instead of wrapping. It
             // advances even when xp is zero.
             var receipt = new Receipt { User = user, Sequence = checked(old + 1),
-                Cost = cost, Xp = summon ? xp : 0 };
+                Cost = cost, Xp = rewarded ? xp : 0 };
             sequences[user] = receipt.Sequence;
             if (first) bindings.Add(key);
             // The summon clock moves only when xp was actually granted. Unrewarded summons do not
             // push the window back.
-            if (!bindReward && summon && xp > 0) summonTimes[user] = now;
+            if (!bindReward && rewarded && xp > 0) summonTimes[user] = now;
             receipts.Add(receipt);
             try
             {
