@@ -63,7 +63,7 @@ internal sealed class ContainerRegistry : IDisposable
         containers.Add(container, view);
         nearbyFrame = -1;
         nearbyUntil = previewUntil = 0f;
-        view.Register<long>(RequestRpc, (_, playerId) => GrantOwnership(container, _, playerId));
+        view.Register<long>(RequestRpc, (sender, playerId) => GrantOwnership(container, sender, playerId));
     }
 
     /// <summary>
