@@ -162,8 +162,8 @@ internal sealed class ContainerRegistry : IDisposable
         {
             if (!area || !WardEnabled(area) || !WardInside(area, position, 0f)) continue;
             blocked = true;
-            var creator = area.GetComponent<Piece>();
-            if ((creator && creator.GetCreator() == playerId) || WardPermitted(area, playerId)) return true;
+            var piece = area.GetComponent<Piece>();
+            if ((piece && piece.GetCreator() == playerId) || WardPermitted(area, playerId)) return true;
         }
         return !blocked;
     }
