@@ -110,13 +110,13 @@ internal static class SlotItemCreation
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         var code = instructions.ToList(); var findSlot = FindSlot;
-        var addCreated = AccessTools.Method(typeof(Inventory), nameof(Inventory.AddItem), new[] { typeof(ItemDrop.ItemData) });
+        var addItem = AccessTools.Method(typeof(Inventory), nameof(Inventory.AddItem), new[] { typeof(ItemDrop.ItemData) });
         int finds = 0, adds = 0;
         for (int i = 0; i < code.Count; i++)
         {
             MethodInfo replacement;
             if (code[i].Calls(findSlot)) { replacement = AccessTools.Method(typeof(SlotItemCreation), nameof(FindDestination)); finds++; }
-            else if (code[i].Calls(addCreated)) { replacement = AccessTools.Method(typeof(SlotItemCreation), nameof(AddCreated)); adds++; }
+            else if (code[i].Calls(addItem)) { replacement = AccessTools.Method(typeof(SlotItemCreation), nameof(AddCreated)); adds++; }
             else continue;
             var load = new CodeInstruction(OpCodes.Ldarg, 7);
             // Branch labels move to the inserted load, so jumps to the call still push the
