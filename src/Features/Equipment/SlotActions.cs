@@ -109,13 +109,13 @@ internal static class SlotItemCreation
     /// </summary>
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
-        var code = instructions.ToList(); var findSlot = FindSlot;
+        var code = instructions.ToList();
         var addItem = AccessTools.Method(typeof(Inventory), nameof(Inventory.AddItem), new[] { typeof(ItemDrop.ItemData) });
         int finds = 0, adds = 0;
         for (int i = 0; i < code.Count; i++)
         {
             MethodInfo replacement;
-            if (code[i].Calls(findSlot)) { replacement = AccessTools.Method(typeof(SlotItemCreation), nameof(FindDestination)); finds++; }
+            if (code[i].Calls(FindSlot)) { replacement = AccessTools.Method(typeof(SlotItemCreation), nameof(FindDestination)); finds++; }
             else if (code[i].Calls(addItem)) { replacement = AccessTools.Method(typeof(SlotItemCreation), nameof(AddCreated)); adds++; }
             else continue;
             var load = new CodeInstruction(OpCodes.Ldarg, 7);
