@@ -150,9 +150,8 @@ internal static class CharacterSlots
         foreach (var item in inventory.GetAllItems())
         {
             if (ReferenceEquals(item, dragged) || !player.IsItemEquiped(item)) continue;
-            var worn = WornSlot(item);
             // Items with no worn slot, or already in it, are skipped.
-            if (worn is not Vector2i slot || item.m_gridPos == slot) continue;
+            if (WornSlot(item) is not Vector2i slot || item.m_gridPos == slot) continue;
             // Only items in the grid or an extra slot move. Items in the provisions row or
             // BetterArchery's rows stay where they are.
             if (!InGrid(inventory, item.m_gridPos) && !IsExtraUtility(item.m_gridPos)) continue;
