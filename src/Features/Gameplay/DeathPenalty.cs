@@ -340,13 +340,12 @@ internal static class BallistaValuesPatch {
     string replacement = null;
     var replacementIndex = -1;
     if (field.DeclaringType == typeof(Turret)) {
-     var index = field.Name switch {
+     replacementIndex = field.Name switch {
       nameof(Turret.m_attackCooldown) => SailingAndTurrets.FireRate,
       nameof(Turret.m_turnRate) => SailingAndTurrets.TurnRate,
       nameof(Turret.m_viewDistance) => SailingAndTurrets.Range,
       _ => -1
      };
-     replacementIndex = index;
      if (field.Name == nameof(Turret.m_targetPlayers)) replacement = nameof(SailingAndTurrets.TargetPlayers);
      // Max ammo is only replaced in ShootProjectile.
      if (field.Name == nameof(Turret.m_maxAmmo) &&
