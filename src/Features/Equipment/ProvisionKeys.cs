@@ -19,7 +19,7 @@ internal static class ProvisionKeys
         if (!player || !CharacterSlots.Enabled() || !TakeInput(player)) return;
         Inventory inventory = player.GetInventory();
         // Only the first six entries are read.
-        for (int ordinal = 0; ordinal < Keys.Length && ordinal < 6; ordinal++)
+        for (int ordinal = 0; ordinal < Keys.Length && ordinal < CharacterSlots.Provisions; ordinal++)
         {
             if (!Keys[ordinal].Value.IsDown()) continue;
             var pos = CharacterSlots.ProvisionSlot(ordinal);

@@ -91,7 +91,7 @@ internal static class TombstoneRecovery
         long owner = player.GetPlayerID();
         // Provision slots map to 16 and up so they never collide with gear slot indices; e.g.
         // provision column 2 becomes 18.
-        if (Tag(item, ProvisionMarker, owner, out int supply) && supply is >= 0 and < 6 &&
+        if (Tag(item, ProvisionMarker, owner, out int supply) && supply is >= 0 and < CharacterSlots.Provisions &&
             supply < player.GetInventory().GetWidth() && CharacterSlots.Accepts(player.GetInventory(),
             CharacterSlots.ProvisionSlot(supply), item)) return ProvisionOffset + supply;
         // Only single items are restored to gear or extra slots; stacks fall through to a normal
