@@ -331,7 +331,7 @@ namespace Ironbound.Features.Mounts
             if (player == null || user == 0) { Reply(sender, user, "Your player record is still loading. Try again shortly."); return; }
             // A combat cancel only stops a summon that has not yet been sent; once the move is
             // underway it is left to finish.
-            if (action == 4) { if (pending.TryGetValue(user, out var gestureTx) && !gestureTx.Sent) Finish(user, gestureTx, "Summon cancelled by combat."); return; }
+            if (action == 4) { if (pending.TryGetValue(user, out var summonTx) && !summonTx.Sent) Finish(user, summonTx, "Summon cancelled by combat."); return; }
             double now = net.GetTimeSeconds();
             // Requests from the same player less than 0.75 seconds apart are dropped without a
             // reply.
@@ -343,12 +343,12 @@ namespace Ironbound.Features.Mounts
             if (!Settings.Enabled.Value) { Reply(sender, user, "Mount summoning is disabled by the server."); return; }
             if (pending.ContainsKey(user) || binding.ContainsKey(user)) { Reply(sender, user, "A mount action is already in progress."); return; }
             if (player.Data.GetFloat(ZDOVars.s_health) <= 0f || player.Data.GetBool(ZDOVars.s_dead)) { Reply(sender, user, "Finish your current action first."); return; }
-            if (action == 2)
+            if (action == MountCommand.Release)
             {
                 var releaseLedger = store.Current.Copy();
                 releaseLedger.Release(user); store.Commit(releaseLedger); Reply(sender, user, "Mount bond released."); return;
             }
-            if (action == 1)
+            if (action == MountCommand.Bind)
             {
                 var target = ZDOMan.instance.GetZDO(id);
                 string why = "Approach a tamed, saddled mount first.";
@@ -360,7 +360,7 @@ namespace Ironbound.Features.Mounts
                 BeginBinding(user, player, target, sender);
                 return;
             }
-            if (action != 3) return;
+            if (action != MountCommand.Whistle) return;
             if (cooldowns.TryGetValue(user, out var cool) && now < cool) { Reply(sender, user, "Your mount needs a moment. Try again shortly."); return; }
             if (!store.Current.TryGet(user, out var bond)) { Reply(sender, user, "Bind a saddled, tamed mount first."); return; }
             if (string.IsNullOrEmpty(bond.Marker)) { Reply(sender, user, "Your old mount bond needs recovery or rebinding after this update."); return; }
@@ -409,8 +409,8 @@ namespace Ironbound.Features.Mounts
             if (player.Live && !MountSafety.PlayerReady(player.Live, Settings.CombatQuiet.Value, out reason)
                 || !MountSafety.MountReady(tx.Animal, Settings.CombatQuiet.Value, out reason)) return false;
             double now = net.GetTimeSeconds();
-            if (combat.TryGetValue(tx.Player.Data.m_uid, out var playerQuiet) && now - playerQuiet < Settings.CombatQuiet.Value
-                || combat.TryGetValue(tx.Animal.m_uid, out var mountQuiet) && now - mountQuiet < Settings.CombatQuiet.Value)
+            if (combat.TryGetValue(tx.Player.Data.m_uid, out var playerCombat) && now - playerCombat < Settings.CombatQuiet.Value
+                || combat.TryGetValue(tx.Animal.m_uid, out var mountCombat) && now - mountCombat < Settings.CombatQuiet.Value)
             { reason = "You or your mount are still in combat."; return false; }
             if (!MountSafety.WardAccess(tx.Animal.GetPosition(), user, true)) { reason = "Your mount is inside a protected area."; return false; }
             // Only the player's yaw is kept, so the summoned mount arrives upright and facing the
@@ -810,7 +810,7 @@ namespace Ironbound.Features.Mounts
             // Combat marks for the same character are limited to one every 0.5 seconds, which
             // limits network traffic during sustained fighting.
             if (combat.TryGetValue(zdo.m_uid, out var last) && now - last < .5d) return;
-            combat[zdo.m_uid] = now; zdo.Set("ragnarok.mount.combat", (long)(now * 1000d)); ZDOMan.instance.ForceSendZDO(zdo.m_uid);
+            combat[zdo.m_uid] = now; zdo.Set(MountSafety.CombatKey, (long)(now * 1000d)); ZDOMan.instance.ForceSendZDO(zdo.m_uid);
             if (net.IsServer())
             {
                 // Mirror client-local combat immediately on the server-owned tx.

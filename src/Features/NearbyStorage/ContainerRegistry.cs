@@ -63,7 +63,7 @@ internal sealed class ContainerRegistry : IDisposable
         containers.Add(container, view);
         nearbyFrame = -1;
         nearbyUntil = previewUntil = 0f;
-        view.Register<long>(RequestRpc, (_, playerId) => GrantOwnership(container, _, playerId));
+        view.Register<long>(RequestRpc, (sender, playerId) => GrantOwnership(container, sender, playerId));
     }
 
     /// <summary>
@@ -162,8 +162,8 @@ internal sealed class ContainerRegistry : IDisposable
         {
             if (!area || !WardEnabled(area) || !WardInside(area, position, 0f)) continue;
             blocked = true;
-            var creator = area.GetComponent<Piece>();
-            if ((creator && creator.GetCreator() == playerId) || WardPermitted(area, playerId)) return true;
+            var piece = area.GetComponent<Piece>();
+            if ((piece && piece.GetCreator() == playerId) || WardPermitted(area, playerId)) return true;
         }
         return !blocked;
     }
