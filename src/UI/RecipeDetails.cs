@@ -41,7 +41,7 @@ internal static class RecipeDetails
     {
         // The flavor text is removed from the tooltip only when it starts it exactly, so it
         // appears once, in italics.
-        var showItem = tooltip.StartsWith(flavor, StringComparison.Ordinal) ? tooltip.Substring(flavor.Length) : tooltip;
+        var body = tooltip.StartsWith(flavor, StringComparison.Ordinal) ? tooltip.Substring(flavor.Length) : tooltip;
         var groups = new List<string>[Titles.Length];
         for (var i = 0; i < groups.Length; i++) groups[i] = new List<string>();
         // Untagged lines before any tagged one go to the equipment group.
@@ -49,20 +49,20 @@ internal static class RecipeDetails
         var blankLine = false;
         var customTail = false; // after a blank line following content, every line goes to the last group
         var seenLine = false;
-        foreach (var next in showItem.Replace("\r", "").Split('\n'))
+        foreach (var next in body.Replace("\r", "").Split('\n'))
         {
             var line = next.Trim();
             // Blank lines before any content are ignored.
             if (line.Length == 0) { blankLine = seenLine; continue; }
             var key = Key.Match(Tags.Replace(line, "")).Value;
             if (blankLine && seenLine) customTail = true;
-            var matchingNameRun = customTail ? 6 : Group(key);
+            var lineGroup = customTail ? 6 : Group(key);
             // A line without a key continues the group of the line above it unless a blank line
             // came between.
-            if (key.Length == 0 && !blankLine) matchingNameRun = group;
+            if (key.Length == 0 && !blankLine) lineGroup = group;
             // A blank line is only kept as a separator inside a group that already holds lines.
-            if (blankLine && groups[matchingNameRun].Count > 0) groups[matchingNameRun].Add("");
-            groups[matchingNameRun].Add(line); group = matchingNameRun;
+            if (blankLine && groups[lineGroup].Count > 0) groups[lineGroup].Add("");
+            groups[lineGroup].Add(line); group = lineGroup;
             seenLine = true; blankLine = false;
         }
         var output = new StringBuilder();
