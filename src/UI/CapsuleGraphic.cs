@@ -12,10 +12,10 @@ namespace Ironbound.UI
         /// </summary>
         internal static CapsuleGraphic Create(Transform parent, string name, Color color)
         {
-            var sprite = Ugui.Node(parent, name).gameObject.AddComponent<CapsuleGraphic>();
-            sprite.color = color;
-            sprite.raycastTarget = false;
-            return sprite;
+            var graphic = Ugui.Node(parent, name).gameObject.AddComponent<CapsuleGraphic>();
+            graphic.color = color;
+            graphic.raycastTarget = false;
+            return graphic;
         }
 
         protected override void OnPopulateMesh(VertexHelper mesh)
@@ -41,11 +41,11 @@ namespace Ironbound.UI
             outside.a = 0f;
             for (var i = 0; i < points; i++)
             {
-                var left = i <= segments;
-                var degrees = left ? -90f + i * 180f / segments : 90f + (i - segments - 1) * 180f / segments;
+                var rightEnd = i <= segments;
+                var degrees = rightEnd ? -90f + i * 180f / segments : 90f + (i - segments - 1) * 180f / segments;
                 var radians = degrees * Mathf.Deg2Rad;
                 var edge = new Vector2(Mathf.Cos(radians), Mathf.Sin(radians));
-                var middle = new Vector2(left ? rect.xMax - radius : rect.xMin + radius, center.y);
+                var middle = new Vector2(rightEnd ? rect.xMax - radius : rect.xMin + radius, center.y);
                 mesh.AddVert(middle + edge * core, color, Vector2.zero);
                 mesh.AddVert(middle + edge * radius, outside, Vector2.zero);
             }
