@@ -56,18 +56,18 @@ internal sealed class CraftFrameGraphic : MaskableGraphic, ICanvasRaycastFilter
             // Each row takes the outline width at its midpoint, so the last row is clipped to the
             // height.
             var to = Mathf.Min(from + step, height); var y = (from + to) / 2f;
-            if (!CraftFrameShape.Bounds(width, height, wingWidth, wingTop, wingHeight, wing, y, 0, out var innerLeft, out var innerRight))
+            if (!CraftFrameShape.Bounds(width, height, wingWidth, wingTop, wingHeight, wing, y, 0, out var outerLeft, out var outerRight))
                 continue;
             // When the inset outline has no span at this row, as near the top and bottom edges,
             // the whole row is filled even for a border.
-            if (!border || !CraftFrameShape.Bounds(width, height, wingWidth, wingTop, wingHeight, wing, y, Stroke, out var mostLeft, out var mostRight))
-                Band(mesh, left + innerLeft, left + innerRight, rect.yMax - from, rect.yMax - to);
+            if (!border || !CraftFrameShape.Bounds(width, height, wingWidth, wingTop, wingHeight, wing, y, Stroke, out var innerLeft, out var innerRight))
+                Band(mesh, left + outerLeft, left + outerRight, rect.yMax - from, rect.yMax - to);
             else
             {
                 // The border is the gap between the outer edge and the edge inset by the stroke,
                 // drawn on each side.
-                Band(mesh, left + innerLeft, left + mostLeft, rect.yMax - from, rect.yMax - to);
-                Band(mesh, left + mostRight, left + innerRight, rect.yMax - from, rect.yMax - to);
+                Band(mesh, left + outerLeft, left + innerLeft, rect.yMax - from, rect.yMax - to);
+                Band(mesh, left + innerRight, left + outerRight, rect.yMax - from, rect.yMax - to);
             }
         }
     }
