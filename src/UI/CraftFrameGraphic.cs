@@ -139,9 +139,9 @@ internal static class CraftFrameShape
         // Distance to the nearer end, so both top and bottom corners round the same way.
         var from = Math.Min(y, height - y);
         if (from >= radius || radius <= 0) return 0;
-        var too = radius - Math.Max(0f, from);
-        // Circle offset: with radius 12 and the row 2 from the edge, too is 10 and the inset is 12
+        var depth = radius - Math.Max(0f, from);
+        // Circle offset: with radius 12 and the row 2 from the edge, depth is 10 and the inset is 12
         // minus the square root of 44, about 5.37.
-        return radius - (float)Math.Sqrt(Math.Max(0f, radius * radius - too * too));
+        return radius - (float)Math.Sqrt(Math.Max(0f, radius * radius - depth * depth));
     }
 }
