@@ -29,13 +29,13 @@ internal sealed class TextOutline
         {
             // In world mode the first nine copies form the faint drop-shadow halo, and the last
             // eight form the tight dark ring.
-            bool highlight = world && i < 9;
+            bool halo = world && i < 9;
             // The shift by 9 lets ring copies 9..16 reuse angle steps 0..7. Halo copies 0..7 land
             // on eight distinct directions 45 degrees apart; for example, index -9 gives -225
             // degrees, which is the same direction as -45.
             int index = world ? i - 9 : i;
             float angle = index * Mathf.PI / 4f;
-            var colour = world ? Palette.Hex(0x0A0D0E, highlight ? 0.097f : 1f) : Palette.Hex(0x29302F, 0.32f);
+            var colour = world ? Palette.Hex(0x0A0D0E, halo ? 0.097f : 1f) : Palette.Hex(0x29302F, 0.32f);
             colour.a *= Mathf.Clamp01(opacity);
             var edge = Ugui.Text(source.transform.parent, source.name + " outline " + i, source.richText ? outlineText : sourceText, source.font, source.fontSize, colour, source.alignment);
             var rect = edge.rectTransform;
@@ -45,7 +45,7 @@ internal sealed class TextOutline
             rect.sizeDelta = sourceRect.sizeDelta;
             // Halo copies sit 3 units around a centre 2 units below the label, and copy 8 sits on
             // that centre. Ring copies use radius 1 in world mode and 0.65 on screen.
-            offsets[i] = highlight
+            offsets[i] = halo
                 ? new Vector2(0f, -2f) + (i == 8 ? Vector2.zero : new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * 3f)
                 : new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * (world ? 1f : 0.65f);
             // Scaling after the offset is built keeps Sync's placement (source position plus
