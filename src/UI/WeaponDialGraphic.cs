@@ -52,14 +52,14 @@ namespace Ironbound.UI
                     else
                     {
                         // Three samples on each side track the straight cuts.
-                        float tech = 0.5f / Mathf.Max(1f, radius), hyper = 3f / Mathf.Max(1f, radius);
-                        if (cell == 0) angle = -limit - tech;
-                        else if (cell == 1) angle = -limit + tech;
+                        float edgeAngle = 0.5f / Mathf.Max(1f, radius), insetAngle = 3f / Mathf.Max(1f, radius);
+                        if (cell == 0) angle = -limit - edgeAngle;
+                        else if (cell == 1) angle = -limit + edgeAngle;
                         else if (cell == 2) angle = -limit + 2f / Mathf.Max(1f, radius);
                         else if (cell == arc - 3) angle = limit - 2f / Mathf.Max(1f, radius);
-                        else if (cell == arc - 2) angle = limit - tech;
-                        else if (cell == arc - 1) angle = limit + tech;
-                        else angle = Mathf.Lerp(-limit + hyper, limit - hyper, (cell - 3f) / cells);
+                        else if (cell == arc - 2) angle = limit - edgeAngle;
+                        else if (cell == arc - 1) angle = limit + edgeAngle;
+                        else angle = Mathf.Lerp(-limit + insetAngle, limit - insetAngle, (cell - 3f) / cells);
                     }
                     // Row distance measures exactly from the declared outer/inner outlines.
                     float distance = outer - radius;
