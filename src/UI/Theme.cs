@@ -595,14 +595,14 @@ internal sealed class Theme : IDisposable
         return Make(width, height, (x, y) =>
         {
             float px = x + .5f, py = y + .5f;
-            float left = height - py, right = width - px;
-            float edge = Mathf.Min(Mathf.Min(px, right), Mathf.Min(py, left));
+            float top = height - py, right = width - px;
+            float edge = Mathf.Min(Mathf.Min(px, right), Mathf.Min(py, top));
             float dist = edge;
             // Chip offsets only matter near the rim, so interior pixels skip the four noise
             // lookups; the 3px margin covers the rough term and antialiasing.
             if (chipped && edge <= maxBite + 3)
                 dist = Mathf.Min(Mathf.Min(px - Chip(py, seed, maxBite), right - Chip(py, seed + 1, maxBite)),
-                    Mathf.Min(py - Chip(px, seed + 2, maxBite), left - Chip(px, seed + 3, maxBite)));
+                    Mathf.Min(py - Chip(px, seed + 2, maxBite), top - Chip(px, seed + 3, maxBite)));
             // Pixels half a pixel outside the chipped edge are fully transparent; the next line
             // ramps alpha over the one pixel straddling it.
             if (dist <= -.5f) return Color.clear;
