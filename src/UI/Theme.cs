@@ -108,8 +108,8 @@ internal sealed class Theme : IDisposable
             float local = Mathf.Repeat(a / (Mathf.PI * 2f) * dashes, 1f);
             // Each of the 16 dashes covers 65% of its arc; the ×24 gives about a one-pixel fade at
             // each dash end.
-            float gap = Mathf.Clamp01(Mathf.Min(local, 0.65f - local) * 24f);
-            return Palette.WithAlpha(Color.white, band * gap);
+            float dash = Mathf.Clamp01(Mathf.Min(local, 0.65f - local) * 24f);
+            return Palette.WithAlpha(Color.white, band * dash);
         }));
 
         HudPortraitRing = Plain(Make(256, 256, (x, y) =>
