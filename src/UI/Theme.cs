@@ -470,10 +470,10 @@ internal sealed class Theme : IDisposable
         {
             // Vertical gradient from 0.8 at the bottom to full at the top, plus slight noise and a
             // brighter top two rows.
-            float stick = Mathf.Lerp(0.8f, 1, Mathf.Pow(y / (32 - 1f), 1.3f));
-            stick += (Mathf.PerlinNoise(x * 0.35f, y * 0.35f) - 0.5f) * 0.08f;
-            if (y >= 32 - 2) stick = Mathf.Min(1, stick + 0.06f);
-            return new Color(stick, stick, stick, 1);
+            float brightness = Mathf.Lerp(0.8f, 1, Mathf.Pow(y / (32 - 1f), 1.3f));
+            brightness += (Mathf.PerlinNoise(x * 0.35f, y * 0.35f) - 0.5f) * 0.08f;
+            if (y >= 32 - 2) brightness = Mathf.Min(1, brightness + 0.06f);
+            return new Color(brightness, brightness, brightness, 1);
         }));
         Tick = Plain(Make(12, 8, (x, y) =>
         {
