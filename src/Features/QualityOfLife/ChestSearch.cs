@@ -98,16 +98,16 @@ namespace Ironbound.Features.QualityOfLife
             {
                 Close();
             }
-            var shortcutHeld = StorageRuntime.Settings.ChestSearchKey.Value.IsDown();
+            var shortcutPressed = StorageRuntime.Settings.ChestSearchKey.Value.IsDown();
             // IsDown only sees Left Control, so the default Ctrl+F binding also accepts Right
             // Control here.
             if (StorageRuntime.Settings.ChestSearchKey.Value.MainKey == KeyCode.F && StorageRuntime.Settings.ChestSearchKey.Value.Modifiers.SequenceEqual(new[] { KeyCode.LeftControl }))
             {
-                shortcutHeld |= Input.GetKeyDown(KeyCode.F) && Input.GetKey(KeyCode.RightControl);
+                shortcutPressed |= Input.GetKeyDown(KeyCode.F) && Input.GetKey(KeyCode.RightControl);
             }
             // The shortcut toggles, but is ignored while any text field, menu, map or shop could
             // be receiving the same key.
-            if (shortcutHeld && !UiState.WindowOpen && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Console.IsVisible() && !Minimap.IsOpen() && !StoreGui.IsVisible() && !(Chat.instance && Chat.instance.HasFocus()))
+            if (shortcutPressed && !UiState.WindowOpen && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Console.IsVisible() && !Minimap.IsOpen() && !StoreGui.IsVisible() && !(Chat.instance && Chat.instance.HasFocus()))
             {
                 if (UiState.SearchOpen)
                 {
