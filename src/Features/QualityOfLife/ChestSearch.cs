@@ -447,12 +447,12 @@ namespace Ironbound.Features.QualityOfLife
             guide = Ugui.Stretch(Ugui.Node(canvas.transform, "Chest Guide"), 0f, 0f, 0f, 0f);
             panel = Ugui.Stretch(Ugui.Node(canvas.transform, "Search Modal"), 0f, 0f, 0f, 0f);
             var shade = Ugui.Stretch(Ugui.Image(panel, "Shade", theme.White, new Color(0f, 0f, 0f, 0.40f), true), 0f, 0f, 0f, 0f);
-            var window2 = Ugui.Image(panel, "Window", window, Color.white, true).rectTransform;
-            window2.anchorMin = window2.anchorMax = window2.pivot = new Vector2(0.5f, 0.5f);
-            window2.sizeDelta = new Vector2(600f, 610f);
-            Ugui.At((RectTransform)Ugui.Text(window2, "Title", UiLocalization.Text("search.title", "FIND IN NEARBY CHESTS"), vanilla ? inventory.m_containerName.font : theme.Heading, 22f, vanilla ? inventory.m_containerName.color : Palette.Gold, TextAlignmentOptions.MidlineLeft, 0f, false).transform, 28f, 22f, 540f, 30f);
+            var windowRect = Ugui.Image(panel, "Window", window, Color.white, true).rectTransform;
+            windowRect.anchorMin = windowRect.anchorMax = windowRect.pivot = new Vector2(0.5f, 0.5f);
+            windowRect.sizeDelta = new Vector2(600f, 610f);
+            Ugui.At((RectTransform)Ugui.Text(windowRect, "Title", UiLocalization.Text("search.title", "FIND IN NEARBY CHESTS"), vanilla ? inventory.m_containerName.font : theme.Heading, 22f, vanilla ? inventory.m_containerName.color : Palette.Gold, TextAlignmentOptions.MidlineLeft, 0f, false).transform, 28f, 22f, 540f, 30f);
 
-            var searchField = (Image)Ugui.At(Ugui.Image(window2, "Search", vanilla ? field : theme.Field, Color.white, true), 28f, 64f, 544f, 42f);
+            var searchField = (Image)Ugui.At(Ugui.Image(windowRect, "Search", vanilla ? field : theme.Field, Color.white, true), 28f, 64f, 544f, 42f);
             // Kept inactive while the input field is attached and wired, then activated at the
             // end.
             searchField.gameObject.SetActive(false);
@@ -479,14 +479,14 @@ namespace Ironbound.Features.QualityOfLife
             for (var i = 0; i < MaxRows; i++)
             {
                 var index = i;
-                var button = Ugui.At(Ugui.Button(window2, "Result " + i, field, vanilla ? field : theme.ButtonHover, () => Choose(index)), 28f, 118f + i * 53f, 544f, 48f);
+                var button = Ugui.At(Ugui.Button(windowRect, "Result " + i, field, vanilla ? field : theme.ButtonHover, () => Choose(index)), 28f, 118f + i * 53f, 544f, 48f);
                 var icon = Ugui.At(Ugui.ItemIcon(Ugui.Image(button.transform, "Item", null, Color.white, false)), 6f, 4f, 40f, 40f);
                 var text = Ugui.At(Ugui.Text(button.transform, "Description", "", font, 16f, Color.white, TextAlignmentOptions.MidlineLeft, 0f, false), 56f, 2f, 478f, 44f);
                 // Item and chest names are shown as plain text so their markup is not interpreted.
                 text.richText = false;
                 rows.Add((button, icon, text));
             }
-            footer = Ugui.At(Ugui.Text(window2, "Help", "", font, 14f, vanilla ? Color.white : Palette.Muted, TextAlignmentOptions.MidlineLeft, 0f, false), 28f, 554f, 544f, 30f);
+            footer = Ugui.At(Ugui.Text(windowRect, "Help", "", font, 14f, vanilla ? Color.white : Palette.Muted, TextAlignmentOptions.MidlineLeft, 0f, false), 28f, 554f, 544f, 30f);
         }
 
         private void ClearGuide()
