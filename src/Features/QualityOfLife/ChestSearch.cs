@@ -298,7 +298,7 @@ namespace Ironbound.Features.QualityOfLife
 
         internal void LateUpdate()
         {
-            if (UiState.SearchOpen && (bool)Player.m_localPlayer)
+            if (UiState.SearchOpen && Player.m_localPlayer)
             {
                 SetCrouch.Invoke(Player.m_localPlayer, new object[] { false });
             }
@@ -431,7 +431,7 @@ namespace Ironbound.Features.QualityOfLife
             vanilla = settings.Hud.Value == HudStyle.Vanilla;
             var inventory = InventoryGui.instance;
             var font = vanilla ? inventory.m_recipeDecription.font : theme.Body;
-            var window = vanilla ? ((Image)inventory.m_player.Find("Bkg").GetComponent<Image>()).sprite : theme.Window;
+            var window = vanilla ? inventory.m_player.Find("Bkg").GetComponent<Image>().sprite : theme.Window;
             var field = vanilla ? ((Image)inventory.m_stackAllButton.targetGraphic).sprite : theme.Button;
             canvas = new GameObject("Ironbound Chest Search", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
             var overlay = canvas.GetComponent<Canvas>();
@@ -452,7 +452,7 @@ namespace Ironbound.Features.QualityOfLife
             windowRect.sizeDelta = new Vector2(600f, 610f);
             Ugui.At((RectTransform)Ugui.Text(windowRect, "Title", UiLocalization.Text("search.title", "FIND IN NEARBY CHESTS"), vanilla ? inventory.m_containerName.font : theme.Heading, 22f, vanilla ? inventory.m_containerName.color : Palette.Gold, TextAlignmentOptions.MidlineLeft, 0f, false).transform, 28f, 22f, 540f, 30f);
 
-            var searchField = (Image)Ugui.At(Ugui.Image(windowRect, "Search", vanilla ? field : theme.Field, Color.white, true), 28f, 64f, 544f, 42f);
+            var searchField = Ugui.At(Ugui.Image(windowRect, "Search", vanilla ? field : theme.Field, Color.white, true), 28f, 64f, 544f, 42f);
             // Kept inactive while the input field is attached and wired, then activated at the
             // end.
             searchField.gameObject.SetActive(false);
