@@ -140,15 +140,15 @@ internal static class ItemTrash
         RectTransform owner = anchor.GetComponent<RectTransform>();
         RectTransform room = (RectTransform)parent;
         owner.GetWorldCorners(Corners);
-        Vector3 left = parent.InverseTransformPoint(Corners[3]);
-        Vector3 right = parent.InverseTransformPoint(Corners[2]);
+        Vector3 bottomRight = parent.InverseTransformPoint(Corners[3]);
+        Vector3 topRight = parent.InverseTransformPoint(Corners[2]);
         // The card opens upward when the button sits in the lower half of its parent, and downward
         // otherwise.
-        bool open = ((left.y + right.y) / 2f) < room.rect.center.y;
+        bool upward = ((bottomRight.y + topRight.y) / 2f) < room.rect.center.y;
         rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
         // A right pivot lines the card's right edge up with the button's right edge.
-        rect.pivot = new Vector2(1f, open ? 0f : 1f);
-        rect.localPosition = open ? right + new Vector3(0f, CardGap, 0f) : left - new Vector3(0f, CardGap, 0f);
+        rect.pivot = new Vector2(1f, upward ? 0f : 1f);
+        rect.localPosition = upward ? topRight + new Vector3(0f, CardGap, 0f) : bottomRight - new Vector3(0f, CardGap, 0f);
         rect.SetAsLastSibling();
         rect.gameObject.AddComponent<ConfirmCard>();
         return rect;
