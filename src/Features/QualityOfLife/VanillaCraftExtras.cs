@@ -58,26 +58,26 @@ internal sealed class VanillaCraftExtras : IDisposable {
         field.gameObject.SetActive(true);
         root.gameObject.SetActive(false);
         var backed = BackedTooltip(gui);
-        foreach (var list in gui.m_recipeRequirementList) {
-            if (!list) continue;
-            var amount = list.transform.Find("res_amount").GetComponent<TMP_Text>();
-            var icon = list.transform.Find("res_icon").GetComponent<Image>();
-            var name = list.transform.Find("res_name").GetComponent<TMP_Text>();
-            var tooltip = list.GetComponent<UITooltip>();
+        foreach (var row in gui.m_recipeRequirementList) {
+            if (!row) continue;
+            var amountLabel = row.transform.Find("res_amount").GetComponent<TMP_Text>();
+            var icon = row.transform.Find("res_icon").GetComponent<Image>();
+            var name = row.transform.Find("res_name").GetComponent<TMP_Text>();
+            var tooltip = row.GetComponent<UITooltip>();
             requirements.Add(new() {
-                Icon = icon, Amount = amount, Tooltip = tooltip, Name = name,
+                Icon = icon, Amount = amountLabel, Tooltip = tooltip, Name = name,
                 TooltipText = tooltip ? tooltip.m_text : "", TooltipTopic = tooltip ? tooltip.m_topic : "",
                 TooltipAnchor = tooltip ? AccessTools.Field(typeof(UITooltip), "m_anchor").GetValue(tooltip) as RectTransform : null,
                 TooltipPosition = tooltip ? (Vector2)AccessTools.Field(typeof(UITooltip), "m_fixedPosition").GetValue(tooltip) : default,
-                TooltipPrefab = tooltip ? tooltip.m_tooltipPrefab : null, AmountText = amount.text,
-                Auto = amount.enableAutoSizing, Min = amount.fontSizeMin, Max = amount.fontSizeMax, Size = amount.fontSize
+                TooltipPrefab = tooltip ? tooltip.m_tooltipPrefab : null, AmountText = amountLabel.text,
+                Auto = amountLabel.enableAutoSizing, Min = amountLabel.fontSizeMin, Max = amountLabel.fontSizeMax, Size = amountLabel.fontSize
             });
             // Swaps in the inventory grid's tooltip prefab; the original prefab is kept in the
             // view and put back on dispose.
             if (tooltip && backed) tooltip.m_tooltipPrefab = backed;
             // Longer "total / required" text needs auto-sizing; the maximum stays at the current
             // size so short text does not grow.
-            amount.enableAutoSizing = true; amount.fontSizeMin = 9; amount.fontSizeMax = amount.fontSize;
+            amountLabel.enableAutoSizing = true; amountLabel.fontSizeMin = 9; amountLabel.fontSizeMax = amountLabel.fontSize;
         }
     }
 
