@@ -215,14 +215,14 @@ namespace Ironbound.Features.QualityOfLife
             var style = g.m_recipeDecription;
             var placeholder = viewport.Text("Placeholder", "Recipes / ingredients", style.font, 15f, new Color(1, 1, 1, 0.35f), TextAlignmentOptions.MidlineLeft).Stretch(0f, 0f, 0f, 0f);
             var text = viewport.Text("Text", "", style.font, 15f, new Color(1f, 0.85f, 0.6f), TextAlignmentOptions.MidlineLeft).Stretch(0f, 0f, 0f, 0f);
-            var field2 = searchImage.gameObject.AddComponent<TMP_InputField>();
-            search = field2; field2.textViewport = viewport; field2.textComponent = text; field2.placeholder = placeholder; field2.targetGraphic = searchImage; field2.characterLimit = 80;
+            var input = searchImage.gameObject.AddComponent<TMP_InputField>();
+            search = input; input.textViewport = viewport; input.textComponent = text; input.placeholder = placeholder; input.targetGraphic = searchImage; input.characterLimit = 80;
             // Set before the change listener is added, so filling in the existing query does not
             // start a debounced search.
-            field2.text = CraftFilter.Query;
+            input.text = CraftFilter.Query;
             searchImage.gameObject.SetActive(true);
-            field2.onValueChanged.AddListener(_ => { pendingSearch = true; nextSearch = Time.unscaledTime + 0.18f; });
-            UiState.TypingFields.Add(field2);
+            input.onValueChanged.AddListener(_ => { pendingSearch = true; nextSearch = Time.unscaledTime + 0.18f; });
+            UiState.TypingFields.Add(input);
             var nativeImage = (Image)g.m_craftButton.targetGraphic;
             // Tooltips reuse the game's own tooltip prefab; without one, no tooltips are added.
             GameObject nativeTooltip = VanillaCraftExtras.BackedTooltip(g) ?? g.m_craftButton.GetComponent<UITooltip>()?.m_tooltipPrefab;
