@@ -185,13 +185,13 @@ internal sealed class VanillaChestSort : IDisposable
         {
             // Tab indices map straight to PackCategory values, so the order of names must match
             // that enum.
-            var item = (PackCategory)i;
+            var tab = (PackCategory)i;
             // Materials and Trophies get wider buttons; the x position advances by width plus a 4
             // pixel gap.
             var widthForText = i == 4 ? 88f : i == 2 ? 100f : 70f;
             var button = VanillaInventoryStyle.Button(inventoryGui, root, names[i],
-                new Rect(x, 50f, widthForText, 30f), () => category = item);
-            tabs.Add((item, button));
+                new Rect(x, 50f, widthForText, 30f), () => category = tab);
+            tabs.Add((tab, button));
             x += widthForText + 4f;
         }
 

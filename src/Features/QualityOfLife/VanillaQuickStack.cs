@@ -209,8 +209,8 @@ namespace Ironbound.Features.QualityOfLife
             Inventory inventory = player.GetInventory();
             summary.Set(player.GetPlayerName(), Mathf.RoundToInt(player.GetBodyArmor()),
                 inventory.GetTotalWeight(), player.GetMaxCarryWeight());
-            foreach ((PackCategory item, Button button) in tabs)
-                ((Image)button.targetGraphic).color = item == category
+            foreach ((PackCategory tab, Button button) in tabs)
+                ((Image)button.targetGraphic).color = tab == category
                     ? Palette.Hex(0xFFD27F, 1f) : Color.white;
             spotlight.Refresh(gui.m_playerGrid, inventory, category, QuickStackCommand.DragItem(gui) != null);
             stackLabel.text = "Quick Stack: " + category;
