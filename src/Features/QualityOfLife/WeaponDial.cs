@@ -544,11 +544,11 @@ internal sealed class WeaponDial : IDisposable
             s.Icon.color = focus || held ? Color.white : new Color(1, 1, 1, .8f);
             // Only items in the top grid row get a number label, which is their 1-based column as
             // a hotbar key. Other rows show none.
-            var slot = s.Item.m_gridPos.y == 0 ? (s.Item.m_gridPos.x + 1).ToString() : "";
+            var key = s.Item.m_gridPos.y == 0 ? (s.Item.m_gridPos.x + 1).ToString() : "";
             // A stack count is shown only for stackable items. Trim removes the padding when only
             // one of the two labels is present.
             var stack = s.Item.m_shared.m_maxStackSize > 1 ? "×" + s.Item.m_stack : "";
-            s.Metadata.text = (slot + "  " + stack).Trim();
+            s.Metadata.text = (key + "  " + stack).Trim();
             // This check uses Unity's object test, so a slot whose image was destroyed is skipped.
             if (s.Durability)
             {
