@@ -106,12 +106,10 @@ internal static class CraftFilter
         {
             return CraftCategory.Meads;
         }
-        CraftCategory sorted;
         CraftCategory? category = Restores(shared);
         if (category.HasValue)
         {
-            sorted = category.GetValueOrDefault();
-            return sorted;
+            return category.Value;
         }
 
         // A material that a fermenter or cooking station turns into food or a mead is grouped with
@@ -278,8 +276,7 @@ internal static class CraftFilter
         Categories.Clear();
         if (category.HasValue)
         {
-            CraftCategory selected = category.Value;
-            Categories.Add(selected);
+            Categories.Add(category.Value);
         }
 
         // Picking a single category always clears the armour-slot filter as well.
