@@ -95,10 +95,10 @@ internal static class SlotRecipeListPatch
             rows.Sort((a, b) =>
             {
                 // With craftable-first on, true sorts before false because b is compared to a.
-                int crafting = CraftFilter.CraftableFirst ? b.CanCraft.CompareTo(a.CanCraft) : 0;
-                if (crafting != 0)
+                int craftableOrder = CraftFilter.CraftableFirst ? b.CanCraft.CompareTo(a.CanCraft) : 0;
+                if (craftableOrder != 0)
                 {
-                    return crafting;
+                    return craftableOrder;
                 }
 
                 int result = System.StringComparer.CurrentCultureIgnoreCase.Compare(a.Name, b.Name);
