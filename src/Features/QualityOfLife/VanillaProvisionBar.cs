@@ -173,7 +173,7 @@ namespace Ironbound.Features.QualityOfLife
                 // The prefab's child names below are required; a missing child throws here.
                 GameObject cell = UnityEngine.Object.Instantiate(bar.m_elementPrefab, root);
                 cell.name = "Provision";
-                Cell item = new Cell
+                Cell view = new Cell
                 {
                     Go = cell,
                     Icon = cell.transform.Find("icon").GetComponent<Image>(),
@@ -185,20 +185,20 @@ namespace Ironbound.Features.QualityOfLife
                 cell.transform.Find("queued").gameObject.SetActive(false);
                 cell.transform.Find("selected").gameObject.SetActive(false);
                 // Keep the key label on one line at a reduced, stable size.
-                item.Binding.enableAutoSizing = false;
-                item.Binding.fontSize *= BindingScale;
-                item.Binding.textWrappingMode = TextWrappingModes.NoWrap;
-                item.Binding.overflowMode = TextOverflowModes.Overflow;
+                view.Binding.enableAutoSizing = false;
+                view.Binding.fontSize *= BindingScale;
+                view.Binding.textWrappingMode = TextWrappingModes.NoWrap;
+                view.Binding.overflowMode = TextOverflowModes.Overflow;
                 // Reads the cell's current Item at click time, so a hidden cell with a null Item
                 // does nothing.
                 cell.GetComponent<Button>().onClick.AddListener(() =>
                 {
-                    if (item.Item != null && Player.m_localPlayer)
-                        Player.m_localPlayer.UseItem(null, item.Item, false);
+                    if (view.Item != null && Player.m_localPlayer)
+                        Player.m_localPlayer.UseItem(null, view.Item, false);
                 });
                 // Cells start hidden; Tick shows only as many as there are filled slots.
                 cell.SetActive(false);
-                cells.Add(item);
+                cells.Add(view);
             }
         }
     }
