@@ -124,11 +124,11 @@ namespace Ironbound.Features.QualityOfLife
             Transform parent = root.parent;
             // Converts world units to the parent's local units; the floor keeps a zero scale from
             // dividing by zero.
-            float inv = Mathf.Max(0.0001f, parent.lossyScale.y);
+            float parentScale = Mathf.Max(0.0001f, parent.lossyScale.y);
             power.GetWorldCorners(Corners);
-            float powerHeight = (Corners[1].y - Corners[0].y) / inv;
+            float powerHeight = (Corners[1].y - Corners[0].y) / parentScale;
             Vector3 powerRight = (Corners[2] + Corners[3]) * 0.5f;
-            float maxScale = bar.lossyScale.y / inv;
+            float maxScale = bar.lossyScale.y / parentScale;
             // For example, a 64-unit power icon and a 70-unit cell give 0.91, held between 0.6 and
             // 1.0 of the hotbar scale.
             float scale = Mathf.Clamp(powerHeight / Mathf.Max(1f, first.rect.height), maxScale * BindingScale,
@@ -137,10 +137,10 @@ namespace Ironbound.Features.QualityOfLife
             first.GetWorldCorners(Corners);
             // Corners 0 and 1 are the cell's bottom-left and top-left, so this is the midpoint of
             // its left edge.
-            Vector3 firstCentre = (Corners[0] + Corners[1]) * 0.5f;
+            Vector3 firstLeftEdge = (Corners[0] + Corners[1]) * 0.5f;
             // The gap is scaled into world units so it stays 8 local units under any canvas scale.
             Vector3 wanted = powerRight + new Vector3(PowerGap * parent.lossyScale.x, 0, 0);
-            root.position += new Vector3(wanted.x - firstCentre.x, wanted.y - firstCentre.y, 0);
+            root.position += new Vector3(wanted.x - firstLeftEdge.x, wanted.y - firstLeftEdge.y, 0);
         }
 
         /// <summary>
