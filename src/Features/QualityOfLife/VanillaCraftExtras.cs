@@ -104,7 +104,7 @@ internal sealed class VanillaCraftExtras : IDisposable {
         if (ItemProperty.GetValue(pair) != null) requested = 1;
         // The input field takes at most two digits, so 99 is the largest amount it can show;
         // anything below 1 becomes 1.
-        var result = 1; requested = Mathf.Clamp(requested, 1, 99);
+        var result = 1; requested = Mathf.Clamp(requested, 1, CraftAmount.Max);
         // Binary search for the largest affordable count in [1, requested]: result always holds a
         // count already known to be affordable, and requested drops below any failing mid.
         // Example: requested 10, affordable 6 gives mid 6 (kept), mid 8 (fails, upper bound 7),

@@ -72,7 +72,7 @@ namespace Ironbound.Features.QualityOfLife
                 int visible = 0;
                 // Filled slots pack to the left: cell index counts only occupied slots, while the
                 // key label follows the slot index i.
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < CharacterSlots.Provisions; i++)
                 {
                     Vector2i slot = CharacterSlots.ProvisionSlot(i);
                     ItemDrop.ItemData item = inventory.GetItemAt(slot.x, slot.y);
@@ -168,7 +168,7 @@ namespace Ironbound.Features.QualityOfLife
             root.pivot = reference.pivot;
             root.sizeDelta = reference.sizeDelta;
             cells.Clear();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CharacterSlots.Provisions; i++)
             {
                 // The prefab's child names below are required; a missing child throws here.
                 GameObject cell = UnityEngine.Object.Instantiate(bar.m_elementPrefab, root);
