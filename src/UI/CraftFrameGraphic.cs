@@ -56,18 +56,18 @@ internal sealed class CraftFrameGraphic : MaskableGraphic, ICanvasRaycastFilter
             // Each row takes the outline width at its midpoint, so the last row is clipped to the
             // height.
             var to = Mathf.Min(from + step, height); var y = (from + to) / 2f;
-            if (!CraftFrameShape.Bounds(width, height, wingWidth, wingTop, wingHeight, wing, y, 0, out var innerLeft, out var innerRight))
+            if (!CraftFrameShape.Bounds(width, height, wingWidth, wingTop, wingHeight, wing, y, 0, out var outerLeft, out var outerRight))
                 continue;
             // When the inset outline has no span at this row, as near the top and bottom edges,
             // the whole row is filled even for a border.
-            if (!border || !CraftFrameShape.Bounds(width, height, wingWidth, wingTop, wingHeight, wing, y, Stroke, out var mostLeft, out var mostRight))
-                Band(mesh, left + innerLeft, left + innerRight, rect.yMax - from, rect.yMax - to);
+            if (!border || !CraftFrameShape.Bounds(width, height, wingWidth, wingTop, wingHeight, wing, y, Stroke, out var innerLeft, out var innerRight))
+                Band(mesh, left + outerLeft, left + outerRight, rect.yMax - from, rect.yMax - to);
             else
             {
                 // The border is the gap between the outer edge and the edge inset by the stroke,
                 // drawn on each side.
-                Band(mesh, left + innerLeft, left + mostLeft, rect.yMax - from, rect.yMax - to);
-                Band(mesh, left + mostRight, left + innerRight, rect.yMax - from, rect.yMax - to);
+                Band(mesh, left + outerLeft, left + innerLeft, rect.yMax - from, rect.yMax - to);
+                Band(mesh, left + innerRight, left + outerRight, rect.yMax - from, rect.yMax - to);
             }
         }
     }
@@ -139,9 +139,9 @@ internal static class CraftFrameShape
         // Distance to the nearer end, so both top and bottom corners round the same way.
         var from = Math.Min(y, height - y);
         if (from >= radius || radius <= 0) return 0;
-        var too = radius - Math.Max(0f, from);
-        // Circle offset: with radius 12 and the row 2 from the edge, too is 10 and the inset is 12
+        var depth = radius - Math.Max(0f, from);
+        // Circle offset: with radius 12 and the row 2 from the edge, depth is 10 and the inset is 12
         // minus the square root of 44, about 5.37.
-        return radius - (float)Math.Sqrt(Math.Max(0f, radius * radius - too * too));
+        return radius - (float)Math.Sqrt(Math.Max(0f, radius * radius - depth * depth));
     }
 }

@@ -108,8 +108,8 @@ internal sealed class Theme : IDisposable
             float local = Mathf.Repeat(a / (Mathf.PI * 2f) * dashes, 1f);
             // Each of the 16 dashes covers 65% of its arc; the ×24 gives about a one-pixel fade at
             // each dash end.
-            float gap = Mathf.Clamp01(Mathf.Min(local, 0.65f - local) * 24f);
-            return Palette.WithAlpha(Color.white, band * gap);
+            float dash = Mathf.Clamp01(Mathf.Min(local, 0.65f - local) * 24f);
+            return Palette.WithAlpha(Color.white, band * dash);
         }));
 
         HudPortraitRing = Plain(Make(256, 256, (x, y) =>
@@ -470,10 +470,10 @@ internal sealed class Theme : IDisposable
         {
             // Vertical gradient from 0.8 at the bottom to full at the top, plus slight noise and a
             // brighter top two rows.
-            float stick = Mathf.Lerp(0.8f, 1, Mathf.Pow(y / (32 - 1f), 1.3f));
-            stick += (Mathf.PerlinNoise(x * 0.35f, y * 0.35f) - 0.5f) * 0.08f;
-            if (y >= 32 - 2) stick = Mathf.Min(1, stick + 0.06f);
-            return new Color(stick, stick, stick, 1);
+            float brightness = Mathf.Lerp(0.8f, 1, Mathf.Pow(y / (32 - 1f), 1.3f));
+            brightness += (Mathf.PerlinNoise(x * 0.35f, y * 0.35f) - 0.5f) * 0.08f;
+            if (y >= 32 - 2) brightness = Mathf.Min(1, brightness + 0.06f);
+            return new Color(brightness, brightness, brightness, 1);
         }));
         Tick = Plain(Make(12, 8, (x, y) =>
         {
@@ -595,14 +595,14 @@ internal sealed class Theme : IDisposable
         return Make(width, height, (x, y) =>
         {
             float px = x + .5f, py = y + .5f;
-            float left = height - py, right = width - px;
-            float edge = Mathf.Min(Mathf.Min(px, right), Mathf.Min(py, left));
+            float top = height - py, right = width - px;
+            float edge = Mathf.Min(Mathf.Min(px, right), Mathf.Min(py, top));
             float dist = edge;
             // Chip offsets only matter near the rim, so interior pixels skip the four noise
             // lookups; the 3px margin covers the rough term and antialiasing.
             if (chipped && edge <= maxBite + 3)
                 dist = Mathf.Min(Mathf.Min(px - Chip(py, seed, maxBite), right - Chip(py, seed + 1, maxBite)),
-                    Mathf.Min(py - Chip(px, seed + 2, maxBite), left - Chip(px, seed + 3, maxBite)));
+                    Mathf.Min(py - Chip(px, seed + 2, maxBite), top - Chip(px, seed + 3, maxBite)));
             // Pixels half a pixel outside the chipped edge are fully transparent; the next line
             // ramps alpha over the one pixel straddling it.
             if (dist <= -.5f) return Color.clear;

@@ -72,7 +72,7 @@ namespace Ironbound.Features.QualityOfLife
                 int visible = 0;
                 // Filled slots pack to the left: cell index counts only occupied slots, while the
                 // key label follows the slot index i.
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < CharacterSlots.Provisions; i++)
                 {
                     Vector2i slot = CharacterSlots.ProvisionSlot(i);
                     ItemDrop.ItemData item = inventory.GetItemAt(slot.x, slot.y);
@@ -124,11 +124,11 @@ namespace Ironbound.Features.QualityOfLife
             Transform parent = root.parent;
             // Converts world units to the parent's local units; the floor keeps a zero scale from
             // dividing by zero.
-            float inv = Mathf.Max(0.0001f, parent.lossyScale.y);
+            float parentScale = Mathf.Max(0.0001f, parent.lossyScale.y);
             power.GetWorldCorners(Corners);
-            float powerHeight = (Corners[1].y - Corners[0].y) / inv;
+            float powerHeight = (Corners[1].y - Corners[0].y) / parentScale;
             Vector3 powerRight = (Corners[2] + Corners[3]) * 0.5f;
-            float maxScale = bar.lossyScale.y / inv;
+            float maxScale = bar.lossyScale.y / parentScale;
             // For example, a 64-unit power icon and a 70-unit cell give 0.91, held between 0.6 and
             // 1.0 of the hotbar scale.
             float scale = Mathf.Clamp(powerHeight / Mathf.Max(1f, first.rect.height), maxScale * BindingScale,
@@ -137,10 +137,10 @@ namespace Ironbound.Features.QualityOfLife
             first.GetWorldCorners(Corners);
             // Corners 0 and 1 are the cell's bottom-left and top-left, so this is the midpoint of
             // its left edge.
-            Vector3 firstCentre = (Corners[0] + Corners[1]) * 0.5f;
+            Vector3 firstLeftEdge = (Corners[0] + Corners[1]) * 0.5f;
             // The gap is scaled into world units so it stays 8 local units under any canvas scale.
             Vector3 wanted = powerRight + new Vector3(PowerGap * parent.lossyScale.x, 0, 0);
-            root.position += new Vector3(wanted.x - firstCentre.x, wanted.y - firstCentre.y, 0);
+            root.position += new Vector3(wanted.x - firstLeftEdge.x, wanted.y - firstLeftEdge.y, 0);
         }
 
         /// <summary>
@@ -168,12 +168,12 @@ namespace Ironbound.Features.QualityOfLife
             root.pivot = reference.pivot;
             root.sizeDelta = reference.sizeDelta;
             cells.Clear();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CharacterSlots.Provisions; i++)
             {
                 // The prefab's child names below are required; a missing child throws here.
                 GameObject cell = UnityEngine.Object.Instantiate(bar.m_elementPrefab, root);
                 cell.name = "Provision";
-                Cell item = new Cell
+                Cell view = new Cell
                 {
                     Go = cell,
                     Icon = cell.transform.Find("icon").GetComponent<Image>(),
@@ -185,20 +185,20 @@ namespace Ironbound.Features.QualityOfLife
                 cell.transform.Find("queued").gameObject.SetActive(false);
                 cell.transform.Find("selected").gameObject.SetActive(false);
                 // Keep the key label on one line at a reduced, stable size.
-                item.Binding.enableAutoSizing = false;
-                item.Binding.fontSize *= BindingScale;
-                item.Binding.textWrappingMode = TextWrappingModes.NoWrap;
-                item.Binding.overflowMode = TextOverflowModes.Overflow;
+                view.Binding.enableAutoSizing = false;
+                view.Binding.fontSize *= BindingScale;
+                view.Binding.textWrappingMode = TextWrappingModes.NoWrap;
+                view.Binding.overflowMode = TextOverflowModes.Overflow;
                 // Reads the cell's current Item at click time, so a hidden cell with a null Item
                 // does nothing.
                 cell.GetComponent<Button>().onClick.AddListener(() =>
                 {
-                    if (item.Item != null && Player.m_localPlayer)
-                        Player.m_localPlayer.UseItem(null, item.Item, false);
+                    if (view.Item != null && Player.m_localPlayer)
+                        Player.m_localPlayer.UseItem(null, view.Item, false);
                 });
                 // Cells start hidden; Tick shows only as many as there are filled slots.
                 cell.SetActive(false);
-                cells.Add(item);
+                cells.Add(view);
             }
         }
     }
