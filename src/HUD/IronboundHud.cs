@@ -124,9 +124,9 @@ namespace Ironbound.HUD
                 new Vector3(powerRoot.rect.xMax + 24f, powerRoot.rect.yMax, 0f));
             if (parent is RectTransform parentRect
                 && parentRect.InverseTransformPoint(foodRoot.position).x
-                    + 166f * settings.HudScale.Value > parentRect.rect.xMax - 12f)
+                    + FoodWidth * settings.HudScale.Value > parentRect.rect.xMax - 12f)
                 foodRoot.position = powerRoot.TransformPoint(
-                    new Vector3(powerRoot.rect.xMin - 24f - 166f, powerRoot.rect.yMax, 0f));
+                    new Vector3(powerRoot.rect.xMin - 24f - FoodWidth, powerRoot.rect.yMax, 0f));
             Utils.ClampUIToScreen(foodRoot);
             // Bars are indexed by build order: 0 health, 1 stamina, 2 eitr, 3 adrenaline.
             bars[0].Set(current.Health, current.MaxHealth);
@@ -257,12 +257,12 @@ namespace Ironbound.HUD
                 ? new PowerEmblem(theme, icons, powerRoot, new Rect(0, 0, 310, 96)) : null;
             foodRoot = Ugui.Node(parent, "Ironbound Active Food");
             foodRoot.anchorMin = foodRoot.anchorMax = foodRoot.pivot = new Vector2(0f, 1f);
-            foodRoot.sizeDelta = new Vector2(166, 92);
+            foodRoot.sizeDelta = new Vector2(FoodWidth, 92);
             OutlineVitalsText(Ugui.At(Ugui.Text(foodRoot, "Food label", "FOOD", theme.Strong, 11,
-                Palette.Bone, TextAlignmentOptions.MidlineLeft, 3f), 0, 0, 166, 18));
+                Palette.Bone, TextAlignmentOptions.MidlineLeft, 3f), 0, 0, FoodWidth, 18));
             slots = new FoodSlot[3];
             for (int i = 0; i < slots.Length; i++)
-                slots[i] = new FoodSlot(theme, foodRoot, new Rect(i * 60f, 24, 46, 64));
+                slots[i] = new FoodSlot(theme, foodRoot, new Rect(i * FoodStep, 24, 46, 64));
             weaponName = Ugui.At(Ugui.Text(rootRect, "Equipped weapon", "", theme.Heading, 16.5f,
                 Palette.Bone, TextAlignmentOptions.Center), 0, -2, VitalsWidth, 28);
             weaponName.overflowMode = TextOverflowModes.Overflow;
