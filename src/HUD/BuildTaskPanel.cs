@@ -135,12 +135,12 @@ namespace Ironbound.HUD
             // The preferred width of the header row is the wider of title and tool plus the
             // paddings and the 26-pixel snapping slot. With the icon shown, a 150-wide title and
             // the snap icon give 64+150+12+26 = 252.
-            float top = left + Mathf.Max(Measure(title), Measure(context)) + Pad + rightIcon;
+            float preferredWidth = left + Mathf.Max(Measure(title), Measure(context)) + Pad + rightIcon;
             bool hasDescription = !string.IsNullOrWhiteSpace(description.text);
             description.gameObject.SetActive(hasDescription);
             // The description's own width counts for at most 280, so long text wraps instead of
             // pushing the panel to MaxWidth.
-            if (hasDescription) top = Mathf.Max(top, left + Mathf.Min(280f, Measure(description)) + Pad);
+            if (hasDescription) preferredWidth = Mathf.Max(preferredWidth, left + Mathf.Min(280f, Measure(description)) + Pad);
             float rowWidth = 0f, widestRow = 0f;
             foreach (var requirement in requirements)
             {
@@ -157,7 +157,7 @@ namespace Ironbound.HUD
             }
             // For example, three 100-wide chips give 100+6+100+6+100 = 312 plus 24 of padding, or
             // 336. That falls within the 200 to 448 clamp.
-            float width = Mathf.Clamp(Mathf.Max(top, widestRow + Pad * 2f), MinWidth, MaxWidth);
+            float width = Mathf.Clamp(Mathf.Max(preferredWidth, widestRow + Pad * 2f), MinWidth, MaxWidth);
             Ugui.At(context, left, 8f, width - left - Pad - rightIcon, 13f);
             Ugui.At(title, left, 21f, width - left - Pad - rightIcon, 25f);
             Ugui.At(snapping, width - Pad - 18f, Pad * 2f, 18f, 18f);
@@ -242,8 +242,8 @@ namespace Ironbound.HUD
                 var row = Ugui.Node(root, "Requirement");
                 Ugui.Stretch(Ugui.Image(row, "Fill", theme.PackPill, Palette.Hex(0x111716, 0.30f)));
                 Ugui.Stretch(Ugui.Image(row, "Edge", theme.PackPillEdge, Palette.Hex(0x626b64, 0.35f)));
-                var reward = Ugui.At(Ugui.Image(row, "Icon", null, Color.white), 6f, 7f, 24f, 24f);
-                Ugui.ItemIcon(reward);
+                var requirementIcon = Ugui.At(Ugui.Image(row, "Icon", null, Color.white), 6f, 7f, 24f, 24f);
+                Ugui.ItemIcon(requirementIcon);
                 var name = Ugui.At(Ugui.Text(row, "Name", "", theme.Body, 10.5f, Palette.Bone,
                     TextAlignmentOptions.Left), 36f, 3f, 92f, 15f);
                 name.enableAutoSizing = true; name.fontSizeMin = 8f; name.fontSizeMax = 10.5f;
@@ -256,7 +256,7 @@ namespace Ironbound.HUD
                     SourceIcon = source.transform.Find("res_icon")?.GetComponent<Image>(),
                     SourceName = source.transform.Find("res_name")?.GetComponent<TMP_Text>(),
                     SourceAmount = source.transform.Find("res_amount")?.GetComponent<TMP_Text>(),
-                    Root = row, Icon = reward, Name = name, Amount = amount
+                    Root = row, Icon = requirementIcon, Name = name, Amount = amount
                 });
             }
             HideNativeBackdrops(owner);
@@ -307,13 +307,13 @@ namespace Ironbound.HUD
         {
             var canvas = (RectTransform)root.parent;
             var menu = BuildMenu.GetValue(hud) as Component;
-            bool playMenuActive = menu && menu.gameObject.activeInHierarchy;
+            bool buildMenuOpen = menu && menu.gameObject.activeInHierarchy;
             float baseScale = Mathf.Min(settings.HudScale.Value * .85f, (canvas.rect.width - Pad * 2f) / width);
             float menuBaseScale = Mathf.Min(settings.HudScale.Value * .85f, (canvas.rect.width - Pad * 2f) / MaxWidth);
             // While the build menu is open, the panel is scaled as if it were MaxWidth wide and
             // shrunk to fit a 200-high slot. For example, a 250-high panel is scaled by a further
             // 0.8.
-            if (playMenuActive) baseScale = menuBaseScale * Mathf.Min(1f, MenuTaskHeight / height);
+            if (buildMenuOpen) baseScale = menuBaseScale * Mathf.Min(1f, MenuTaskHeight / height);
             root.localScale = Vector3.one * baseScale;
             float y = canvas.rect.yMin + 150f;
             // The panel sits above the vitals and the action bar, at least 150 above the canvas
@@ -322,18 +322,18 @@ namespace Ironbound.HUD
             float centerX = 0f;
             // When a tall panel would reach within 80 of the canvas middle, it moves left of
             // centre by half its width plus 96. The clamp below then keeps it on screen.
-            if (!playMenuActive && y + height * baseScale > canvas.rect.center.y - 80f)
+            if (!buildMenuOpen && y + height * baseScale > canvas.rect.center.y - 80f)
                 centerX = -width * baseScale / 2f - 96f;
             centerX = Mathf.Clamp(centerX,
                 canvas.rect.xMin + width * baseScale / 2f + Pad - canvas.rect.center.x,
                 canvas.rect.xMax - width * baseScale / 2f - Pad - canvas.rect.center.x);
             // With the menu open, the fixed 200-high slot is used for the top limit so the
             // position does not shift as the content changes.
-            y = Mathf.Min(y, canvas.rect.yMax - (playMenuActive ? MenuTaskHeight * menuBaseScale : height * baseScale) - Pad);
+            y = Mathf.Min(y, canvas.rect.yMax - (buildMenuOpen ? MenuTaskHeight * menuBaseScale : height * baseScale) - Pad);
             root.anchoredPosition = new Vector2(centerX, y - canvas.rect.yMin);
             // This exposes the world-space top of the reserved slot so the build menu layout can
             // stay above it. It is null whenever the menu is closed or the panel is hidden.
-            MenuClearanceTop = playMenuActive
+            MenuClearanceTop = buildMenuOpen
                 ? (Vector3?)canvas.TransformPoint(new Vector3(0f, y + MenuTaskHeight * menuBaseScale, 0f))
                 : null;
         }
