@@ -406,11 +406,11 @@ namespace Ironbound.HUD
                     copy.sharedMaterial = equipment.m_overrideHairMaterial;
                 var block = new MaterialPropertyBlock();
                 copy.GetPropertyBlock(block);
-                var hair = player.GetHairColor();
+                var hairColor = player.GetHairColor();
                 // Hair colour goes onto each renderer's _SkinColor without alpha. It is applied
                 // after the optional override material so that it tints whichever material ends up
                 // in use.
-                block.SetColor(Shader.PropertyToID("_SkinColor"), new Color(hair.x, hair.y, hair.z));
+                block.SetColor(Shader.PropertyToID("_SkinColor"), new Color(hairColor.x, hairColor.y, hairColor.z));
                 copy.SetPropertyBlock(block);
             }
         }
