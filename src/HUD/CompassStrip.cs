@@ -127,7 +127,7 @@ internal sealed class CompassStrip : System.IDisposable
         string direction = Points[Mathf.RoundToInt(heading / 45f) % 8];
         // The footer is rebuilt only when the bearing, point or context text changes, because
         // setting TextMeshPro text forces a relayout.
-        bool bearing = degrees != shownBearing || direction != shownDirection;
+        bool changed = degrees != shownBearing || direction != shownDirection;
         shownBearing = degrees;
         shownDirection = direction;
 
@@ -144,11 +144,11 @@ internal sealed class CompassStrip : System.IDisposable
             if (context != shownContext)
             {
                 shownContext = context;
-                bearing = true;
+                changed = true;
             }
         }
 
-        if (!bearing) return;
+        if (!changed) return;
         footer.text = $"<color=#{ColorUtility.ToHtmlStringRGB(Palette.Gold)}><size=138%><b>{degrees}° {direction}</b></size></color>{shownContext}";
         footerOutline.Sync();
     }
