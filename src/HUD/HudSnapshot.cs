@@ -51,7 +51,7 @@ internal struct HudSnapshot
 			});
 		}
 		// The combat indicator contributes its own status when it has one.
-		if (CombatIndicator.Status is HudStatus chem) statuses.Add(chem);
+		if (CombatIndicator.Status is HudStatus combat) statuses.Add(combat);
 		buffer.Clear();
 		foreach (Player.Food food in player.GetFoods())
 		{
