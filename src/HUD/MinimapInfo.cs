@@ -241,7 +241,7 @@ internal sealed class MinimapInfo : IDisposable
     private void Refresh()
     {
         EnvMan env = EnvMan.instance;
-        double hours = ZNet.instance.GetTimeSeconds();
+        double seconds = ZNet.instance.GetTimeSeconds();
 
         Set(day, ref shownDay, "Day " + env.GetDay());
 
@@ -265,10 +265,10 @@ internal sealed class MinimapInfo : IDisposable
 
         // Clamped to at least one so a zero duration can never divide by zero.
         long period = Math.Max(1L, env.m_environmentDuration);
-        long index = (long)hours / period;
+        long index = (long)seconds / period;
         // Seconds left in the current period, rounded up. With a period of 666 and a time of
         // 1000.4, index is 1 and 331.6 rounds up to 332.
-        int remaining = Mathf.CeilToInt((float)(period - (hours % period)));
+        int remaining = Mathf.CeilToInt((float)(period - (seconds % period)));
         string ahead = Predict(env, index + 1);
         Set(next, ref shownNext, ahead.Length == 0 ? "Next —" : "Next: " + ahead + " · " + Span(remaining));
     }
@@ -281,7 +281,7 @@ internal sealed class MinimapInfo : IDisposable
         {
             // While an override names a sky, the normal roll does not apply, so no forecast is
             // shown.
-            if (Override != null && Override.Invoke(env, null) is string spent && spent.Length > 0)
+            if (Override != null && Override.Invoke(env, null) is string overrideName && overrideName.Length > 0)
             {
                 return "";
             }
