@@ -334,8 +334,8 @@ internal sealed class KeyHintsPanel : System.IDisposable
         Ugui.Clear(root);
         // Docked layout: lines are left-aligned inside the flowed boxes; floating layout uses the
         // corner's alignment.
-        var left = dockWidth > 0;
-        layout.childAlignment = left ? TextAnchor.UpperCenter : placedAlignment;
+        var docked = dockWidth > 0;
+        layout.childAlignment = docked ? TextAnchor.UpperCenter : placedAlignment;
         var lines = new List<RectTransform>();
 
         foreach (var row in rows)
@@ -347,7 +347,7 @@ internal sealed class KeyHintsPanel : System.IDisposable
             // group.
             var layout = line.gameObject.AddComponent<HorizontalLayoutGroup>();
             layout.spacing = 6;
-            layout.childAlignment = left ? TextAnchor.MiddleLeft : rowAlignment;
+            layout.childAlignment = docked ? TextAnchor.MiddleLeft : rowAlignment;
             layout.childControlWidth = layout.childControlHeight = true;
             layout.childForceExpandWidth = false;
             layout.childForceExpandHeight = compact;
@@ -364,7 +364,7 @@ internal sealed class KeyHintsPanel : System.IDisposable
         }
 
         // Once docked, pack the lines into the measured width instead of stacking them.
-        if (left) Flow(lines);
+        if (docked) Flow(lines);
         LayoutRebuilder.ForceRebuildLayoutImmediate(root);
     }
 
