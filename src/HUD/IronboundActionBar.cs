@@ -96,12 +96,12 @@ internal sealed class IronboundActionBar : IDisposable
 		float target = Mathf.Clamp(settings.ActionBarBottom.Value, 0f, availableY);
 		// Only the room beyond the bar's scaled bottom padding and its configured height counts,
 		// and the lift never pushes the top past the screen.
-		float retreat = Mathf.Clamp(requestedReserve - PaddingY * scale - target, 0f, availableY - target);
-		guideLift = Mathf.SmoothDamp(guideLift, retreat, ref guideVelocity, 0.16f, float.PositiveInfinity, Time.unscaledDeltaTime);
+		float targetLift = Mathf.Clamp(requestedReserve - PaddingY * scale - target, 0f, availableY - target);
+		guideLift = Mathf.SmoothDamp(guideLift, targetLift, ref guideVelocity, 0.16f, float.PositiveInfinity, Time.unscaledDeltaTime);
 		// SmoothDamp approaches the target without reaching it, so snap once within 0.05 to stop
 		// endless tiny moves.
-		if (Mathf.Abs(guideLift - retreat) < 0.05f && Mathf.Abs(guideVelocity) < 0.05f)
-		{ guideLift = retreat; guideVelocity = 0f; }
+		if (Mathf.Abs(guideLift - targetLift) < 0.05f && Mathf.Abs(guideVelocity) < 0.05f)
+		{ guideLift = targetLift; guideVelocity = 0f; }
 		root.anchoredPosition = new Vector2(Mathf.Clamp(settings.ActionBarX.Value, -halfX, halfX),
 			Mathf.Clamp(target + guideLift, 0f, availableY));
 		bool gamepad = ZInput.IsGamepadActive(); Inventory inventory = player.GetInventory();
