@@ -110,13 +110,13 @@ internal sealed class CharacterHud : IDisposable
         weight.text = Mathf.CeilToInt(carried) + " <size=85%>/ " + Mathf.CeilToInt(max) + "</size>";
         weight.color = overloaded ? Palette.Alert : Palette.Bone;
         weightIcon.color = overloaded ? Palette.Alert : Palette.Gold;
-        var profileName = preview ? "Ragnhild" : player ? player.GetPlayerName() : "";
+        var playerName = preview ? "Ragnhild" : player ? player.GetPlayerName() : "";
         // A blank or "..." character name falls back to the profile name from Game.instance.
         // Preview keeps its sample name.
-        if (!preview && (string.IsNullOrWhiteSpace(profileName) || profileName == "..."))
-            if (Game.instance) profileName = Game.instance.GetPlayerProfile().GetName();
+        if (!preview && (string.IsNullOrWhiteSpace(playerName) || playerName == "..."))
+            if (Game.instance) playerName = Game.instance.GetPlayerProfile().GetName();
         // The name label has rich text off, so markup inside a player name shows literally.
-        name.text = profileName.ToUpperInvariant();
+        name.text = playerName.ToUpperInvariant();
         var players = 0;
         if (!preview && settings.Party.Value && player && ZNet.instance)
             foreach (var info in ZNet.instance.GetPlayerList())
