@@ -74,8 +74,7 @@ internal sealed class CompassStrip : System.IDisposable
         }
 
         // Without a game camera or a local player there is nothing to read, so the strip waits hidden.
-        bool engaged = GameCamera.instance;
-        if (!engaged || !Player.m_localPlayer)
+        if (!GameCamera.instance || !Player.m_localPlayer)
         {
             if (root) root.gameObject.SetActive(false);
             return;

@@ -126,8 +126,7 @@ internal sealed class MinimapInfo : IDisposable
         Transform root = map.m_smallRoot.transform;
 
         top = Strip(root, "Ironbound Day Clock");
-        Image diamond = Ugui.Image(top, "Sun", theme.Diamond, Palette.Gold);
-        sun = Ugui.At(diamond, 10f, 8f, 8f, 8f);
+        sun = Ugui.At(Ugui.Image(top, "Sun", theme.Diamond, Palette.Gold), 10f, 8f, 8f, 8f);
         day = Ugui.At(Ugui.Text(top, "Day", "", theme.Strong, 15f, Palette.Gold, TextAlignmentOptions.MidlineLeft), StripHeight, 0f, 140f, StripHeight);
         clock = Ugui.Text(top, "Clock", "", theme.Numbers, 14f, Palette.Bone, TextAlignmentOptions.MidlineRight);
         Right(clock, 10f);

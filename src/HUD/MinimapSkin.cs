@@ -168,8 +168,7 @@ namespace Ironbound.HUD
                 TextAlignmentOptions.Center);
             outlines.Add(new TextOutline(biome));
 
-            Image cap = Ugui.Image(front, "Map Key", theme.HudKeySurface, Palette.HudGlass);
-            keyCap = cap.rectTransform;
+            keyCap = Ugui.Image(front, "Map Key", theme.HudKeySurface, Palette.HudGlass).rectTransform;
             keyCap.anchorMin = keyCap.anchorMax = keyCap.pivot = new Vector2(0.5f, 0.5f);
             keyCap.sizeDelta = new Vector2(KeyWidth, KeyHeight);
             key = Ugui.Stretch(Ugui.Text(keyCap, "Label", "M", theme.Strong, 12f, Palette.Bone,

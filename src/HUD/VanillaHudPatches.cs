@@ -220,8 +220,7 @@ namespace Ironbound.HUD
             // Scales are capped so a notice stays within the parent width less a 24 unit margin;
             // with a 500 unit wide parent the 580 unit pickup strip gets min(hudScale, 476/580 ≈
             // 0.82).
-            float center = Mathf.Min(hudScale, Mathf.Max(1f, parent.rect.width - 24f) / 580f);
-            pickupRoot.localScale = Vector3.one * center;
+            pickupRoot.localScale = Vector3.one * Mathf.Min(hudScale, Mathf.Max(1f, parent.rect.width - 24f) / 580f);
             unlockRoot.localScale = Vector3.one * Mathf.Min(hudScale, Mathf.Max(1f, parent.rect.width - 24f) / 300f);
             Place();
             float now = Time.unscaledTime;
