@@ -76,7 +76,7 @@ internal sealed class NotificationFeed : IDisposable
 			if (now - entries[i].Born >= Life) { entries[i].Destroy(); entries.RemoveAt(i); }
 		// Each card takes a 46 px height plus the 6 px gap, 52 px per row, and the last gap is
 		// dropped: three cards give 3 * 52 - 6 = 150 px. With no cards the height is held at 0.
-		float height = Mathf.Max(0f, entries.Count * 52f - 6f);
+		float height = Mathf.Max(0f, entries.Count * 52f - Spacing);
 		root.sizeDelta = new(Width, height);
 		settings.Notifications.Apply(root);
 		settings.SkillToast.Apply(skillRoot);
