@@ -74,8 +74,7 @@ internal sealed class CompassStrip : System.IDisposable
         }
 
         // Without a game camera or a local player there is nothing to read, so the strip waits hidden.
-        bool engaged = GameCamera.instance;
-        if (!engaged || !Player.m_localPlayer)
+        if (!GameCamera.instance || !Player.m_localPlayer)
         {
             if (root) root.gameObject.SetActive(false);
             return;
@@ -127,7 +126,7 @@ internal sealed class CompassStrip : System.IDisposable
         string direction = Points[Mathf.RoundToInt(heading / 45f) % 8];
         // The footer is rebuilt only when the bearing, point or context text changes, because
         // setting TextMeshPro text forces a relayout.
-        bool bearing = degrees != shownBearing || direction != shownDirection;
+        bool changed = degrees != shownBearing || direction != shownDirection;
         shownBearing = degrees;
         shownDirection = direction;
 
@@ -144,11 +143,11 @@ internal sealed class CompassStrip : System.IDisposable
             if (context != shownContext)
             {
                 shownContext = context;
-                bearing = true;
+                changed = true;
             }
         }
 
-        if (!bearing) return;
+        if (!changed) return;
         footer.text = $"<color=#{ColorUtility.ToHtmlStringRGB(Palette.Gold)}><size=138%><b>{degrees}° {direction}</b></size></color>{shownContext}";
         footerOutline.Sync();
     }
