@@ -44,12 +44,12 @@ namespace Ironbound.UI.Windows
         {
             // The panels are rebuilt with the GUI, so their home positions are
             // re-read whenever the instance changes.
-            var inactive = InventoryGui.instance;
+            var current = InventoryGui.instance;
             // Home positions are captured from a fresh GUI before any scaling, so they hold the
             // unscaled layout that Dispose and Place rely on.
-            if (inactive != gui)
+            if (current != gui)
             {
-                gui = inactive;
+                gui = current;
                 player = gui ? gui.m_player : null;
                 container = gui ? gui.m_container : null;
                 if (player) playerHome = player.anchoredPosition;
