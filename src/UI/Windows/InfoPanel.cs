@@ -159,11 +159,11 @@ namespace Ironbound.UI.Windows
                 var fill = Ugui.Stretch(Ugui.Image(button.transform, "Edge", theme.PackPillEdge, Palette.Hex(0x303631u), false));
                 // Centers the icon plus a 24-high label block vertically, keeping at least 4 above
                 // it.
-                var tvgap = Mathf.Max(4f, (barHeight - icon - 24f) / 2f);
-                var label = Ugui.At(Ugui.Text(button.transform, "Label", Label(source), theme.Strong, Pad, Palette.Bone, TextAlignmentOptions.Midline), 4f, tvgap + icon + 6f, slot - 8f, 18f);
+                var topGap = Mathf.Max(4f, (barHeight - icon - 24f) / 2f);
+                var label = Ugui.At(Ugui.Text(button.transform, "Label", Label(source), theme.Strong, Pad, Palette.Bone, TextAlignmentOptions.Midline), 4f, topGap + icon + 6f, slot - 8f, 18f);
                 label.enableAutoSizing = true; label.fontSizeMin = 9f; label.fontSizeMax = Pad;
                 var square = icons.Get(Glyph(source)) ?? theme.Diamond;
-                var image = Ugui.At(Ugui.Image(button.transform, "Icon", square, Palette.Bone, false), (slot - icon) / 2f, tvgap, icon, icon);
+                var image = Ugui.At(Ugui.Image(button.transform, "Icon", square, Palette.Bone, false), (slot - icon) / 2f, topGap, icon, icon);
                 image.preserveAspect = true;
                 var tip = source.GetComponent<UITooltip>();
                 // The vanilla tooltip is copied so hovering the replacement button shows the same
