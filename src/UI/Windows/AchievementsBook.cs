@@ -126,7 +126,7 @@ namespace Ironbound.UI.Windows
                 return;
             }
 
-            var found = new List<(int list, int order, Achievement achievement)>();
+            var found = new List<(int group, int order, Achievement achievement)>();
             foreach (var list in Achievements.m_instance.m_achievementLists)
             {
                 foreach (var candidate in list.m_achievements)
@@ -148,7 +148,7 @@ namespace Ironbound.UI.Windows
                 }
             }
 
-            all.AddRange(found.OrderBy(f => f.list).ThenBy(f => f.order).Select(f => f.achievement));
+            all.AddRange(found.OrderBy(f => f.group).ThenBy(f => f.order).Select(f => f.achievement));
         }
 
         private static bool Hidden(Achievement achievement) => achievement.m_isSecret && !achievement.m_unlocked;
