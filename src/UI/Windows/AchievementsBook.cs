@@ -299,7 +299,7 @@ namespace Ironbound.UI.Windows
                 rows.Add((requirement.m_stat, value, requirement.m_amount));
             }
 
-            foreach (var dict in new[]
+            foreach (var pair in new[]
             {
                 (achievement.m_foodEatenTriggers, stats.m_foodEatenStats),
                 (achievement.m_itemCraftTriggers, stats.m_itemCraftStats),
@@ -311,7 +311,7 @@ namespace Ironbound.UI.Windows
                 (achievement.m_piecePlacedTriggers, stats.m_piecesPlacedStats),
             })
             {
-                var (triggers, source) = dict;
+                var (triggers, source) = pair;
                 // A trigger list or stat table that is null is skipped as a pair, so the other
                 // kinds still list.
                 if (triggers == null || source == null)
