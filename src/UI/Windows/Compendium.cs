@@ -159,9 +159,9 @@ internal sealed class Compendium : BookWindow
       {
         int entry = e;
         bool chosen = e == openEntry;
-        Color name = chosen ? Palette.Gold : Palette.Bone;
+        Color entryColour = chosen ? Palette.Gold : Palette.Bone;
         Choice(listContent, new Rect(Lead, y, Width - Lead, Step - 16f), chosen);
-        TextMeshProUGUI topic = Ugui.Text(listContent, "Entry", chapters[c].Entries[e].Topic, theme.Strong, 14f, name);
+        TextMeshProUGUI topic = Ugui.Text(listContent, "Entry", chapters[c].Entries[e].Topic, theme.Strong, 14f, entryColour);
         Ugui.At(topic, Lead + 10f, y, Width - Lead - 16f, Step - 16f);
         if (!chosen)
           Ugui.OnHover(Ugui.HitArea(listContent, "Pick", () => { openEntry = entry; ShowChapters(); ShowEntry(); })
