@@ -102,11 +102,11 @@ internal sealed class SkillsBook : BookWindow
 
     private RectTransform Bar(float y, out RectTransform under)
     {
-        Ugui.At(Ugui.Image(window, "Groove", theme.HudBar, Palette.Hex(0x303631)), 470f, y, 470f, 6f);
+        Ugui.At(Ugui.Image(window, "Groove", theme.HudBar, Palette.Hex(0x303631)), TextX, y, TextWidth, 6f);
         under = Ugui.At(Ugui.Image(window, "Under", theme.HudBar, Palette.WithAlpha(Palette.GoldDim, 0.6f)),
-            470f, y, 0f, 6f).rectTransform;
+            TextX, y, 0f, 6f).rectTransform;
         return Ugui.At(Ugui.Image(window, "Fill", theme.HudBar, Palette.Gold),
-            470f, y, 0f, 6f).rectTransform;
+            TextX, y, 0f, 6f).rectTransform;
     }
 
     protected override void Refresh()
@@ -208,12 +208,12 @@ internal sealed class SkillsBook : BookWindow
         // percentage.
         float next = mastered ? 1f : skill.GetLevelPercentage();
         nextValue.text = mastered ? "Mastered" : $"{next * 100f:0}%";
-        nextFill.sizeDelta = new Vector2(470f * next, 6f);
-        masteryFill.sizeDelta = new Vector2(470f * Mathf.Clamp01(skill.m_level / 100f), 6f);
+        nextFill.sizeDelta = new Vector2(TextWidth * next, 6f);
+        masteryFill.sizeDelta = new Vector2(TextWidth * Mathf.Clamp01(skill.m_level / 100f), 6f);
         // The dim under-bar reaches the larger of effective and base level, so any bonus shows as
         // a band past the gold mastery fill. A penalty leaves it hidden under the fill.
         bonusFill.sizeDelta = new Vector2(
-            470f * Mathf.Clamp01(Mathf.Max(effective, skill.m_level) / 100f), 6f);
+            TextWidth * Mathf.Clamp01(Mathf.Max(effective, skill.m_level) / 100f), 6f);
 
         description.text = Localization.instance.Localize(skill.m_info.m_description);
         Sprite d = icons.Get(skill.m_info.m_icon);

@@ -163,7 +163,7 @@ internal sealed class TrophiesBook : BookWindow
         total.text = $"<color=#9A9184>TAKEN</color>   {count} / {all.Count}";
         countValue.text = $"{count} / {all.Count}";
         // Max keeps the divisor at least 1. For example, 12 of 40 gives a 141-wide fill.
-        countFill.sizeDelta = new Vector2(470f * count / Mathf.Max(1, all.Count), 6f);
+        countFill.sizeDelta = new Vector2(TextWidth * count / Mathf.Max(1, all.Count), 6f);
         ShowWall();
         ShowChosen(all.First(t => t.Prefab == chosen));
     }
