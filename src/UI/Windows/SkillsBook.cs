@@ -216,7 +216,7 @@ internal sealed class SkillsBook : BookWindow
             TextWidth * Mathf.Clamp01(Mathf.Max(effective, skill.m_level) / 100f), 6f);
 
         description.text = Localization.instance.Localize(skill.m_info.m_description);
-        Sprite d = icons.Get(skill.m_info.m_icon);
-        glyph.sprite = d ? d : theme.Diamond;
+        Sprite monochrome = icons.Get(skill.m_info.m_icon);
+        glyph.sprite = monochrome ? monochrome : theme.Diamond;
     }
 }

@@ -209,7 +209,7 @@ internal sealed class TrophiesBook : BookWindow
         body.text = has
             ? (trophy.Lore.Length > 0 ? trophy.Lore + "\n\n" : "") + "<color=#AAA79C>" + trophy.Use + "</color>"
             : "Its shape hangs on the wall, waiting. Take it from the creature it belongs to and its tale is yours.";
-        Sprite d = icons.Get(trophy.Icon);
-        glyph.sprite = d ? d : theme.Diamond;
+        Sprite monochrome = icons.Get(trophy.Icon);
+        glyph.sprite = monochrome ? monochrome : theme.Diamond;
     }
 }
