@@ -209,9 +209,9 @@ internal abstract class BookWindow : System.IDisposable
         content = Ugui.Node(viewport, "Content");
         content.anchorMin = new(0, 1); content.anchorMax = new(1, 1); content.pivot = new(0, 1); content.sizeDelta = UnityEngine.Vector2.zero;
         // Inertia is off and movement clamped so the list stops exactly at its ends.
-        UnityEngine.UI.ScrollRect loop = scroll!.gameObject.AddComponent<UnityEngine.UI.ScrollRect>();
-        loop.viewport = viewport; loop.content = content; loop.horizontal = false; loop.movementType = UnityEngine.UI.ScrollRect.MovementType.Clamped;
-        Ugui.WheelSpeed(loop); loop.inertia = false;
+        UnityEngine.UI.ScrollRect scrollRect = scroll!.gameObject.AddComponent<UnityEngine.UI.ScrollRect>();
+        scrollRect.viewport = viewport; scrollRect.content = content; scrollRect.horizontal = false; scrollRect.movementType = UnityEngine.UI.ScrollRect.MovementType.Clamped;
+        Ugui.WheelSpeed(scrollRect); scrollRect.inertia = false;
 
         UnityEngine.RectTransform barRoot = Ugui.Stretch(Ugui.Node(scroll, "Scrollbar"));
         barRoot.anchorMin = new(1, 0); barRoot.anchorMax = UnityEngine.Vector2.one;
@@ -225,7 +225,7 @@ internal abstract class BookWindow : System.IDisposable
         thumb.raycastTarget = true;
         UnityEngine.UI.Scrollbar scrollbar = barRoot.gameObject.AddComponent<UnityEngine.UI.Scrollbar>();
         scrollbar.handleRect = handleArea; scrollbar.targetGraphic = thumb; scrollbar.direction = UnityEngine.UI.Scrollbar.Direction.BottomToTop;
-        loop.verticalScrollbar = scrollbar; loop.verticalScrollbarVisibility = UnityEngine.UI.ScrollRect.ScrollbarVisibility.AutoHide;
+        scrollRect.verticalScrollbar = scrollbar; scrollRect.verticalScrollbarVisibility = UnityEngine.UI.ScrollRect.ScrollbarVisibility.AutoHide;
         return scroll;
     }
 }
