@@ -171,8 +171,7 @@ internal abstract class BookWindow : System.IDisposable
 
     protected UnityEngine.UI.Image Choice(UnityEngine.Transform parent, UnityEngine.Rect area, bool selected)
     {
-        UnityEngine.UI.Image graphic = Ugui.Image(parent, "Choice", theme.PackPill, selected ? Palette.Hex(0x302B1E) : Palette.Hex(0x141A1B));
-        UnityEngine.UI.Image choice = Ugui.At(graphic, area);
+        UnityEngine.UI.Image choice = Ugui.At(Ugui.Image(parent, "Choice", theme.PackPill, selected ? Palette.Hex(0x302B1E) : Palette.Hex(0x141A1B)), area);
         return Ugui.Stretch(Ugui.Image(choice.transform, "Edge", theme.PackPillEdge, selected ? Palette.Gold : Palette.Hex(0x303631)));
     }
 
