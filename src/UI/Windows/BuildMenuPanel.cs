@@ -362,13 +362,13 @@ namespace Ironbound.UI.Windows
             // 0.01 keeps the scale from reaching zero.
             float ratio = Mathf.Clamp(Mathf.Min((size.x - 48f) / 1120f, (bottom - top) / 580f), .01f, 1f);
             body.anchoredPosition = new Vector2(0, Mathf.Max(screen.center.y, top + 580f * ratio / 2f));
-            Vector2 card = new Vector2(1120, 580);
+            Vector2 design = new Vector2(1120, 580);
             int columnCount = settings.BuildColumns.Value;
             int rowCount = settings.BuildRows.Value;
             // The only thing that changed is the screen, so rescaling is enough.
-            if (layoutSize == card && columns == columnCount && rows == rowCount) { body.localScale = Vector3.one * ratio; return; }
-            layoutSize = card; columns = columnCount; rows = rowCount;
-            body.sizeDelta = card;
+            if (layoutSize == design && columns == columnCount && rows == rowCount) { body.localScale = Vector3.one * ratio; return; }
+            layoutSize = design; columns = columnCount; rows = rowCount;
+            body.sizeDelta = design;
             body.localScale = Vector3.one * ratio;
             panelHeight = 472;
             const float sidebarWidth = 266, gap = 8;
@@ -390,7 +390,7 @@ namespace Ironbound.UI.Windows
             Ugui.At(search.GetComponent<RectTransform>(), x, 22, 260, 36);
             Ugui.At(body.Find("Only buildable").GetComponent<RectTransform>(), x + 260 + gap, 22, 166, 36);
             Ugui.At(body.Find("Nearby counts").GetComponent<RectTransform>(), x + 260 + gap + 166 + gap, 22, 176, 36);
-            Ugui.At(body.Find("Close").GetComponent<RectTransform>(), card.x - 92, 22, 72, 36);
+            Ugui.At(body.Find("Close").GetComponent<RectTransform>(), design.x - 92, 22, 72, 36);
             Ugui.At(body.Find("Density").GetComponent<RectTransform>(), x + centerWidth - 369, 80, 272, 26);
             Ugui.At(guide, 20, 556, 1080, 18);
             UpdateGuide();
