@@ -155,7 +155,7 @@ internal sealed class BuildMenuData(BuildUi owner, Ironbound.Configuration.Inter
         string name = TagName.GetValue(source) as string;
         // Falls back to the button's shown text when the reflected display name is empty.
         if (string.IsNullOrEmpty(name)) name = source.CurrentText;
-        Categories.Add(new Category { Source = source, Name = Local(name), Selected = TagToggle.GetValue(source) is UnityEngine.GameObject cursor && cursor.activeSelf });
+        Categories.Add(new Category { Source = source, Name = Local(name), Selected = TagToggle.GetValue(source) is UnityEngine.GameObject toggledOn && toggledOn.activeSelf });
     }
 
     internal void SwitchTab(int index) => SelectList(owner, index, true);
