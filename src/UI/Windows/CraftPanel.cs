@@ -1136,11 +1136,11 @@ internal sealed class CraftPanel : IDisposable
             }
 
         // More requirements than slots cycle through pages every two seconds.
-        int pageSize = Mathf.Max(1, Mathf.CeilToInt((float)needed.Count / (float)requirements.Count));
+        int pageCount = Mathf.Max(1, Mathf.CeilToInt((float)needed.Count / (float)requirements.Count));
         // The page index advances every two seconds and wraps, then becomes the first requirement
         // index. Example: six requirements over four slots give 2 pages, and the offsets alternate
         // between 0 and 4.
-        int page = ((int)(Time.unscaledTime / 2f) % pageSize) * requirements.Count;
+        int pageStart = ((int)(Time.unscaledTime / 2f) % pageCount) * requirements.Count;
         ResourceScope scope = null;
         try
         {
@@ -1157,14 +1157,14 @@ internal sealed class CraftPanel : IDisposable
             }
             // On the last page fewer slots are filled, so the visible slots widen to share the
             // full detail width.
-            int visibleCount = Mathf.Min(requirements.Count, needed.Count - page);
+            int visibleCount = Mathf.Min(requirements.Count, needed.Count - pageStart);
             // Slots are separated by 6 px gaps. Example: a 400 px detail area with two visible
             // slots gives (400 - 6) / 2 = 197 px each.
             float slotWidth = (detailWidth - Mathf.Max(0, visibleCount - 1) * 6f) / Mathf.Max(1, visibleCount);
             for (int i = 0; i < requirements.Count; i++)
             {
                 var (row, border, icon, name, amountLabel, sources, help) = requirements[i];
-                int index = page + i;
+                int index = pageStart + i;
                 bool visible = index < needed.Count;
                 if (row.gameObject.activeSelf != visible)
                     row.gameObject.SetActive(visible);
