@@ -62,7 +62,7 @@ namespace Ironbound.UI.Windows
         protected override void CloseDialog()
         {
             // The close is forwarded to the game only after Build has captured its panel.
-            if ((bool)panel)
+            if (panel)
             {
                 InventoryGui.instance?.OnCloseAchievements();
             }

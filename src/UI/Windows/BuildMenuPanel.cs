@@ -75,7 +75,7 @@ namespace Ironbound.UI.Windows
             // A new native BuildUi, for example after the HUD is recreated, invalidates every
             // reference into the old hierarchy. Everything is disposed and a fresh data source is
             // made for the new owner.
-            if ((UnityEngine.Object)owner != (UnityEngine.Object)native)
+            if (owner != native)
             {
                 Dispose();
                 owner = native;
@@ -117,7 +117,7 @@ namespace Ironbound.UI.Windows
             }
             // Changing to another build tool brings a different piece table, so the old search and
             // scroll position no longer apply.
-            if ((UnityEngine.Object)lastTool != (UnityEngine.Object)Player.m_localPlayer.GetBuildTool())
+            if (lastTool != Player.m_localPlayer.GetBuildTool())
             {
                 lastTool = Player.m_localPlayer.GetBuildTool();
                 query = appliedQuery = "";
@@ -154,7 +154,7 @@ namespace Ironbound.UI.Windows
                 // The current choice is kept if its piece still exists. Otherwise the player's
                 // selected piece is used, then the first visible entry, then null when the list is
                 // empty.
-                if (chosen is null || !chosen.Piece) chosen = data.Visible.Find(entry => (UnityEngine.Object)entry.Piece == (UnityEngine.Object)Player.m_localPlayer.GetSelectedPiece()) ?? (data.Visible.Count > 0 ? data.Visible[0] : null);
+                if (chosen is null || !chosen.Piece) chosen = data.Visible.Find(entry => entry.Piece == Player.m_localPlayer.GetSelectedPiece()) ?? (data.Visible.Count > 0 ? data.Visible[0] : null);
                 RefreshSidebar();
                 heading.text = data.Heading;
                 count.text = data.Visible.Count + (data.Visible.Count == 1 ? " piece" : " pieces");
@@ -175,7 +175,7 @@ namespace Ironbound.UI.Windows
             // If focus sits on a control inside the hidden native menu, it is moved to the first
             // card, so a gamepad does not drive the invisible menu. On the frame the menu opens, a
             // gamepad also starts on the first card.
-            if ((bool)selected && selected.transform.IsChildOf(owner.transform) && cards.Count > 0 && cards[0].Entry != null) EventSystem.current?.SetSelectedGameObject(cards[0].Button.gameObject);
+            if (selected && selected.transform.IsChildOf(owner.transform) && cards.Count > 0 && cards[0].Entry != null) EventSystem.current?.SetSelectedGameObject(cards[0].Button.gameObject);
             else if (Time.frameCount == openedFrame && ZInput.IsGamepadActive() && cards.Count > 0 && cards[0].Entry != null) EventSystem.current?.SetSelectedGameObject(cards[0].Button.gameObject);
         }
 
@@ -671,7 +671,7 @@ namespace Ironbound.UI.Windows
             /// native menu with the Ironbound style. In every other case the native navigation
             /// runs.
             /// </summary>
-            static bool Prefix(BuildUi __instance) { return active == null || (UnityEngine.Object)active.owner != (UnityEngine.Object)__instance || !__instance.gameObject.activeInHierarchy || active.settings.Hud.Value != HudStyle.Ironbound; }
+            static bool Prefix(BuildUi __instance) { return active == null || active.owner != __instance || !__instance.gameObject.activeInHierarchy || active.settings.Hud.Value != HudStyle.Ironbound; }
         }
     }
 }

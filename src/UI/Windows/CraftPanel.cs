@@ -1136,7 +1136,7 @@ internal sealed class CraftPanel : IDisposable
             }
 
         // More requirements than slots cycle through pages every two seconds.
-        int pageCount = Mathf.Max(1, Mathf.CeilToInt((float)needed.Count / (float)requirements.Count));
+        int pageCount = Mathf.Max(1, Mathf.CeilToInt((float)needed.Count / requirements.Count));
         // The page index advances every two seconds and wraps, then becomes the first requirement
         // index. Example: six requirements over four slots give 2 pages, and the offsets alternate
         // between 0 and 4.

@@ -374,7 +374,7 @@ namespace Ironbound.UI.Windows
         /// <summary>Briefly show a hint in the result line.</summary>
         private void ShowHint(string text)
         {
-            if (!(bool)result) return;
+            if (!result) return;
             result.text = text;
             // Starting the clock 1.5 s in the past leaves 1.5 s at full opacity before the
             // one-second fade, instead of 3 s.
@@ -384,7 +384,7 @@ namespace Ironbound.UI.Windows
         private void DeleteHeld() => ItemTrash.Press(gui, deleteButton, settings.Features.ItemDeleteConfirm.Value,
             text =>
             {
-                if (!(bool)result) return;
+                if (!result) return;
                 result.text = text;
                 resultTime = Time.unscaledTime;
             });
