@@ -522,7 +522,7 @@ internal sealed class CraftPanel : IDisposable
         var less = Well(stepper, "Less", 0f, 0f, 28f, Bottom);
         Ugui.Stretch(Ugui.Text(less.transform, "Label", "–", theme.Strong, 18f, Palette.Bone, TextAlignmentOptions.Center));
         Ugui.Stretch(Ugui.HitArea(less.transform, "Hit", () => SetAmount(CraftAmount.Amount - 1)));
-        var more = Well(stepper, "More", 100f - 28f, 0f, 28f, Bottom);
+        var more = Well(stepper, "More", Stepper - 28f, 0f, 28f, Bottom);
         Ugui.Stretch(Ugui.Text(more.transform, "Label", "+", theme.Strong, 18f, Palette.Bone, TextAlignmentOptions.Center));
         Ugui.Stretch(Ugui.HitArea(more.transform, "Hit", () => SetAmount(CraftAmount.Amount + 1)));
         var box = Well(stepper, "Box", 28f + 2f, 0f, Bottom, Bottom);
