@@ -445,7 +445,7 @@ namespace Ironbound.UI.Windows
 
         private void Refresh(Player player, Inventory inventory)
         {
-            foreach (var pos in slots) pos.Item = null;
+            foreach (var slot in slots) slot.Item = null;
             foreach (var item in inventory.GetAllItems())
             {
                 // Grid items map row-major to slots: with width 8, position (3,2) is slot 19.
