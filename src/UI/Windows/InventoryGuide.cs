@@ -202,10 +202,10 @@ namespace Ironbound.UI.Windows
                 Ugui.At(weightCaption, captionX, 10f + captionOffset, captionWidth, 28f);
                 if (armor != null && armorIcon != null)
                 {
-                    var values = Mathf.Ceil(armor.GetPreferredValues(armor.text).x);
-                    var tens = captionX - 16f - values;
-                    Ugui.At(armor, tens, 10f, values, 28f);
-                    Ugui.At(armorIcon, tens - 6f - ShieldSize, CenterY - ShieldSize / 2f, ShieldSize, ShieldSize);
+                    var armorWidth = Mathf.Ceil(armor.GetPreferredValues(armor.text).x);
+                    var armorX = captionX - 16f - armorWidth;
+                    Ugui.At(armor, armorX, 10f, armorWidth, 28f);
+                    Ugui.At(armorIcon, armorX - 6f - ShieldSize, CenterY - ShieldSize / 2f, ShieldSize, ShieldSize);
                 }
             }
         }
