@@ -665,17 +665,17 @@ internal sealed class ItemCard
     private float Row(Line line, float width, float y)
     {
         const float gap = 16f;
-        var label = width * 0.46f;
-        var value = width * 0.51f;
+        var labelWidth = width * 0.46f;
+        var valueWidth = width * 0.51f;
         // Label and value sit side by side, at 46% and 51% of the width, leaving a small gutter.
-        var figure = Ugui.Text(content, "Label", line.Label, theme.Body, 13f, Palette.Bone, TextAlignmentOptions.TopLeft, 0f, true);
-        var fact = Ugui.Text(content, "Value", Restyle(line.Value) + Delta(line), theme.Numbers, 14f, Palette.Bone, TextAlignmentOptions.TopRight, 0f, true);
+        var labelText = Ugui.Text(content, "Label", line.Label, theme.Body, 13f, Palette.Bone, TextAlignmentOptions.TopLeft, 0f, true);
+        var valueText = Ugui.Text(content, "Value", Restyle(line.Value) + Delta(line), theme.Numbers, 14f, Palette.Bone, TextAlignmentOptions.TopRight, 0f, true);
         // Each row is at least 24 high. It grows to whichever of its two texts wraps taller, plus
         // 4 for the larger figure font.
-        var height = Mathf.Max(24f, Mathf.Max(figure.GetPreferredValues(figure.text, label, 0f).y, fact.GetPreferredValues(fact.text, value, 0f).y + 4f));
-        Ugui.At(figure, gap, y, label, height);
-        Ugui.At(fact, gap + width - value, y, value, height);
-        figure.overflowMode = fact.overflowMode = TextOverflowModes.Overflow;
+        var height = Mathf.Max(24f, Mathf.Max(labelText.GetPreferredValues(labelText.text, labelWidth, 0f).y, valueText.GetPreferredValues(valueText.text, valueWidth, 0f).y + 4f));
+        Ugui.At(labelText, gap, y, labelWidth, height);
+        Ugui.At(valueText, gap + width - valueWidth, y, valueWidth, height);
+        labelText.overflowMode = valueText.overflowMode = TextOverflowModes.Overflow;
         return y + height;
     }
 
