@@ -625,20 +625,20 @@ internal sealed class ItemCard
         Ugui.At(Ugui.Image(content, "Rule", theme.White, Palette.Hex(0x303531)), Pad, y, width, 0.75f);
         y += 10f;
 
-        var park = new List<string>();
+        var footer = new List<string>();
         if (stats.Weight != null)
         {
-            park.Add($"{stats.Weight.Label} {Tags.Replace(stats.Weight.Value, "")}");
+            footer.Add($"{stats.Weight.Label} {Tags.Replace(stats.Weight.Value, "")}");
         }
         if (item.m_shared.m_maxQuality > 1)
         {
-            park.Add($"{Localization.instance.Localize("$item_quality")} {item.m_quality}");
+            footer.Add($"{Localization.instance.Localize("$item_quality")} {item.m_quality}");
         }
         if (stats.Value != null)
         {
-            park.Add($"{stats.Value.Label} {Tags.Replace(stats.Value.Value, "")}");
+            footer.Add($"{stats.Value.Label} {Tags.Replace(stats.Value.Value, "")}");
         }
-        y = Paragraph(string.Join(" · ", park.ToArray()), theme.Body, 11.5f, InventoryCategories.Material, Pad, width, y);
+        y = Paragraph(string.Join(" · ", footer.ToArray()), theme.Body, 11.5f, InventoryCategories.Material, Pad, width, y);
 
         if (shownComparison != null)
         {
