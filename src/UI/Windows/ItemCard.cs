@@ -538,22 +538,22 @@ internal sealed class ItemCard
 
         // The star count follows the maximum quality, capped at the 8 star images. Items with a
         // single quality level show none.
-        var stars = item.m_shared.m_maxQuality > 1 ? Mathf.Min(this.stars.Length, item.m_shared.m_maxQuality) : 0;
+        var starCount = item.m_shared.m_maxQuality > 1 ? Mathf.Min(this.stars.Length, item.m_shared.m_maxQuality) : 0;
         for (var i = 0; i < this.stars.Length; i++)
         {
-            this.stars[i].enabled = i < stars;
-            if (i < stars)
+            this.stars[i].enabled = i < starCount;
+            if (i < starCount)
             {
                 // Stars are right-aligned 10 units apart, ending at 304. For example, with three
                 // stars they sit at x 274, 284 and 294.
-                Ugui.At(this.stars[i], 304f - (stars - i) * 10, 22f, 8f, 8f);
+                Ugui.At(this.stars[i], 304f - (starCount - i) * 10, 22f, 8f, 8f);
                 // Filled stars mark the levels the item has reached, and the rest are dimmed.
                 this.stars[i].color = i < item.m_quality ? InventoryCategories.Gold : Palette.Hex(0x4D5551);
             }
         }
         // The title narrows to clear the stars. For example, three stars give 288 - (30 + 8) =
         // 250.
-        title.rectTransform.sizeDelta = new Vector2(288f - (stars > 0 ? stars * 10 + 8 : 0), 31f);
+        title.rectTransform.sizeDelta = new Vector2(288f - (starCount > 0 ? starCount * 10 + 8 : 0), 31f);
 
         var kind = Kind(item);
         if (item.m_shared.m_skillType is Skills.SkillType.Axes or Skills.SkillType.Pickaxes)
