@@ -207,17 +207,17 @@ internal sealed class ItemCard
             return;
         }
 
-        var vs = Comparison(player, item);
+        var counterpart = Comparison(player, item);
         // Shift only means compare when there is an equipped counterpart. Without one, the
         // comparing flag stays false and no comparison rows are parsed.
-        var comparing = vs != null && (ZInput.GetKey(KeyCode.LeftShift, true) || ZInput.GetKey(KeyCode.RightShift, true));
+        var comparing = counterpart != null && (ZInput.GetKey(KeyCode.LeftShift, true) || ZInput.GetKey(KeyCode.RightShift, true));
 
         // Rebuild whenever anything that feeds the text could differ. This covers the stack,
         // quality, equipped state, durability, the compared item and its quality, and the shift
         // state. Durability is checked with Approximately so float noise does not rebuild every
         // frame.
         if (item != shown || item.m_stack != shownStack || item.m_quality != shownQuality
-            || vs != shownComparison || comparing != this.comparing || (vs?.m_quality ?? 0) != comparisonQuality
+            || counterpart != shownComparison || comparing != this.comparing || (counterpart?.m_quality ?? 0) != comparisonQuality
             || item.m_equipped != shownEquipped || !Mathf.Approximately(item.m_durability, shownDurability))
         {
             shown = item;
@@ -225,8 +225,8 @@ internal sealed class ItemCard
             shownQuality = item.m_quality;
             shownEquipped = item.m_equipped;
             shownDurability = item.m_durability;
-            shownComparison = vs;
-            comparisonQuality = vs?.m_quality ?? 0;
+            shownComparison = counterpart;
+            comparisonQuality = counterpart?.m_quality ?? 0;
             this.comparing = comparing;
             Fill(item, player);
         }
