@@ -336,7 +336,7 @@ internal sealed class ItemCard
         var result = new Parsed();
         // Paragraphs: the first is the description, the second the stats, and
         // each one after that an effect.
-        var text = new List<List<string>> { new List<string>() };
+        var blocks = new List<List<string>> { new List<string>() };
         // Blank lines only start a new block when the current one has content. Runs of blank
         // lines, or leading blank lines, never create empty blocks.
         foreach (var line in raw.Split('\n'))
@@ -344,18 +344,18 @@ internal sealed class ItemCard
             var trimmed = line.Trim();
             if (trimmed.Length == 0)
             {
-                if (text[text.Count - 1].Count > 0)
+                if (blocks[blocks.Count - 1].Count > 0)
                 {
-                    text.Add(new List<string>());
+                    blocks.Add(new List<string>());
                 }
                 continue;
             }
-            text[text.Count - 1].Add(trimmed);
+            blocks[blocks.Count - 1].Add(trimmed);
         }
 
-        for (var index = 0; index < text.Count; index++)
+        for (var index = 0; index < blocks.Count; index++)
         {
-            var block = text[index];
+            var block = blocks[index];
             if (block.Count == 0)
             {
                 continue;
