@@ -736,12 +736,12 @@ internal sealed class ItemCard
         // comma decimal separator is read as a point, so parsing does not depend on the culture.
         if (!mine.Success || !theirs.Success || mine.Groups[2].Value != theirs.Groups[2].Value ||
             !float.TryParse(mine.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var delta) ||
-            !float.TryParse(theirs.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var than))
+            !float.TryParse(theirs.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var theirValue))
         {
             return "";
         }
 
-        delta -= than;
+        delta -= theirValue;
         // Differences below 0.005 are treated as equal, since the format shows at most two
         // decimals.
         if (Mathf.Abs(delta) < 0.005f)
