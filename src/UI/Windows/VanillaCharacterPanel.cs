@@ -73,8 +73,8 @@ internal sealed class VanillaCharacterPanel: IDisposable {
             // Skipped slots leave their grid position empty rather than shifting later slots,
             // because positions come from order and not from a running count.
             if (!settings.Features.ExtraUtilitySlots.Value && Array.IndexOf(CharacterSlots.ExtraUtility, slot) >= 0) continue;
-            int slotItem = order[slot];
-            AddCell(vanilla, CharacterSlots.GearSlot(slot), 12f + slotItem % 5 * (cell + Gap), 30f + slotItem / 5 * (cell + Gap), cell, Capital(InventoryPanel.GearNames[slot]), false);
+            int place = order[slot];
+            AddCell(vanilla, CharacterSlots.GearSlot(slot), 12f + place % 5 * (cell + Gap), 30f + place / 5 * (cell + Gap), cell, Capital(InventoryPanel.GearNames[slot]), false);
         }
         if (archery) {
             // Quiver goes to position 8 of the five-wide grid, row 1 column 3, matching 8 % 5 and
