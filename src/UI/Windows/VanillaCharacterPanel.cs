@@ -171,9 +171,9 @@ internal sealed class VanillaCharacterPanel: IDisposable {
             element.m_icon.sprite = item.GetIcon();
             element.m_icon.color = item == drag ? Color.grey : Color.white;
             // The bar shows only for worn items; a full item hides it.
-            bool broken = item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability();
-            element.m_durability.gameObject.SetActive(broken);
-            if (broken) {
+            bool damaged = item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability();
+            element.m_durability.gameObject.SetActive(damaged);
+            if (damaged) {
                 // At zero durability the bar is full and flashes between red and clear about every
                 // 0.3 seconds.
                 if (item.m_durability <= 0f) { element.m_durability.SetValue(1f); element.m_durability.SetColor(Mathf.Sin(Time.time * 10f) > 0f ? Color.red : Color.clear); }
