@@ -64,8 +64,8 @@ internal sealed class VanillaCharacterPanel: IDisposable {
         float cell = Mathf.Max(1f, Mathf.Floor(Mathf.Min(vanilla.m_elementSpace, (grid - 24f) / 5f, (height - (archery ? 236f : 204f)) / (archery ? 4f : 3f))));
         root = Ugui.At(Ugui.Node(source, "Ironbound Character Vanilla"), builtSize.x + 20f + Gap, 0f, width, height);
         VanillaInventoryStyle.Board(source, root);
-        TMP_Text font = inventoryGui.m_stackAllButton.GetComponentInChildren<TMP_Text>(true);
-        AddCaption(font, "Worn", 12f, 6f, grid);
+        TMP_Text template = inventoryGui.m_stackAllButton.GetComponentInChildren<TMP_Text>(true);
+        AddCaption(template, "Worn", 12f, 6f, grid);
         // Maps gear slot index to grid position, five per row; slots 4 and 5 swap places. Example:
         // slot 5 goes to position 4, column 4 of row 0.
         int[] order = { 0, 1, 2, 3, 5, 4, 6, 7 };
@@ -84,14 +84,14 @@ internal sealed class VanillaCharacterPanel: IDisposable {
         // Provisions start below the two gear rows: 30 top offset, two cells, one gap between
         // rows, then the overhang.
         float provisionY = 30f + cell * 2f + Gap + Overhang;
-        AddCaption(font, "Provisions", 12f, provisionY, grid);
+        AddCaption(template, "Provisions", 12f, provisionY, grid);
         // Six food cells must fit the inner width with five gaps: (grid - 30) / 6, capped at the
         // gear cell size.
         float smaller = Mathf.Min(cell, (grid - 30f) / 6f), row = provisionY + Caption;
         for (int slot = 0; slot < 6; slot++) AddCell(vanilla, CharacterSlots.ProvisionSlot(slot), 12f + slot * (smaller + Gap), row, smaller, "Food", true);
         if (archery) {
             float arrowY = row + smaller + Overhang;
-            AddCaption(font, "Arrows", 12f, arrowY, grid);
+            AddCaption(template, "Arrows", 12f, arrowY, grid);
             for (int slot = 0; slot < 3; slot++) AddCell(vanilla, BetterArcheryCompat.ArrowSlot(slot), 12f + slot * (cell + Gap), arrowY + Caption, cell, "Arrow", true);
         }
         // Dashboard is 108 high and sits against the bottom padding of 12.
@@ -101,8 +101,8 @@ internal sealed class VanillaCharacterPanel: IDisposable {
     /// Expects a non-empty name; an empty string throws on the range.
     /// </summary>
     private static string Capital(string name) => name[..1] + name[1..].ToLowerInvariant();
-    private void AddCaption(TMP_Text font, string text, float x, float y, float w) {
-        TMP_Text label = UnityEngine.Object.Instantiate(font, root);
+    private void AddCaption(TMP_Text template, string text, float x, float y, float w) {
+        TMP_Text label = UnityEngine.Object.Instantiate(template, root);
         label.name = text; label.text = text; label.fontSize = 14f;
         label.alignment = TextAlignmentOptions.BottomLeft; label.raycastTarget = false;
         Ugui.At(label, x + 6f, y, w - 12f, 19f);
