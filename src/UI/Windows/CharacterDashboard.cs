@@ -67,7 +67,7 @@ namespace Ironbound.UI.Windows
             var surface = vanilla && gui ? ((Image)gui.m_stackAllButton.targetGraphic).sprite : theme.PackSurface;
             var panel = Ugui.At<RectTransform>(Ugui.Node(parent, "Character dashboard"), x, y, width, Height);
             string[] labels = { "ARMOR", "HEALTH", "STAMINA", "EITR" };
-            Color[] values = { Palette.Bone, Palette.Health, Palette.Stamina, Palette.Hex(0x9A7BEA) };
+            Color[] tints = { Palette.Bone, Palette.Health, Palette.Stamina, Palette.Hex(0x9A7BEA) };
             // Four cards with three 6-unit gaps between them: a width of 418 gives (418 - 18) / 4
             // = 100 per card.
             float cardWidth = (width - 18) / 4;
@@ -78,7 +78,7 @@ namespace Ironbound.UI.Windows
                 if (!vanilla) Ugui.Stretch(Ugui.Image(card, "Outline", theme.PackEdge, Palette.WithAlpha(Palette.Bone, .55f)), 0,0,0,0);
                 var label = Ugui.At<TextMeshProUGUI>(Ugui.Text(card, "Label", labels[i], font ?? theme.Strong, 8.5f, Palette.Bone, TextAlignmentOptions.MidlineLeft, 1.2f), 7, 4, cardWidth - 14, 12);
                 label.enableAutoSizing = true; label.fontSizeMin = 6; label.fontSizeMax = 8.5f;
-                this.values[i] = Ugui.At<TextMeshProUGUI>(Ugui.Text(card, "Current", "", font ?? theme.Numbers, 21, values[i]), 7, 15, cardWidth - 14, 23);
+                this.values[i] = Ugui.At<TextMeshProUGUI>(Ugui.Text(card, "Current", "", font ?? theme.Numbers, 21, tints[i]), 7, 15, cardWidth - 14, 23);
                 this.values[i].enableAutoSizing = true; this.values[i].fontSizeMin = 12; this.values[i].fontSizeMax = 21;
                 limits[i] = Ugui.At<TextMeshProUGUI>(Ugui.Text(card, "Maximum", "", font ?? theme.Strong, 8, InventoryCategories.Material), 7, 35, cardWidth - 14, 10);
             }
