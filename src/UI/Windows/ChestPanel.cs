@@ -212,17 +212,17 @@ namespace Ironbound.UI.Windows
             // container grid's UI group is active.
             bool gamepad = ZInput.IsGamepadActive() && !ZInput.IsMouseActive() && grid.m_uiGroup && grid.m_uiGroup.IsActive;
             var selected = GamepadSelection(grid);
-            var selectedMove = QuickStackCommand.DragItem(gui);
+            var held = QuickStackCommand.DragItem(gui);
             var focusedSlot = hovered;
             foreach (var slot in slots)
             {
                 bool isSelected = gamepad && slot.Position == selected;
                 // The gamepad-selected slot takes over the card from the hovered slot.
                 if (isSelected) focusedSlot = slot;
-                slot.Refresh(player, selectedMove, isSelected, slot == hovered);
+                slot.Refresh(player, held, isSelected, slot == hovered);
                 // Slots stay fully visible while dragging, when selected or hovered, when empty,
                 // or when they match the category tab; others are dimmed.
-                slot.SetEmphasis(selectedMove != null || isSelected || slot == hovered || slot.Item == null ||
+                slot.SetEmphasis(held != null || isSelected || slot == hovered || slot.Item == null ||
                     category == PackCategory.All || InventoryCategories.Of(slot.Item.m_shared) == category);
             }
             card.Show(focusedSlot?.Item, player, focusedSlot == null ? default : focusedSlot.Area);
