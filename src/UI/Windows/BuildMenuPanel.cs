@@ -624,9 +624,9 @@ namespace Ironbound.UI.Windows
         {
             if (!guide) return;
             string previous = settings.BuildPreviousCategory.Value.ToString(), next = settings.BuildNextCategory.Value.ToString();
-            string favorite = settings.BuildFavoriteKey.Value.ToString(), focus = settings.BuildSearchKey.Value.ToString().Replace("Slash", "/");
-            searchKeyLabel.text = focus;
-            guide.text = $"<color=#FFFFFF><b>{previous} / {next}</b></color> categories    <color=#FFFFFF><b>{focus}</b></color> search    <color=#FFFFFF><b>{favorite}</b></color> favourite    Click a piece to select    <color=#FFFFFF><b>{CloseKey()}</b></color> close";
+            string favorite = settings.BuildFavoriteKey.Value.ToString(), searchKey = settings.BuildSearchKey.Value.ToString().Replace("Slash", "/");
+            searchKeyLabel.text = searchKey;
+            guide.text = $"<color=#FFFFFF><b>{previous} / {next}</b></color> categories    <color=#FFFFFF><b>{searchKey}</b></color> search    <color=#FFFFFF><b>{favorite}</b></color> favourite    Click a piece to select    <color=#FFFFFF><b>{CloseKey()}</b></color> close";
         }
         /// <summary>
         /// Falls back to "RMB" when the input system is not ready.
