@@ -62,7 +62,7 @@ namespace Ironbound.UI.Windows
         protected override void CloseDialog()
         {
             // The close is forwarded to the game only after Build has captured its panel.
-            if ((bool)panel)
+            if (panel)
             {
                 InventoryGui.instance?.OnCloseAchievements();
             }
@@ -126,7 +126,7 @@ namespace Ironbound.UI.Windows
                 return;
             }
 
-            var found = new List<(int list, int order, Achievement achievement)>();
+            var found = new List<(int group, int order, Achievement achievement)>();
             foreach (var list in Achievements.m_instance.m_achievementLists)
             {
                 foreach (var candidate in list.m_achievements)
@@ -148,7 +148,7 @@ namespace Ironbound.UI.Windows
                 }
             }
 
-            all.AddRange(found.OrderBy(f => f.list).ThenBy(f => f.order).Select(f => f.achievement));
+            all.AddRange(found.OrderBy(f => f.group).ThenBy(f => f.order).Select(f => f.achievement));
         }
 
         private static bool Hidden(Achievement achievement) => achievement.m_isSecret && !achievement.m_unlocked;
@@ -299,7 +299,7 @@ namespace Ironbound.UI.Windows
                 rows.Add((requirement.m_stat, value, requirement.m_amount));
             }
 
-            foreach (var dict in new[]
+            foreach (var pair in new[]
             {
                 (achievement.m_foodEatenTriggers, stats.m_foodEatenStats),
                 (achievement.m_itemCraftTriggers, stats.m_itemCraftStats),
@@ -311,7 +311,7 @@ namespace Ironbound.UI.Windows
                 (achievement.m_piecePlacedTriggers, stats.m_piecesPlacedStats),
             })
             {
-                var (triggers, source) = dict;
+                var (triggers, source) = pair;
                 // A trigger list or stat table that is null is skipped as a pair, so the other
                 // kinds still list.
                 if (triggers == null || source == null)

@@ -75,7 +75,7 @@ namespace Ironbound.UI.Windows
             // A new native BuildUi, for example after the HUD is recreated, invalidates every
             // reference into the old hierarchy. Everything is disposed and a fresh data source is
             // made for the new owner.
-            if ((UnityEngine.Object)owner != (UnityEngine.Object)native)
+            if (owner != native)
             {
                 Dispose();
                 owner = native;
@@ -117,7 +117,7 @@ namespace Ironbound.UI.Windows
             }
             // Changing to another build tool brings a different piece table, so the old search and
             // scroll position no longer apply.
-            if ((UnityEngine.Object)lastTool != (UnityEngine.Object)Player.m_localPlayer.GetBuildTool())
+            if (lastTool != Player.m_localPlayer.GetBuildTool())
             {
                 lastTool = Player.m_localPlayer.GetBuildTool();
                 query = appliedQuery = "";
@@ -154,7 +154,7 @@ namespace Ironbound.UI.Windows
                 // The current choice is kept if its piece still exists. Otherwise the player's
                 // selected piece is used, then the first visible entry, then null when the list is
                 // empty.
-                if (chosen is null || !chosen.Piece) chosen = data.Visible.Find(entry => (UnityEngine.Object)entry.Piece == (UnityEngine.Object)Player.m_localPlayer.GetSelectedPiece()) ?? (data.Visible.Count > 0 ? data.Visible[0] : null);
+                if (chosen is null || !chosen.Piece) chosen = data.Visible.Find(entry => entry.Piece == Player.m_localPlayer.GetSelectedPiece()) ?? (data.Visible.Count > 0 ? data.Visible[0] : null);
                 RefreshSidebar();
                 heading.text = data.Heading;
                 count.text = data.Visible.Count + (data.Visible.Count == 1 ? " piece" : " pieces");
@@ -175,7 +175,7 @@ namespace Ironbound.UI.Windows
             // If focus sits on a control inside the hidden native menu, it is moved to the first
             // card, so a gamepad does not drive the invisible menu. On the frame the menu opens, a
             // gamepad also starts on the first card.
-            if ((bool)selected && selected.transform.IsChildOf(owner.transform) && cards.Count > 0 && cards[0].Entry != null) EventSystem.current?.SetSelectedGameObject(cards[0].Button.gameObject);
+            if (selected && selected.transform.IsChildOf(owner.transform) && cards.Count > 0 && cards[0].Entry != null) EventSystem.current?.SetSelectedGameObject(cards[0].Button.gameObject);
             else if (Time.frameCount == openedFrame && ZInput.IsGamepadActive() && cards.Count > 0 && cards[0].Entry != null) EventSystem.current?.SetSelectedGameObject(cards[0].Button.gameObject);
         }
 
@@ -362,13 +362,13 @@ namespace Ironbound.UI.Windows
             // 0.01 keeps the scale from reaching zero.
             float ratio = Mathf.Clamp(Mathf.Min((size.x - 48f) / 1120f, (bottom - top) / 580f), .01f, 1f);
             body.anchoredPosition = new Vector2(0, Mathf.Max(screen.center.y, top + 580f * ratio / 2f));
-            Vector2 card = new Vector2(1120, 580);
+            Vector2 design = new Vector2(1120, 580);
             int columnCount = settings.BuildColumns.Value;
             int rowCount = settings.BuildRows.Value;
             // The only thing that changed is the screen, so rescaling is enough.
-            if (layoutSize == card && columns == columnCount && rows == rowCount) { body.localScale = Vector3.one * ratio; return; }
-            layoutSize = card; columns = columnCount; rows = rowCount;
-            body.sizeDelta = card;
+            if (layoutSize == design && columns == columnCount && rows == rowCount) { body.localScale = Vector3.one * ratio; return; }
+            layoutSize = design; columns = columnCount; rows = rowCount;
+            body.sizeDelta = design;
             body.localScale = Vector3.one * ratio;
             panelHeight = 472;
             const float sidebarWidth = 266, gap = 8;
@@ -390,7 +390,7 @@ namespace Ironbound.UI.Windows
             Ugui.At(search.GetComponent<RectTransform>(), x, 22, 260, 36);
             Ugui.At(body.Find("Only buildable").GetComponent<RectTransform>(), x + 260 + gap, 22, 166, 36);
             Ugui.At(body.Find("Nearby counts").GetComponent<RectTransform>(), x + 260 + gap + 166 + gap, 22, 176, 36);
-            Ugui.At(body.Find("Close").GetComponent<RectTransform>(), card.x - 92, 22, 72, 36);
+            Ugui.At(body.Find("Close").GetComponent<RectTransform>(), design.x - 92, 22, 72, 36);
             Ugui.At(body.Find("Density").GetComponent<RectTransform>(), x + centerWidth - 369, 80, 272, 26);
             Ugui.At(guide, 20, 556, 1080, 18);
             UpdateGuide();
@@ -624,9 +624,9 @@ namespace Ironbound.UI.Windows
         {
             if (!guide) return;
             string previous = settings.BuildPreviousCategory.Value.ToString(), next = settings.BuildNextCategory.Value.ToString();
-            string favorite = settings.BuildFavoriteKey.Value.ToString(), focus = settings.BuildSearchKey.Value.ToString().Replace("Slash", "/");
-            searchKeyLabel.text = focus;
-            guide.text = $"<color=#FFFFFF><b>{previous} / {next}</b></color> categories    <color=#FFFFFF><b>{focus}</b></color> search    <color=#FFFFFF><b>{favorite}</b></color> favourite    Click a piece to select    <color=#FFFFFF><b>{CloseKey()}</b></color> close";
+            string favorite = settings.BuildFavoriteKey.Value.ToString(), searchKey = settings.BuildSearchKey.Value.ToString().Replace("Slash", "/");
+            searchKeyLabel.text = searchKey;
+            guide.text = $"<color=#FFFFFF><b>{previous} / {next}</b></color> categories    <color=#FFFFFF><b>{searchKey}</b></color> search    <color=#FFFFFF><b>{favorite}</b></color> favourite    Click a piece to select    <color=#FFFFFF><b>{CloseKey()}</b></color> close";
         }
         /// <summary>
         /// Falls back to "RMB" when the input system is not ready.
@@ -671,7 +671,7 @@ namespace Ironbound.UI.Windows
             /// native menu with the Ironbound style. In every other case the native navigation
             /// runs.
             /// </summary>
-            static bool Prefix(BuildUi __instance) { return active == null || (UnityEngine.Object)active.owner != (UnityEngine.Object)__instance || !__instance.gameObject.activeInHierarchy || active.settings.Hud.Value != HudStyle.Ironbound; }
+            static bool Prefix(BuildUi __instance) { return active == null || active.owner != __instance || !__instance.gameObject.activeInHierarchy || active.settings.Hud.Value != HudStyle.Ironbound; }
         }
     }
 }

@@ -207,17 +207,17 @@ internal sealed class ItemCard
             return;
         }
 
-        var vs = Comparison(player, item);
+        var counterpart = Comparison(player, item);
         // Shift only means compare when there is an equipped counterpart. Without one, the
         // comparing flag stays false and no comparison rows are parsed.
-        var comparing = vs != null && (ZInput.GetKey(KeyCode.LeftShift, true) || ZInput.GetKey(KeyCode.RightShift, true));
+        var comparing = counterpart != null && (ZInput.GetKey(KeyCode.LeftShift, true) || ZInput.GetKey(KeyCode.RightShift, true));
 
         // Rebuild whenever anything that feeds the text could differ. This covers the stack,
         // quality, equipped state, durability, the compared item and its quality, and the shift
         // state. Durability is checked with Approximately so float noise does not rebuild every
         // frame.
         if (item != shown || item.m_stack != shownStack || item.m_quality != shownQuality
-            || vs != shownComparison || comparing != this.comparing || (vs?.m_quality ?? 0) != comparisonQuality
+            || counterpart != shownComparison || comparing != this.comparing || (counterpart?.m_quality ?? 0) != comparisonQuality
             || item.m_equipped != shownEquipped || !Mathf.Approximately(item.m_durability, shownDurability))
         {
             shown = item;
@@ -225,8 +225,8 @@ internal sealed class ItemCard
             shownQuality = item.m_quality;
             shownEquipped = item.m_equipped;
             shownDurability = item.m_durability;
-            shownComparison = vs;
-            comparisonQuality = vs?.m_quality ?? 0;
+            shownComparison = counterpart;
+            comparisonQuality = counterpart?.m_quality ?? 0;
             this.comparing = comparing;
             Fill(item, player);
         }
@@ -336,7 +336,7 @@ internal sealed class ItemCard
         var result = new Parsed();
         // Paragraphs: the first is the description, the second the stats, and
         // each one after that an effect.
-        var text = new List<List<string>> { new List<string>() };
+        var blocks = new List<List<string>> { new List<string>() };
         // Blank lines only start a new block when the current one has content. Runs of blank
         // lines, or leading blank lines, never create empty blocks.
         foreach (var line in raw.Split('\n'))
@@ -344,18 +344,18 @@ internal sealed class ItemCard
             var trimmed = line.Trim();
             if (trimmed.Length == 0)
             {
-                if (text[text.Count - 1].Count > 0)
+                if (blocks[blocks.Count - 1].Count > 0)
                 {
-                    text.Add(new List<string>());
+                    blocks.Add(new List<string>());
                 }
                 continue;
             }
-            text[text.Count - 1].Add(trimmed);
+            blocks[blocks.Count - 1].Add(trimmed);
         }
 
-        for (var index = 0; index < text.Count; index++)
+        for (var index = 0; index < blocks.Count; index++)
         {
-            var block = text[index];
+            var block = blocks[index];
             if (block.Count == 0)
             {
                 continue;
@@ -538,22 +538,22 @@ internal sealed class ItemCard
 
         // The star count follows the maximum quality, capped at the 8 star images. Items with a
         // single quality level show none.
-        var stars = item.m_shared.m_maxQuality > 1 ? Mathf.Min(this.stars.Length, item.m_shared.m_maxQuality) : 0;
+        var starCount = item.m_shared.m_maxQuality > 1 ? Mathf.Min(this.stars.Length, item.m_shared.m_maxQuality) : 0;
         for (var i = 0; i < this.stars.Length; i++)
         {
-            this.stars[i].enabled = i < stars;
-            if (i < stars)
+            this.stars[i].enabled = i < starCount;
+            if (i < starCount)
             {
                 // Stars are right-aligned 10 units apart, ending at 304. For example, with three
                 // stars they sit at x 274, 284 and 294.
-                Ugui.At(this.stars[i], 304f - (stars - i) * 10, 22f, 8f, 8f);
+                Ugui.At(this.stars[i], 304f - (starCount - i) * 10, 22f, 8f, 8f);
                 // Filled stars mark the levels the item has reached, and the rest are dimmed.
                 this.stars[i].color = i < item.m_quality ? InventoryCategories.Gold : Palette.Hex(0x4D5551);
             }
         }
         // The title narrows to clear the stars. For example, three stars give 288 - (30 + 8) =
         // 250.
-        title.rectTransform.sizeDelta = new Vector2(288f - (stars > 0 ? stars * 10 + 8 : 0), 31f);
+        title.rectTransform.sizeDelta = new Vector2(288f - (starCount > 0 ? starCount * 10 + 8 : 0), 31f);
 
         var kind = Kind(item);
         if (item.m_shared.m_skillType is Skills.SkillType.Axes or Skills.SkillType.Pickaxes)
@@ -625,20 +625,20 @@ internal sealed class ItemCard
         Ugui.At(Ugui.Image(content, "Rule", theme.White, Palette.Hex(0x303531)), Pad, y, width, 0.75f);
         y += 10f;
 
-        var park = new List<string>();
+        var footer = new List<string>();
         if (stats.Weight != null)
         {
-            park.Add($"{stats.Weight.Label} {Tags.Replace(stats.Weight.Value, "")}");
+            footer.Add($"{stats.Weight.Label} {Tags.Replace(stats.Weight.Value, "")}");
         }
         if (item.m_shared.m_maxQuality > 1)
         {
-            park.Add($"{Localization.instance.Localize("$item_quality")} {item.m_quality}");
+            footer.Add($"{Localization.instance.Localize("$item_quality")} {item.m_quality}");
         }
         if (stats.Value != null)
         {
-            park.Add($"{stats.Value.Label} {Tags.Replace(stats.Value.Value, "")}");
+            footer.Add($"{stats.Value.Label} {Tags.Replace(stats.Value.Value, "")}");
         }
-        y = Paragraph(string.Join(" · ", park.ToArray()), theme.Body, 11.5f, InventoryCategories.Material, Pad, width, y);
+        y = Paragraph(string.Join(" · ", footer.ToArray()), theme.Body, 11.5f, InventoryCategories.Material, Pad, width, y);
 
         if (shownComparison != null)
         {
@@ -665,17 +665,17 @@ internal sealed class ItemCard
     private float Row(Line line, float width, float y)
     {
         const float gap = 16f;
-        var label = width * 0.46f;
-        var value = width * 0.51f;
+        var labelWidth = width * 0.46f;
+        var valueWidth = width * 0.51f;
         // Label and value sit side by side, at 46% and 51% of the width, leaving a small gutter.
-        var figure = Ugui.Text(content, "Label", line.Label, theme.Body, 13f, Palette.Bone, TextAlignmentOptions.TopLeft, 0f, true);
-        var fact = Ugui.Text(content, "Value", Restyle(line.Value) + Delta(line), theme.Numbers, 14f, Palette.Bone, TextAlignmentOptions.TopRight, 0f, true);
+        var labelText = Ugui.Text(content, "Label", line.Label, theme.Body, 13f, Palette.Bone, TextAlignmentOptions.TopLeft, 0f, true);
+        var valueText = Ugui.Text(content, "Value", Restyle(line.Value) + Delta(line), theme.Numbers, 14f, Palette.Bone, TextAlignmentOptions.TopRight, 0f, true);
         // Each row is at least 24 high. It grows to whichever of its two texts wraps taller, plus
         // 4 for the larger figure font.
-        var height = Mathf.Max(24f, Mathf.Max(figure.GetPreferredValues(figure.text, label, 0f).y, fact.GetPreferredValues(fact.text, value, 0f).y + 4f));
-        Ugui.At(figure, gap, y, label, height);
-        Ugui.At(fact, gap + width - value, y, value, height);
-        figure.overflowMode = fact.overflowMode = TextOverflowModes.Overflow;
+        var height = Mathf.Max(24f, Mathf.Max(labelText.GetPreferredValues(labelText.text, labelWidth, 0f).y, valueText.GetPreferredValues(valueText.text, valueWidth, 0f).y + 4f));
+        Ugui.At(labelText, gap, y, labelWidth, height);
+        Ugui.At(valueText, gap + width - valueWidth, y, valueWidth, height);
+        labelText.overflowMode = valueText.overflowMode = TextOverflowModes.Overflow;
         return y + height;
     }
 
@@ -736,12 +736,12 @@ internal sealed class ItemCard
         // comma decimal separator is read as a point, so parsing does not depend on the culture.
         if (!mine.Success || !theirs.Success || mine.Groups[2].Value != theirs.Groups[2].Value ||
             !float.TryParse(mine.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var delta) ||
-            !float.TryParse(theirs.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var than))
+            !float.TryParse(theirs.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var theirValue))
         {
             return "";
         }
 
-        delta -= than;
+        delta -= theirValue;
         // Differences below 0.005 are treated as equal, since the format shows at most two
         // decimals.
         if (Mathf.Abs(delta) < 0.005f)

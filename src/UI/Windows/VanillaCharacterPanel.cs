@@ -64,8 +64,8 @@ internal sealed class VanillaCharacterPanel: IDisposable {
         float cell = Mathf.Max(1f, Mathf.Floor(Mathf.Min(vanilla.m_elementSpace, (grid - 24f) / 5f, (height - (archery ? 236f : 204f)) / (archery ? 4f : 3f))));
         root = Ugui.At(Ugui.Node(source, "Ironbound Character Vanilla"), builtSize.x + 20f + Gap, 0f, width, height);
         VanillaInventoryStyle.Board(source, root);
-        TMP_Text font = inventoryGui.m_stackAllButton.GetComponentInChildren<TMP_Text>(true);
-        AddCaption(font, "Worn", 12f, 6f, grid);
+        TMP_Text template = inventoryGui.m_stackAllButton.GetComponentInChildren<TMP_Text>(true);
+        AddCaption(template, "Worn", 12f, 6f, grid);
         // Maps gear slot index to grid position, five per row; slots 4 and 5 swap places. Example:
         // slot 5 goes to position 4, column 4 of row 0.
         int[] order = { 0, 1, 2, 3, 5, 4, 6, 7 };
@@ -73,8 +73,8 @@ internal sealed class VanillaCharacterPanel: IDisposable {
             // Skipped slots leave their grid position empty rather than shifting later slots,
             // because positions come from order and not from a running count.
             if (!settings.Features.ExtraUtilitySlots.Value && Array.IndexOf(CharacterSlots.ExtraUtility, slot) >= 0) continue;
-            int slotItem = order[slot];
-            AddCell(vanilla, CharacterSlots.GearSlot(slot), 12f + slotItem % 5 * (cell + Gap), 30f + slotItem / 5 * (cell + Gap), cell, Capital(InventoryPanel.GearNames[slot]), false);
+            int place = order[slot];
+            AddCell(vanilla, CharacterSlots.GearSlot(slot), 12f + place % 5 * (cell + Gap), 30f + place / 5 * (cell + Gap), cell, Capital(InventoryPanel.GearNames[slot]), false);
         }
         if (archery) {
             // Quiver goes to position 8 of the five-wide grid, row 1 column 3, matching 8 % 5 and
@@ -84,14 +84,14 @@ internal sealed class VanillaCharacterPanel: IDisposable {
         // Provisions start below the two gear rows: 30 top offset, two cells, one gap between
         // rows, then the overhang.
         float provisionY = 30f + cell * 2f + Gap + Overhang;
-        AddCaption(font, "Provisions", 12f, provisionY, grid);
+        AddCaption(template, "Provisions", 12f, provisionY, grid);
         // Six food cells must fit the inner width with five gaps: (grid - 30) / 6, capped at the
         // gear cell size.
         float smaller = Mathf.Min(cell, (grid - 30f) / 6f), row = provisionY + Caption;
         for (int slot = 0; slot < 6; slot++) AddCell(vanilla, CharacterSlots.ProvisionSlot(slot), 12f + slot * (smaller + Gap), row, smaller, "Food", true);
         if (archery) {
             float arrowY = row + smaller + Overhang;
-            AddCaption(font, "Arrows", 12f, arrowY, grid);
+            AddCaption(template, "Arrows", 12f, arrowY, grid);
             for (int slot = 0; slot < 3; slot++) AddCell(vanilla, BetterArcheryCompat.ArrowSlot(slot), 12f + slot * (cell + Gap), arrowY + Caption, cell, "Arrow", true);
         }
         // Dashboard is 108 high and sits against the bottom padding of 12.
@@ -101,8 +101,8 @@ internal sealed class VanillaCharacterPanel: IDisposable {
     /// Expects a non-empty name; an empty string throws on the range.
     /// </summary>
     private static string Capital(string name) => name[..1] + name[1..].ToLowerInvariant();
-    private void AddCaption(TMP_Text font, string text, float x, float y, float w) {
-        TMP_Text label = UnityEngine.Object.Instantiate(font, root);
+    private void AddCaption(TMP_Text template, string text, float x, float y, float w) {
+        TMP_Text label = UnityEngine.Object.Instantiate(template, root);
         label.name = text; label.text = text; label.fontSize = 14f;
         label.alignment = TextAlignmentOptions.BottomLeft; label.raycastTarget = false;
         Ugui.At(label, x + 6f, y, w - 12f, 19f);
@@ -171,9 +171,9 @@ internal sealed class VanillaCharacterPanel: IDisposable {
             element.m_icon.sprite = item.GetIcon();
             element.m_icon.color = item == drag ? Color.grey : Color.white;
             // The bar shows only for worn items; a full item hides it.
-            bool broken = item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability();
-            element.m_durability.gameObject.SetActive(broken);
-            if (broken) {
+            bool damaged = item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability();
+            element.m_durability.gameObject.SetActive(damaged);
+            if (damaged) {
                 // At zero durability the bar is full and flashes between red and clear about every
                 // 0.3 seconds.
                 if (item.m_durability <= 0f) { element.m_durability.SetValue(1f); element.m_durability.SetColor(Mathf.Sin(Time.time * 10f) > 0f ? Color.red : Color.clear); }
